@@ -90,5 +90,43 @@ namespace MySQLBackupWebApp
 
             }
         }
+
+        public static void CopyDataTableToTable_Insert_Cmd(DataTable dataTable, string tableName, bool deleteTable)
+        {
+            CopyDataTableToTable(dataTable, tableName, deleteTable);
+        }
+
+        public static string get_scalar_value_for_application(string ID, string KEY, string EXTRA)
+        {
+            return CommonMethods.get_scalar_value_for_application(ID, KEY, EXTRA);
+        }
+
+        /// <summary>
+        /// The values the console program shares between its steps: the licence values that
+        /// ExecuteNow.licence_Professional_Key_Retrieve_DB loads into ExecuteNow.Globals, and the
+        /// job and e-mail values kept in part 001's Globals.
+        /// </summary>
+        public static class Globals
+        {
+            public static DateTime expiry_date { get => ExecuteNow.Globals.expiry_date; set => ExecuteNow.Globals.expiry_date = value; }
+            public static string LIC_ID { get => ExecuteNow.Globals.LIC_ID; set => ExecuteNow.Globals.LIC_ID = value; }
+            public static string LIC_GUID { get => ExecuteNow.Globals.LIC_GUID; set => ExecuteNow.Globals.LIC_GUID = value; }
+            public static int LIC_QTY { get => ExecuteNow.Globals.LIC_QTY; set => ExecuteNow.Globals.LIC_QTY = value; }
+            public static string InstallDate { get => ExecuteNow.Globals.InstallDate; set => ExecuteNow.Globals.InstallDate = value; }
+            public static string TRAIL_OR_PROF { get => ExecuteNow.Globals.TRAIL_OR_PROF; set => ExecuteNow.Globals.TRAIL_OR_PROF = value; }
+            public static string MSG_TO_USER { get => ExecuteNow.Globals.MSG_TO_USER; set => ExecuteNow.Globals.MSG_TO_USER = value; }
+            public static int SQLPLanner_Usage_Total_Unique_Server_Found { get => ExecuteNow.Globals.SQLPLanner_Usage_Total_Unique_Server_Found; set => ExecuteNow.Globals.SQLPLanner_Usage_Total_Unique_Server_Found = value; }
+            public static string SRVR_TODAY_DATE { get => ExecuteNow.Globals.SRVR_TODAY_DATE; set => ExecuteNow.Globals.SRVR_TODAY_DATE = value; }
+            public static string LIC_Type_Subscription_Server { get => ExecuteNow.Globals.LIC_Type_Subscription_Server; set => ExecuteNow.Globals.LIC_Type_Subscription_Server = value; }
+
+            public static string SQL_Server_Not_Reachable { get => DomainServerMonitoringSQLiteWinRM_W.Globals.SQL_Server_Not_Reachable; set => DomainServerMonitoringSQLiteWinRM_W.Globals.SQL_Server_Not_Reachable = value; }
+            public static string Email_File_NameToAttached { get => DomainServerMonitoringSQLiteWinRM_W.Globals.Email_File_NameToAttached; set => DomainServerMonitoringSQLiteWinRM_W.Globals.Email_File_NameToAttached = value; }
+            public static string logFileName { get => DomainServerMonitoringSQLiteWinRM_W.Globals.logFileName; set => DomainServerMonitoringSQLiteWinRM_W.Globals.logFileName = value; }
+            public static string file_path { get => DomainServerMonitoringSQLiteWinRM_W.Globals.file_path; set => DomainServerMonitoringSQLiteWinRM_W.Globals.file_path = value; }
+            public static string JobName { get => DomainServerMonitoringSQLiteWinRM_W.Globals.JobName; set => DomainServerMonitoringSQLiteWinRM_W.Globals.JobName = value; }
+            public static string Subscription_Report_Template_path { get => DomainServerMonitoringSQLiteWinRM_W.Globals.Subscription_Report_Template_path; set => DomainServerMonitoringSQLiteWinRM_W.Globals.Subscription_Report_Template_path = value; }
+
+            public static string Get_SQLManagedAzureDB_DB_Name = "";
+        }
     }
 }

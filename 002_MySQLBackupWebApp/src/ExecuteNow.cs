@@ -38,6 +38,8 @@ namespace MySQLBackupWebApp
         private const string cspl29 = "<licence-warning-key>";
         private const string cspl30 = "<install-date-key>";
         private const string AppSecret_calcVal = "<app-secret-key>";
+        // The licence server; appSettings LicenceServerAddress points it at the server to use.
+        private static string LicenceServerAddress => ConfigurationManager.AppSettings["LicenceServerAddress"] ?? "203.0.113.10";
 
         public static void ExecuteSpecificBackupJob(string JobID, int jobType, string JobName = "")
         {
@@ -1219,7 +1221,7 @@ namespace MySQLBackupWebApp
             string result_user_req_Msg = "0";
             string settingConnectionString = String.Format(
                    @"Data Source={0};Initial Catalog={1};User ID={2};Password={3};",
-                   "203.0.113.10", "db_SQLPlanner_Lic", "<licence-db-user>", "<licence-db-password>");
+                   LicenceServerAddress, "db_SQLPlanner_Lic", "<licence-db-user>", "<licence-db-password>");
 
             using (SqlConnection conn = new SqlConnection(settingConnectionString))
             {
@@ -1544,7 +1546,7 @@ namespace MySQLBackupWebApp
             string result_Validated = "";
             string settingConnectionString = String.Format(
                        @"Data Source={0};Initial Catalog={1};User ID={2};Password={3};",
-                       "203.0.113.10", "db_SQLPlanner_Lic", "<licence-db-user>", "<licence-db-password>");
+                       LicenceServerAddress, "db_SQLPlanner_Lic", "<licence-db-user>", "<licence-db-password>");
 
             using (SqlConnection conn = new SqlConnection(settingConnectionString))
             {
@@ -1581,7 +1583,7 @@ namespace MySQLBackupWebApp
             string result_Validated = "";
             string settingConnectionString = String.Format(
                        @"Data Source={0};Initial Catalog={1};User ID={2};Password={3};",
-                       "203.0.113.10", "db_SQLPlanner_Lic", "<licence-db-user>", "<licence-db-password>");
+                       LicenceServerAddress, "db_SQLPlanner_Lic", "<licence-db-user>", "<licence-db-password>");
 
             using (SqlConnection conn = new SqlConnection(settingConnectionString))
             {
@@ -1612,7 +1614,7 @@ namespace MySQLBackupWebApp
             string result_Validated = "";
             string settingConnectionString = String.Format(
                        @"Data Source={0};Initial Catalog={1};User ID={2};Password={3};",
-                       "203.0.113.10", "db_SQLPlanner_Lic", "<licence-db-user>", "<licence-db-password>");
+                       LicenceServerAddress, "db_SQLPlanner_Lic", "<licence-db-user>", "<licence-db-password>");
 
             using (SqlConnection conn = new SqlConnection(settingConnectionString))
             {
@@ -1710,7 +1712,7 @@ namespace MySQLBackupWebApp
             //Connect to server and validate key
             string settingConnectionString = String.Format(
                                     @"Data Source={0};Initial Catalog={1};User ID={2};Password={3};",
-                                    "203.0.113.10", "db_SQLPlanner_Lic", "<licence-db-user>", "<licence-db-password>");
+                                    LicenceServerAddress, "db_SQLPlanner_Lic", "<licence-db-user>", "<licence-db-password>");
 
             using (SqlConnection conn = new SqlConnection(settingConnectionString))
             {
@@ -1747,7 +1749,7 @@ namespace MySQLBackupWebApp
             //Connect to server and validate key
             string settingConnectionString = String.Format(
                                     @"Data Source={0};Initial Catalog={1};User ID={2};Password={3};",
-                                    "203.0.113.10", "db_SQLPlanner_Lic", "<licence-db-user>", "<licence-db-password>");
+                                    LicenceServerAddress, "db_SQLPlanner_Lic", "<licence-db-user>", "<licence-db-password>");
 
             using (SqlConnection conn = new SqlConnection(settingConnectionString))
             {

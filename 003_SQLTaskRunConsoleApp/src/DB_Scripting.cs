@@ -18,7 +18,7 @@ using System.IO.Compression;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Sdk.Sfc;
 
-namespace SQLTaskRunConsoleApp
+namespace MySQLBackupWebApp
 {
     // define the class that execute the Scripter job
     public class DB_Scripting

@@ -4,7 +4,7 @@ using System.Configuration;
 using System.Linq;
 using System.IO;
 using System.Data.SqlClient;
-using AlertMethods;
+using MySQLBackupWebApp;
 using System.Data;
 using Microsoft.SqlServer.Management;
 using Microsoft.SqlServer.Management.Common;

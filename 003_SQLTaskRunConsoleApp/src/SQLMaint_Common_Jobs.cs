@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
+using MySQLBackupWebApp;
 
 namespace SQLTaskRunConsoleApp
 {

@@ -10,7 +10,8 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Web.Configuration;
-using SQLTaskRunConsoleApp.Shared;
+using MySQLBackupWebApp;
+using MySQLBackupWebApp.Shared;
 
 namespace SQLTaskRunConsoleApp.Collector
 {

@@ -6,14 +6,16 @@ using System.Data.SqlClient;
 using System.Net;
 using System.Net.Mail;
 using System.Text;
-namespace SQLTaskRunConsoleApp
+namespace MySQLBackupWebApp
 {
     public static class SendEmailToClient
     {
-        public static void SendEmail(string emailToAddress, string subject, string body)
+        // Email_Type "INTERNALEMAIL" (the licence request mail of the web application) always goes
+        // through the default mail API; any other value follows the EMAILSETTING configuration.
+        public static void SendEmail(string emailToAddress, string subject, string body, string Email_Type = "NO")
         {
             GetEmailCredential objGetEmailCredential = new GetEmailCredential();
-            string EmailSettingFrom = objGetEmailCredential.GetSMTPServerSetting("DEFAULT_OR_PUBLIC");
+            string EmailSettingFrom = Email_Type == "INTERNALEMAIL" ? "DEFAULT" : objGetEmailCredential.GetSMTPServerSetting("DEFAULT_OR_PUBLIC");
 
             if (EmailSettingFrom == "PUBLIC") //Public SMTP Server Setting like Gmail, hotmail, Yahoo etc.
             {

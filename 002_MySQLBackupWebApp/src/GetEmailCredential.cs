@@ -2,7 +2,7 @@ using System;
 using System.Configuration;
 using System.Data.SqlClient;
 
-namespace SQLTaskRunConsoleApp
+namespace MySQLBackupWebApp
 {
     public class GetEmailCredential
     {
