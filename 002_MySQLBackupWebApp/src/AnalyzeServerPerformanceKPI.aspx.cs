@@ -1219,11 +1219,11 @@ namespace MySQLBackupWebApp
             string LIC_GUID = ExecuteNow.Globals.LIC_GUID;
             int LIC_ID = Convert.ToInt32(ExecuteNow.Globals.LIC_ID);
             int LIC_QTY = ExecuteNow.Globals.LIC_QTY;
-            int MSG_TO_USER = ExecuteNow.Globals.MSG_TO_USER;
-            DateTime InstallDate = ExecuteNow.Globals.InstallDate;
+            string MSG_TO_USER = ExecuteNow.Globals.MSG_TO_USER;
+            string InstallDate = ExecuteNow.Globals.InstallDate;
             LIC_MODE = ExecuteNow.Globals.TRAIL_OR_PROF;
             int SQLPLanner_Usage_Total_Unique_Server_Found = ExecuteNow.Globals.SQLPLanner_Usage_Total_Unique_Server_Found;
-            DateTime SRVR_TODAY_DATE = ExecuteNow.Globals.SRVR_TODAY_DATE;
+            string SRVR_TODAY_DATE = ExecuteNow.Globals.SRVR_TODAY_DATE;
 
             // The check runs before any input is parsed or any query runs. A trial with more than
             // 9 jobs returns before reports are built, while a professional licence is never

@@ -127,7 +127,7 @@ namespace MySQLBackupWebApp
             Lic_Msg = ExecuteNow.Globals.MSG_TO_USER;
             InstallDate = ExecuteNow.Globals.InstallDate;
             ProfessionalOrTrial = ExecuteNow.Globals.TRAIL_OR_PROF;
-            LastUsageTime = ExecuteNow.Globals.SQLPLanner_Usage_Total_Unique_Server_Found;
+            LastUsageTime = ExecuteNow.Globals.SQLPLanner_Usage_Total_Unique_Server_Found.ToString();
             Todaydate = ExecuteNow.Globals.SRVR_TODAY_DATE;
             Lic_Type_Subscription_Server = ExecuteNow.Globals.LIC_Type_Subscription_Server;
 

@@ -1,4 +1,3 @@
-using AlarmEngine.AlertEngine;
 using System;
 using System.Configuration;
 using System.Data;

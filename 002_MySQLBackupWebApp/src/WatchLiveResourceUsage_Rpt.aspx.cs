@@ -1,4 +1,3 @@
-using AlarmEngine.AlertEngine;
 using Microsoft.Reporting.WebForms;
 using Newtonsoft.Json;
 using System;
