@@ -363,6 +363,8 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                             Console.WriteLine();
                             await Task.Delay(waitTimeMs);
                         }
+                        else
+                            break; // the next cycle would start after the end time (without this the last interval spins, writing a sample per spin)
                     }
                     if (DateTime.UtcNow >= endTime)
                         break;

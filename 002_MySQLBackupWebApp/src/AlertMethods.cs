@@ -25,7 +25,7 @@ namespace MySQLBackupWebApp
     /// <summary>
     /// Summary description for AlertMethods.
     /// </summary>
-    public class AlertMethods
+    public partial class AlertMethods
     {
         public static void CopyDataTableToTable(DataTable dataTable, string tableName, bool deleteTable)
         {

@@ -299,7 +299,7 @@ namespace MySQLBackupWebApp
 
 
 
-        public void UpdateJobStatus(string JobID, string Running_Idle, string LastRunDateTime = null)
+        public static void UpdateJobStatus(string JobID, string Running_Idle, string LastRunDateTime = null)
         {
             using (SqlConnection scon = new SqlConnection(ConfigurationManager.ConnectionStrings["SQLPlanner_Compact_DB"].ConnectionString))
             {

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Web.UI;
 using System.Web.UI.WebControls;
+using DomainServerMonitoringSQLiteWinRM_W;
 
 namespace MySQLBackupWebApp
 {

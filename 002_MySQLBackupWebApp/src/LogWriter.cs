@@ -27,7 +27,7 @@ namespace MySQLBackupWebApp
 
         public static void UpdateJobStatus(string JobID, string Running_Idle, string LastRunDateTime = null)
         {
-            new DashBoard_Monitored_JobList().UpdateJobStatus(JobID, Running_Idle, LastRunDateTime);
+            DashBoard_Monitored_JobList.UpdateJobStatus(JobID, Running_Idle, LastRunDateTime);
         }
     }
 }

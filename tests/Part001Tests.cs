@@ -1,0 +1,322 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using DomainServerMonitoringSQLiteWinRM_W;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Part 001: its four unattended modes run as the built program (a copy of the exe with its own config pointing at
+    /// the fixture's database), the ServiceNow client against the ServiceNow stand-in, and the data-layer rules the jobs
+    /// rest on. Assumes SqlServerFixture (ConnectionString, Exec, RepoRoot), the 001 assembly referenced by this project
+    /// and the ServiceNow stand-in built at stubs/ServiceNowStandIn/bin/Debug.
+    /// </summary>
+    [Collection("sql")]
+    public class Part001Tests : IDisposable
+    {
+        private readonly SqlServerFixture db;
+        private readonly SqlConnectionStringBuilder sql;
+        private Process serviceNow;
+        private string serviceNowUrl;
+
+        public Part001Tests(SqlServerFixture db)
+        {
+            this.db = db;
+            sql = new SqlConnectionStringBuilder(db.ConnectionString);
+        }
+
+        public void Dispose()
+        {
+            if (serviceNow != null && !serviceNow.HasExited)
+            {
+                serviceNow.Kill();
+            }
+        }
+
+        // ---------------------------------------------------------------- the four modes, as the program runs them
+
+        [Fact]
+        public void Scheduled_mode_without_auto_discovery_runs_to_its_end()
+        {
+            var run = RunMode("scheduled", ("AutoDiscoverServers", "false"), ("MonitoringDurationMinutes", "0"));
+            Assert.True(run.ExitCode == 0, run.Log);
+            Assert.Contains("SQL Server connection successful", run.Log);
+            Assert.Contains("Monitoring cycle completed: 0 cycles executed", run.Log);
+        }
+
+        [Fact]
+        public void Scheduled_mode_fails_the_run_when_the_domain_cannot_be_searched()
+        {
+            var run = RunMode("scheduled", ("DomainName", "127.0.0.1:" + FreePort()), ("MonitoringDurationMinutes", "0"));
+            Assert.Equal(1, run.ExitCode);
+            Assert.Contains("SQL Server connection successful", run.Log);
+            Assert.Contains("Failed to discover domain servers", run.Log);
+        }
+
+        [Fact]
+        public void Alert_email_sender_goes_through_every_monitored_server()
+        {
+            string guid = Guid.NewGuid().ToString();
+            db.Exec("insert into MonitoredServers (ServerGuid, Name, DNSHostName) values (@g, 'ALERT01', 'alert01.corp.example')", "@g", guid);
+
+            var run = RunMode("alert_email_sender");
+
+            Assert.True(run.ExitCode == 0, run.Log);
+            Assert.Contains("Processing ServerGuid: " + guid, run.Log);
+            Assert.Contains("Alert Email Processing Completed", run.Log);
+        }
+
+        [Fact]
+        public void Event_log_mode_reads_only_the_active_selected_servers_and_finds_them_offline()
+        {
+            string active = "evt-" + Guid.NewGuid().ToString("N").Substring(0, 8), inactive = "evt-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            foreach (var (name, isActive) in new[] { (active, true), (inactive, false) })
+            {
+                db.Exec("insert into SelectedServers_ToMonitor_EventLog (ServerGuid, ServerName, DNSHostName, IsActive) values (@g, @n, @d, @a)",
+                    "@g", Guid.NewGuid().ToString(), "@n", name, "@d", name + ".corp.example", "@a", isActive);
+            }
+
+            var run = RunMode("event_log_mon_scheduled");
+
+            Assert.True(run.ExitCode == 0, run.Log);
+            Assert.Contains("Connecting to remote server " + active + ".corp.example failed", run.Log);
+            Assert.DoesNotContain(inactive, run.Log);
+            Assert.Equal(0, db.Exec("select count(*) from EventLogMonitoring where ComputerName = @n", "@n", active));
+        }
+
+        [Fact]
+        public void ServiceNow_mode_opens_an_incident_for_each_waiting_row_when_automatic()
+        {
+            StartServiceNow("AUTOMATIC");
+            int id = QueueTicket("SNOW01", "CPU");
+
+            var run = RunMode("service_now_auto_tkt");
+
+            Assert.True(run.ExitCode == 0, run.Log);
+            Assert.Contains("[3/3] Completed ProcessAutomaticTicketCreationAsync", run.Log);
+            Assert.Equal("New", db.Exec("select Ticket_Status from ITSM_Ticket_Created_History where ID = @id", "@id", id));
+            Assert.StartsWith("INC", (string)db.Exec("select IncidentID from ITSM_Ticket_Created_History where ID = @id", "@id", id));
+            Assert.Equal(32, ((string)db.Exec("select Ticket_ITSM_SysID from ITSM_Ticket_Created_History where ID = @id", "@id", id)).Length);
+            Assert.Equal(1, db.Exec("select count(*) from ITSM_Status_Master where _Description = 'Resolved' and Ticket_Status_ID = 6"));
+        }
+
+        // ---------------------------------------------------------------- ServiceNow client rules
+
+        [Fact]
+        public async Task Manual_creation_method_leaves_waiting_rows_for_the_page()
+        {
+            StartServiceNow("MANUAL");
+            int id = QueueTicket("SNOW02", "MEMORY");
+
+            using (var client = new ServiceNowClient(db.ConnectionString))
+            {
+                await client.ProcessAutomaticTicketCreationAsync();
+            }
+
+            Assert.Equal(ServiceNowClient.YetToSubmitStatus, db.Exec("select Ticket_Status from ITSM_Ticket_Created_History where ID = @id", "@id", id));
+            Assert.Equal(DBNull.Value, db.Exec("select Ticket_ITSM_SysID from ITSM_Ticket_Created_History where ID = @id", "@id", id));
+        }
+
+        [Fact]
+        public async Task Bulk_refresh_stores_the_state_an_agent_set_in_ServiceNow()
+        {
+            StartServiceNow("MANUAL");
+            using (var client = new ServiceNowClient(db.ConnectionString))
+            {
+                string sysId = await client.CreateIncidentAsync("DISK_STORAGE - SNOW03", "disk full", impact: "2");
+                object id = db.Exec("insert into ITSM_Ticket_Created_History (ServerName, Alert_Category_Name, Ticket_ITSM_SysID, Ticket_Status) values ('SNOW03', 'DISK_STORAGE', @s, 'New'); select max(ID) from ITSM_Ticket_Created_History", "@s", sysId);
+                using (var web = new WebClient())
+                {
+                    web.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("planner:secret"));
+                    web.Headers[HttpRequestHeader.ContentType] = "application/json";
+                    web.UploadString(serviceNowUrl + "api/now/table/incident/" + sysId, "PATCH", "{\"state\":\"6\"}");
+                }
+
+                await client.BulkRefresh_AllTkt_InSQLPlannerDB();
+
+                Assert.Equal("Resolved", db.Exec("select Ticket_Status from ITSM_Ticket_Created_History where ID = @id", "@id", id));
+                Assert.Empty(await client.GetBulkIncidentStatusAsync(new List<string> { Guid.NewGuid().ToString("N") }));
+            }
+        }
+
+        [Fact]
+        public void Detection_queues_one_ticket_per_server_and_category_while_it_is_open()
+        {
+            string guid = Guid.NewGuid().ToString(), host = "det-" + guid.Substring(0, 8) + ".corp.example", category = "CAT_" + guid.Substring(0, 8);
+            db.Exec("insert into MonitoredServers (ServerGuid, Name, DNSHostName) values (@g, 'DET', @h)", "@g", guid, "@h", host);
+            db.Exec("insert into ITSM_AlertList_Tkt_Creation_Required (Is_Required, Source_SQL_Win, Alert_Category_Name) values (1, 'WIN', @c)", "@c", category);
+            for (int i = 0; i < 2; i++)
+            {
+                db.Exec("insert into Alert_Session_Data_Found_Warning_Critical (ServerGuid, ThresholdCategoryName, Warning_Or_Critical, EventDateServer_FromTime, EventDateServer_EndTime, Max_Value, Dismiss) values (@g, @c, 'Critical', @f, @t, @v, 0)",
+                    "@g", guid, "@c", category, "@f", DateTime.Now.AddMinutes(-30 + i), "@t", DateTime.Now.AddMinutes(-5 + i), "@v", 91.5 + i);
+            }
+
+            db.Exec("exec usp_detect_frm_all_server_create_ITSM_New_tkt");
+            db.Exec("exec usp_detect_frm_all_server_create_ITSM_New_tkt");
+
+            Assert.Equal(1, db.Exec("select count(*) from ITSM_Ticket_Created_History where ServerName = @h and Alert_Category_Name = @c and Ticket_Status = 'Yet To Submit at ITSM'", "@h", host, "@c", category));
+            Assert.Contains("Critical - " + category + " alert on server " + host, (string)db.Exec("select Email_Msg from ITSM_Ticket_Created_History where ServerName = @h", "@h", host));
+        }
+
+        // ---------------------------------------------------------------- data layer rules
+
+        [Fact]
+        public async Task Discovered_servers_keep_one_row_each_and_known_values_survive_a_rediscovery()
+        {
+            var data = DataAccess();
+            string guid = Guid.NewGuid().ToString();
+            await data.BulkInsertServersAsync(new List<ServerInfo> { new ServerInfo { ServerGuid = guid, Name = "UPS01", DNSHostName = "ups01.corp.example", IPAddress = "10.0.0.5", OperatingSystem = "Windows Server 2019" } });
+            await data.BulkInsertServersAsync(new List<ServerInfo> { new ServerInfo { ServerGuid = guid, Name = "UPS01", DNSHostName = "ups01.corp.example", IPAddress = null, OperatingSystem = "Windows Server 2022" }, new ServerInfo { Name = "NOGUID" } });
+
+            Assert.Equal(1, db.Exec("select count(*) from MonitoredServers where ServerGuid = @g", "@g", guid));
+            Assert.Equal("10.0.0.5", db.Exec("select IPAddress from MonitoredServers where ServerGuid = @g", "@g", guid));
+            Assert.Equal("Windows Server 2022", db.Exec("select OperatingSystem from MonitoredServers where ServerGuid = @g", "@g", guid));
+            Assert.Equal(0, db.Exec("select count(*) from MonitoredServers where Name = 'NOGUID'"));
+        }
+
+        [Fact]
+        public async Task Only_active_exclusions_and_event_log_selections_count()
+        {
+            var data = DataAccess();
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            db.Exec("insert into ExcludedServers (ServerName, DNSHostName, IsActive) values ('X1', @d1, 1), ('X2', @d2, 0)", "@d1", "on-" + tag, "@d2", "off-" + tag);
+            db.Exec("insert into SelectedServers_ToMonitor_EventLog (ServerGuid, ServerName, DNSHostName, IsActive) values (@g1, @n1, 'a', 1), (@g2, @n2, 'b', 0)",
+                "@g1", Guid.NewGuid().ToString(), "@n1", "sel-on-" + tag, "@g2", Guid.NewGuid().ToString(), "@n2", "sel-off-" + tag);
+
+            List<string> excluded = await data.GetExcludedServersAsync();
+            List<ServerInfo> selected = await data.GetFilteredServersForEventLogMonitoringAsync();
+
+            Assert.Contains("on-" + tag, excluded);
+            Assert.DoesNotContain("off-" + tag, excluded);
+            Assert.Contains(selected, s => s.Name == "sel-on-" + tag && !string.IsNullOrEmpty(s.ServerGuid));
+            Assert.DoesNotContain(selected, s => s.Name == "sel-off-" + tag);
+        }
+
+        [Fact]
+        public async Task Event_log_entries_read_again_by_the_next_run_are_not_stored_twice()
+        {
+            var data = DataAccess();
+            string guid = Guid.NewGuid().ToString();
+            var time = new DateTime(2025, 3, 1, 10, 15, 30);
+            Func<int, SqlServerDataAccess.WindowsEventLogEntry> entry = id => new SqlServerDataAccess.WindowsEventLogEntry
+            {
+                ServerGuid = guid, EventLogSource = "System", EventType = "Error", EventID = id, Level = 2, EventSource = "Disk",
+                Message = "bad block " + id, ComputerName = "EVT01", TimeGenerated = time, TimeCollected = DateTime.Now,
+            };
+
+            await data.BulkInsertEventLogsAsync(new List<SqlServerDataAccess.WindowsEventLogEntry> { entry(7), entry(7), entry(11) });
+            await data.BulkInsertEventLogsAsync(new List<SqlServerDataAccess.WindowsEventLogEntry> { entry(7), entry(11), entry(51) });
+
+            Assert.Equal(3, db.Exec("select count(*) from EventLogMonitoring where ServerGuid = @g", "@g", guid));
+        }
+
+        [Fact]
+        public void Offline_sample_is_stored_with_its_error_and_warning_switch_is_read_from_Keys()
+        {
+            var data = DataAccess();
+            string guid = Guid.NewGuid().ToString();
+            data.BulkInsertMonitoringResultsAsync(new List<ServerMonitoringResult>
+            {
+                new ServerMonitoringResult { ServerGuid = guid, ServerName = "OFF01", IsOnline = false, Error = "Server is offline", Timestamp = DateTime.UtcNow },
+            }).GetAwaiter().GetResult();
+            Assert.Equal(false, db.Exec("select IsOnline from Srvr_Monitoring_Results where ServerGuid = @g", "@g", guid));
+            Assert.Equal("Server is offline", db.Exec("select Error from Srvr_Monitoring_Results where ServerGuid = @g", "@g", guid));
+
+            object before = db.Exec("select Keys from ApplicationConfiguration where ParameterDetails = 'OS_SERVER_EVENT_LOG_WARNING_INFO'");
+            try
+            {
+                db.Exec("update ApplicationConfiguration set Keys = '1' where ParameterDetails = 'OS_SERVER_EVENT_LOG_WARNING_INFO'");
+                data.LoadWarningConfig();
+                Assert.Equal("1", data.WarningLogNeeded);
+            }
+            finally
+            {
+                db.Exec("update ApplicationConfiguration set Keys = @k where ParameterDetails = 'OS_SERVER_EVENT_LOG_WARNING_INFO'", "@k", before);
+            }
+        }
+
+        // ---------------------------------------------------------------- helpers
+
+        private SqlServerDataAccess DataAccess() => new SqlServerDataAccess(sql.DataSource, sql.InitialCatalog, sql.UserID, sql.Password, true);
+
+        private int QueueTicket(string server, string category)
+        {
+            return Convert.ToInt32(db.Exec("insert into ITSM_Ticket_Created_History (ServerName, Alert_Category_Name, Email_Msg, Ticket_Status) values (@s, @c, 'alert text', @st); select max(ID) from ITSM_Ticket_Created_History",
+                "@s", server + "-" + Guid.NewGuid().ToString("N").Substring(0, 6), "@c", category, "@st", ServiceNowClient.YetToSubmitStatus));
+        }
+
+        /// <summary>Starts the ServiceNow stand-in (account planner/secret) and points the SERVICE_NOW_* settings at it.</summary>
+        private void StartServiceNow(string method)
+        {
+            string exe = Path.Combine(SqlServerFixture.RepoRoot, "stubs", "ServiceNowStandIn", "bin", "Debug", "ServiceNowStandIn.exe");
+            serviceNow = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" 0 --user planner --password secret") { UseShellExecute = false, RedirectStandardOutput = true });
+            string line = serviceNow.StandardOutput.ReadLine() ?? throw new InvalidOperationException("The ServiceNow stand-in did not start.");
+            serviceNowUrl = line.Substring(line.IndexOf("http://", StringComparison.Ordinal));
+            foreach (var (key, value) in new[] { ("SERVICE_NOW_USER", "planner"), ("SERVICE_NOW_PWD", "secret"), ("SERVICE_NOW_WEB_URL", serviceNowUrl), ("SERVICE_NOW_TKT_CREATION_METHOD_MANUAL_AUTO", method) })
+            {
+                db.Exec("delete from ApplicationConfiguration where ParameterDetails = @p", "@p", key);
+                db.Exec("insert into ApplicationConfiguration (ParameterDetails, Val) values (@p, @v)", "@p", key, "@v", value);
+            }
+        }
+
+        private static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Runs the built program in a mode from a copy of it whose exe config points at the fixture's database (domain
+        /// settings name a closed local port unless overridden), and returns its exit code and log file.
+        /// </summary>
+        private (int ExitCode, string Log) RunMode(string mode, params (string Key, string Value)[] overrides)
+        {
+            string source = Path.GetDirectoryName(typeof(SqlServerDataAccess).Assembly.Location);
+            string exeName = Path.GetFileName(typeof(SqlServerDataAccess).Assembly.Location);
+            string dir = Path.Combine(Path.GetTempPath(), "backend-tests", "p001-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            foreach (string file in new[] { exeName, "System.Management.Automation.dll", "Newtonsoft.Json.dll" })
+            {
+                File.Copy(Path.Combine(source, file), Path.Combine(dir, file));
+            }
+            var settings = new Dictionary<string, string>
+            {
+                ["SqlServer"] = sql.DataSource, ["SqlDatabase"] = sql.InitialCatalog, ["SqlUsername"] = sql.UserID, ["SqlPassword"] = sql.Password,
+                ["UseSqlServer"] = "true", ["DomainName"] = "127.0.0.1:" + FreePort(), ["DomainUsername"] = "cn=monitor,dc=corp,dc=example",
+                ["DomainPassword"] = "monitor", ["MonitoringIntervalSeconds"] = "5", ["MonitoringDurationMinutes"] = "0", ["AutoDiscoverServers"] = "true",
+            };
+            foreach (var (key, value) in overrides)
+            {
+                settings[key] = value;
+            }
+            File.WriteAllText(Path.Combine(dir, exeName + ".config"), "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><appSettings>"
+                + string.Concat(settings.Select(s => $"<add key=\"{s.Key}\" value=\"{WebUtility.HtmlEncode(s.Value)}\" />")) + "</appSettings></configuration>");
+
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, exeName) + "\" " + mode) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = dir };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables.Remove("DISPLAY");
+            using (Process p = Process.Start(start))
+            {
+                Task<string> output = p.StandardOutput.ReadToEndAsync();
+                if (!p.WaitForExit(180000))
+                {
+                    p.Kill();
+                    throw new TimeoutException(mode + " did not end within 3 minutes");
+                }
+                string log = string.Concat(Directory.GetFiles(Path.Combine(dir, "Logs")).Select(File.ReadAllText)) + output.Result;
+                return (p.ExitCode, log);
+            }
+        }
+    }
+}
