@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
@@ -7,7 +8,9 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using DomainServerMonitoringSQLiteWinRM_W;
 using Xunit;
 
@@ -15,9 +18,10 @@ namespace Tests
 {
     /// <summary>
     /// Part 001: its four unattended modes run as the built program (a copy of the exe with its own config pointing at
-    /// the fixture's database), the ServiceNow client against the ServiceNow stand-in, and the data-layer rules the jobs
-    /// rest on. Assumes SqlServerFixture (ConnectionString, Exec, RepoRoot), the 001 assembly referenced by this project
-    /// and the ServiceNow stand-in built at stubs/ServiceNowStandIn/bin/Debug.
+    /// the fixture's database; alert mail to an SMTP listener of the test), its window on an Xvfb display started by the
+    /// test, the ServiceNow client against the ServiceNow stand-in, and the data-layer rules the jobs rest on. Assumes
+    /// SqlServerFixture (ConnectionString, Exec, RepoRoot), the 001 assembly referenced by this project, Xvfb on PATH and
+    /// the ServiceNow stand-in built at stubs/ServiceNowStandIn/bin/Debug.
     /// </summary>
     [Collection("sql")]
     public class Part001Tests : IDisposable
@@ -72,6 +76,92 @@ namespace Tests
             Assert.True(run.ExitCode == 0, run.Log);
             Assert.Contains("Processing ServerGuid: " + guid, run.Log);
             Assert.Contains("Alert Email Processing Completed", run.Log);
+        }
+
+        [Fact]
+        public void Alert_email_sender_mails_a_crossed_threshold_once_through_the_SMTP_route()
+        {
+            string guid = Guid.NewGuid().ToString(), host = "mail-" + guid.Substring(0, 8) + ".corp.example";
+            db.Exec("insert into MonitoredServers (ServerGuid, Name, DNSHostName, IPAddress) values (@g, 'MAIL01', @h, '10.0.0.9')", "@g", guid, "@h", host);
+            using (var conn = new SqlConnection(db.ConnectionString))
+            using (var cmd = new SqlCommand("usp_get_set_win_Server_Alert_Threshold_Settings", conn) { CommandType = CommandType.StoredProcedure })
+            {
+                // as Servers_Create_Alert.save_alert_settings stores a CPU threshold: 80 % over 5 minutes
+                foreach (var (name, value) in new (string, object)[] { ("@action_type", "UPD"), ("@ServerGuid", guid), ("@CategoryType", "CPU"), ("@IsRequired", 1), ("@ThresholdLimit_Primary", "80"), ("@ThresholdLimit1_Secondary", "5") })
+                {
+                    cmd.Parameters.AddWithValue(name, value);
+                }
+                conn.Open();
+                cmd.ExecuteNonQuery();
+            }
+            db.Exec("insert into Srvr_Monitoring_Results (ServerGuid, ServerName, IsOnline, CPUUsage, Timestamp) values (@g, 'MAIL01', 1, 96, dateadd(minute, -2, getdate())), (@g, 'MAIL01', 1, 98.5, dateadd(minute, -1, getdate()))", "@g", guid);
+            db.Exec("exec USP_ORCHESTRATE_SERVER_ALERTING_CHECKS");
+
+            var smtp = new TcpListener(IPAddress.Loopback, 0);
+            smtp.Start();
+            var mails = new List<string>();
+            new Thread(() => ServeSmtp(smtp, mails)) { IsBackground = true }.Start();
+            var settings = new[] { ("EMAILSETTING", "DEFAULT_OR_PUBLIC", "PUBLIC"), ("EMAILSETTING", "SMTP", "127.0.0.1"), ("EMAILSETTING", "PORT", ((IPEndPoint)smtp.LocalEndpoint).Port.ToString()),
+                ("EMAILSETTING", "SSL_REQUIRED", "0"), ("EMAILSETTING", "USER", "alerts@corp.example"), ("EMAILSETTING", "PASS", EmailAlertService.SendEmailToClient.CryptoEngine.Encrypt("smtp-secret", "PLACEHOLDER_KEY_")),
+                ("OS_SERVERS_EMAIL_RECEIPIENT", "SERVER_ADMIN_FIRST_LEVEL_ESCALATION", "ops1@corp.example;ops2@corp.example") };
+            var before = settings.Select(s => db.Exec("select Val from ApplicationConfiguration where ParameterDetails = @p and Keys = @k", "@p", s.Item1, "@k", s.Item2)).ToList();
+            try
+            {
+                foreach (var (p, k, v) in settings)
+                {
+                    db.Exec("update ApplicationConfiguration set Val = @v where ParameterDetails = @p and Keys = @k", "@p", p, "@k", k, "@v", v);
+                }
+
+                var first = RunMode("alert_email_sender");
+                var second = RunMode("alert_email_sender");
+
+                Assert.True(first.ExitCode == 0 && second.ExitCode == 0, first.Log + second.Log);
+                string mail = Assert.Single(mails);
+                Assert.Contains("RCPT TO:<ops1@corp.example>", mail);
+                Assert.Contains("RCPT TO:<ops2@corp.example>", mail);
+                Assert.Contains("Subject: Critical - CPU Alert Detected  At server: " + host, mail);
+                Assert.Contains("CRITICAL: High CPU Utilization", mail);
+                Assert.Contains("<td>98.5</td>", mail);
+                Assert.NotEqual(DBNull.Value, db.Exec("select Email_Sent_Until from Win_Server_Alert_Email_Sent where ServerGuid = @g and ThresholdCategoryName = 'CPU'", "@g", guid));
+            }
+            finally
+            {
+                smtp.Stop();
+                for (int i = 0; i < settings.Length; i++)
+                {
+                    db.Exec("update ApplicationConfiguration set Val = @v where ParameterDetails = @p and Keys = @k", "@p", settings[i].Item1, "@k", settings[i].Item2, "@v", before[i]);
+                }
+            }
+        }
+
+        [Fact]
+        public void Connect_SQL_Server_in_the_window_connects_and_keeps_the_SQL_login_in_the_saved_settings()
+        {
+            string dir = CopyProgram(("UseSqlServer", "false"));
+            string config = Path.Combine(dir, Path.GetFileName(typeof(SqlServerDataAccess).Assembly.Location) + ".config");
+            var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp -screen 0 1024x768x24") { UseShellExecute = false, RedirectStandardOutput = true });
+            AppDomain domain = AppDomain.CreateDomain("window", null, new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(GetType().Assembly.Location), ConfigurationFile = config });
+            try
+            {
+                string display = ":" + xvfb.StandardOutput.ReadLine();
+                var driver = (WindowDriver)domain.CreateInstanceFromAndUnwrap(GetType().Assembly.Location, typeof(WindowDriver).FullName);
+                string seen = driver.ConnectSqlServer(display, dir, sql.DataSource, sql.InitialCatalog);
+
+                Assert.Contains("Button 'Discover Servers' enabled", seen);
+                Assert.Contains("CheckedListBox ", seen);
+                Assert.Contains("DataGridView ", seen);
+                Assert.Contains("CheckBox '\u2713 SQL Server Connected' enabled", seen);
+                string saved = File.ReadAllText(config);
+                foreach (var (key, value) in new[] { ("UseSqlServer", "True"), ("SqlServer", sql.DataSource), ("SqlDatabase", sql.InitialCatalog), ("SqlUsername", sql.UserID), ("SqlPassword", sql.Password) })
+                {
+                    Assert.Contains($"<add key=\"{key}\" value=\"{value}\" />", saved);
+                }
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                xvfb.Kill();
+            }
         }
 
         [Fact]
@@ -282,6 +372,26 @@ namespace Tests
         /// </summary>
         private (int ExitCode, string Log) RunMode(string mode, params (string Key, string Value)[] overrides)
         {
+            string dir = CopyProgram(overrides), exeName = Path.GetFileName(typeof(SqlServerDataAccess).Assembly.Location);
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, exeName) + "\" " + mode) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = dir };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables.Remove("DISPLAY");
+            using (Process p = Process.Start(start))
+            {
+                Task<string> output = p.StandardOutput.ReadToEndAsync();
+                if (!p.WaitForExit(180000))
+                {
+                    p.Kill();
+                    throw new TimeoutException(mode + " did not end within 3 minutes");
+                }
+                string log = string.Concat(Directory.GetFiles(Path.Combine(dir, "Logs")).Select(File.ReadAllText)) + output.Result;
+                return (p.ExitCode, log);
+            }
+        }
+
+        /// <summary>Copies the built program to a new folder with an exe config pointing at the fixture's database.</summary>
+        private string CopyProgram(params (string Key, string Value)[] overrides)
+        {
             string source = Path.GetDirectoryName(typeof(SqlServerDataAccess).Assembly.Location);
             string exeName = Path.GetFileName(typeof(SqlServerDataAccess).Assembly.Location);
             string dir = Path.Combine(Path.GetTempPath(), "backend-tests", "p001-" + Guid.NewGuid().ToString("N"));
@@ -302,20 +412,80 @@ namespace Tests
             }
             File.WriteAllText(Path.Combine(dir, exeName + ".config"), "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><appSettings>"
                 + string.Concat(settings.Select(s => $"<add key=\"{s.Key}\" value=\"{WebUtility.HtmlEncode(s.Value)}\" />")) + "</appSettings></configuration>");
+            return dir;
+        }
 
-            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, exeName) + "\" " + mode) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = dir };
-            start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            start.EnvironmentVariables.Remove("DISPLAY");
-            using (Process p = Process.Start(start))
+        /// <summary>A minimal SMTP server (no AUTH, no TLS): answers each command and keeps each session's transcript.</summary>
+        private static void ServeSmtp(TcpListener listener, List<string> mails)
+        {
+            while (true)
             {
-                Task<string> output = p.StandardOutput.ReadToEndAsync();
-                if (!p.WaitForExit(180000))
+                TcpClient client;
+                try { client = listener.AcceptTcpClient(); } catch (SocketException) { return; } catch (ObjectDisposedException) { return; }
+                using (client)
                 {
-                    p.Kill();
-                    throw new TimeoutException(mode + " did not end within 3 minutes");
+                    var reader = new StreamReader(client.GetStream(), Encoding.ASCII);
+                    var writer = new StreamWriter(client.GetStream(), Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
+                    var transcript = new StringBuilder();
+                    writer.WriteLine("220 localhost SMTP");
+                    string line;
+                    while ((line = reader.ReadLine()) != null)
+                    {
+                        transcript.Append(line).Append("\r\n");
+                        string verb = line.Split(' ')[0].ToUpperInvariant();
+                        if (verb == "DATA")
+                        {
+                            writer.WriteLine("354 end with .");
+                            while ((line = reader.ReadLine()) != null && line != ".")
+                            {
+                                transcript.Append(line).Append("\r\n");
+                            }
+                            lock (mails) { mails.Add(transcript.ToString()); }
+                        }
+                        writer.WriteLine(verb == "QUIT" ? "221 bye" : "250 OK");
+                        if (verb == "QUIT") break;
+                    }
                 }
-                string log = string.Concat(Directory.GetFiles(Path.Combine(dir, "Logs")).Select(File.ReadAllText)) + output.Result;
-                return (p.ExitCode, log);
+            }
+        }
+
+        /// <summary>
+        /// Runs in its own application domain, whose config file is the copied program's: opens the window on the given X
+        /// display, types the SQL Server and database, checks "Connect SQL Server", waits for the handler to end and returns
+        /// the form's controls (type, text, enabled) one a line.
+        /// </summary>
+        public class WindowDriver : MarshalByRefObject
+        {
+            public string ConnectSqlServer(string display, string logDir, string server, string database)
+            {
+                Environment.SetEnvironmentVariable("DISPLAY", display);
+                Logger.Initialize(logDir, "window");
+                string seen = null;
+                var ui = new Thread(() =>
+                {
+                    var form = new ServerMonitoringForm();
+                    form.Shown += (s, e) =>
+                    {
+                        form.Controls.Find("textBoxSqlServer", true)[0].Text = server;
+                        form.Controls.Find("textBoxSqlDatabase", true)[0].Text = database;
+                        var box = (CheckBox)form.Controls.Find("checkBoxEnableSqlServer", true)[0];
+                        box.Checked = true;
+                        var poll = new System.Windows.Forms.Timer { Interval = 200 };
+                        poll.Tick += (t, a) =>
+                        {
+                            if (!box.Enabled) return;
+                            poll.Stop();
+                            seen = string.Join("\n", form.Controls.Cast<Control>().Select(c => $"{c.GetType().Name} '{c.Text}' {(c.Enabled ? "enabled" : "disabled")}"));
+                            form.Close();
+                        };
+                        poll.Start();
+                    };
+                    Application.Run(form);
+                });
+                ui.SetApartmentState(ApartmentState.STA);
+                ui.Start();
+                if (!ui.Join(120000)) throw new TimeoutException("The window did not finish connecting within 2 minutes.");
+                return seen;
             }
         }
     }

@@ -295,8 +295,10 @@ namespace DomainServerMonitoringSQLiteWinRM_W
 
                             Logger.LogInfo($"✓ SQL Server enabled - dual storage active");
 
-                            // Save SQL Server config
-                            AppConfigManager.SaveSqlServerConfig(sqlServerName, sqlDatabaseName, "", "", true);
+                            // Save SQL Server config. The window has no SQL login fields, so the configured
+                            // login (which the connection test just used) is kept, not blanked.
+                            AppConfigManager.SaveSqlServerConfig(sqlServerName, sqlDatabaseName,
+                                AppConfigManager.SqlUsername, AppConfigManager.SqlPassword, true);
                         }
                         else
                         {
@@ -355,8 +357,8 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                     AppConfigManager.SaveSqlServerConfig(
                         textBoxSqlServer.Text,
                         textBoxSqlDatabase.Text,
-                        "",
-                        "",
+                        AppConfigManager.SqlUsername,
+                        AppConfigManager.SqlPassword,
                         false);
                 }
             };

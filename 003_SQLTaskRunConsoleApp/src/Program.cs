@@ -566,7 +566,7 @@ namespace SQLTaskRunConsoleApp
                                                             DateTime jobrun_end_datetime = DateTime.Now;
                                                             TimeSpan ts = jobrun_end_datetime - jobrun_start_datetime;
                                                             LogWriter.LogWrite("\r \n" + System.DateTime.Now.ToString() + " Backup job execution elapsed time is : " + ts.ToString(@"hh\:mm\:ss"), fileName);
-                                                            LogWriter.InsertLog_In_CE_JobLog(NewGuidSeriesID, BackupJobID, LogfilePathOnly, Environment.NewLine + JobName.ToString() + " - SQL Server Database Backup Job is executed successfully completed", jobrun_start_datetime, jobrun_end_datetime, true, quiet_rstr_output.ToString(), "", fileName, "0");
+                                                            LogWriter.InsertLog_In_CE_JobLog(NewGuidSeriesID, BackupJobID, LogfilePathOnly, Environment.NewLine + JobName.ToString() + " - SQL Server Database Backup Job is executed successfully completed", jobrun_start_datetime, jobrun_end_datetime, true, quiet_rstr_output.ToString(), StorageLocationPath_UNC.ToString(), fileName, "0");
                                                             dbCommand.Dispose();
                                                             Send_Email_Status = "SUCCESS";
                                                             JobSuccessOrNot = true;
@@ -1738,6 +1738,7 @@ namespace SQLTaskRunConsoleApp
 
 
                             LogWriter.UpdateJobStatus(args[0].ToString(), "Idle", "1");
+                            Send_Email_Status = "SUCCESS";
 
                         }
                         catch (Exception ex1)
@@ -2019,8 +2020,9 @@ namespace SQLTaskRunConsoleApp
                                 }
 
                                 // If no row was found, table_sql is empty and executing it throws
-                                // into the catch. The reader is still open on this connection at
-                                // this point.
+                                // into the catch. The reader is closed first: the connection
+                                // takes no second command while it is open.
+                                reader.Close(); 
                                 using (SqlCommand cmdMetaDataDump = new SqlCommand(table_sql, conn))
                                 {
 
@@ -2029,8 +2031,6 @@ namespace SQLTaskRunConsoleApp
                                     cmdMetaDataDump.ExecuteNonQuery();
                                       
                                 }
-
-                                reader.Close(); 
                             }
                             catch (Exception exc)
                             {
@@ -2073,7 +2073,7 @@ namespace SQLTaskRunConsoleApp
             // Usage upload and log cleanup run after every job type that reaches here. Paths that
             // returned early skip them.
             LicenceValidation.Upload_licence_Professional_Usage_Tracking();
-            SQLMaint_Common_Jobs.DeleteAppLogFileAfterNdays("ALL_FILES", "C:\\SQLMaintenancePlanner\\Log", "");
+            SQLMaint_Common_Jobs.DeleteAppLogFileAfterNdays("ALL_FILES", path, "");
 
             get_prof_lic_number_usage();
 

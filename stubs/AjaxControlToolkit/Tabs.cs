@@ -7,6 +7,7 @@ using System.Web.UI.WebControls;
 
 namespace AjaxControlToolkit
 {
+    [ParseChildren(false), PersistChildren(true)]
     public class TabContainer : WebControl
     {
         protected override HtmlTextWriterTag TagKey => HtmlTextWriterTag.Div;

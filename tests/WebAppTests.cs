@@ -1,0 +1,217 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using MySQLBackupWebApp;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Starts the web application the way the README does (start-web.sh) on a free port; the SQL
+    /// Server stand-in of the "sql" collection already listens on 1433, so the script uses it.
+    /// </summary>
+    public class WebAppFixture : IDisposable
+    {
+        public readonly int Port;
+
+        public WebAppFixture()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            Port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            string output = Script("start");
+            Assert.Contains("http://127.0.0.1:" + Port + "/", output);
+        }
+
+        public static string Run(string file, string args)
+        {
+            var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+            p.WaitForExit();
+            if (p.ExitCode != 0)
+            {
+                throw new InvalidOperationException(file + " " + args + " failed: " + output);
+            }
+            return output;
+        }
+
+        private string Script(string action) => Run("bash", "\"" + Path.Combine(SqlServerFixture.RepoRoot, "start-web.sh") + "\" " + action + " " + Port);
+
+        public void Dispose() => Script("stop");
+    }
+
+    /// <summary>A browser: one cookie container, forms posted with their hidden fields. (System.Net's
+    /// WebUtility, not System.Web's HttpUtility: under Mono the latter hooks the process's configuration
+    /// to web configuration, and App.config's connection string is then gone.)</summary>
+    public class Browser
+    {
+        private readonly string root;
+        public readonly CookieContainer Cookies = new CookieContainer();
+        public Uri Url;
+        public string Html;
+
+        public Browser(int port)
+        {
+            root = "http://127.0.0.1:" + port + "/";
+        }
+
+        public Browser Get(string page, bool follow = true) => Send(page, null, follow);
+
+        /// <summary>Posts the form of the page last read with these fields (name, value, ...).</summary>
+        public Browser Post(params string[] fields)
+        {
+            var form = Regex.Matches(Html, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]*\" value=\"([^\"]*)\"").Cast<Match>()
+                .ToDictionary(m => m.Groups[1].Value, m => WebUtility.HtmlDecode(m.Groups[2].Value));
+            for (int i = 0; i < fields.Length; i += 2)
+            {
+                form[fields[i]] = fields[i + 1];
+            }
+            return Send(Url.AbsolutePath.TrimStart('/') + Url.Query, string.Join("&", form.Select(f => f.Key + "=" + WebUtility.UrlEncode(f.Value))), true);
+        }
+
+        private Browser Send(string page, string body, bool follow)
+        {
+            var req = (HttpWebRequest)WebRequest.Create(root + page);
+            req.CookieContainer = Cookies;
+            req.AllowAutoRedirect = follow;
+            if (body != null)
+            {
+                req.Method = "POST";
+                req.ContentType = "application/x-www-form-urlencoded";
+                byte[] bytes = Encoding.UTF8.GetBytes(body);
+                using (Stream s = req.GetRequestStream())
+                {
+                    s.Write(bytes, 0, bytes.Length);
+                }
+            }
+            using (var resp = (HttpWebResponse)req.GetResponse())
+            using (var reader = new StreamReader(resp.GetResponseStream()))
+            {
+                Url = follow ? resp.ResponseUri : new Uri(new Uri(root), resp.Headers["Location"] ?? page);
+                Html = reader.ReadToEnd();
+            }
+            return this;
+        }
+
+        public Browser LogIn(string user, string password) =>
+            Get("Login.aspx").Post("TextBoxUserName", user, "TextBoxPassword", password, "ButtonLogin", "Login");
+    }
+
+    [Collection("sql")]
+    public class WebAppTests : IClassFixture<WebAppFixture>
+    {
+        private const string SettingsKey = "ENCRYPTION_KEY_PLACEHOLDER";
+        private readonly SqlServerFixture db;
+        private readonly WebAppFixture web;
+
+        public WebAppTests(SqlServerFixture db, WebAppFixture web)
+        {
+            this.db = db;
+            this.web = web;
+        }
+
+        /// <summary>Stores a user as Settings.aspx.cs (ButtonCreateUser_Click) does.</summary>
+        private void StoreUserAsSettings(string user, string password)
+        {
+            string pwd = CryptoEngine.Encrypt(password, SettingsKey);
+            db.Exec("insert into [Application_User] ([UserName],[Pwd],[FavouriteServer],[Email],[Is_AdminGroup]) values (@u, @p, '', 'a@b.c', 1)", "@u", user, "@p", pwd);
+        }
+
+        [Fact]
+        public void A_page_asked_for_without_a_session_sends_the_user_to_Login()
+        {
+            var b = new Browser(web.Port).Get("Menu.aspx", follow: false);
+            Assert.Equal("/Login.aspx", b.Url.AbsolutePath);
+            Assert.Contains("ReturnUrl=%2fMenu.aspx", b.Url.Query);
+        }
+
+        [Fact]
+        public void A_wrong_password_is_refused_with_the_page_message()
+        {
+            db.Exec("insert into [Application_User] ([UserName],[Pwd],[Email],[Is_AdminGroup]) values ('wrongpwd_user', 'stored', 'a@b.c', 0)");
+            var b = new Browser(web.Port).LogIn("wrongpwd_user", "not the password");
+            Assert.Equal("/Login.aspx", b.Url.AbsolutePath);
+            Assert.Contains(Login.LoginFailedMessage, b.Html);
+            Assert.Equal("/Login.aspx", b.Get("Menu.aspx").Url.AbsolutePath);
+        }
+
+        // Documents the blocker (raised to the project owner): Settings stores users with
+        // CryptoEngine.Encrypt(pwd, "ENCRYPTION_KEY_PLACEHOLDER"), 26 bytes, which is not a TripleDES key
+        // size, so Settings cannot store a user and Login (the same call) refuses everyone. When the key
+        // is fixed this test fails: then log in with StoreUserAsSettings and expect Menu.aspx.
+        [Fact]
+        public void A_user_stored_as_Settings_stores_one_cannot_log_in_because_of_the_Settings_key()
+        {
+            var ex = Assert.Throws<CryptographicException>(() => StoreUserAsSettings("stored_user", "secret"));
+            Assert.Equal("Specified key is not a valid size for this algorithm.", ex.Message);
+
+            db.Exec("insert into [Application_User] ([UserName],[Pwd],[Email],[Is_AdminGroup]) values ('stored_user', 'stored', 'a@b.c', 1)");
+            var b = new Browser(web.Port).Get("Menu.aspx").Post("TextBoxUserName", "stored_user", "TextBoxPassword", "secret", "ButtonLogin", "Login");
+            Assert.Equal("/Login.aspx", b.Url.AbsolutePath);
+            Assert.Contains(Login.LoginFailedMessage, b.Html);
+            Assert.Contains("Login of user stored_user failed: " + ex.Message, File.ReadAllText("/tmp/sqlplanner/log/Log_Login.txt"));
+        }
+
+        [Fact(Skip = "Needs a logged-in user, and no stored user can log in: see the Settings key test above.")]
+        public void The_master_logout_ends_the_session()
+        {
+            StoreUserAsSettings("logout_user", "secret");
+            var b = new Browser(web.Port).Get("Menu.aspx").Post("TextBoxUserName", "logout_user", "TextBoxPassword", "secret", "ButtonLogin", "Login");
+            Assert.Equal("/Menu.aspx", b.Url.AbsolutePath);
+            Assert.Contains("logout_user", b.Html);
+
+            b.Post("__EVENTTARGET", "ctl00$LinkButton1");
+            Assert.Equal("/Login.aspx", b.Url.AbsolutePath);
+            Assert.Equal("/Login.aspx", b.Get("Menu.aspx").Url.AbsolutePath);
+        }
+
+        [Fact]
+        public void An_error_raised_in_a_page_shows_on_CustomError()
+        {
+            // Request validation raises HttpRequestValidationException in Login.aspx for markup typed as the user name.
+            var b = new Browser(web.Port).LogIn("<b>bold</b>", "x");
+            Assert.Equal("/CustomError.aspx", b.Url.AbsolutePath);
+            Assert.Contains("A potentially dangerous Request.Form value was detected", b.Html);
+            Assert.Contains("&lt;b&gt;bold&lt;/b&gt;", b.Html);
+        }
+
+        [Fact]
+        public void SchedulerCommand_creates_changes_and_deletes_tasks_through_the_Task_Scheduler_stand_in()
+        {
+            string store = Path.Combine(Path.GetTempPath(), "backend-tests", "schtasks-" + Guid.NewGuid().ToString("N"), "tasks.tsv");
+            Environment.SetEnvironmentVariable("SCHTASKS_STORE", store);
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(SqlServerFixture.RepoRoot, "stubs", "TaskScheduler") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Func<string> task = () => File.Exists(store) ? File.ReadAllText(store) : "";
+
+            SchedulerCommand.Schedule_CreateJob("Backup job 1", "/opt/SQLTaskRunConsoleApp.exe", "JOB-1", "", "10:30", "DAILY", "ONCE", "", "", "00:00", "2");
+            Until(() => task().StartsWith("Backup job 1\tEnabled\tDAILY\t2\t10:30\t"));
+            Assert.Contains("\"/opt/SQLTaskRunConsoleApp.exe\"JOB-1", task());
+
+            SchedulerCommand.Schedule_DisableJob("Backup job 1");
+            Until(() => task().StartsWith("Backup job 1\tDisabled\t"));
+            string query = WebAppFixture.Run("schtasks", "/query /tn \"Backup job 1\" /fo LIST /v");
+            Assert.Contains("Task To Run:                          \"/opt/SQLTaskRunConsoleApp.exe\"JOB-1", query);
+
+            SchedulerCommand.Schedule_DeleteJob("Backup job 1");
+            Until(() => task() == "");
+            Assert.Throws<InvalidOperationException>(() => WebAppFixture.Run("schtasks", "/query /tn \"Backup job 1\""));
+        }
+
+        private static void Until(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(condition());
+        }
+    }
+}
