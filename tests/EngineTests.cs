@@ -103,7 +103,7 @@ namespace Tests
         public void PostgreSql_FindsTheMissingColumnAndIndex_AndTheScriptAddsThem()
         {
             const string common = "CREATE TABLE customers (id serial PRIMARY KEY, name text); CREATE VIEW v_c AS SELECT id FROM customers;";
-            using (var src = new TempDb(EngineServers.Pg, common + "CREATE TABLE orders (id serial PRIMARY KEY, name varchar(50) NOT NULL, note text); CREATE INDEX ix_orders_name ON orders (name DESC); CREATE TABLE events (id bigserial PRIMARY KEY);"))
+            using (var src = new TempDb(EngineServers.Pg, common + "CREATE TABLE orders (id serial PRIMARY KEY, name varchar(50) NOT NULL, note text); CREATE INDEX ix_orders_name ON orders (name DESC); CREATE TABLE events (id bigserial PRIMARY KEY); CREATE VIEW v_orders AS SELECT id, name FROM orders; CREATE FUNCTION f_one() RETURNS int LANGUAGE sql AS 'SELECT 1';"))
             using (var tgt = new TempDb(EngineServers.Pg, common + "CREATE TABLE orders (id serial PRIMARY KEY, name varchar(40) NOT NULL);"))
             {
                 var run = CompareAndSync(SC.DbPlatform.PostgreSql, EngineServers.Pg, src.Name, tgt.Name);
@@ -116,6 +116,10 @@ namespace Tests
                 Assert.Equal(SC.DiffStatus.Identical, Find(run.Item1, "public.customers").Status);
                 Assert.Equal(SC.DiffStatus.Identical, Find(run.Item1, "public.v_c").Status);
                 Assert.DoesNotContain(run.Item1.Differences, d => d.Kind == SC.DbObjectKind.Sequence);
+                // A table, a view and a routine that only the source has.
+                Assert.Equal(SC.DiffStatus.OnlyInSource, Find(run.Item1, "public.events").Status);
+                Assert.Equal(SC.DiffStatus.OnlyInSource, Find(run.Item1, "public.v_orders").Status);
+                Assert.Contains(run.Item1.Differences, d => d.Name.StartsWith("public.f_one") && d.Status == SC.DiffStatus.OnlyInSource);
                 Assert.Contains("ALTER TABLE \"public\".\"orders\" ADD COLUMN \"note\" text NULL;", run.Item2);
                 Assert.Contains("CREATE INDEX \"ix_orders_name\" ON \"public\".\"orders\" (\"name\" DESC);", run.Item2);
                 Assert.Contains("ALTER COLUMN \"name\" TYPE character varying(50);", run.Item2);
@@ -129,7 +133,7 @@ namespace Tests
         public void MariaDb_FindsTheMissingColumnAndIndex_AndTheScriptAddsThem()
         {
             const string common = "CREATE TABLE customers (id int AUTO_INCREMENT PRIMARY KEY, label varchar(10) DEFAULT 'a''b'); CREATE VIEW v_c AS SELECT id FROM customers;";
-            using (var src = new TempDb(EngineServers.My, common + "CREATE TABLE orders (id int PRIMARY KEY, name varchar(50) NOT NULL, note text, KEY ix_orders_name (name, id));"))
+            using (var src = new TempDb(EngineServers.My, common + "CREATE TABLE orders (id int PRIMARY KEY, name varchar(50) NOT NULL, note text, KEY ix_orders_name (name, id)); CREATE TABLE events (id int PRIMARY KEY); CREATE VIEW v_orders AS SELECT id, name FROM orders; CREATE FUNCTION f_one() RETURNS int DETERMINISTIC RETURN 1;"))
             using (var tgt = new TempDb(EngineServers.My, common + "CREATE TABLE orders (id int PRIMARY KEY, name varchar(40) NOT NULL);"))
             {
                 var run = CompareAndSync(SC.DbPlatform.MySql, EngineServers.My, src.Name, tgt.Name);
@@ -141,6 +145,9 @@ namespace Tests
                 // The view text names its database; it must still compare equal across two databases.
                 Assert.Equal(SC.DiffStatus.Identical, Find(run.Item1, "v_c").Status);
                 Assert.Equal(SC.DiffStatus.Identical, Find(run.Item1, "customers").Status);
+                Assert.Equal(SC.DiffStatus.OnlyInSource, Find(run.Item1, "events").Status);
+                Assert.Equal(SC.DiffStatus.OnlyInSource, Find(run.Item1, "v_orders").Status);
+                Assert.Contains(run.Item1.Differences, d => d.Name.StartsWith("f_one") && d.Status == SC.DiffStatus.OnlyInSource);
                 Assert.Contains("USE `" + tgt.Name + "`;", run.Item2);
                 Assert.Contains("ADD COLUMN `note` text", run.Item2);
                 Assert.Contains("ADD INDEX `ix_orders_name` (`name`, `id`)", run.Item2);
@@ -244,18 +251,21 @@ namespace Tests
             "CREATE TABLE items (id int PRIMARY KEY, name varchar(30) NOT NULL); " +
             "CREATE TABLE tags (item_id int, tag varchar(10), FOREIGN KEY (item_id) REFERENCES items (id)); " +
             "CREATE VIEW v_items AS SELECT id, name FROM items; " +
+            "CREATE FUNCTION f_items() RETURNS int {0} (SELECT count(*) FROM items){1}; " +
             "INSERT INTO items VALUES (1, 'a'), (2, 'b'), (3, 'c');";
 
         [Fact]
         public void PostgreSql_ListsTablesAndColumns_AndRunsQueries()
         {
-            using (var db = new TempDb(EngineServers.Pg, Setup))
+            using (var db = new TempDb(EngineServers.Pg, string.Format(Setup, "LANGUAGE sql AS 'SELECT", "'")))
             {
                 DM.IDatabaseProvider p = DMP.ProviderFactory.GetProvider(EngineServers.Pg);
                 Assert.True(p.TestConnection());
                 Assert.Contains(p.GetDatabases(), o => o.Name == db.Name && o.Type == "Database");
                 Assert.Equal(new[] { "public.items", "public.tags" }, p.GetTables(db.Name).Select(o => o.Name));
                 Assert.Equal(new[] { "public.v_items" }, p.GetViews(db.Name).Select(o => o.Name));
+                Assert.Contains(p.GetProcedures(db.Name), o => o.Name.Contains("f_items"));
+                Assert.Contains("v_items", p.GetObjectScript(db.Name, "public.v_items", "View"));
                 Assert.Equal(new[] { "id:integer", "name:character varying" }, p.GetColumns(db.Name, "items").Select(c => c.ColumnName + ":" + c.DataType));
                 AssertQueries(p, db.Name);
             }
@@ -264,13 +274,14 @@ namespace Tests
         [Fact]
         public void MySql_ListsTablesAndColumns_AndRunsQueries()
         {
-            using (var db = new TempDb(EngineServers.My, Setup))
+            using (var db = new TempDb(EngineServers.My, string.Format(Setup, "READS SQL DATA RETURN", "")))
             {
                 DM.IDatabaseProvider p = DMP.ProviderFactory.GetProvider(EngineServers.My);
                 Assert.True(p.TestConnection());
                 Assert.Contains(p.GetDatabases(), o => o.Name == db.Name);
                 Assert.Equal(new[] { "items", "tags" }, p.GetTables(db.Name).Select(o => o.Name));
                 Assert.Equal(new[] { "v_items" }, p.GetViews(db.Name).Select(o => o.Name));
+                Assert.Contains(p.GetProcedures(db.Name), o => o.Name.Contains("f_items"));
                 List<DM.TableColumn> cols = p.GetColumns(db.Name, "items");
                 Assert.Equal(new[] { "id", "name" }, cols.Select(c => c.ColumnName));
                 Assert.StartsWith("int", cols[0].DataType);
