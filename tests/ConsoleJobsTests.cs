@@ -175,36 +175,35 @@ public class ConsoleJobsTests
     private object WaitServer(string column, long serverId) => db.Exec("select " + column + " from sqlp_wta_Monitored_Servers where ServerId = @id", "@id", serverId);
 
     [Fact]
-    public void WaitsAnalysis_mode_takes_the_lease_fails_at_the_stand_ins_sample_and_releases_it()
+    public void WaitsAnalysis_mode_takes_the_lease_samples_the_waits_and_stores_them()
     {
-        // The DMVs the sample reads, filled on the monitored server. The stand-in answers the sample's
-        // OUTER APPLY sys.dm_exec_sql_text with an error, so the run ends in its catch path.
+        // The DMVs the sample reads, filled on the monitored server (sys.dm_exec_sql_text is a table whose first
+        // column is the function's argument).
         string catalog = Unique("mon_wait_");
         OnTarget(catalog, "create table sys.dm_os_waiting_tasks (session_id int, wait_type nvarchar(60)); create table sys.databases (database_id int, name nvarchar(128)); " +
             "create table sys.dm_exec_requests (session_id int, query_hash varbinary(8), database_id int, sql_handle varbinary(64), statement_start_offset int, statement_end_offset int, status nvarchar(30)); " +
-            "create table sql_texts (sql_handle varbinary(64), text nvarchar(max))");
-        OnTarget(catalog, "create function sys.dm_exec_sql_text (@h varbinary(64)) returns table as return (select text from sql_texts where sql_handle = @h)");
+            "create table sys.dm_exec_sql_text (sql_handle varbinary(64), text nvarchar(max))");
         OnTarget(catalog, "insert into sys.databases values (5, N'Sales'); insert into sys.dm_os_waiting_tasks values (61, N'LCK_M_X'), (62, N'SLEEP_TASK'); " +
-            "insert into sys.dm_exec_requests values (61, 0x0102030405060708, 5, 0xAA, 0, -1, N'suspended'); insert into sql_texts values (0xAA, N'UPDATE Orders SET x = 1')");
+            "insert into sys.dm_exec_requests values (61, 0x0102030405060708, 5, 0xAA, 0, -1, N'suspended'); insert into sys.dm_exec_sql_text values (0xAA, N'UPDATE Orders SET x = 1')");
         long serverId = NewWaitServer(Server, catalog), held = NewWaitServer(Server, catalog), inactive = NewWaitServer(Server, catalog);
         string lease = "update sqlp_wta_Monitored_Servers set CollectorLeaseUntilUtc = DATEADD(SECOND, @s, GETUTCDATE()) where ServerId = @id";
         db.Exec(lease, "@s", -5, "@id", serverId);
         db.Exec(lease, "@s", 60, "@id", held);
         db.Exec("update sqlp_wta_Monitored_Servers set IsActive = 0 where ServerId = @id", "@id", inactive);
-        foreach (string f in Logs("WaitAnalysis_Data_Pull_Error_")) File.Delete(f);
 
         // A lease held by another run, or an inactive server: nothing is done.
         Assert.Equal(-1, WaitStatsCollector.CollectAndStore(held));
         Assert.Equal(-1, WaitStatsCollector.CollectAndStore(inactive));
         Assert.NotEqual(DBNull.Value, WaitServer("CollectorLeaseUntilUtc", held));
-        Assert.Empty(Logs("WaitAnalysis_Data_Pull_Error_"));
 
-        // An expired lease is taken over; the failed run is logged, the lease released.
-        Assert.Equal(-2, WaitStatsCollector.CollectAndStore(serverId));
-        Assert.Contains(Logs("WaitAnalysis_Data_Pull_Error_"), f => File.ReadAllText(f).Contains("Wait Analysis Monitor Error"));
+        // An expired lease is taken over: the user wait is stored by hash, wait type and database (the benign
+        // SLEEP_TASK is not), with its statement text; the server is marked polled and the lease released.
+        Assert.True(WaitStatsCollector.CollectAndStore(serverId) >= 1);
+        Assert.Equal(1, Count("select count(*) from sqlp_wta_Minutely_Waits where ServerId = @id", "@id", serverId));
+        Assert.Equal(1, Count("select count(*) from sqlp_wta_Minutely_Waits where ServerId = @id and WaitType = 'LCK_M_X' and DatabaseName = 'Sales' and SqlHash = 0x0102030405060708", "@id", serverId));
+        Assert.Equal(1, Count("select count(*) from sqlp_wta_SqlText where ServerId = @id and SqlText = 'UPDATE Orders SET x = 1'", "@id", serverId));
+        Assert.NotEqual(DBNull.Value, WaitServer("LastPolledUtc", serverId));
         Assert.Equal(DBNull.Value, WaitServer("CollectorLeaseUntilUtc", serverId));
-        Assert.Equal(DBNull.Value, WaitServer("LastPolledUtc", serverId));
-        Assert.Equal(0, Count("select count(*) from sqlp_wta_Minutely_Waits where ServerId = @id", "@id", serverId));
     }
 
     [Fact]

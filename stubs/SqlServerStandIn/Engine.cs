@@ -5,7 +5,8 @@
 // INFORMATION_SCHEMA.X → table INFORMATION_SCHEMA_X of the database in use (a test creates and fills them, e.g.
 // CREATE TABLE sys.databases (...) makes sys_databases); db.schema.X and db..X → table X (or sys_X) of database db,
 // ATTACHed on demand (master.sys.databases is sys_databases in master.sqlite, msdb.dbo.backupset is backupset in
-// msdb.sqlite); #temp tables and table variables → SQLite temp tables. Procedures, functions and table types are kept
+// msdb.sqlite); a system table-valued function in CROSS/OUTER APPLY (sys.dm_exec_sql_text(h)) is table sys_<name>
+// whose leading columns are its arguments, joined on them; #temp tables and table variables → SQLite temp tables. Procedures, functions and table types are kept
 // as T-SQL text in __standin_objects and interpreted; identity columns (INTEGER PRIMARY KEY AUTOINCREMENT in SQLite)
 // keep their declared type in __standin_identity.
 using System;
@@ -405,6 +406,13 @@ sealed partial class Session : IDisposable
 		if (bigIdent.TryGetValue(tab + "." + col, out var big)) return big;
 		try { big = Exec("SELECT 1 FROM __standin_identity WHERE tbl = ? AND col = ? AND decl = 'bigint'", tab, col).Rows.Count > 0; } catch (SqlErr) { }
 		return bigIdent[tab + "." + col] = big;
+	}
+
+	/// <summary>DB_NAME(id): the name in the database's sys.databases table (sys_databases) that a test made; else null.</summary>
+	public object DbName(long id)
+	{
+		try { var r = Exec("SELECT name FROM sys_databases WHERE database_id = ?", id); return r.Rows.Count > 0 ? r.Rows[0][0] : null; }
+		catch (SqlErr) { return null; }
 	}
 
 	/// <summary>Columns of a table (name, declared type, "1" for an identity column); null when it is not a table.</summary>

@@ -514,7 +514,7 @@ namespace SqlServerStandIn
                 case "ISDATE": return a[0] is string && Conv.TryDate(a[0], out _) ? 1L : 0L;
                 case "ISNUMERIC": return a[0] is long || a[0] is double || (a[0] is string ns && double.TryParse(ns.Trim(), NumberStyles.Any, Conv.Inv, out _)) ? 1L : 0L;
                 case "LEN": return a[0] == null ? null : (object)(long)Conv.ToStr(a[0]).TrimEnd(' ').Length;
-                case "DATALENGTH": return a[0] == null ? null : a[0] is byte[] db ? db.Length : a[0] is long ? 8L : a[0] is double ? 8L : (object)(long)Encoding.UTF8.GetByteCount(Conv.ToStr(a[0]));
+                case "DATALENGTH": return a[0] == null ? null : a[0] is byte[] db ? db.Length : a[0] is long ? 8L : a[0] is double ? 8L : (object)(long)Encoding.Unicode.GetByteCount(Conv.ToStr(a[0]));
                 case "LEFT": { if (AnyNull(a, 2)) return null; var x = S(a, 0); int n = (int)Math.Max(0, L(a, 1)); return x.Length <= n ? x : x.Substring(0, n); }
                 case "RIGHT": { if (AnyNull(a, 2)) return null; var x = S(a, 0); int n = (int)Math.Max(0, L(a, 1)); return x.Length <= n ? x : x.Substring(x.Length - n); }
                 case "CHARINDEX":
@@ -590,7 +590,7 @@ namespace SqlServerStandIn
                 case "OBJECT_NAME": return a[0] == null ? null : s.ObjectName(L(a, 0));
                 case "COL_LENGTH": return AnyNull(a, 2) ? null : s.ColLength(S(a, 0), S(a, 1));
                 case "IDENT_CURRENT": return a[0] == null ? null : s.IdentCurrent(S(a, 0));
-                case "DB_NAME": return a.Length == 0 || a[0] == null ? s.Db : null;
+                case "DB_NAME": return a.Length == 0 ? s.Db : a[0] == null ? null : s.DbName(L(a, 0));
                 case "DB_ID": return (long)(Session.ObjHash(a.Length == 0 || a[0] == null ? s.Db : S(a, 0)) % 32000);
                 case "SCHEMA_NAME": return "dbo";
                 case "SUSER_NAME": case "SUSER_SNAME": case "USER_NAME": return s.User;

@@ -425,13 +425,32 @@ sealed class Tr
 			else if (Acc("INNER")) j = "JOIN";
 			else if (Is("LEFT") || Is("RIGHT") || Is("FULL")) { j = Take().ToUpperInvariant() + " JOIN"; Acc("OUTER"); }
 			else if (Is("CROSS") && N().W("JOIN")) { i++; j = "CROSS JOIN"; }
-			else if ((Is("CROSS") || Is("OUTER")) && N().W("APPLY")) throw Unsup(P.U + " APPLY");
+			else if ((Is("CROSS") || Is("OUTER")) && N().W("APPLY")) { sb.Append(Apply(parts)); continue; }
 			if (j == null) break;
 			if (j != ",") { if (Is("LOOP") || Is("HASH") || Is("MERGE") || Is("REMOTE")) i++; Exp("JOIN"); }
 			sb.Append(j == "," ? ", " : " " + j + " ").Append(TableRef(j));
 			if (Acc("ON")) { var on = Expr().S; parts[parts.Count - 1].On = on; sb.Append(" ON ").Append(on); }
 		}
 		return sb.ToString();
+	}
+
+	// CROSS/OUTER APPLY of a system table-valued function (sys.dm_exec_sql_text(h), sys.dm_os_volume_stats(db, file), …):
+	// on a monitored server such a function is a table (sys_<name>) whose leading columns are its arguments, so the
+	// apply is an inner or left join on them. Any other apply is answered as unsupported.
+	string Apply(List<JoinPart> parts)
+	{
+		string kind = Take().ToUpperInvariant() == "CROSS" ? "JOIN" : "LEFT JOIN"; i++;
+		var name = Name();
+		if (name.Count < 2 || !"sys".Equals(name[name.Count - 2], OIC) || !P.O("(")) throw Unsup(kind == "JOIN" ? "CROSS APPLY" : "OUTER APPLY");
+		string table = MapTable(name);
+		var args = new List<string>();
+		ExpO("("); if (!P.O(")")) do args.Add(Expr().S); while (AccO(",")); ExpO(")");
+		string alias = Alias(false) ?? name[name.Count - 1];
+		var cols = s.Columns(table);
+		if (cols == null || cols.Count < args.Count) throw new SqlErr(208, "Invalid object name '" + string.Join(".", name.Where(x => x != null)) + "'.");
+		string on = args.Count == 0 ? "1 = 1" : string.Join(" AND ", args.Select((a, k) => Q(alias) + "." + Q(cols[k][0]) + " = " + a));
+		parts.Add(new JoinPart { Kind = kind, Sql = table + " AS " + Q(alias), Alias = alias, Real = table, On = on });
+		return " " + kind + " " + table + " AS " + Q(alias) + " ON " + on;
 	}
 
 	string TableRef(string kind)
