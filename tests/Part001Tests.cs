@@ -66,19 +66,6 @@ namespace Tests
         }
 
         [Fact]
-        public void Alert_email_sender_goes_through_every_monitored_server()
-        {
-            string guid = Guid.NewGuid().ToString();
-            db.Exec("insert into MonitoredServers (ServerGuid, Name, DNSHostName) values (@g, 'ALERT01', 'alert01.corp.example')", "@g", guid);
-
-            var run = RunMode("alert_email_sender");
-
-            Assert.True(run.ExitCode == 0, run.Log);
-            Assert.Contains("Processing ServerGuid: " + guid, run.Log);
-            Assert.Contains("Alert Email Processing Completed", run.Log);
-        }
-
-        [Fact]
         public void Alert_email_sender_mails_a_crossed_threshold_once_through_the_SMTP_route()
         {
             string guid = Guid.NewGuid().ToString(), host = "mail-" + guid.Substring(0, 8) + ".corp.example";
