@@ -39,7 +39,7 @@ namespace MySQLBackupWebApp
         private const string cspl30 = "<install-date-key>";
         private const string AppSecret_calcVal = "<app-secret-key>";
         // The licence server; appSettings LicenceServerAddress points it at the server to use.
-        private static string LicenceServerAddress => ConfigurationManager.AppSettings["LicenceServerAddress"] ?? "203.0.113.10";
+        internal static string LicenceServerAddress => ConfigurationManager.AppSettings["LicenceServerAddress"] ?? "203.0.113.10";
 
         public static void ExecuteSpecificBackupJob(string JobID, int jobType, string JobName = "")
         {

@@ -35,7 +35,7 @@ namespace MySQLBackupWebApp
             }
 
             string connStr = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};",
-                ConfigurationManager.AppSettings["LicenceServerAddress"] ?? "203.0.113.10", "db_SQLPlanner_Lic", "lic_user", "<LICENSE_DB_PASSWORD>");
+                ExecuteNow.LicenceServerAddress, "db_SQLPlanner_Lic", "lic_user", "<LICENSE_DB_PASSWORD>");
 
             try
             {
