@@ -41,6 +41,10 @@ if [ "$action" = stop ]; then
 fi
 
 [ -f "$WEBROOT/bin/MySQLBackupWebApp.dll" ] || { echo "Build first: dotnet build BackEnd.slnx" >&2; exit 1; }
+# Mono starts a program named by a relative path (ConsoleApplicationPath, OS_Srvr_ConsoleApplicationPath) only
+# when the file is executable, and the build leaves .exe files without that bit.
+chmod +x "$ROOT/003_SQLTaskRunConsoleApp/bin/Debug/SQLTaskRunConsoleApp.exe" \
+    "$ROOT/001_DomainServerMonitoringSQLiteWinR/bin/Debug/DomainServerMonitoringSQLiteWinRM_W.exe"
 if alive "$RUN/nginx.pid" && alive "$RUN/fastcgi.pid"; then
     echo "Web application already running: http://127.0.0.1:$PORT/"
     exit 0

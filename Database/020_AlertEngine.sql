@@ -5,8 +5,9 @@
 -- JobID and CreateDateTime, the time of the pull that wrote it; the detectors read the latest pull of a job.
 
 -- Alert_Session_Data_Found: one row per alert the engine records (DashBoard_Monitored_JobList dismisses them by job,
--- QuestSQLPlanner joins them to the CPU/RAM/drive rows of the same hour); the columns below say which alert it is.
-ALTER TABLE [dbo].[Alert_Session_Data_Found] ADD [ThresholdCategoryName] nvarchar(100) NULL;
+-- QuestSQLPlanner joins them to the CPU/RAM/drive rows of the same hour); the columns below say which alert it is, under
+-- names that the CPU/RAM/drive tables don't have, since QuestSQLPlanner's SQL names their columns unqualified.
+ALTER TABLE [dbo].[Alert_Session_Data_Found] ADD [Alert_Category] nvarchar(100) NULL;
 GO
 ALTER TABLE [dbo].[Alert_Session_Data_Found] ADD [Object_Name] nvarchar(256) NULL;
 GO
@@ -17,8 +18,6 @@ GO
 ALTER TABLE [dbo].[Alert_Session_Data_Found] ADD [Event_DateTime] datetime NULL;
 GO
 ALTER TABLE [dbo].[Alert_Session_Data_Found] ADD [Email_Sent] bit NULL;
-GO
-ALTER TABLE [dbo].[Alert_Session_Data_Found] ADD [CreateDateTime] datetime NULL;
 GO
 
 -- Alert_DBSIZE: one row per database file per pull (sys.master_files; category MDFSIZE, every 12 hours); File_Type

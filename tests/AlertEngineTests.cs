@@ -70,7 +70,7 @@ namespace Tests
 
         private int Alerts(string jobId, string category)
         {
-            return Convert.ToInt32(db.Exec("select count(*) from Alert_Session_Data_Found where JobID = @id and ThresholdCategoryName = @c", "@id", jobId, "@c", category));
+            return Convert.ToInt32(db.Exec("select count(*) from Alert_Session_Data_Found where JobID = @id and Alert_Category = @c", "@id", jobId, "@c", category));
         }
 
         private object Q(string sql, string jobId)

@@ -205,6 +205,28 @@ namespace Tests
             Assert.Throws<InvalidOperationException>(() => WebAppFixture.Run("schtasks", "/query /tn \"Backup job 1\""));
         }
 
+        // The pages' own jobs can't be reached through HTTP while nobody can log in; the dashboard's page method
+        // runs here in-process against the views and function of Database/150_Pages_Dashboards.sql.
+        [Fact]
+        public void The_SQL_Server_dashboard_CPU_trend_sums_the_samples_of_each_minute()
+        {
+            string job = Guid.NewGuid().ToString();
+            db.Exec("insert into JobMaster (JobID, JobName, JobType) values (@id, 'cpu trend', 8)", "@id", job);
+            db.Exec("insert into AlertMe (JobID, ServerAddress) values (@id, 'SQL01')", "@id", job);
+            DateTime minute = DateTime.Now.AddHours(-1).Date.AddHours(DateTime.Now.AddHours(-1).Hour);
+            foreach (var sample in new[] { Tuple.Create(10, 5, 5), Tuple.Create(20, 5, 40), Tuple.Create(30, 0, 70) })
+            {
+                DateTime at = minute.AddSeconds(sample.Item3);
+                db.Exec("insert into Alert_CPU_Usage (JobID, SQLCPU_Usage, Idle_CPU_Percent, EventDateTime, CreateDateTime) values (@id, @sql, @other, @at, @at)",
+                    "@id", job, "@sql", sample.Item1, "@other", sample.Item2, "@at", at);
+            }
+
+            var points = SQL_Srvr_Dashboard.GetCpuUsageTrend(job);
+
+            Assert.Equal(new[] { 40, 30 }, points.Select(p => p.TotalCpu));
+            Assert.Equal(minute.AddMinutes(1), Convert.ToDateTime(points[1].EventTime));
+        }
+
         private static void Until(Func<bool> condition)
         {
             for (int i = 0; i < 100 && !condition(); i++)

@@ -1046,7 +1046,7 @@ namespace MySQLBackupWebApp
 
         private static DateTime Last_Alert_Event_Time(string JobID, string Category)
         {
-            object last = Scalar_Repo("select max([Event_DateTime]) from [Alert_Session_Data_Found] where [JobID] = @JobID and [ThresholdCategoryName] = @Category", "@JobID", JobID, "@Category", Category);
+            object last = Scalar_Repo("select max([Event_DateTime]) from [Alert_Session_Data_Found] where [JobID] = @JobID and [Alert_Category] = @Category", "@JobID", JobID, "@Category", Category);
             return last == null || last == DBNull.Value ? DateTime.MinValue : Convert.ToDateTime(last);
         }
 
@@ -1058,7 +1058,7 @@ namespace MySQLBackupWebApp
         {
             if (RepeatAfterMinutes > 0)
             {
-                object recent = Scalar_Repo("select count(*) from [Alert_Session_Data_Found] where [JobID] = @JobID and [ThresholdCategoryName] = @Category and [Object_Name] = @Object " +
+                object recent = Scalar_Repo("select count(*) from [Alert_Session_Data_Found] where [JobID] = @JobID and [Alert_Category] = @Category and [Object_Name] = @Object " +
                     "and isnull([Dismiss], 0) = 0 and [DataPulledAtDateTime] > @Since", "@JobID", JobID, "@Category", Category, "@Object", ObjectName, "@Since", runTime.AddMinutes(-RepeatAfterMinutes));
                 if (Convert.ToInt32(recent) > 0)
                 {
@@ -1067,8 +1067,8 @@ namespace MySQLBackupWebApp
             }
 
             bool emailSent = Send_Alert_Email(JobID, JobName, Category, Severity, ObjectName, Message, LogFilePath);
-            Exec_Repo("insert into [Alert_Session_Data_Found] ([JobID], [DataPulledAtDateTime], [Dismiss], [ThresholdCategoryName], [Object_Name], [Severity], [Alert_Msg], [Event_DateTime], [Email_Sent], [CreateDateTime]) " +
-                "values (@JobID, @DataPulledAtDateTime, 0, @Category, @Object, @Severity, @Msg, @EventTime, @EmailSent, getdate())",
+            Exec_Repo("insert into [Alert_Session_Data_Found] ([JobID], [DataPulledAtDateTime], [Dismiss], [Alert_Category], [Object_Name], [Severity], [Alert_Msg], [Event_DateTime], [Email_Sent]) " +
+                "values (@JobID, @DataPulledAtDateTime, 0, @Category, @Object, @Severity, @Msg, @EventTime, @EmailSent)",
                 "@JobID", JobID, "@DataPulledAtDateTime", runTime, "@Category", Category, "@Object", ObjectName, "@Severity", Severity, "@Msg", Message, "@EventTime", EventTime, "@EmailSent", emailSent);
             LogWriter.LogWrite("\r \n" + DateTime.Now.ToString() + " Alert " + Category + " (" + Severity + ") on " + ObjectName + " : " + Message, LogFilePath);
             return true;

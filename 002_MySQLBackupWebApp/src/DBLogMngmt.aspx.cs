@@ -231,7 +231,9 @@ namespace MySQLBackupWebApp
         /// </summary>
         private string BuildLogQuery(DateTime startDate, DateTime endDate, string[] jobIds)
         {
-            string SenderEmailAddressName = "";
+            // The page has no status filter, so every run is listed: 1 success and 0 fail (an empty list
+            // made "in ()", which does not parse).
+            string SenderEmailAddressName = "0,1";
             string OrderByClause = " Desc ";
             // An invariant format with milliseconds lets SQL Server read the value regardless of
             // the page culture.

@@ -6,7 +6,7 @@ using System.Web.UI.WebControls;
 using System.Configuration;
 using System.Web.Script.Serialization;
 using System.Data;
-using Microsoft.Data.SqlClient;
+using System.Data.SqlClient;
 
 namespace MySQLBackupWebApp
 {

@@ -56,8 +56,10 @@ namespace MySQLBackupWebApp
             }
             if (found)
             {
-                // The forms cookie, then the page asked for (ReturnUrl) or defaultUrl DashBoard.aspx.
-                FormsAuthentication.RedirectFromLoginPage(Session["User"].ToString(), false);
+                // The forms cookie, then the page asked for (ReturnUrl) or DashBoard.aspx (Mono's
+                // RedirectFromLoginPage goes to index.aspx whatever defaultUrl says).
+                FormsAuthentication.SetAuthCookie(Session["User"].ToString(), false);
+                Response.Redirect(Request.QueryString["ReturnUrl"] ?? "DashBoard.aspx");
                 return;
             }
             LabelMessage.Text = LoginFailedMessage;
