@@ -205,8 +205,8 @@ namespace Tests
             Assert.Throws<InvalidOperationException>(() => WebAppFixture.Run("schtasks", "/query /tn \"Backup job 1\""));
         }
 
-        // The pages' own jobs can't be reached through HTTP while nobody can log in; the dashboard's page method
-        // runs here in-process against the views and function of Database/150_Pages_Dashboards.sql.
+        // The pages' own jobs can't be reached through HTTP while nobody can log in; their page methods run
+        // here in-process (the dashboard's against the view and function of Database/150_Pages_Dashboards.sql).
         [Fact]
         public void The_SQL_Server_dashboard_CPU_trend_sums_the_samples_of_each_minute()
         {
@@ -225,6 +225,27 @@ namespace Tests
 
             Assert.Equal(new[] { 40, 30 }, points.Select(p => p.TotalCpu));
             Assert.Equal(minute.AddMinutes(1), Convert.ToDateTime(points[1].EventTime));
+        }
+
+        [Fact]
+        public void The_process_trend_averages_CPU_and_memory_and_sums_network_per_minute_of_one_server()
+        {
+            string server = Guid.NewGuid().ToString();
+            DateTime minute = new DateTime(2026, 3, 1, 10, 15, 0);
+            foreach (var s in new[] { Tuple.Create(server, 10.0, 20.0, 1.5, 5), Tuple.Create(server, 30.0, 40.0, 2.5, 50), Tuple.Create(server, 50.0, 60.0, 1.0, 65), Tuple.Create("other", 90.0, 90.0, 9.0, 10) })
+            {
+                db.Exec("insert into Srvr_Process_by_Memory_Performance (ServerGuid, ProcessName, CPU_Percent, Memory_Percent, Network_MB, Timestamp) values (@g, 'trendproc', @c, @m, @n, @t)",
+                    "@g", s.Item1, "@c", s.Item2, "@m", s.Item3, "@n", s.Item4, "@t", minute.AddSeconds(s.Item5));
+            }
+
+            object trend = ProcessTrendModal.GetTrendData("trendproc", server, "2026-03-01 10:00:00", "2026-03-01 11:00:00");
+            Func<string, object> get = name => trend.GetType().GetProperty(name).GetValue(trend);
+
+            Assert.Equal(true, get("Success"));
+            Assert.Equal(new[] { "2026-03-01 10:15", "2026-03-01 10:16" }, (System.Collections.Generic.List<string>)get("Timestamps"));
+            Assert.Equal(new[] { 20m, 50m }, (System.Collections.Generic.List<decimal>)get("CPU"));
+            Assert.Equal(new[] { 30m, 60m }, (System.Collections.Generic.List<decimal>)get("Memory"));
+            Assert.Equal(new[] { 4m, 1m }, (System.Collections.Generic.List<decimal>)get("Network"));
         }
 
         private static void Until(Func<bool> condition)
