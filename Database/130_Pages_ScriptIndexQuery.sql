@@ -8,13 +8,13 @@
 -- (what the pages send when nothing is selected) or ALL means no filter. Report periods arrive as local datetimes.
 -- DBScriptor, IndexDefragAnalyzer, Index_Shrink_DB and QueryDetail need nothing beyond the tables. The customer list
 -- (vw_get_cust_details) and the user's servers (udf_get_users_access_to_server) that AnalyseLongQueries and
--- AnalyseWaits also read stand in 140_Pages_AlertJobs.sql and 160_Pages_HealthReports.sql.
+-- AnalyseWaits also read stand in 140_Pages_AlertJobs.sql and 150_Pages_Dashboards.sql.
 
 -- usp_get_Exp_Qry_UI_Param @JobID, @param_name: the filter lists of AnalyseLongQueries, each headed by ALL (the
 -- page preselects the first item): EXP_LONG_QRY_EVENT_NAMES → EVENT_Names (all jobs, @JobID NULL),
 -- EXP_LONG_QRY_CLIENT_APPNAME → CLIENT_APPNAME, EXP_LONG_QRY_SQL_USER → SQL_USER, EXP_LONG_QRY_DBNAME → DB_Names
 -- (of the job's captured queries).
-CREATE OR ALTER PROCEDURE [dbo].[usp_get_Exp_Qry_UI_Param]
+CREATE PROCEDURE [dbo].[usp_get_Exp_Qry_UI_Param]
     @JobID nvarchar(50) = NULL,
     @param_name nvarchar(100)
 AS
@@ -62,7 +62,7 @@ GO
 -- page's plan link to QryExecPlan passes them on; a bit column would render as check boxes, which the page's Excel
 -- export cannot render). Order: @OrderByColumn (CPU_Time_Sec, duration, logical_reads, physical_reads, writes, row_count,
 -- Execution_Count) and @OrderByAscDesc (ASC or DESC).
-CREATE OR ALTER PROCEDURE [dbo].[usp_get_long_running_qry_exEv]
+CREATE PROCEDURE [dbo].[usp_get_long_running_qry_exEv]
     @JobID nvarchar(50),
     @FromDatetime datetime,
     @EndDatetime datetime,
@@ -156,7 +156,7 @@ GO
 -- procedure (@SPNAME = _object_name) in one database of the job's captured expensive queries in the period: executions,
 -- total and average CPU and elapsed seconds, logical reads. The captured rows hold no schema, so @SchemaName is not
 -- used.
-CREATE OR ALTER PROCEDURE [dbo].[usp_get_expensive_sp]
+CREATE PROCEDURE [dbo].[usp_get_expensive_sp]
     @JobID nvarchar(50),
     @DBNAME nvarchar(256) = NULL,
     @FromDate datetime,
@@ -186,7 +186,7 @@ GO
 
 -- vw_Get_Server_for_IO_Analysis: the servers of the I/O page (AnalyseWaits): JobID and ServerAddress of the live
 -- SQL Server monitoring jobs (AlertMe, JobType 8).
-CREATE OR ALTER VIEW [dbo].[vw_Get_Server_for_IO_Analysis]
+CREATE VIEW [dbo].[vw_Get_Server_for_IO_Analysis]
 AS
 SELECT A.[JobID], A.[ServerAddress]
 FROM [dbo].[AlertMe] A
@@ -198,7 +198,7 @@ GO
 -- the databases the job has I/O samples (Alert_IO_Stats) or wait samples (sqlp_wta_Minutely_Waits) for.
 -- ALL_WAITTYPE_DB_POPULATE_PARAM_CACHE (Settings, the Index_Shrink_DB job script): the lists are read live from those
 -- tables, so there is no cache to fill and nothing is returned.
-CREATE OR ALTER PROCEDURE [dbo].[usp_get_WaitType_Param_for_WaitType]
+CREATE PROCEDURE [dbo].[usp_get_WaitType_Param_for_WaitType]
     @JobID nvarchar(50) = NULL,
     @param_name nvarchar(100)
 AS
@@ -222,7 +222,7 @@ GO
 -- stall ms / operations. @RptType: READ_WRITE_BY_LOGICALFILE (per database file), OVERALL (one row), READ_TREND_BY_DBNAME
 -- and DISK_LATENCY_HOURLY_BASIS_DB_WISE (per database and hour), DISK_LATENCY_LATEST_DB_LOGICAL_FILE_WISE (last pull)
 -- and DISK_LATENCY_AVG_DB_LOGICAL_FILE_WISE (the whole period) per database file, latencies in whole ms.
-CREATE OR ALTER PROCEDURE [dbo].[usp_get_IO_Stats]
+CREATE PROCEDURE [dbo].[usp_get_IO_Stats]
     @JobID nvarchar(50),
     @FromDate datetime,
     @ToDate datetime,
@@ -290,7 +290,7 @@ GO
 -- SINGLE_DB_WAITTYPE_TREND_POPUP_HOURLY (per hour), SINGLE_DB_WAITTYPE_BY_APPLICATION (per statement: the collector
 -- records no application name, so the wait is split by statement hash and text), QRY_LVL_GRANULAR_WAIT_DETAILS
 -- (each minute sample with its statement), OVERALL_WAIT_DB_QRY_LVL (per database and wait type).
-CREATE OR ALTER PROCEDURE [dbo].[usp_wait_analysis_data]
+CREATE PROCEDURE [dbo].[usp_wait_analysis_data]
     @JobID nvarchar(50),
     @FromDate datetime,
     @ToDate datetime,

@@ -4,8 +4,7 @@
 -- vw_get_cust_details: the customers a monitored server can belong to (Cust_ID, CustName); CreateAlert.aspx.cs:114 fills
 -- DropDownList_CustName from it (JobMaster.Cust_ID), as do AnalyseLongQueries, AnalyseWaits, AnalyzeDB_Drive_Storage,
 -- AnalyzeServerPerformanceKPI, Audit_Report_Overall and Create_Srvr_Lvl_Audit_Job. ServersOfCustomer writes the table.
--- CREATE OR ALTER: other pages' files may define the same view.
-CREATE OR ALTER VIEW [dbo].[vw_get_cust_details]
+CREATE VIEW [dbo].[vw_get_cust_details]
 AS
 SELECT [Cust_ID], [Cust_Name] AS [CustName], [City], [Country], [CreateDate]
 FROM [dbo].[Customer_Info_Holding_Server];

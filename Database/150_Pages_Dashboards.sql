@@ -11,7 +11,7 @@
 -- (usp_assign_user_access_to_srvr, Settings). Called with Session["_APP_User_ID"] by AnalyzeDBHealth,
 -- AnalyzeDB_Drive_Storage, AnalyzeServerPerformanceKPI, WatchLiveResourceUsage_Rpt, AnalyseLongQueries, AnalyseWaits,
 -- the procedures below and those of 160_Pages_HealthReports.sql.
-CREATE OR ALTER FUNCTION [dbo].[udf_get_users_access_to_server] (@UserID int)
+CREATE FUNCTION [dbo].[udf_get_users_access_to_server] (@UserID int)
 RETURNS TABLE
 AS
 RETURN
@@ -28,8 +28,7 @@ GO
 
 -- vw_get_server_address: the server address of every SQL Server alert job that is not deleted (ServerAddress, JobID);
 -- SQL_Srvr_Dashboard.GetCpuUsageTrend joins Alert_CPU_Usage to it, User_Access_to_Srvr_PopUp and Settings list it.
--- CREATE OR ALTER: those pages' files may define the same view.
-CREATE OR ALTER VIEW [dbo].[vw_get_server_address]
+CREATE VIEW [dbo].[vw_get_server_address]
 AS
 SELECT A.[ServerAddress], A.[JobID]
 FROM [dbo].[AlertMe] A
@@ -66,7 +65,7 @@ GO
 --   'AUDIT_JOB_LIST_STOP_RESUME' (Settings.aspx.cs:1228, as asked in 170_Pages_Settings.sql): the server-level audit jobs
 --       (AuditMe_Cred, JobType 21); these callers pass the report type only, hence @UserID's default.
 -- This file holds the one definition for all pages (160 and 170 point here).
-CREATE OR ALTER PROCEDURE [dbo].[usp_get_top_servers_Overall_dashboard]
+CREATE PROCEDURE [dbo].[usp_get_top_servers_Overall_dashboard]
     @RptType varchar(100),
     @UserID int = NULL,
     @RangeID int = 1

@@ -7,8 +7,8 @@
 
 -- usp_all_srvr_disk_space_rpt: the drives of every monitored SQL Server the user may see, from the latest disk pull of
 -- each alert job (Alert_ServerDiskSpace); All_Server_Disk_Space_Rpt.aspx.cs:45 (@UserId) and DashBoard.aspx.cs:340 bind
--- it to GridViewDiskSpaceAnalyze. CREATE OR ALTER: DashBoard's file may define the same procedure.
-CREATE OR ALTER PROCEDURE [dbo].[usp_all_srvr_disk_space_rpt]
+-- it to GridViewDiskSpaceAnalyze.
+CREATE PROCEDURE [dbo].[usp_all_srvr_disk_space_rpt]
     @UserId int
 AS
 BEGIN

@@ -5,8 +5,8 @@
 
 -- fn_split(@String, @Delimiter): the non-empty, trimmed parts of a delimited list as [value]; Settings.aspx.cs:2485
 -- lists the Azure SQL databases of a job (AlertMe.AzureManagedSQLDB_Name, comma-separated), usp_assign_user_access_to_srvr
--- splits its JobID list. CREATE OR ALTER: other pages' files may define the same function.
-CREATE OR ALTER FUNCTION [dbo].[fn_split] (@String nvarchar(max), @Delimiter nvarchar(10))
+-- splits its JobID list.
+CREATE FUNCTION [dbo].[fn_split] (@String nvarchar(max), @Delimiter nvarchar(10))
 RETURNS TABLE
 AS
 RETURN (
@@ -19,8 +19,7 @@ GO
 -- fn_format_date_time(@Format, @Date): a date as display text, NULL for a NULL date (callers wrap it in ISNULL).
 -- 'DD_MON_YYYY' → '14 Dec 2026 07:59' (Handover_Notes_Listing.aspx.cs:34, JobExecLog, DBLogMngmt); 'US' → '12/14/2026 07:59'
 -- (DashBoard_Monitored_JobList.aspx.cs:161); any other format → 'yyyy-mm-dd hh:mi:ss'.
--- CREATE OR ALTER: other pages' files may define the same function.
-CREATE OR ALTER FUNCTION [dbo].[fn_format_date_time] (@Format varchar(50), @Date datetime)
+CREATE FUNCTION [dbo].[fn_format_date_time] (@Format varchar(50), @Date datetime)
 RETURNS nvarchar(50)
 AS
 BEGIN

@@ -93,14 +93,13 @@ WHERE d.[Timestamp] = (SELECT MAX(x.[Timestamp]) FROM [dbo].[Srvr_DiskSpace_Usag
                        WHERE x.[ServerGuid] = d.[ServerGuid] AND x.[DiskDriveName] = d.[DiskDriveName]);
 GO
 
--- usp_GetProcessAnalysis_CPU_Memory_Network_Focused (CREATE OR ALTER: AlertDetailsReport calls it too, and its page group
--- may define it as well): ProcessAnalysisReport and AlertDetailsReport grids, one call per
+-- usp_GetProcessAnalysis_CPU_Memory_Network_Focused: ProcessAnalysisReport and AlertDetailsReport grids, one call per
 -- @Category_Focused ('CPU' | 'NETWORK' | 'MEMORY'). The process samples of Srvr_Process_by_Memory_Performance between
 -- @StartDate and @EndDate (one server when @ServerGuid is given) per server and process; the @TopServers servers with
 -- the highest total of the category's measure (average CPU %, network MB, average memory %), and of each the
 -- @TopProcesses processes with the highest measure. The grids' row keys are ServerGuid; the detail page reads the
 -- server and process name from the grid.
-CREATE OR ALTER PROCEDURE [dbo].[usp_GetProcessAnalysis_CPU_Memory_Network_Focused]
+CREATE PROCEDURE [dbo].[usp_GetProcessAnalysis_CPU_Memory_Network_Focused]
     @StartDate datetime,
     @EndDate datetime,
     @TopServers int = 5,
@@ -145,8 +144,7 @@ BEGIN
 END
 GO
 
--- usp_win_server_dashboard_report_details (CREATE OR ALTER: AlertDetailsReport calls it too, and its page group may define
--- it as well): the downtime details opened from AlertDetailsReport, for one server
+-- usp_win_server_dashboard_report_details: the downtime details opened from AlertDetailsReport, for one server
 -- (@param1 = ServerGuid, 'ALL' = every server), @fromdate..@todate (NULL = open) and @ServiceName (NULL or '' = all):
 --   'SERVICE_NAME_DOWN' (ServiceDetailsModal): the Srvr_Windows_Services samples of that service with an ErrorInfo
 --         (001 sets it for an automatic service not running); ServerName, ServiceName, DisplayName, Status,
@@ -156,7 +154,7 @@ GO
 --         RuntimeVersion, ErrorInfo, _DateTime, Severity ('Critical' when stopped, else 'Warning');
 --   'SERVER_DOWNTIME_DETAILS' (AlertDetailsReport, uptime details): the offline samples of Srvr_Monitoring_Results;
 --         ServerName, ServerGuid, DNSHostName, _DateTime, Error.
-CREATE OR ALTER PROCEDURE [dbo].[usp_win_server_dashboard_report_details]
+CREATE PROCEDURE [dbo].[usp_win_server_dashboard_report_details]
     @ReportType nvarchar(50),
     @param1 nvarchar(50) = 'ALL',
     @fromdate datetime = NULL,
