@@ -1,4 +1,4 @@
--- 900_Seed.sql: ApplicationConfiguration rows that the code only reads or UPDATEs and never INSERTs, so they must exist before any page saves them; neutral "not configured" values, no licence data, users or passwords.
+-- 900_Seed.sql: ApplicationConfiguration rows that the code only reads or UPDATEs and never INSERTs, so they must exist before any page saves them; neutral "not configured" values, no licence data; and the one administrator that a fresh install logs in with.
 
 -- Settings.aspx.cs:175 updates it; GetEmailCredential / SendEmailToClient, 001 EmailAlertService and usp_get_app_setting read it ('none' = what Settings stores when no mail route is chosen).
 INSERT INTO [dbo].[ApplicationConfiguration] ([ParameterDetails], [Keys], [Val]) VALUES ('EMAILSETTING', 'DEFAULT_OR_PUBLIC', 'none');
@@ -56,3 +56,8 @@ INSERT INTO [dbo].[ApplicationConfiguration] ([ParameterDetails], [Keys], [Val])
 -- RegistrationForm.cs:78 updates it to 'YES'; WaitAnalysis.aspx.cs:79 reads it (anything else opens the registration form).
 INSERT INTO [dbo].[ApplicationConfiguration] ([ParameterDetails], [Keys], [Val]) VALUES ('IS_SQLPLANNER_REGISTERED', NULL, 'NO');
 GO
+
+-- The first user: no page stores one without a login. User name admin, password SqlPlanner-Admin1, encrypted as
+-- Settings.aspx.cs (ButtonCreateUser_Click) stores one: CryptoEngine.Encrypt(password, SqlPlanner.CredentialKey) with
+-- the shipped key "ChangeThisKey-24-chars!!". A deployment that changes the key sets this user's password again on Settings.
+INSERT INTO [dbo].[Application_User] ([UserName], [Pwd], [FavouriteServer], [Email], [Is_AdminGroup]) VALUES ('admin', 'Tsg5fr/3C0ZhcipwsxOr7VjrK4qGKteG', '', '', 1);

@@ -19,7 +19,7 @@ namespace Tests;
 /// <summary>
 /// The console program's jobs (003) behind its licence gate, as Program.Main joins them. Repository and monitored
 /// SQL Server: the stand-in; PostgreSQL from PGHOST/PGPORT/PGUSER/PGPASSWORD (default 127.0.0.1:5432 postgres).
-/// Where a job decrypts a password with a key TripleDES rejects, the test follows the code's path from there.
+/// Stored passwords are encrypted with the credentials key, as the pages store them.
 /// </summary>
 [Collection("sql")]
 public class ConsoleJobsTests
@@ -68,8 +68,8 @@ public class ConsoleJobsTests
 
     private decimal Dec(string sql, params object[] nameValuePairs) => Convert.ToDecimal(db.Exec(sql, nameValuePairs));
 
-    /// <summary>A stored ciphertext (a key TripleDES takes); the readers fail at their own key whatever it holds.</summary>
-    private static string Cipher(string plain) => CryptoEngine.Encrypt(plain, "<ENCRYPTION_KEY>");
+    /// <summary>A password as the pages store it: encrypted with the credentials key (SqlPlanner.CredentialKey).</summary>
+    private static string Cipher(string plain) => CryptoEngine.Encrypt(plain, CryptoEngine.CredentialKey);
 
     private string[] Logs(string prefix) => Directory.Exists(logDir) ? Directory.GetFiles(logDir, prefix + "*") : new string[0];
 
@@ -115,17 +115,10 @@ public class ConsoleJobsTests
     }
 
     [Fact]
-    public void Monitor_postgresql_stops_at_the_stored_password_and_collects_a_server_behind_it()
+    public void Monitor_postgresql_reads_its_server_list_and_collects_each_server()
     {
-        // A server as Create_PgAlert stores it; PgCollector decrypts with "YOUR_ENCRYPTION_KEY", which TripleDES rejects.
+        // The system_stats functions and pg_stat_statements are the monitored database's input; pg_stat_database is PostgreSQL's own.
         NpgsqlConnectionStringBuilder pg = Pg("postgres");
-        db.Exec("insert into PgServerMaster (DisplayName, HostName, Port, DatabaseName, UserName, PasswordEncrypted, UseSsl, SampleFrequencySec) values ('pg', @h, @p, 'postgres', @u, @pw, 0, 60)",
-            "@h", pg.Host, "@p", pg.Port, "@u", pg.Username, "@pw", Cipher(pg.Password));
-        Assert.Throws<CryptographicException>(() => PgCollector.CollectAllServersOnceAsync().GetAwaiter().GetResult());
-        db.Exec("update PgServerMaster set IsActive = 0");
-
-        // One server's collection (private, behind the decryption): the system_stats functions and
-        // pg_stat_statements are the monitored database's input; pg_stat_database is PostgreSQL's own.
         string database = Unique("ct_pg_");
         OnPg("postgres", "create database " + database);
         try
@@ -137,13 +130,12 @@ public class ConsoleJobsTests
                 "create table pg_stat_statements (dbid oid, queryid bigint, query text, calls bigint, total_exec_time float8, rows bigint);" +
                 "insert into pg_stat_statements select d.oid, q.* from pg_database d, (values (101, 'select slow', 4, 800.0, 40), (102, 'select fast', 10, 50.0, 10), " +
                 "(103, 'never ran', 0, 500.0, 0)) q where d.datname = current_database();");
-            int serverId = new Random().Next(100000, 900000);
-            PgServerConfig cfg = new PgServerConfig
-            {
-                PgServerId = serverId, HostName = pg.Host, Port = pg.Port, DatabaseName = database, UserName = pg.Username, DecryptedPassword = pg.Password
-            };
-            MethodInfo collectOne = typeof(PgCollector).GetMethod("CollectOnceForServer", BindingFlags.NonPublic | BindingFlags.Static);
-            collectOne.Invoke(null, new object[] { cfg });
+            // A server as Create_PgAlert stores it: the password encrypted with the credentials key.
+            db.Exec("insert into PgServerMaster (DisplayName, HostName, Port, DatabaseName, UserName, PasswordEncrypted, UseSsl, SampleFrequencySec) values ('pg', @h, @p, @d, @u, @pw, 0, 60)",
+                "@h", pg.Host, "@p", pg.Port, "@d", database, "@u", pg.Username, "@pw", Cipher(pg.Password));
+            int serverId = Convert.ToInt32(db.Exec("select PgServerId from PgServerMaster where DatabaseName = @d", "@d", database));
+
+            PgCollector.CollectAllServersOnceAsync().GetAwaiter().GetResult();
 
             string where = " where PgServerId = @s";
             Assert.Equal(7.25m, Dec("select KernelPct from PgCpuUsageHistory" + where, "@s", serverId));
@@ -157,6 +149,7 @@ public class ConsoleJobsTests
         }
         finally
         {
+            db.Exec("update PgServerMaster set IsActive = 0 where DatabaseName = @d", "@d", database);
             OnPg("postgres", "drop database " + database + " with (force)");
         }
     }
@@ -249,17 +242,17 @@ public class ConsoleJobsTests
     }
 
     [Fact]
-    public void Index_shrink_job_stops_at_the_stored_password_and_logs_a_failed_run()
+    public void Index_shrink_job_runs_its_command_with_the_stored_login_and_logs_each_run()
     {
         string catalog = Unique("mon_idx_"), jobId = NewJob(3, 0), runs = "select count(*) from JobLog where JobID = @id";
         OnTarget(catalog, "create table ran (n int)");
         db.Exec("insert into Index_Shrink_Stats (JobID, ServerAddress, UserID, PWD, DBName, CreatedDateTime, SQLCommand) values (@id, @s, 'sa', @pw, @d, getdate(), 'insert into ran values (1)')",
-            "@id", jobId, "@s", Server, "@pw", CryptoEngine.Encrypt("standin", "PLACEHOLDER-KEY1"), "@d", catalog);
+            "@id", jobId, "@s", Server, "@pw", Cipher("standin"), "@d", catalog);
 
-        // The password is decrypted with the key "", which TripleDES rejects, before the command runs.
-        Assert.Throws<CryptographicException>(() => IndexMain_DBShrink.ExecuteSpecificIndexShrinkJob(jobId, 3, "idx job"));
-        Assert.Equal(0, Convert.ToInt32(OnTarget(catalog, "select count(*) from ran")));
-        Assert.Equal(0, Count(runs, "@id", jobId));
+        // The stored password is decrypted, the command runs on the job's server and database, and the run is logged.
+        IndexMain_DBShrink.ExecuteSpecificIndexShrinkJob(jobId, 3, "idx job");
+        Assert.Equal(1, Convert.ToInt32(OnTarget(catalog, "select count(*) from ran")));
+        Assert.Equal(1, Count(runs + " and JobExecutionSuccessOrFail = 1", "@id", jobId));
 
         // Without settings nothing is decrypted: the command fails, is logged in JobLog and thrown.
         db.Exec("update Index_Shrink_Stats set IsDeleted = 1 where JobID = @id", "@id", jobId);
@@ -275,18 +268,24 @@ public class ConsoleJobsTests
             "@id", jobId, "@s", Server, "@pw", Cipher("standin"), "@f", Path.Combine(folder, "Sales"), "@del", deleteOld);
     }
 
+    private static void RunScriptingJob() => DB_Scripting.ExecuteSpecificDBScripterJob((string)AppDomain.CurrentDomain.GetData("jobId"), 11, "script job");
+
     [Fact]
-    public void Scripting_job_stops_at_the_stored_password_and_records_the_failure()
+    public void Scripting_job_reaches_SMO_with_the_stored_login_and_records_its_failure()
     {
         string jobId = NewJob(11, 0), folder = Path.Combine(Path.GetTempPath(), "backend-tests", Unique("scripts_"));
         Directory.CreateDirectory(folder);
         NewScripter(jobId, folder, false);
 
-        // TableScripting decrypts the password with the key "" before SMO connects; the job's own catch path runs.
-        DB_Scripting.ExecuteSpecificDBScripterJob(jobId, 11, "script job");
+        // TableScripting decrypts the password and hands the login to SMO, whose Microsoft.Data.SqlClient does not
+        // run under Mono (a host this machine lacks); the job's own catch path runs.
+        // It runs in a domain of its own that stays loaded: unloading the objects that SqlClient leaves times out under Mono.
+        AppDomain smo = AppDomain.CreateDomain("smo", null, AppDomain.CurrentDomain.SetupInformation);
+        smo.SetData("jobId", jobId);
+        smo.DoCallBack(RunScriptingJob);
 
         Assert.Equal("Error, Check Log.", db.Exec("select JobRunningStatus from JobMaster where JobID = @id", "@id", jobId));
-        Assert.Contains("not a valid size", (string)db.Exec("select LogDescription from JobLog where JobID = @id and JobExecutionSuccessOrFail = 0", "@id", jobId));
+        Assert.Contains("Microsoft.Data.SqlClient", (string)db.Exec("select LogDescription from JobLog where JobID = @id and JobExecutionSuccessOrFail = 0", "@id", jobId));
         Assert.Equal(0, Count("select count(*) from DB_Script_File_Location where JobID = @id", "@id", jobId));
         Assert.Empty(Directory.GetFiles(folder));
     }
@@ -328,16 +327,21 @@ public class ConsoleJobsTests
     }
 
     [Fact]
-    public void Job_mail_stops_at_the_stored_SMTP_password_before_connecting()
+    public void Job_mail_goes_through_the_public_SMTP_route_with_the_stored_password()
     {
         TcpListener smtp = new TcpListener(IPAddress.Loopback, 0);
         smtp.Start();
+        var mails = new System.Collections.Generic.List<string>();
+        new System.Threading.Thread(() => Part001Tests.ServeSmtp(smtp, mails)) { IsBackground = true }.Start();
         try
         {
-            // The PUBLIC route decrypts the SMTP password with a key that TripleDES rejects, before connecting.
+            // As Settings stores the PUBLIC route: the SMTP password encrypted with the credentials key.
             SetMail("PUBLIC", "127.0.0.1", ((IPEndPoint)smtp.LocalEndpoint).Port.ToString(), Cipher("secret"));
-            Assert.Throws<CryptographicException>(() => SendEmailToClient.SendEmail("dba@example.org", "CRITICAL - job", "failed"));
-            Assert.False(smtp.Pending());
+            SendEmailToClient.SendEmail("dba@example.org", "CRITICAL - job", "failed");
+            string mail = Assert.Single(mails);
+            Assert.Contains("MAIL FROM:<alerts@example.org>", mail);
+            Assert.Contains("RCPT TO:<dba@example.org>", mail);
+            Assert.Contains("Subject: CRITICAL - job", mail);
         }
         finally
         {
@@ -356,9 +360,8 @@ public class ConsoleJobsTests
         Func<bool, bool, int, string, string> run = (enabled, success, age, location) =>
         {
             string jobId = NewJob(1), logId = Guid.NewGuid().ToString();
-            // The password as this reader's key ("<decryption-key>", which TripleDES takes) decrypts it.
             db.Exec("insert into BackupJobConfiguration (BackupID, JobID, ServerAddress, UserID, PWD, DBName, IsEnabledDeleteBackupFile, DeleteAfterNday) values (newid(), @id, @s, 'sa', @pw, 'master', @e, 7)",
-                "@id", jobId, "@s", Server, "@pw", CryptoEngine.Encrypt("standin", "<decryption-key>"), "@e", enabled);
+                "@id", jobId, "@s", Server, "@pw", Cipher("standin"), "@e", enabled);
             LogWriter.InsertLog_In_CE_JobLog(logId, jobId, "c_App_BackupLog_x.txt", "backup", DateTime.Now, DateTime.Now, success, "Sales_" + logId + ".bak", location, "/tmp/x.txt", "0");
             db.Exec("update JobLog set CreateDatetime = @t where LogFileID = @l", "@t", DateTime.Now.AddDays(-age), "@l", logId);
             return logId;

@@ -89,7 +89,7 @@ namespace Tests
             var mails = new List<string>();
             new Thread(() => ServeSmtp(smtp, mails)) { IsBackground = true }.Start();
             var settings = new[] { ("EMAILSETTING", "DEFAULT_OR_PUBLIC", "PUBLIC"), ("EMAILSETTING", "SMTP", "127.0.0.1"), ("EMAILSETTING", "PORT", ((IPEndPoint)smtp.LocalEndpoint).Port.ToString()),
-                ("EMAILSETTING", "SSL_REQUIRED", "0"), ("EMAILSETTING", "USER", "alerts@corp.example"), ("EMAILSETTING", "PASS", EmailAlertService.SendEmailToClient.CryptoEngine.Encrypt("smtp-secret", "PLACEHOLDER_KEY_")),
+                ("EMAILSETTING", "SSL_REQUIRED", "0"), ("EMAILSETTING", "USER", "alerts@corp.example"), ("EMAILSETTING", "PASS", MySQLBackupWebApp.CryptoEngine.Encrypt("smtp-secret", MySQLBackupWebApp.CryptoEngine.CredentialKey)),
                 ("OS_SERVERS_EMAIL_RECEIPIENT", "SERVER_ADMIN_FIRST_LEVEL_ESCALATION", "ops1@corp.example;ops2@corp.example") };
             var before = settings.Select(s => db.Exec("select Val from ApplicationConfiguration where ParameterDetails = @p and Keys = @k", "@p", s.Item1, "@k", s.Item2)).ToList();
             try
@@ -392,6 +392,7 @@ namespace Tests
                 ["SqlServer"] = sql.DataSource, ["SqlDatabase"] = sql.InitialCatalog, ["SqlUsername"] = sql.UserID, ["SqlPassword"] = sql.Password,
                 ["UseSqlServer"] = "true", ["DomainName"] = "127.0.0.1:" + FreePort(), ["DomainUsername"] = "cn=monitor,dc=corp,dc=example",
                 ["DomainPassword"] = "monitor", ["MonitoringIntervalSeconds"] = "5", ["MonitoringDurationMinutes"] = "0", ["AutoDiscoverServers"] = "true",
+                ["SqlPlanner.CredentialKey"] = MySQLBackupWebApp.CryptoEngine.CredentialKey,
             };
             foreach (var (key, value) in overrides)
             {
@@ -403,7 +404,7 @@ namespace Tests
         }
 
         /// <summary>A minimal SMTP server (no AUTH, no TLS): answers each command and keeps each session's transcript.</summary>
-        private static void ServeSmtp(TcpListener listener, List<string> mails)
+        internal static void ServeSmtp(TcpListener listener, List<string> mails)
         {
             while (true)
             {

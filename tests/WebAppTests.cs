@@ -65,16 +65,44 @@ namespace Tests
 
         public Browser Get(string page, bool follow = true) => Send(page, null, follow);
 
-        /// <summary>Posts the form of the page last read with these fields (name, value, ...).</summary>
+        /// <summary>Posts the form of the page last read as a browser does: its hidden and text fields, checked boxes and
+        /// selected options, then these fields (name, value, ...); a name without '$' is a control's ID, found in the page.</summary>
         public Browser Post(params string[] fields)
         {
-            var form = Regex.Matches(Html, "<input type=\"hidden\" name=\"([^\"]+)\" id=\"[^\"]*\" value=\"([^\"]*)\"").Cast<Match>()
-                .ToDictionary(m => m.Groups[1].Value, m => WebUtility.HtmlDecode(m.Groups[2].Value));
+            var form = new System.Collections.Generic.Dictionary<string, string>();
+            foreach (Match m in Regex.Matches(Html, "<input ([^>]*)>"))
+            {
+                string a = m.Groups[1].Value, type = Attr(a, "type") ?? "text", name = Attr(a, "name");
+                if (name != null && (type == "hidden" || type == "text" || type == "password" || ((type == "checkbox" || type == "radio") && a.Contains("checked"))))
+                    form[name] = WebUtility.HtmlDecode(Attr(a, "value") ?? (type == "checkbox" ? "on" : ""));
+            }
+            foreach (Match m in Regex.Matches(Html, "<select ([^>]*)>(.*?)</select>", RegexOptions.Singleline))
+            {
+                Match option = Regex.Match(m.Groups[2].Value, "<option selected=\"selected\" value=\"([^\"]*)\"");
+                option = option.Success ? option : Regex.Match(m.Groups[2].Value, "<option[^>]* value=\"([^\"]*)\"");
+                if (option.Success) form[Attr(m.Groups[1].Value, "name")] = WebUtility.HtmlDecode(option.Groups[1].Value);
+            }
+            foreach (Match m in Regex.Matches(Html, "<textarea ([^>]*)>(.*?)</textarea>", RegexOptions.Singleline))
+                form[Attr(m.Groups[1].Value, "name")] = WebUtility.HtmlDecode(m.Groups[2].Value.TrimStart('\r', '\n'));
             for (int i = 0; i < fields.Length; i += 2)
             {
-                form[fields[i]] = fields[i + 1];
+                form[Name(fields[i])] = fields[i + 1];
             }
             return Send(Url.AbsolutePath.TrimStart('/') + Url.Query, string.Join("&", form.Select(f => f.Key + "=" + WebUtility.UrlEncode(f.Value))), true);
+        }
+
+        /// <summary>The posted name of a control of the page last read (its ID, or the name itself).</summary>
+        public string Name(string id)
+        {
+            if (id.Contains("$") || id.StartsWith("__")) return id;
+            Match m = Regex.Match(Html, "(?:name=\"|__doPostBack\\((?:'|&#39;))([^\"'&]*\\$" + Regex.Escape(id) + ")(?:\"|'|&#39;)");
+            return m.Success ? m.Groups[1].Value : id;
+        }
+
+        private static string Attr(string attributes, string name)
+        {
+            Match m = Regex.Match(attributes, "(?:^|\\s)" + name + "=\"([^\"]*)\"");
+            return m.Success ? m.Groups[1].Value : null;
         }
 
         private Browser Send(string page, string body, bool follow)
@@ -108,7 +136,6 @@ namespace Tests
     [Collection("sql")]
     public class WebAppTests : IClassFixture<WebAppFixture>
     {
-        private const string SettingsKey = "ENCRYPTION_KEY_PLACEHOLDER";
         private readonly SqlServerFixture db;
         private readonly WebAppFixture web;
 
@@ -116,13 +143,6 @@ namespace Tests
         {
             this.db = db;
             this.web = web;
-        }
-
-        /// <summary>Stores a user as Settings.aspx.cs (ButtonCreateUser_Click) does.</summary>
-        private void StoreUserAsSettings(string user, string password)
-        {
-            string pwd = CryptoEngine.Encrypt(password, SettingsKey);
-            db.Exec("insert into [Application_User] ([UserName],[Pwd],[FavouriteServer],[Email],[Is_AdminGroup]) values (@u, @p, '', 'a@b.c', 1)", "@u", user, "@p", pwd);
         }
 
         [Fact]
@@ -136,39 +156,42 @@ namespace Tests
         [Fact]
         public void A_wrong_password_is_refused_with_the_page_message()
         {
-            db.Exec("insert into [Application_User] ([UserName],[Pwd],[Email],[Is_AdminGroup]) values ('wrongpwd_user', 'stored', 'a@b.c', 0)");
-            var b = new Browser(web.Port).LogIn("wrongpwd_user", "not the password");
+            var b = new Browser(web.Port).LogIn("admin", "not the password");
             Assert.Equal("/Login.aspx", b.Url.AbsolutePath);
             Assert.Contains(Login.LoginFailedMessage, b.Html);
             Assert.Equal("/Login.aspx", b.Get("Menu.aspx").Url.AbsolutePath);
         }
 
-        // Documents the blocker (raised to the project owner): Settings stores users with
-        // CryptoEngine.Encrypt(pwd, "ENCRYPTION_KEY_PLACEHOLDER"), 26 bytes, which is not a TripleDES key
-        // size, so Settings cannot store a user and Login (the same call) refuses everyone. When the key
-        // is fixed this test fails: then log in with StoreUserAsSettings and expect Menu.aspx.
         [Fact]
-        public void A_user_stored_as_Settings_stores_one_cannot_log_in_because_of_the_Settings_key()
+        public void The_seeded_administrator_stores_a_user_on_Settings_who_logs_in()
         {
-            var ex = Assert.Throws<CryptographicException>(() => StoreUserAsSettings("stored_user", "secret"));
-            Assert.Equal("Specified key is not a valid size for this algorithm.", ex.Message);
+            // With no job the dashboard first writes the trial's install date with the licence key as the code
+            // writes it, which TripleDES rejects: the licence step stays in force, and the help page is served alone.
+            db.Exec("delete from JobMaster");
+            var admin = new Browser(web.Port).LogIn("admin", "SqlPlanner-Admin1");
+            Assert.Equal("/CustomError.aspx", admin.Url.AbsolutePath);
+            Assert.Contains("Specified key is not a valid size for this algorithm.", admin.Html);
+            Assert.Contains("Settings.aspx", admin.Get("Help_WhereToStartFrom.aspx").Html);
 
-            db.Exec("insert into [Application_User] ([UserName],[Pwd],[Email],[Is_AdminGroup]) values ('stored_user', 'stored', 'a@b.c', 1)");
-            var b = new Browser(web.Port).Get("Menu.aspx").Post("TextBoxUserName", "stored_user", "TextBoxPassword", "secret", "ButtonLogin", "Login");
-            Assert.Equal("/Login.aspx", b.Url.AbsolutePath);
-            Assert.Contains(Login.LoginFailedMessage, b.Html);
-            Assert.Contains("Login of user stored_user failed: " + ex.Message, File.ReadAllText("/tmp/sqlplanner/log/Log_Login.txt"));
+            // Settings' Users tab: a short password gets its message, then the user is stored.
+            admin.Get("Settings.aspx").Post("TextBoxUserID", "operator1", "TextBoxPwd", "ab", "TextBoxEmail", "op@example.org", "ButtonCreateUser", "Create User");
+            Assert.Contains("Please enter Password with more than 3 characters.", admin.Html);
+            admin.Post("TextBoxUserID", "operator1", "TextBoxPwd", "op-secret", "TextBoxEmail", "op@example.org", "ButtonCreateUser", "Create User");
+            Assert.Contains("operator1 User successfully created.", admin.Html);
+
+            // The user logs in and reaches the page asked for.
+            var user = new Browser(web.Port).Get("Menu.aspx").Post("TextBoxUserName", "operator1", "TextBoxPassword", "op-secret", "ButtonLogin", "Login");
+            Assert.Equal("/Menu.aspx", user.Url.AbsolutePath);
+            Assert.Contains("operator1", user.Html);
         }
 
-        [Fact(Skip = "Needs a logged-in user, and no stored user can log in: see the Settings key test above.")]
+        [Fact]
         public void The_master_logout_ends_the_session()
         {
-            StoreUserAsSettings("logout_user", "secret");
-            var b = new Browser(web.Port).Get("Menu.aspx").Post("TextBoxUserName", "logout_user", "TextBoxPassword", "secret", "ButtonLogin", "Login");
+            var b = new Browser(web.Port).Get("Menu.aspx").Post("TextBoxUserName", "admin", "TextBoxPassword", "SqlPlanner-Admin1", "ButtonLogin", "Login");
             Assert.Equal("/Menu.aspx", b.Url.AbsolutePath);
-            Assert.Contains("logout_user", b.Html);
 
-            b.Post("__EVENTTARGET", "ctl00$LinkButton1");
+            b.Post("__EVENTTARGET", b.Name("LinkButton1"));
             Assert.Equal("/Login.aspx", b.Url.AbsolutePath);
             Assert.Equal("/Login.aspx", b.Get("Menu.aspx").Url.AbsolutePath);
         }
@@ -205,8 +228,7 @@ namespace Tests
             Assert.Throws<InvalidOperationException>(() => WebAppFixture.Run("schtasks", "/query /tn \"Backup job 1\""));
         }
 
-        // The pages' own jobs can't be reached through HTTP while nobody can log in; their page methods run
-        // here in-process (the dashboard's against the view and function of Database/150_Pages_Dashboards.sql).
+        // Page methods, in-process (the dashboard's against the view and function of Database/150_Pages_Dashboards.sql).
         [Fact]
         public void The_SQL_Server_dashboard_CPU_trend_sums_the_samples_of_each_minute()
         {

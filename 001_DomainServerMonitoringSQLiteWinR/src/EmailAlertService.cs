@@ -782,7 +782,7 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                     string username = ge.GetSMTPServerSetting("USER");
 
 
-                    string passwordSmtp = CryptoEngine.Decrypt(ge.GetSMTPServerSetting("PASS"), "PLACEHOLDER_KEY_");
+                    string passwordSmtp = CryptoEngine.Decrypt(ge.GetSMTPServerSetting("PASS"), System.Configuration.ConfigurationManager.AppSettings["SqlPlanner.CredentialKey"]);
 
                     try
                     {
@@ -818,7 +818,7 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                     string smtpserver_dbmail = ge.GetSMTPServerSetting("SMTP");
                     string profile_name = ge.GetSMTPServerSetting("PORT");
                     string db_mail_user_name = ge.GetSMTPServerSetting("USER");
-                    string db_mail_password = CryptoEngine.Decrypt(ge.GetSMTPServerSetting("PASS"), "PLACEHOLDER_KEY_");
+                    string db_mail_password = CryptoEngine.Decrypt(ge.GetSMTPServerSetting("PASS"), System.Configuration.ConfigurationManager.AppSettings["SqlPlanner.CredentialKey"]);
 
 
                     string ConnStr_ = "Data Source=" + smtpserver_dbmail.ToString()

@@ -772,7 +772,7 @@ namespace MySQLBackupWebApp
                             cmd.Parameters.AddWithValue("@JobID", STATUS);
                             cmd.Parameters.AddWithValue("@ServerAddress", ViewState["ServerName"].ToString());
                             cmd.Parameters.AddWithValue("@UserID", ViewState["UserID"].ToString());
-                            cmd.Parameters.AddWithValue("@PWD", CryptoEngine.Encrypt(ViewState["Password"].ToString(), "ENCRYPTION_KEY_PLACEHOLDER"));
+                            cmd.Parameters.AddWithValue("@PWD", CryptoEngine.Encrypt(ViewState["Password"].ToString(), CryptoEngine.CredentialKey));
                             cmd.Parameters.AddWithValue("@DBName", ViewState["DefaultDBtoConnect"].ToString());
 
                             cmd.Parameters.AddWithValue("@SendEmailOn", DropDownList_SendEmailCondition.SelectedValue);

@@ -48,7 +48,7 @@ namespace MySQLBackupWebApp
                 {
                     conn.Open();
                 }
-                ViewState["pwd"] = CryptoEngine.Encrypt(txtPassword.Text.ToString(), "<ENCRYPTION_KEY>");
+                ViewState["pwd"] = CryptoEngine.Encrypt(txtPassword.Text.ToString(), CryptoEngine.CredentialKey);
                 lblStatus.CssClass = "text-success";
                 lblStatus.Text = "Connection to PostgreSQL succeeded.";
             }
@@ -76,11 +76,11 @@ namespace MySQLBackupWebApp
                 //PASSWORD ENCRYPTION
                 if (ViewState["pwd"].ToString() == "NO_VAL")
                 {
-                    user_entered_password = CryptoEngine.Encrypt(txtPassword.Text.ToString(), "<ENCRYPTION_KEY>");
+                    user_entered_password = CryptoEngine.Encrypt(txtPassword.Text.ToString(), CryptoEngine.CredentialKey);
                 }
                 else
                 {
-                    user_entered_password = CryptoEngine.Encrypt(ViewState["pwd"].ToString(), "<ENCRYPTION_KEY>");
+                    user_entered_password = CryptoEngine.Encrypt(ViewState["pwd"].ToString(), CryptoEngine.CredentialKey);
                 }
                 int newId;
 

@@ -465,7 +465,7 @@ namespace MySQLBackupWebApp
                         sCommand.Parameters.AddWithValue("@JobID", strJobId);
                         sCommand.Parameters.AddWithValue("@ServerAddress", Session["Aud_Server_Name"].ToString());
                         sCommand.Parameters.AddWithValue("@UserID", Session["Aud_SQL_User"].ToString());
-                        sCommand.Parameters.AddWithValue("@PWD", CryptoEngine.Encrypt(Session["Aud_SQL_User_Pwd"].ToString(), "ENCRYPTION_KEY_PLACEHOLDER"));
+                        sCommand.Parameters.AddWithValue("@PWD", CryptoEngine.Encrypt(Session["Aud_SQL_User_Pwd"].ToString(), CryptoEngine.CredentialKey));
                         sCommand.Parameters.AddWithValue("@DBName", "master"); // put master as the value as this will be used to execute other simple commands
                         sCommand.Parameters.AddWithValue("@SendEmailOn", 0);
                         sCommand.Parameters.AddWithValue("@EmailProfileID", 1);

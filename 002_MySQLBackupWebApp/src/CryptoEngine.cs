@@ -6,6 +6,13 @@ namespace MySQLBackupWebApp
     /// </summary>
     public static class CryptoEngine
     {
+        /// <summary>The one deployment key of the stored credentials (server, job, SMTP and user passwords):
+        /// appSettings "SqlPlanner.CredentialKey", 24 characters, the same in every part.</summary>
+        public static string CredentialKey
+        {
+            get { return System.Configuration.ConfigurationManager.AppSettings["SqlPlanner.CredentialKey"]; }
+        }
+
         public static string Encrypt(string input, string key)
         {
             return DomainServerMonitoringSQLiteWinRM_W.EmailAlertService.SendEmailToClient.CryptoEngine.Encrypt(input, key);

@@ -369,7 +369,7 @@ namespace MySQLBackupWebApp
                         sqlcmd.Parameters.AddWithValue("@JobID", Scipt_GUID);
                         sqlcmd.Parameters.AddWithValue("@ServerAddress", ViewState["ServerName"].ToString());
                         sqlcmd.Parameters.AddWithValue("@UserID", ViewState["UserID"].ToString());
-                        sqlcmd.Parameters.AddWithValue("@Password", CryptoEngine.Encrypt(ViewState["Password"].ToString(), "ENCRYPTION_KEY_PLACEHOLDER"));
+                        sqlcmd.Parameters.AddWithValue("@Password", CryptoEngine.Encrypt(ViewState["Password"].ToString(), CryptoEngine.CredentialKey));
                         sqlcmd.Parameters.AddWithValue("@DefaultDBToConnect", ViewState["DefaultDBtoConnect"].ToString());
                         sqlcmd.Parameters.AddWithValue("@DBSelectedForScript", ViewState["SelectedDBForScript"].ToString());
                         sqlcmd.Parameters.AddWithValue("@SelectedTablesArray", SelectedArrList_str.ToString());
@@ -389,7 +389,7 @@ namespace MySQLBackupWebApp
                         sqlcmd.Parameters.AddWithValue("@ExecuteOnOtherServer", ExecOnOthServer);
                         sqlcmd.Parameters.AddWithValue("@OtherServerName", OthServerName);
                         sqlcmd.Parameters.AddWithValue("@OtherServerUserID", OthServerUser);
-                        sqlcmd.Parameters.AddWithValue("@OtherServerPwd", CryptoEngine.Encrypt(OthServerPwd.ToString(), "ENCRYPTION_KEY_PLACEHOLDER"));
+                        sqlcmd.Parameters.AddWithValue("@OtherServerPwd", CryptoEngine.Encrypt(OthServerPwd.ToString(), CryptoEngine.CredentialKey));
                         sqlcmd.Parameters.AddWithValue("@OtherServerDB", OthServerDB);
 
 

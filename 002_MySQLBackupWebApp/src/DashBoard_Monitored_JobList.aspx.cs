@@ -971,7 +971,7 @@ namespace MySQLBackupWebApp
                                 Az_managedDBName = dr[4].ToString();
                                 Login_Authentication_Type = dr[5].ToString();
 
-                                pwd = CryptoEngine.Decrypt(pwd, "");
+                                pwd = CryptoEngine.Decrypt(pwd, CryptoEngine.CredentialKey);
                             }
                             dr.Close();
                             dr.Dispose();
@@ -1319,7 +1319,7 @@ namespace MySQLBackupWebApp
                         pwd = dr[2].ToString();
                         string dbname = dr[3].ToString();
 
-                        pwd = CryptoEngine.Decrypt(pwd, "");
+                        pwd = CryptoEngine.Decrypt(pwd, CryptoEngine.CredentialKey);
                     }
                     dr.Close();
                     dr.Dispose();

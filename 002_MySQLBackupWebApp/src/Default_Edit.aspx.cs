@@ -746,7 +746,7 @@ namespace MySQLBackupWebApp
                                 cmdBackupConfig.Parameters.AddWithValue("@JobID", HiddenFieldJobNewID.Value.ToString());
                                 cmdBackupConfig.Parameters.AddWithValue("@ServerAddress", HiddenFieldServerName.Value);
                                 cmdBackupConfig.Parameters.AddWithValue("@UserID", HiddenFieldUserID.Value.ToString());
-                                cmdBackupConfig.Parameters.AddWithValue("@PWD", CryptoEngine.Encrypt(HiddenFieldPassword.Value, "ENCRYPTION_KEY_PLACEHOLDER"));
+                                cmdBackupConfig.Parameters.AddWithValue("@PWD", CryptoEngine.Encrypt(HiddenFieldPassword.Value, CryptoEngine.CredentialKey));
                                 cmdBackupConfig.Parameters.AddWithValue("@DBName", HiddenFieldDBName.Value.ToString());
                                 cmdBackupConfig.Parameters.AddWithValue("@BackupType", HiddenFieldBackupType_Ful_Dif_Txn.Value.ToString());
                                 cmdBackupConfig.Parameters.AddWithValue("@Compression", bIsEnabledCompress);
@@ -876,7 +876,7 @@ namespace MySQLBackupWebApp
                                     cmdRestTestConfig.Parameters.AddWithValue("@SharedDirectoryPath", ViewState["TestServerSharedDir"].ToString());
                                     cmdRestTestConfig.Parameters.AddWithValue("@TestServerName", TextBoxAnotherSrvrName.Text.ToString());
                                     cmdRestTestConfig.Parameters.AddWithValue("@TestServer_UserID", TextBoxAnotherUserID.Text.ToString());
-                                    cmdRestTestConfig.Parameters.AddWithValue("@TestServer_Password", CryptoEngine.Encrypt(TextBoxAnotherSrvrPwd.Text.ToString(), "ENCRYPTION_KEY_PLACEHOLDER"));
+                                    cmdRestTestConfig.Parameters.AddWithValue("@TestServer_Password", CryptoEngine.Encrypt(TextBoxAnotherSrvrPwd.Text.ToString(), CryptoEngine.CredentialKey));
                                     cmdRestTestConfig.Parameters.AddWithValue("@TestServer_DBName", TextBoxRestoreDBName.Text.ToString());
                                     cmdRestTestConfig.Parameters.AddWithValue("@TestServer_DropDB_IfExists", Convert.ToBoolean(CheckBoxDropDB.Checked));
                                     cmdRestTestConfig.Parameters.AddWithValue("@TestServer_RestoreDirectoryPath", SQLServerPathBrowserRestoreTest.TextBoxServerDiskSelectedPath.ToString());
@@ -1477,11 +1477,11 @@ namespace MySQLBackupWebApp
                                 TextBoxSharedDir.Text = reader[10].ToString();
                                 TextBoxAnotherSrvrName.Text = reader[11].ToString();
                                 TextBoxAnotherUserID.Text = reader[12].ToString();
-                                TextBoxAnotherSrvrPwd.Text = CryptoEngine.Decrypt(reader[13].ToString(), "ENCRYPTION_KEY_PLACEHOLDER");
+                                TextBoxAnotherSrvrPwd.Text = CryptoEngine.Decrypt(reader[13].ToString(), CryptoEngine.CredentialKey);
 
                                 SQLServerPathBrowserRestoreTest.Labelserver1 = reader[11].ToString();
                                 SQLServerPathBrowserRestoreTest.LabelUID1 = reader[12].ToString();
-                                SQLServerPathBrowserRestoreTest.LabelPwd1 = CryptoEngine.Decrypt(reader[13].ToString(), "ENCRYPTION_KEY_PLACEHOLDER");
+                                SQLServerPathBrowserRestoreTest.LabelPwd1 = CryptoEngine.Decrypt(reader[13].ToString(), CryptoEngine.CredentialKey);
 
                                 PanelRestoreProperty.Visible = true;
                                 TextBoxRestoreDBName.Text = reader[14].ToString();

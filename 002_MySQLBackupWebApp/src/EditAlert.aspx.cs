@@ -823,7 +823,7 @@ namespace MySQLBackupWebApp
                             cmd.Parameters.AddWithValue("@JobID", JobID);
                             cmd.Parameters.AddWithValue("@UserID", ViewState["UserID"].ToString());
 
-                            cmd.Parameters.AddWithValue("@PWD", CryptoEngine.Encrypt(ViewState["Password"].ToString(), "<ENCRYPTION_KEY>"));
+                            cmd.Parameters.AddWithValue("@PWD", CryptoEngine.Encrypt(ViewState["Password"].ToString(), CryptoEngine.CredentialKey));
                             cmd.Parameters.AddWithValue("@DBName", ViewState["DefaultDBtoConnect"].ToString());
                             cmd.Parameters.AddWithValue("@SendEmailOn", DropDownList_SendEmailCondition.SelectedValue);
 

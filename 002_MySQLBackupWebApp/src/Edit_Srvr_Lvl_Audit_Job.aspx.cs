@@ -283,7 +283,7 @@ namespace MySQLBackupWebApp
                     {
                         cmd.Parameters.AddWithValue("@JobID", _job_id);
                         cmd.Parameters.AddWithValue("@UserID", Session["Aud_SQL_User"].ToString());
-                        cmd.Parameters.AddWithValue("@PWD", CryptoEngine.Encrypt(Session["Aud_SQL_User_Pwd"].ToString(), "REPLACE_WITH_APP_SECRET_KEY"));
+                        cmd.Parameters.AddWithValue("@PWD", CryptoEngine.Encrypt(Session["Aud_SQL_User_Pwd"].ToString(), CryptoEngine.CredentialKey));
                         cmd.Parameters.AddWithValue("@JobExecutionStatusEmailRecepient", TextBoxEmailAddress.Text.ToString());
                         cmd.CommandType = CommandType.Text;
                         cmd.ExecuteNonQuery();

@@ -93,7 +93,7 @@ namespace MySQLBackupWebApp
                         d_ServerAddress_Act = rdrObj[2].ToString();
                         d_UserID_Act = rdrObj[3].ToString();
                         d_Password_Act = rdrObj[4].ToString();
-                        d_Password_Act = CryptoEngine.Decrypt(d_Password_Act, "");
+                        d_Password_Act = CryptoEngine.Decrypt(d_Password_Act, CryptoEngine.CredentialKey);
 
                         DBName_Act = rdrObj[5].ToString();
                         strTo = rdrObj[6].ToString();
@@ -597,7 +597,7 @@ namespace MySQLBackupWebApp
         public static void ExecuteScriptOnOtherServer(string ScriptFileName, string OtherServerName, string OtherServerUserID, string OtherServerPwd, string OtherServerDB)
         {
             string Input_File_Name = ScriptFileName;
-            OtherServerPwd = CryptoEngine.Decrypt(OtherServerPwd, "");
+            OtherServerPwd = CryptoEngine.Decrypt(OtherServerPwd, CryptoEngine.CredentialKey);
 
             string OutPut_Log_File_Name = Input_File_Name.Substring(0, Input_File_Name.Length - 8) + "Script_Exec_.log";
 
@@ -880,7 +880,7 @@ namespace MySQLBackupWebApp
                             ServerOS = rdrObj_1[1].ToString();
                             ServerName = rdrObj_1[2].ToString();
                             UserID = rdrObj_1[3].ToString();
-                            Password = CryptoEngine.Decrypt(rdrObj_1[4].ToString(), AppSecret_calcVal);
+                            Password = CryptoEngine.Decrypt(rdrObj_1[4].ToString(), CryptoEngine.CredentialKey);
                             DefDB = rdrObj_1[5].ToString();
 
                             rdrObj_1.Close();

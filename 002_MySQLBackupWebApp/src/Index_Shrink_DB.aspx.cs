@@ -337,7 +337,7 @@ namespace MySQLBackupWebApp
                     cmd_Insert_JobList_Summary.Parameters.AddWithValue("@JobID", JobID.ToString());
                     cmd_Insert_JobList_Summary.Parameters.AddWithValue("@ServerAddress", HiddenFieldServerName.Value.ToString());
                     cmd_Insert_JobList_Summary.Parameters.AddWithValue("@UserID", HiddenFieldUserID.Value.ToString());
-                    cmd_Insert_JobList_Summary.Parameters.AddWithValue("@PWD", CryptoEngine.Encrypt(HiddenFieldPassword.Value, "PLACEHOLDER-KEY1"));
+                    cmd_Insert_JobList_Summary.Parameters.AddWithValue("@PWD", CryptoEngine.Encrypt(HiddenFieldPassword.Value, CryptoEngine.CredentialKey));
                     cmd_Insert_JobList_Summary.Parameters.AddWithValue("@DBName", DBName.ToString());
                     cmd_Insert_JobList_Summary.Parameters.AddWithValue("@JobExecutionStatusEmailRecepient", "");
                     cmd_Insert_JobList_Summary.Parameters.AddWithValue("@CreatedDateTime", System.DateTime.Now);

@@ -8,7 +8,7 @@ namespace MySQLBackupWebApp
 {
     /// <summary>
     /// The login page: checks the user against Application_User as the Settings page stores users
-    /// (Pwd = CryptoEngine.Encrypt(password, "ENCRYPTION_KEY_PLACEHOLDER"), Is_Deleted = 0), then sets
+    /// (Pwd = CryptoEngine.Encrypt(password, CryptoEngine.CredentialKey), Is_Deleted = 0), then sets
     /// the session keys the pages read and goes on to the requested page or DashBoard.aspx.
     /// </summary>
     public partial class Login : System.Web.UI.Page
@@ -30,7 +30,7 @@ namespace MySQLBackupWebApp
             try
             {
                 // The same call and key as Settings.aspx.cs (ButtonCreateUser_Click, ResetUserPassword).
-                string pwd = CryptoEngine.Encrypt(TextBoxPassword.Text, "ENCRYPTION_KEY_PLACEHOLDER");
+                string pwd = CryptoEngine.Encrypt(TextBoxPassword.Text, CryptoEngine.CredentialKey);
                 using (SqlConnection conn = new SqlConnection(ConfigurationManager.ConnectionStrings["SQLPlanner_Compact_DB"].ConnectionString))
                 using (SqlCommand cmd = new SqlCommand("select [UserID], [UserName], [Is_AdminGroup] from [Application_User] where [UserName] = @UserName and [Pwd] = @Pwd and Is_Deleted = 0", conn))
                 {

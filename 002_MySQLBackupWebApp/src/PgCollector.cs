@@ -204,7 +204,7 @@ namespace MySQLBackupWebApp
                             Port = rdr.GetInt32(3),
                             DatabaseName = rdr.GetString(4),
                             UserName = rdr.GetString(5),
-                            DecryptedPassword = CryptoEngine.Decrypt(rdr.GetString(6), "YOUR_ENCRYPTION_KEY"),
+                            DecryptedPassword = CryptoEngine.Decrypt(rdr.GetString(6), CryptoEngine.CredentialKey),
                             UseSsl = rdr.GetBoolean(7),
                             SampleFrequencySec = rdr.GetInt32(8)
                         };

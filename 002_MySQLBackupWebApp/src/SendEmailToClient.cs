@@ -24,7 +24,7 @@ namespace MySQLBackupWebApp
                 bool SSL = Convert.ToBoolean(Convert.ToInt16(objGetEmailCredential.GetSMTPServerSetting("SSL_REQUIRED")));
                 string USER = objGetEmailCredential.GetSMTPServerSetting("USER");
                 string PASS = CryptoEngine.Decrypt(objGetEmailCredential.GetSMTPServerSetting("PASS"),
-                    "EMAIL_DECRYPT_KEY_PLACEHOLDER");
+                    CryptoEngine.CredentialKey);
                 try
                 {
                     using (MailMessage message = new MailMessage())
@@ -54,7 +54,7 @@ namespace MySQLBackupWebApp
                 string SMTP_ADDRESS = objGetEmailCredential.GetSMTPServerSetting("SMTP");
                 string PORT = objGetEmailCredential.GetSMTPServerSetting("PORT");
                 string USER = objGetEmailCredential.GetSMTPServerSetting("USER");
-                string PASS = CryptoEngine.Decrypt(objGetEmailCredential.GetSMTPServerSetting("PASS"), "EMAIL_DECRYPT_KEY_PLACEHOLDER");
+                string PASS = CryptoEngine.Decrypt(objGetEmailCredential.GetSMTPServerSetting("PASS"), CryptoEngine.CredentialKey);
                 string constr = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};", SMTP_ADDRESS.ToString(), "msdb", USER.ToString(), PASS.ToString());
                 try
                 {

@@ -183,7 +183,7 @@ namespace MySQLBackupWebApp
                             DEFAULT = "PUBLIC";
                             SMTP = TextBoxSMTP.Text.ToString();
                             USER = TextBoxUserName.Text.ToString();
-                            PASS = CryptoEngine.Encrypt(TextBoxPassword.Text.ToString(), "ENCRYPTION_KEY_PLACEHOLDER"); ;
+                            PASS = CryptoEngine.Encrypt(TextBoxPassword.Text.ToString(), CryptoEngine.CredentialKey); ;
                             PORT = TextBoxPort.Text.ToString();
                         }
                         if (RadioButtonDBProfile.Checked)
@@ -191,7 +191,7 @@ namespace MySQLBackupWebApp
                             DEFAULT = "DBMAIL";
                             SMTP = TextBoxMailServerName.Text.ToString();
                             USER = DBMAILUserIDTextBox.Text.ToString();
-                            PASS = CryptoEngine.Encrypt(DBMAILPasswordTextBox.Text.ToString(), "ENCRYPTION_KEY_PLACEHOLDER");
+                            PASS = CryptoEngine.Encrypt(DBMAILPasswordTextBox.Text.ToString(), CryptoEngine.CredentialKey);
                             PORT = TextBoxDBProfileName.Text.ToString();
                         }
 
@@ -699,7 +699,7 @@ namespace MySQLBackupWebApp
 
                         SqlCommand cmd3 = new SqlCommand(InsertCommand, con);
                         cmd3.Parameters.AddWithValue("@UserName", TextBoxUserID.Text.ToString());
-                        cmd3.Parameters.AddWithValue("@Pwd", CryptoEngine.Encrypt(TextBoxPwd.Text.ToString(), "ENCRYPTION_KEY_PLACEHOLDER"));
+                        cmd3.Parameters.AddWithValue("@Pwd", CryptoEngine.Encrypt(TextBoxPwd.Text.ToString(), CryptoEngine.CredentialKey));
                         cmd3.Parameters.AddWithValue("@FavouriteServer", "");
                         cmd3.Parameters.AddWithValue("@Email", TextBoxEmail.Text.ToString());
                         cmd3.Parameters.AddWithValue("@Is_AdminGroup", isAdmin);
@@ -824,7 +824,7 @@ namespace MySQLBackupWebApp
                     }
                     using (SqlCommand cmd = new SqlCommand("update [Application_User] set pwd=@Pwd where UserID  = @UserID;", conn))
                     {
-                        cmd.Parameters.AddWithValue("@Pwd", CryptoEngine.Encrypt(password.ToString(), "ENCRYPTION_KEY_PLACEHOLDER"));
+                        cmd.Parameters.AddWithValue("@Pwd", CryptoEngine.Encrypt(password.ToString(), CryptoEngine.CredentialKey));
                         cmd.Parameters.AddWithValue("@UserID", userid.ToString());
                         cmd.CommandType = CommandType.Text;
                         cmd.ExecuteNonQuery();
@@ -1376,7 +1376,7 @@ namespace MySQLBackupWebApp
                                         Success_Msg = Success_Msg +
                                             start_stop_extended_event_on_remote_srvr(row.Cells[1].Text.ToString(),
                                             row.Cells[4].Text.ToString(),
-                                            CryptoEngine.Decrypt( row.Cells[5].Text.ToString(), "ENCRYPTION_KEY_PLACEHOLDER" ), sql_cmd, "master", row.Cells[7].Text.ToString());
+                                            CryptoEngine.Decrypt( row.Cells[5].Text.ToString(), CryptoEngine.CredentialKey ), sql_cmd, "master", row.Cells[7].Text.ToString());
                                     }
                                     UpdateMonitoring_JobStatus(row.Cells[3].Text.ToString(), "0", "SERVER_MONITOR");
                                     Success_Msg = Success_Msg + System.Environment.NewLine;
@@ -1393,7 +1393,7 @@ namespace MySQLBackupWebApp
                                         Success_Msg = Success_Msg +
                                       start_stop_extended_event_on_remote_srvr(row.Cells[1].Text.ToString(),
                                        row.Cells[4].Text.ToString().ToString(),
-                                       CryptoEngine.Decrypt(row.Cells[5].Text.ToString(), "ENCRYPTION_KEY_PLACEHOLDER"), sql_cmdStart, "master", row.Cells[7].Text.ToString());
+                                       CryptoEngine.Decrypt(row.Cells[5].Text.ToString(), CryptoEngine.CredentialKey), sql_cmdStart, "master", row.Cells[7].Text.ToString());
                                     }
 
                                     UpdateMonitoring_JobStatus(row.Cells[3].Text.ToString(), "1", "SERVER_MONITOR");
@@ -1495,7 +1495,7 @@ namespace MySQLBackupWebApp
                                         Success_Msg = Success_Msg +
                                             start_stop_extended_event_on_remote_srvr(row.Cells[1].Text.ToString(),
                                             row.Cells[4].Text.ToString(),
-                                            CryptoEngine.Decrypt(row.Cells[5].Text.ToString(), "ENCRYPTION_KEY_PLACEHOLDER"), sql_cmd, "master", "SQL Server Authentication");
+                                            CryptoEngine.Decrypt(row.Cells[5].Text.ToString(), CryptoEngine.CredentialKey), sql_cmd, "master", "SQL Server Authentication");
                                     }
                                     UpdateMonitoring_JobStatus(row.Cells[3].Text.ToString(), "0", "AUDIT_MONITOR");
                                     Success_Msg = Success_Msg + System.Environment.NewLine;
@@ -1513,7 +1513,7 @@ namespace MySQLBackupWebApp
                                         Success_Msg = Success_Msg +
                                       start_stop_extended_event_on_remote_srvr(row.Cells[1].Text.ToString(),
                                        row.Cells[4].Text.ToString().ToString(),
-                                       CryptoEngine.Decrypt(row.Cells[5].Text.ToString(), "ENCRYPTION_KEY_PLACEHOLDER"), sql_cmdStart, "master", "SQL Server Authentication");
+                                       CryptoEngine.Decrypt(row.Cells[5].Text.ToString(), CryptoEngine.CredentialKey), sql_cmdStart, "master", "SQL Server Authentication");
                                     }
 
                                     UpdateMonitoring_JobStatus(row.Cells[3].Text.ToString(), "1", "AUDIT_MONITOR");
@@ -2536,7 +2536,7 @@ CREATE EVENT SESSION[SQLPlanner_long_queries] ON SERVER ADD EVENT sqlserver.rpc_
                              
                             this.ViewState["Server"] = evt_chrg[0].ToString();
                             this.ViewState["userid"] = evt_chrg[1].ToString();
-                            this.ViewState["pwd"] = CryptoEngine.Decrypt(evt_chrg[2].ToString(), "ENCRYPTION_KEY_PLACEHOLDER");
+                            this.ViewState["pwd"] = CryptoEngine.Decrypt(evt_chrg[2].ToString(), CryptoEngine.CredentialKey);
                             this.ViewState["SQL_Hosted_OSType"] = evt_chrg[3].ToString();
                             this.ViewState["Extended_Event_File_Drive_Location"] = evt_chrg[4].ToString();
                             this.ViewState["Login_Authentication_Type"] = evt_chrg[5].ToString();

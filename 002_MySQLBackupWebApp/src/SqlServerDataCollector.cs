@@ -62,7 +62,7 @@ namespace MySQLBackupWebApp
                         usercon = reader1[1].ToString();
                         // The stored password is kept encrypted and has to be decrypted here
                         // before it can go into a connection string.
-                        pwdcon = CryptoEngine.Decrypt(reader1[2].ToString(), "<encryption-key>");
+                        pwdcon = CryptoEngine.Decrypt(reader1[2].ToString(), CryptoEngine.CredentialKey);
                         db = reader1[3].ToString();                       
                         type = reader1[5].ToString();
 

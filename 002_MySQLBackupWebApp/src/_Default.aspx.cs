@@ -1107,7 +1107,7 @@ namespace MySQLBackupWebApp
                             insertCmdforBackupTable.Parameters.AddWithValue("@JobID", HiddenFieldJobNewID.Value.ToString());
                             insertCmdforBackupTable.Parameters.AddWithValue("@ServerAddress", HiddenFieldServerName.Value);
                             insertCmdforBackupTable.Parameters.AddWithValue("@UserID", HiddenFieldUserID.Value.ToString());
-                            insertCmdforBackupTable.Parameters.AddWithValue("@PWD", CryptoEngine.Encrypt(HiddenFieldPassword.Value, "ENCRYPTION_KEY_PLACEHOLDER"));
+                            insertCmdforBackupTable.Parameters.AddWithValue("@PWD", CryptoEngine.Encrypt(HiddenFieldPassword.Value, CryptoEngine.CredentialKey));
                             insertCmdforBackupTable.Parameters.AddWithValue("@DBName", HiddenFieldDBName.Value.ToString());
                             insertCmdforBackupTable.Parameters.AddWithValue("@BackupType", HiddenFieldBackupType_Ful_Dif_Txn.Value.ToString());
                             insertCmdforBackupTable.Parameters.AddWithValue("@Compression", IsCompressOnInt);
@@ -1276,7 +1276,7 @@ namespace MySQLBackupWebApp
                                 cmd2.Parameters.AddWithValue("@SharedDirectoryPath", ViewState["TestServerSharedDir"].ToString());
                                 cmd2.Parameters.AddWithValue("@TestServerName", TextBoxAnotherSrvrName.Text.ToString());
                                 cmd2.Parameters.AddWithValue("@TestServer_UserID", TextBoxAnotherUserID.Text.ToString());
-                                cmd2.Parameters.AddWithValue("@TestServer_Password", CryptoEngine.Encrypt(TextBoxAnotherSrvrPwd.Text.ToString(), "ENCRYPTION_KEY_PLACEHOLDER"));
+                                cmd2.Parameters.AddWithValue("@TestServer_Password", CryptoEngine.Encrypt(TextBoxAnotherSrvrPwd.Text.ToString(), CryptoEngine.CredentialKey));
                                 cmd2.Parameters.AddWithValue("@TestServer_DBName", TextBoxRestoreDBName.Text.ToString());
                                 cmd2.Parameters.AddWithValue("@TestServer_DropDB_IfExists", Convert.ToBoolean(CheckBoxDropDB.Checked));
                                 cmd2.Parameters.AddWithValue("@TestServer_RestoreDirectoryPath", SQLServerPathBrowserRestoreTest.TextBoxServerDiskSelectedPath.ToString());

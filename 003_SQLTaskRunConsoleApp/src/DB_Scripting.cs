@@ -256,7 +256,7 @@ namespace MySQLBackupWebApp
 
             //start:Code for Executing the script file to the another remote server...
             string scriptFile = ScriptFileName;
-            string decriptedPassword = CryptoEngine.Decrypt(OtherServerPwd, "");
+            string decriptedPassword = CryptoEngine.Decrypt(OtherServerPwd, CryptoEngine.CredentialKey);
             string execLog = scriptFile.Substring(0, scriptFile.Length - 8) + "Script_Exec_.log";
 
             ProcessStartInfo info = new ProcessStartInfo("sqlcmd", " -S " + QuoteArgument(OtherServerName) + " -U " + QuoteArgument(OtherServerUserID) + " -P " + QuoteArgument(decriptedPassword) + " -d " + QuoteArgument(OtherServerDB) + " -o " + QuoteArgument(execLog) + " -i " + QuoteArgument(scriptFile));
@@ -481,7 +481,7 @@ namespace MySQLBackupWebApp
             , bool vAllViews, bool vAllStoredProc, bool vAllFunctions, bool vAllUserPermission, string vw_ScriptFileName, string f_ScriptFileName
             , string sp_ScriptFileName, string UP_ScriptFileName)
         {
-            pwd = CryptoEngine.Decrypt(pwd, "");
+            pwd = CryptoEngine.Decrypt(pwd, CryptoEngine.CredentialKey);
 
                 // Connect to the SQL Server instance. 
 

@@ -38,7 +38,7 @@ namespace SQLTaskRunConsoleApp
                                 SQLSERVERNAME = dataobj[2].ToString();
                                 SQLLoginId = dataobj[3].ToString();
                                 SQLPassword = dataobj[4].ToString();
-                                SQLPassword = CryptoEngine.Decrypt(SQLPassword, "");
+                                SQLPassword = CryptoEngine.Decrypt(SQLPassword, CryptoEngine.CredentialKey);
                                 SQLDBName = dataobj[5].ToString();
                                 Email_ID = dataobj[6].ToString();
                             }

@@ -404,7 +404,7 @@ namespace SQLTaskRunConsoleApp
                                     UserID = reader[2].ToString();
                                     // Stored passwords are encrypted, and each credential is
                                     // decrypted with the same named key it was stored with.
-                                    Password = CryptoEngine.Decrypt(reader[3].ToString(), "CREDENTIAL_ENCRYPTION_KEY");
+                                    Password = CryptoEngine.Decrypt(reader[3].ToString(), CryptoEngine.CredentialKey);
                                     ServerName = reader[1].ToString();
                                     DBName = reader[4].ToString();
                                     Backup_command = reader[5].ToString();
@@ -422,7 +422,7 @@ namespace SQLTaskRunConsoleApp
                                     // plain backup.
                                     if (System.Convert.ToBoolean(reader[10]) == true)
                                     {
-                                        Test_ServerPassword = CryptoEngine.Decrypt(reader[14].ToString(), "CREDENTIAL_ENCRYPTION_KEY");
+                                        Test_ServerPassword = CryptoEngine.Decrypt(reader[14].ToString(), CryptoEngine.CredentialKey);
                                         // The test database name is bracket-quoted here once.
                                         // Later uses, such as PrepareRestoreDB_Cmd and
                                         // DBCC_CheckDB, receive it already quoted.
@@ -1096,7 +1096,7 @@ namespace SQLTaskRunConsoleApp
                                 {
                                     BackupJobID = reader[0].ToString();
                                     UserID = reader[3].ToString();
-                                    Password = CryptoEngine.Decrypt(reader[4].ToString(), "CREDENTIAL_ENCRYPTION_KEY");
+                                    Password = CryptoEngine.Decrypt(reader[4].ToString(), CryptoEngine.CredentialKey);
                                     ServerName = reader[2].ToString();
                                     DBName = reader[5].ToString();
                                     JobName = reader[1].ToString();
@@ -1892,7 +1892,7 @@ namespace SQLTaskRunConsoleApp
                                 {
                                     BackupJobID = reader[0].ToString();
                                     UserID = reader[3].ToString();
-                                    Password = CryptoEngine.Decrypt(reader[4].ToString(), "CREDENTIAL_ENCRYPTION_KEY");
+                                    Password = CryptoEngine.Decrypt(reader[4].ToString(), CryptoEngine.CredentialKey);
                                     ServerName = reader[2].ToString();
                                     DBName = reader[5].ToString();
                                     JobName = reader[1].ToString();

@@ -65,7 +65,7 @@ namespace SQLTaskRunConsoleApp
                         LogFileID = dr["LogFileID"].ToString();
 
 
-                        PWD = CryptoEngine.Decrypt(dr["PWD"].ToString(), "<decryption-key>");
+                        PWD = CryptoEngine.Decrypt(dr["PWD"].ToString(), CryptoEngine.CredentialKey);
 
                         // condition to meet delete after nday setting
                         if ((Convert.ToInt32((DateTime.Now.Date - CreateDatetime.Date).TotalDays)) > DeleteAfterNday)
@@ -180,7 +180,7 @@ namespace SQLTaskRunConsoleApp
                             ENABLE_IF_DISABLED_XP_CMDSHELL = rdr[5].ToString();
 
                             Login_Authentication_Type = rdr[6].ToString();
-                            PWD = CryptoEngine.Decrypt(PWD.ToString(), "");
+                            PWD = CryptoEngine.Decrypt(PWD.ToString(), CryptoEngine.CredentialKey);
 
                         }
                         rdr.Close();
@@ -384,7 +384,7 @@ namespace SQLTaskRunConsoleApp
                             DBName = rdr[3].ToString();
                             String Extended_Event_File_Drive_Location= rdr[4].ToString();
                             ENABLE_IF_DISABLED_XP_CMDSHELL = rdr[5].ToString();                            
-                            PWD = CryptoEngine.Decrypt(PWD.ToString(), "");
+                            PWD = CryptoEngine.Decrypt(PWD.ToString(), CryptoEngine.CredentialKey);
 
                         }
                         rdr.Close();
