@@ -131,6 +131,9 @@ namespace Tests
 
         public Browser LogIn(string user, string password) =>
             Get("Login.aspx").Post("TextBoxUserName", user, "TextBoxPassword", password, "ButtonLogin", "Login");
+
+        /// <summary>Logs in as the administrator that Database/900_Seed.sql stores.</summary>
+        public Browser LogInAsAdmin() => LogIn("admin", "SqlPlanner-Admin1");
     }
 
     [Collection("sql")]
@@ -168,7 +171,7 @@ namespace Tests
             // With no job the dashboard first writes the trial's install date with the licence key as the code
             // writes it, which TripleDES rejects: the licence step stays in force, and the help page is served alone.
             db.Exec("delete from JobMaster");
-            var admin = new Browser(web.Port).LogIn("admin", "SqlPlanner-Admin1");
+            var admin = new Browser(web.Port).LogInAsAdmin();
             Assert.Equal("/CustomError.aspx", admin.Url.AbsolutePath);
             Assert.Contains("Specified key is not a valid size for this algorithm.", admin.Html);
             Assert.Contains("Settings.aspx", admin.Get("Help_WhereToStartFrom.aspx").Html);
