@@ -122,9 +122,12 @@ namespace Tests
         }
 
         [Fact]
-        public void Connect_SQL_Server_in_the_window_connects_and_keeps_the_SQL_login_in_the_saved_settings()
+        public void The_window_connects_SQL_Server_discovers_servers_and_shows_each_ticks_results()
         {
-            string dir = CopyProgram(("UseSqlServer", "false"));
+            int ldapPort = FreePort();
+            string ldapData = Path.Combine(Path.GetTempPath(), "backend-tests", "ldap-" + ldapPort);
+            WebAppFixture.Run("sh", $"\"{Path.Combine(SqlServerFixture.RepoRoot, "stubs", "ActiveDirectoryLdap", "start.sh")}\" {ldapPort} \"{ldapData}\"");
+            string dir = CopyProgram(("UseSqlServer", "false"), ("DomainName", "127.0.0.1:" + ldapPort), ("MonitoringDurationMinutes", "5"));
             string config = Path.Combine(dir, Path.GetFileName(typeof(SqlServerDataAccess).Assembly.Location) + ".config");
             var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp -screen 0 1024x768x24") { UseShellExecute = false, RedirectStandardOutput = true });
             AppDomain domain = AppDomain.CreateDomain("window", null, new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(GetType().Assembly.Location), ConfigurationFile = config });
@@ -132,22 +135,24 @@ namespace Tests
             {
                 string display = ":" + xvfb.StandardOutput.ReadLine();
                 var driver = (WindowDriver)domain.CreateInstanceFromAndUnwrap(GetType().Assembly.Location, typeof(WindowDriver).FullName);
-                string seen = driver.ConnectSqlServer(display, dir, sql.DataSource, sql.InitialCatalog);
+                string[] seen = driver.ConnectDiscoverAndMonitor(display, dir, sql.DataSource, sql.InitialCatalog);
 
-                Assert.Contains("Button 'Discover Servers' enabled", seen);
-                Assert.Contains("CheckedListBox ", seen);
-                Assert.Contains("DataGridView ", seen);
-                Assert.Contains("CheckBox '\u2713 SQL Server Connected' enabled", seen);
+                Assert.Contains("Button 'Discover Servers' enabled", seen[0]);
+                Assert.Contains("CheckBox '\u2713 SQL Server Connected' enabled", seen[0]);
                 string saved = File.ReadAllText(config);
                 foreach (var (key, value) in new[] { ("UseSqlServer", "True"), ("SqlServer", sql.DataSource), ("SqlDatabase", sql.InitialCatalog), ("SqlUsername", sql.UserID), ("SqlPassword", sql.Password) })
                 {
                     Assert.Contains($"<add key=\"{key}\" value=\"{value}\" />", saved);
                 }
+                // The first tick's results, one row per selected server (the workstation is not listed): offline, with the WinRM error.
+                Assert.Equal(new[] { "APP01 False", "WEB01 False" }, seen.Skip(1).Select(r => string.Join(" ", r.Split(' ').Take(2))));
+                Assert.All(seen.Skip(1), r => Assert.Contains(" False Connection failed: ", r));
             }
             finally
             {
                 AppDomain.Unload(domain);
                 xvfb.Kill();
+                Process.Start("kill", File.ReadAllText(Path.Combine(ldapData, "slapd.pid")).Trim()).WaitForExit();
             }
         }
 
@@ -439,32 +444,53 @@ namespace Tests
 
         /// <summary>
         /// Runs in its own application domain, whose config file is the copied program's: opens the window on the given X
-        /// display, types the SQL Server and database, checks "Connect SQL Server", waits for the handler to end and returns
-        /// the form's controls (type, text, enabled) one a line.
+        /// display, types the SQL Server and database, checks "Connect SQL Server" and returns the form's controls (type,
+        /// text, enabled) one a line; then Discover Servers, all servers checked, Start Monitoring, and the grid's rows
+        /// (server, online, error) once the first tick has shown them.
         /// </summary>
         public class WindowDriver : MarshalByRefObject
         {
-            public string ConnectSqlServer(string display, string logDir, string server, string database)
+            public string[] ConnectDiscoverAndMonitor(string display, string logDir, string server, string database)
             {
                 Environment.SetEnvironmentVariable("DISPLAY", display);
                 Logger.Initialize(logDir, "window");
-                string seen = null;
+                var seen = new List<string>();
                 var ui = new Thread(() =>
                 {
                     var form = new ServerMonitoringForm();
+                    Func<string, Control> button = text => form.Controls.Cast<Control>().First(c => c is Button && c.Text == text);
                     form.Shown += (s, e) =>
                     {
                         form.Controls.Find("textBoxSqlServer", true)[0].Text = server;
                         form.Controls.Find("textBoxSqlDatabase", true)[0].Text = database;
                         var box = (CheckBox)form.Controls.Find("checkBoxEnableSqlServer", true)[0];
+                        var servers = form.Controls.OfType<CheckedListBox>().First();
+                        var grid = form.Controls.OfType<DataGridView>().First();
                         box.Checked = true;
+                        int step = 0;
                         var poll = new System.Windows.Forms.Timer { Interval = 200 };
                         poll.Tick += (t, a) =>
                         {
-                            if (!box.Enabled) return;
-                            poll.Stop();
-                            seen = string.Join("\n", form.Controls.Cast<Control>().Select(c => $"{c.GetType().Name} '{c.Text}' {(c.Enabled ? "enabled" : "disabled")}"));
-                            form.Close();
+                            // The message boxes (discovery done) are closed as a user would.
+                            foreach (Form other in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) other.Close();
+                            if (step == 0 && box.Enabled)
+                            {
+                                seen.Add(string.Join("\n", form.Controls.Cast<Control>().Select(c => $"{c.GetType().Name} '{c.Text}' {(c.Enabled ? "enabled" : "disabled")}")));
+                                step = 1;
+                                ((Button)button("Discover Servers")).PerformClick();
+                            }
+                            else if (step == 1 && servers.Items.Count > 0 && Application.OpenForms.Count == 1)
+                            {
+                                step = 2;
+                                for (int i = 0; i < servers.Items.Count; i++) servers.SetItemChecked(i, true);
+                                ((Button)button("Start Monitoring")).PerformClick();
+                            }
+                            else if (step == 2 && grid.Rows.Count > 0)
+                            {
+                                poll.Stop();
+                                seen.AddRange(grid.Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow).Select(r => $"{r.Cells["ServerName"].Value} {r.Cells["IsOnline"].Value} {r.Cells["Error"].Value}"));
+                                form.Close();
+                            }
                         };
                         poll.Start();
                     };
@@ -472,8 +498,8 @@ namespace Tests
                 });
                 ui.SetApartmentState(ApartmentState.STA);
                 ui.Start();
-                if (!ui.Join(120000)) throw new TimeoutException("The window did not finish connecting within 2 minutes.");
-                return seen;
+                if (!ui.Join(180000)) throw new TimeoutException("The window did not show the monitoring results within 3 minutes.");
+                return seen.ToArray();
             }
         }
     }

@@ -850,6 +850,8 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                     }
                 }
 
+                DisplayMonitoringResults(results.Where(r => r != null).ToList());
+
                 // Update window title with remaining time
                 TimeSpan remaining = TimeSpan.FromMinutes(monitoringDurationMinutes) - elapsed;
                 // remaining uses elapsed as taken before collection. Minutes drops whole hours, so
