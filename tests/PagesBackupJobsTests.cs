@@ -109,6 +109,7 @@ namespace Tests
             Until(() => Task(task) == "" && Task(weekly).StartsWith(weekly + "\tEnabled\tWEEKLY\t1\t22:15\t"));
             b.Post("Button1", "Delete Schedule");
             Until(() => Task(weekly) == "");
+            Assert.Contains("schtasks /end /tn " + weekly.Replace(" ", "\\ ") + " /f", File.ReadAllText(Store + ".log"));   // stopped first
             Assert.Equal(0L, Convert.ToInt64(db.Exec("select count(*) from ScheduleDetailMaster where JobID = @id", "@id", job)));
 
             Click(b.Get("DashBoard_Monitored_JobList.aspx"), name, "LinkButtonDeleteJob");
@@ -131,6 +132,10 @@ namespace Tests
             Assert.Equal("11|" + shop + "|Orders|orders", db.Exec("select cast(J.JobType as varchar(5)) + '|' + S.DBSelectedForScript + '|' + S.SelectedTablesArray + '|' + S.ScriptFileName from JobMaster J " +
                 "inner join DB_Scripter S on S.JobID = J.JobID where J.JobName = @n", "@n", name));
             Assert.Equal("script-secret", CryptoEngine.Decrypt((string)db.Exec("select S.Password from DB_Scripter S inner join JobMaster J on S.JobID = J.JobID where J.JobName = @n", "@n", name), CryptoEngine.CredentialKey));
+
+            // Execute now scripts through SMO, whose Microsoft.Data.SqlClient does not start under Mono: the run is logged as failed.
+            Click(b.Get("DashBoard_Monitored_JobList.aspx"), name, "LinkButtonExecNow");
+            Assert.Contains("Microsoft.Data.SqlClient", (string)db.Exec("select L.LogDescription from JobLog L inner join JobMaster J on L.JobID = J.JobID where J.JobName = @n", "@n", name));
         }
 
         [Fact]
@@ -175,6 +180,35 @@ namespace Tests
         }
 
         [Fact]
+        public void The_login_setup_page_writes_the_least_privilege_script_and_runs_it_on_the_server()
+        {
+            var b = new Browser(web.Port).LogInAsAdmin().Get("SqlLoginSetup.aspx").Post("btnGenerateScript", "Generate Script");
+            Assert.Contains("Please provide the Windows user (DOMAIN\\\\User) for the login.", b.Html);
+            b.Post("txtWindowsUser", "CORP\\svc_planner", "chkBackupPermission", "on", "btnGenerateScript", "Generate Script");
+            Assert.Contains("CREATE LOGIN [CORP\\svc_planner] FROM WINDOWS;", b.Html);
+            Assert.Contains("ALTER ROLE [db_backupoperator] ADD MEMBER [CORP\\svc_planner];", b.Html);
+            Assert.DoesNotContain("GRANT CONTROL SERVER", b.Html);
+
+            b.Post("txtServerName", server.DataSource, "txtUserId", server.UserID, "txtPassword", server.Password, "btnExecuteScript", "Execute");
+            Assert.Contains("Error executing script: Invalid object name \\u0027sys_server_principals\\u0027.", b.Html);   // a host these machines lack
+        }
+
+        [Fact]
+        public void The_index_analyser_lists_the_online_databases_and_stops_at_index_physical_stats_on_the_stand_in()
+        {
+            string shop = "shop_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            OnServer("master", "if object_id('sys.databases') is null create table sys.databases (database_id int, name nvarchar(128), state_desc nvarchar(60), user_access_desc nvarchar(60))");
+            OnServer("master", "insert into sys.databases (database_id, name, state_desc, user_access_desc) values (7, @n, N'ONLINE', N'MULTI_USER')", "@n", shop);
+            var b = new Browser(web.Port).LogInAsAdmin().Get("IndexDefragAnalyzer.aspx")
+                .Post("TextBoxServer", server.DataSource, "TextBoxUser", server.UserID, "TextBoxPwd", server.Password, M + "ImageButtonIndexFilter.x", "4", M + "ImageButtonIndexFilter.y", "4");
+            Assert.Contains("selected=\"selected\" value=\"" + shop + "\"", b.Html);
+
+            b.Post("ListBoxListDBName", shop, "TextBoxFragmentation", "30", "ButtonConnect", "Analyse");
+            Assert.Contains("Invalid object name \\u0027sys.dm_db_index_physical_stats\\u0027.", b.Html);   // a host these machines lack
+            Assert.Contains("Defrag options", b.Html);
+        }
+
+        [Fact]
         public void Both_log_pages_list_the_runs_of_the_chosen_job_and_an_empty_date_gets_its_message()
         {
             string job = StoreBackupJob(out string name, "Sales");
@@ -213,6 +247,8 @@ namespace Tests
             Assert.Contains("Monitoring at every : 5 Minute", b.Html);
 
             Assert.Contains("2026-03-01 10:15:00.000", b.Get("SSRS_Report_Test.aspx").Post("txtTime", "2026-03-01 10:15", "Button1", "Convert").Html);
+            Assert.Equal("/CustomError.aspx", b.Get("BackupMultiFilePopUp.aspx").Url.AbsolutePath);   // popups alone: no opener's Session
+            Assert.Contains("Backup Location and Duration", b.Get("Get_DB_Backup_Location_Duration_Popup.aspx").Html);
             foreach (string page in new[] { "Help_Backup.aspx", "Help_Scripting_Automation.aspx", "Help_HealthAnalysis_Monitor.aspx", "Help_NotificationSetting.aspx", "ExecTSQL.aspx", "EditJob.aspx" })
             {
                 Assert.Equal("/" + page, b.Get(page).Url.AbsolutePath);
@@ -273,11 +309,12 @@ namespace Tests
             return b.Post("__EVENTTARGET", Regex.Match(row, "__doPostBack\\(&#39;([^&]*\\$" + link + ")&#39;").Groups[1].Value, "__EVENTARGUMENT", "");
         }
 
+        private static string Store => Environment.GetEnvironmentVariable("SCHTASKS_STORE") ?? "/tmp/sqlplanner/schtasks/tasks.tsv";
+
         /// <summary>The Task Scheduler stand-in's line of a task, or "".</summary>
         private static string Task(string name)
         {
-            string store = Environment.GetEnvironmentVariable("SCHTASKS_STORE") ?? "/tmp/sqlplanner/schtasks/tasks.tsv";
-            return File.Exists(store) ? File.ReadAllLines(store).FirstOrDefault(l => l.StartsWith(name + "\t")) ?? "" : "";
+            return File.Exists(Store) ? File.ReadAllLines(Store).FirstOrDefault(l => l.StartsWith(name + "\t")) ?? "" : "";
         }
 
         private static void Until(Func<bool> condition)
