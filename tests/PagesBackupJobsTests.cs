@@ -37,11 +37,12 @@ namespace Tests
             Assert.Equal("/CustomError.aspx", b.Url.AbsolutePath);
             Assert.Contains("Input string was not in a correct format.", b.Html);
 
-            string job = StoreBackupJob(out string name, "Sales");
-            b.Get("DashBoard_Monitored_JobList.aspx");
-            Assert.Contains(server.DataSource, b.Html);   // the server filter
+            string address = "SQL-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string job = StoreBackupJob(out string name, "Sales", address);
+            b.Get("DashBoard_Monitored_JobList.aspx").Post("__EVENTTARGET", b.Name("DropDownList_ServersList"), "DropDownList_ServersList", address);
+            Assert.Single(Regex.Matches(b.Html, ">Execute now<").Cast<Match>());   // the server's one job
             Click(b, name, "LinkButtonJobInfo");
-            Assert.Contains("Database = Sales, Backup Type = FULL, storagetype = SERVER_DISK, Backup file Location = /var/backups/", b.Html);
+            Assert.Contains("Server = " + address + ", Database = Sales, Backup Type = FULL, storagetype = SERVER_DISK, Backup file Location = /var/backups/", b.Html);
 
             string console = Path.Combine(WebLog, "Schedule_Log_GlobalErr" + DateTime.Today.ToString("MM-dd-yyyy") + ".txt");
             Func<int> stops = () => File.Exists(console) ? Regex.Matches(File.ReadAllText(console), "SQLTaskRunConsoleApp.Program.Main").Count : 0;
@@ -258,7 +259,7 @@ namespace Tests
 
         /// <summary>Stores a backup job as the wizard (_Default) does on save: its configuration with the password under the
         /// credentials key, the prepared commands, the job and its restore-test row.</summary>
-        private string StoreBackupJob(out string name, string database)
+        private string StoreBackupJob(out string name, string database, string address = null)
         {
             string job = Guid.NewGuid().ToString();
             name = "backup " + job.Substring(0, 8);
@@ -266,7 +267,7 @@ namespace Tests
                 "ScheduleID, IsDisabledForSchedule, LogFileID, CreatedDateTime, BackupSQLCommand, ShowPreparedSQL, IsDeleted, EmailProfileID, SendEmailOn, ContinueOnError, VerifyBackup, PerformChecksum, " +
                 "JobExecutionStatusEmailRecepient, EncryptionEnabled, EncryptionAlgorithm, EncryptionCertificate, IsEnabledDeleteBackupFile, DeleteAfterNday, SQLEdition, credential_Url_store) " +
                 "values (@b, @id, @s, @u, @p, @db, 'FULL', 0, 0, 'SERVER_DISK', '/var/backups/', '', @sch, 1, 1, @d, '', '', 0, 1, 0, 0, 0, 0, 'dba@example.org', 0, '0', '', 0, 1, 'Other', '')",
-                "@b", Guid.NewGuid().ToString(), "@id", job, "@s", server.DataSource, "@u", server.UserID, "@p", CryptoEngine.Encrypt(server.Password, CryptoEngine.CredentialKey),
+                "@b", Guid.NewGuid().ToString(), "@id", job, "@s", address ?? server.DataSource, "@u", server.UserID, "@p", CryptoEngine.Encrypt(server.Password, CryptoEngine.CredentialKey),
                 "@db", database, "@sch", Guid.NewGuid().ToString(), "@d", DateTime.Now.ToString("yyyy-MM-dd"));
             db.Exec("exec usp_prepare_backup_cmd_wrapper @JobID", "@JobID", job);
             db.Exec("insert into JobMaster (JobID, JobName, JobDescription, JobType, IsDeleted, SendEmailOn, JobExecutionStatusEmailRecepient) values (@id, @n, @d, 1, 0, 0, 'dba@example.org')",
