@@ -47,10 +47,12 @@ namespace Tests
             string console = Path.Combine(WebLog, "Schedule_Log_GlobalErr" + DateTime.Today.ToString("MM-dd-yyyy") + ".txt");
             Func<int> stops = () => File.Exists(console) ? Regex.Matches(File.ReadAllText(console), "SQLTaskRunConsoleApp.Program.Main").Count : 0;
             int before = stops();
+            var started = System.Threading.Tasks.Task.Run(() => Until(() => Directory.GetDirectories("/proc").Any(p => Read(p + "/cmdline").Contains("SQLTaskRunConsoleApp.exe\0" + job))));
             Click(b, name, "LinkButtonExecNow");
             Assert.Contains("Selected Backup Job has successfully Started and Executing..", b.Html);
             Assert.Equal("Running in background..", db.Exec("select JobRunningStatus from JobMaster where JobID = @id", "@id", job));
-            Until(() => stops() > before);   // the console program ran and stopped at its licence gate
+            started.Wait();   // the console program ran with the JobID and stopped at its licence gate
+            Until(() => stops() > before);
             Assert.Contains(name + " On Demand Backup initiated", File.ReadAllText(Path.Combine(WebLog, "WebAppLog-" + name + "-" + DateTime.Today.ToString("MM-dd-yyyy") + ".txt")));
         }
 
@@ -316,6 +318,11 @@ namespace Tests
         private static string Task(string name)
         {
             return File.Exists(Store) ? File.ReadAllLines(Store).FirstOrDefault(l => l.StartsWith(name + "\t")) ?? "" : "";
+        }
+
+        private static string Read(string file)
+        {
+            try { return File.ReadAllText(file); } catch (IOException) { return ""; } catch (UnauthorizedAccessException) { return ""; }
         }
 
         private static void Until(Func<bool> condition)
