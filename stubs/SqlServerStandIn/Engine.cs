@@ -388,7 +388,7 @@ sealed partial class Session : IDisposable
 	}
 
 	/// <summary>Declared type of the column that hint "@col:qualifier:name" names, looked up in the FROM list's tables.</summary>
-	string ColDecl(List<JoinPart> parts, string hint)
+	internal string ColDecl(List<JoinPart> parts, string hint)
 	{
 		var h = hint.Split(':');
 		foreach (var p in parts ?? new List<JoinPart>())

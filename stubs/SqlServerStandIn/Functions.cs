@@ -280,6 +280,7 @@ namespace SqlServerStandIn
                             if (v is string vs && style != 0 && IsDateText(vs)) s = FormatDate(ToDate(vs), style);
                             else if (v is DateTime dt) s = FormatDate(dt, style == 0 ? 121 : style);
                             else if (v is double dd && style == 0) s = dd.ToString("0.######", Inv);
+                            else if (v is byte[] hb && style == 1) s = "0x" + BitConverter.ToString(hb).Replace("-", "");
                             else s = ToStr(Native(v));
                             int len = a1 == -2 ? (fromCast ? 30 : -1) : n == "sysname" ? 128 : a1;
                             if (len > 0 && s.Length > len) s = s.Substring(0, len);
@@ -295,7 +296,9 @@ namespace SqlServerStandIn
                     case "date": return ToDate(v, style).ToString("yyyy-MM-dd", Inv);
                     case "time": return ToDate(v, style).ToString("HH:mm:ss.fff", Inv);
                     case "uniqueidentifier": return ToGuid(v).ToString("D").ToUpperInvariant();
-                    case "binary": case "varbinary": case "image": case "timestamp": case "rowversion": return ToBytes(v);
+                    case "binary": case "varbinary": case "image": case "timestamp": case "rowversion":
+                        if (v is string hx && style == 1) { var hs = hx.Substring(2); return Enumerable.Range(0, hs.Length / 2).Select(k => Convert.ToByte(hs.Substring(2 * k, 2), 16)).ToArray(); }
+                        return ToBytes(v);
                     case "sql_variant": return Native(v);
                     default: throw new SqlErr(243, "Type " + type + " is not a defined system type.");
                 }

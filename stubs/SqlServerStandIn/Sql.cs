@@ -701,6 +701,7 @@ sealed class Tr
 				string op = Take();
 				if (Is("ALL") || Is("ANY") || Is("SOME")) throw Unsup("comparisons with " + P.U);
 				var r = DateLit(AddE()); l = DateLit(l);
+				if (l.Col && IsStr(r.H) && (s.ColDecl(Parts, "@col:" + l.Qual + ":" + l.Name) ?? "").StartsWith("bit", OIC)) r = new E(Convert("bit", r.S), "bit");
 				op = op == "!=" ? "<>" : op == "!<" ? ">=" : op == "!>" ? "<=" : op;
 				l = B("(" + l.S + " " + op + " " + r.S + (IsNum(l.H) || IsNum(r.H) ? "" : " COLLATE NOCASE") + ")");
 				continue;

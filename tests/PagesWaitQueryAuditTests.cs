@@ -1,0 +1,151 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text.RegularExpressions;
+using MySQLBackupWebApp;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The wait, query and server-audit pages through HTTP, with the rows they read put in first.</summary>
+    [Collection("sql")]
+    public class PagesWaitQueryAuditTests : IClassFixture<WebAppFixture>
+    {
+        private readonly SqlServerFixture db;
+        private readonly WebAppFixture web;
+
+        public PagesWaitQueryAuditTests(SqlServerFixture db, WebAppFixture web)
+        {
+            this.db = db;
+            this.web = web;
+        }
+
+        /// <summary>Asks for the page, logs in as the administrator on the way, and lands on it.</summary>
+        private Browser Open(string page) =>
+            new Browser(web.Port).Get(page).Post("TextBoxUserName", "admin", "TextBoxPassword", "SqlPlanner-Admin1", "ButtonLogin", "Login");
+
+        private static string Text(string html) => WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(html, "<[^>]+>", " "), "\\s+", " "));
+
+        private static void Until(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++) System.Threading.Thread.Sleep(100);
+            Assert.True(condition());
+        }
+
+        /// <summary>Runs a batch on the master database of the stand-in as a monitored server.</summary>
+        private void Master(string sql)
+        {
+            using (var conn = new System.Data.SqlClient.SqlConnection(new System.Data.SqlClient.SqlConnectionStringBuilder(db.ConnectionString) { InitialCatalog = "master" }.ConnectionString))
+            {
+                conn.Open();
+                new System.Data.SqlClient.SqlCommand(sql, conn).ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>A monitoring job (JobType 8) of a wait-analysis server, with its data-pull schedule.</summary>
+        private string MonitoringJob(string server, long serverId)
+        {
+            string job = Guid.NewGuid().ToString();
+            db.Exec("insert into JobMaster (JobID, JobName, JobType) values (@j, @n, 8)", "@j", job, "@n", server + " job");
+            db.Exec("insert into AlertMe (JobID, ServerAddress, ServerID) values (@j, @s, @id)", "@j", job, "@s", server, "@id", serverId);
+            db.Exec("insert into ScheduleDetailMaster (JobID, ScheduleName, Sch_Description, Frequency, IsDataPullType) values (@j, 'pull', 'Pull', '5', 1)", "@j", job);
+            return job;
+        }
+
+        [Fact]
+        public void Wait_analysis_charts_each_servers_waits_and_its_top_queries_stop_at_outer_apply()
+        {
+            long sid = new Random().Next(100000, int.MaxValue);
+            string name = "WTA-" + sid;
+            DateTime hour = DateTime.UtcNow.AddHours(-2).Date.AddHours(DateTime.UtcNow.AddHours(-2).Hour);
+            db.Exec("insert into sqlp_wta_Monitored_Servers (ServerId, FriendlyName, HostName, IsActive) values (@id, @n, 'h', 1)", "@id", sid, "@n", name);
+            foreach (var w in new[] { Tuple.Create("PAGEIOLATCH_SH", 10, 1500), Tuple.Create("LCK_M_X", 11, 2500), Tuple.Create("LCK_M_X", -1560, 9000) })
+                db.Exec("insert into sqlp_wta_Minutely_Waits (ServerId, IntervalUtc, SqlHash, WaitType, DatabaseName, TotalWaitTimeMs, SampleCount) values (@id, @t, 0x0102030405060708, @w, 'db1', @ms, 1)",
+                    "@id", sid, "@t", hour.AddMinutes(w.Item2), "@w", w.Item1, "@ms", w.Item3);
+
+            var b = Open("WaitAnalysis.aspx");
+
+            // Last 24 hours, all servers: one series per server, its waits summed per hour (the sample of 3 hours ago is outside).
+            string chart = WebUtility.HtmlDecode(Regex.Match(b.Html, "name=\"[^\"]*hfChartData\" value=\"([^\"]*)\"").Groups[1].Value);
+            Assert.Contains("\"serverMap\":{", chart);
+            Assert.Contains("\"" + name + "\":\"" + sid + "\"", chart);
+            string unit = Regex.Match(chart, "\"unit\":\"(\\w+)\"").Groups[1].Value;
+            double divisor = unit == "hr" ? 3600000 : unit == "min" ? 60000 : unit == "s" ? 1000 : 1;
+            string data = Regex.Match(chart, "\"label\":\"" + name + "\",\"data\":\\[([^\\]]*)\\]").Groups[1].Value;
+            Assert.Contains(Math.Round(4000 / divisor, 1).ToString(System.Globalization.CultureInfo.InvariantCulture), data.Split(','));
+            // The top-queries grid's OUTER APPLY over a subquery is not in the stand-in: the page's own error alert.
+            Assert.Contains("alert(\"Error: Incorrect syntax near", b.Html);
+        }
+
+        [Fact]
+        public void IO_analysis_reports_file_reads_writes_and_latency_and_a_reversed_custom_period_gets_its_message()
+        {
+            string job = MonitoringJob("IOSRV-" + Guid.NewGuid().ToString("N").Substring(0, 6), 0);
+            db.Exec("insert into Alert_IO_Stats (JobID, CreateDateTime, DB_Name, File_ID, Num_Of_Reads, Io_Stall_Read_ms, Num_Of_Writes, Io_Stall_Write_ms) values " +
+                "(@j, dateadd(minute, -20, getdate()), 'salesdb', 1, 100, 1000, 10, 100), (@j, dateadd(minute, -10, getdate()), 'salesdb', 1, 150, 3000, 30, 500)", "@j", job);
+
+            var b = Open("AnalyseWaits.aspx").Post("__EVENTTARGET", "ctl00$MainContent$DropDownListAlertServer", "DropDownListAlertServer", job);
+            Assert.Contains("value=\"salesdb\">salesdb</option>", b.Html);
+
+            b.Post("DropDownListDashboardSinceLastNDay", "Custom Date", "TextBoxStartDate", "2026-02-02 10:00", "TextBoxEndDate", "2026-02-01 10:00", "ButtonAlertReportSubmit", "Submit");
+            Assert.Contains("Start date can not be greater than End date , Please correct Date filter criteria.", b.Html);
+
+            // Since yesterday: 50 reads with 2000 ms stall and 20 writes with 400 ms between the two pulls.
+            string text = Text(b.Post("DropDownListDashboardSinceLastNDay", "1", "ListBoxListDatabase", "salesdb", "ButtonAlertReportSubmit", "Submit").Html);
+            Assert.Contains("Total_Reads Total_Writes Avg_Read_Latency_ms Avg_Write_Latency_ms 50 20 40.00 20.00", text);
+            Assert.Contains("Overall latency (ms) salesdb 1 50 40 20 20 34", text);
+
+            // The wait-type popup reads a grid row that this page never binds (GridView_OVERALL_WAIT_DB_LVL): it stays empty.
+            Assert.DoesNotContain("Wait Details", Text(b.Get("WaitDurationReportByWaitType.aspx").Html));
+        }
+
+        [Fact]
+        public void A_server_audit_job_is_created_and_edited_up_to_the_audit_statements_the_stand_in_lacks()
+        {
+            // The monitored server is the stand-in's master database: the audit exists, no specification yet.
+            Master("if object_id('sys.server_audits') is null begin create table sys.server_audits (name nvarchar(128)); insert into sys.server_audits values ('SQLPlanner_ServerAudit'); " +
+                "create table sys.server_audit_specifications (server_specification_id int, name nvarchar(128)); create table sys.server_audit_specification_details (server_specification_id int, audit_action_name nvarchar(128)) end; " +
+                "delete from sys.server_audit_specifications; delete from sys.server_audit_specification_details");
+            string name = "audit " + Guid.NewGuid().ToString("N").Substring(0, 8), console = Path.Combine("/tmp/sqlplanner/log", "Schedule_Log_GlobalErr" + DateTime.Today.ToString("MM-dd-yyyy") + ".txt");
+            long consoleLog = File.Exists(console) ? new FileInfo(console).Length : 0;
+
+            var b = Open("Create_Srvr_Lvl_Audit_Job.aspx").Post("TextBoxServer", "127.0.0.1,1433", "TextBoxUser", "sa", "TextBoxPwd", "standin", "ButtonConnect", "Connect");
+            Assert.Contains("FAILED_LOGIN_GROUP", b.Html);
+            // With the groups ticked the specification is created on the server: the stand-in has no server audits.
+            string connected = b.Html;
+            Uri page = b.Url;
+            Assert.Contains("does not support CREATE SERVER", b.Post("txtbx_JobName", name, "Button_CreateAudit_Job", "Create Audit Job").Html);
+            // With none ticked the specification step is skipped and the job is stored, scheduled and run once.
+            b.Html = Regex.Replace(connected, "<input [^>]*chkRow[^>]*>", "");
+            b.Url = page;
+            b.Post("txtbx_JobName", name, "TextBoxEmailAddress", "dba@example.org", "Button_CreateAudit_Job", "Create Audit Job");
+            Assert.Contains("Server Level Audit Job Successfully Created.", b.Html);
+            string job = (string)db.Exec("select JobID from JobMaster where JobName = @n and JobType = 21", "@n", name);
+            Assert.Equal("standin", CryptoEngine.Decrypt((string)db.Exec("select Pwd from AuditMe_Cred where JobID = @j and ServerAddress = '127.0.0.1,1433' and UserID = 'sa'", "@j", job), CryptoEngine.CredentialKey));
+            Assert.Equal("SERVER_AUDIT_DATA", db.Exec("select CategoryName from AlertMe_Threshold_Definition where JobID = @j", "@j", job));
+            string task = (string)db.Exec("select ScheduleName from ScheduleDetailMaster where JobID = @j and IsDataPullType = 1 and Frequency = '10'", "@j", job);
+            string store = Environment.GetEnvironmentVariable("SCHTASKS_STORE") ?? "/tmp/sqlplanner/schtasks/tasks.tsv";
+            Until(() => Regex.IsMatch(File.ReadAllText(store), Regex.Escape(task) + "\tEnabled\tMINUTE\t10\t.*SQLTaskRunConsoleApp.exe\"" + job));
+            Until(() => File.Exists(console) && new FileInfo(console).Length > consoleLog);   // the console program stopped at its licence gate
+
+            // Edit, opened from the job list: Connect reads the server's specification, which must exist.
+            var list = b.Get("DashBoard_Monitored_JobList.aspx");
+            string row = Regex.Match(list.Html, "GridView_AudiJobList\\$(ctl\\d+)\\$LinkButtonEditAuditJob(?:(?!LinkButtonEditAuditJob).)*?" + job, RegexOptions.Singleline).Groups[1].Value;
+            b = list.Post("__EVENTTARGET", "ctl00$MainContent$GridView_AudiJobList$" + row + "$LinkButtonEditAuditJob");
+            Assert.Contains("value=\"127.0.0.1,1433\"", b.Html);
+            Assert.Contains("Ensure User has Admin Priviledge, Could not read Server", b.Post("TextBoxPwd", "standin", "ButtonConnect", "Connect").Html);
+            Master("insert into sys.server_audit_specifications values (65536, 'SQLPlanner_ServerAudit_Specification'); insert into sys.server_audit_specification_details values (65536, 'FAILED_LOGIN_GROUP')");
+            b.Post("TextBoxPwd", "standin-2", "ButtonConnect", "Connect");
+            Assert.Matches("checked=\"checked\"[^>]*>\\s*</td><td>FAILED_LOGIN_GROUP<", b.Html);
+            Assert.Contains("value=\"" + name + "\"", b.Html);
+            connected = b.Html;
+            page = b.Url;
+            Assert.Contains("does not support ALTER SERVER", b.Post("txtbx_JobName", name + " v2", "Button_AlterAudit_Job", "Alter").Html);
+            b.Html = Regex.Replace(connected, "<input [^>]*chkRow[^>]*>", "");
+            b.Url = page;
+            Assert.Contains("Server Level Audit Job Successfully Altered.", b.Post("txtbx_JobName", name + " v2", "TextBoxEmailAddress", "sec@example.org", "Button_AlterAudit_Job", "Alter").Html);
+            Assert.Equal(name + " v2|sec@example.org", db.Exec("select JobName + '|' + JobExecutionStatusEmailRecepient from JobMaster where JobID = @j", "@j", job));
+            Assert.Equal("standin-2", CryptoEngine.Decrypt((string)db.Exec("select Pwd from AuditMe_Cred where JobID = @j and JobExecutionStatusEmailRecepient = 'sec@example.org'", "@j", job), CryptoEngine.CredentialKey));
+        }
+    }
+}
