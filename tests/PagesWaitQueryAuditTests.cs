@@ -147,5 +147,40 @@ namespace Tests
             Assert.Equal(name + " v2|sec@example.org", db.Exec("select JobName + '|' + JobExecutionStatusEmailRecepient from JobMaster where JobID = @j", "@j", job));
             Assert.Equal("standin-2", CryptoEngine.Decrypt((string)db.Exec("select Pwd from AuditMe_Cred where JobID = @j and JobExecutionStatusEmailRecepient = 'sec@example.org'", "@j", job), CryptoEngine.CredentialKey));
         }
+
+        [Fact]
+        public void Audit_reports_count_a_jobs_events_per_server_user_and_action_and_the_popup_lists_and_filters_them()
+        {
+            string job = Guid.NewGuid().ToString(), server = "AUD-" + job.Substring(0, 8);
+            db.Exec("insert into JobMaster (JobID, JobName, JobType) values (@j, 'audit report', 21)", "@j", job);
+            db.Exec("insert into AuditMe_Cred (AuditMeID, JobID, ServerAddress, UserID) values (@j, @j, @s, 'sa')", "@j", job, "@s", server);
+            foreach (var e in new[] { Tuple.Create(30, "LGIF", "SL", "mallory", ""), Tuple.Create(20, "LGIF", "SL", "mallory", ""), Tuple.Create(10, "CR", "U", "owner1", "salesdb") })
+                db.Exec("insert into Audit_Srvr_Lvl_Event (JobID, Event_Time, Action_ID, Succeeded, Class_Type, Server_Principal_Name, Database_Name, Object_Name, Statement) values (@j, dateadd(minute, -@m, getdate()), @a, 0, @c, @u, @d, '', '')",
+                    "@j", job, "@m", e.Item1, "@a", e.Item2, "@c", e.Item3, "@u", e.Item4, "@d", e.Item5);
+
+            // Per server: 2 users, 2 actions, 3 events; the chart counts them per action.
+            var b = Open("Audit_Report_Overall.aspx");
+            Assert.Contains(server + " 2 2 3 ", Text(b.Html));
+            Assert.Contains(server + " LOGIN FAILED 2 " + server + " CREATE 1", Text(b.Html));
+
+            // Users of the server, then the details of one user and action in the popup the page opens.
+            b.Post(Regex.Match(b.Html, "<td>" + server + "</td>(?:(?!</tr>).)*?name=\"([^\"]*ButtonUserLevel)\"", RegexOptions.Singleline).Groups[1].Value, "Users");
+            Assert.Matches("mallory LOGIN FAILED 2 [^ ]+ [^ ]+ owner1 CREATE 1 ", Text(b.Html));
+            b.Post(Regex.Match(b.Html, "<td>owner1</td>(?:(?!</tr>).)*?name=\"([^\"]*ButtonDetails)\"", RegexOptions.Singleline).Groups[1].Value, "Details");
+            Assert.Contains("window.open('Audit_Rpt_Usr_Lvl_Details_Popup.aspx'", b.Html);
+            string popup = Text(b.Get("Audit_Rpt_Usr_Lvl_Details_Popup.aspx").Html);
+            Assert.Contains("Server - '" + server + "' - User and Action level Detailed Audit Report", popup);
+            Assert.Matches("owner1\\W+CREATE TABLE salesdb", popup);
+            Assert.DoesNotContain("mallory LOGIN FAILED", popup.Substring(popup.IndexOf("event_time")));
+
+            // Apply Filter needs a user, an action and a database; then it lists the chosen ones.
+            string html = b.Html;
+            b.Html = Regex.Replace(html, "<select [^>]*ListBoxUser.*?</select>", "", RegexOptions.Singleline);
+            Assert.Contains("Please choose one or more Users, Action Name and  Database Names.", b.Post("Button_ApplyFilter", "Apply Filter").Html);
+            b.Html = html;
+            string filtered = Text(b.Post("ListBoxUser", "owner1", "ListBoxActions", "CREATE", "ListBoxListDatabase", "salesdb", "Button_ApplyFilter", "Apply Filter").Html);
+            Assert.Contains("Server - '" + server + "' - User and Action level Audit Report", filtered);
+            Assert.Matches("owner1\\W+CREATE TABLE salesdb", filtered);
+        }
     }
 }
