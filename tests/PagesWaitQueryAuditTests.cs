@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using MySQLBackupWebApp;
@@ -181,6 +182,47 @@ namespace Tests
             string filtered = Text(b.Post("ListBoxUser", "owner1", "ListBoxActions", "CREATE", "ListBoxListDatabase", "salesdb", "Button_ApplyFilter", "Apply Filter").Html);
             Assert.Contains("Server - '" + server + "' - User and Action level Audit Report", filtered);
             Assert.Matches("owner1\\W+CREATE TABLE salesdb", filtered);
+        }
+
+        [Fact]
+        public void Long_queries_sum_a_days_executions_per_plan_and_the_plan_link_downloads_the_stored_plan_or_says_it_is_gone()
+        {
+            string job = MonitoringJob("LQ-" + Guid.NewGuid().ToString("N").Substring(0, 6), 0), db1 = "lq" + job.Substring(0, 8);
+            foreach (var q in new[] { Tuple.Create(30, 2.5, 1000, "0600AB", "<ShowPlanXML>orders</ShowPlanXML>", 1), Tuple.Create(20, 1.5, 500, "0600AB", "<ShowPlanXML>orders</ShowPlanXML>", 1), Tuple.Create(10, 0.5, 10, "0600CD", (string)null, 0) })
+                db.Exec("insert into Alert_LongRunningQuery_Monitoring_ExEv (JobID, Qry_event_name, QueryCompletedEndDatetime, CPU_Time_Sec, duration, logical_reads, physical_reads, writes, row_count, _object_name, _statement, _database_name, plan_handle, Query_plan, IMPLICIT_CONVERSIONS_Found, INDEX_SCAN_Found, Missing_INDEX_Found) " +
+                    "values (@j, 'sql_batch_completed', dateadd(minute, -@m, getdate()), @cpu, @cpu * 2, @r, 1, 0, 5, 'usp_orders', 'select * from orders', @d, @p, @plan, @ic, 0, 0)",
+                    "@j", job, "@m", q.Item1, "@cpu", q.Item2, "@r", q.Item3, "@p", q.Item4, "@plan", q.Item5, "@ic", q.Item6, "@d", db1);
+
+            var b = Open("AnalyseLongQueries.aspx").Post("DropDownListAlertServer", job, "DropDownListDashboardSinceLastNDay", "1", "ButtonAlertReportSubmit", "Submit");
+            string text = Text(b.Html);
+            Assert.Contains("sql_batch_completed " + db1 + " usp_orders select * from orders 2 4 8 1500 2 0 10 0600AB True False False", text);
+            Assert.Contains("sql_batch_completed " + db1 + " usp_orders select * from orders 1 0.5 1 10 1 0 5 0600CD False False False", text);
+
+            var links = Regex.Matches(b.Html, "href=\"(QryExecPlan.aspx[^\"]*)\"");
+            Assert.Equal("<ShowPlanXML>orders</ShowPlanXML>", b.Get(WebUtility.HtmlDecode(links[0].Groups[1].Value)).Html.Trim());
+            Assert.Contains("Execution Plan was not found in SQL Server Cache", b.Get(WebUtility.HtmlDecode(links[1].Groups[1].Value)).Html);
+        }
+
+        [Fact]
+        public void Query_detail_shows_a_statements_text_latest_plan_findings_and_statistics_and_downloads_the_plan()
+        {
+            long sid = new Random().Next(100000, int.MaxValue);
+            byte[] hash = Guid.NewGuid().ToByteArray().Take(8).ToArray(), planHash = { 0xA1, 0xB2, 0xC3, 0xD4, 0, 0, 0, 9 };
+            string hex = "0x" + BitConverter.ToString(hash).Replace("-", "");
+            db.Exec("insert into sqlp_wta_SqlText (ServerId, SqlHash, IsAdHoc, SqlText) values (@s, @h, 1, 'select * from orders where id = @p')", "@s", sid, "@h", hash);
+            db.Exec("insert into sqlp_wta_QueryPlans (ServerId, SqlHash, PlanHash, Findings, PlanXml, LastSeenUtc) values (@s, @h, @h, 'Scan', '<old/>', dateadd(day, -1, getutcdate()))", "@s", sid, "@h", hash);
+            db.Exec("insert into sqlp_wta_QueryPlans (ServerId, SqlHash, PlanHash, Findings, MissingIndexDdl, PlanXml, LastSeenUtc) values (@s, @h, @ph, 'MissingIndex:85;ImplicitConversion', 'CREATE INDEX ix_orders_id ON orders (id)', '<ShowPlanXML>new</ShowPlanXML>', getutcdate())",
+                "@s", sid, "@h", hash, "@ph", planHash);
+            db.Exec("insert into sqlp_wta_QueryStats (ServerId, SqlHash, IntervalUtc, ExecutionCount, TotalWorkerTimeMs, TotalElapsedTimeMs, TotalLogicalReads) values (@s, @h, dateadd(hour, -1, getutcdate()), 1, 1, 1, 1), (@s, @h, getutcdate(), 4, 1000, 2000, 10000)", "@s", sid, "@h", hash);
+
+            var b = Open("QueryDetail.aspx?server=" + sid + "&hash=0x12");
+            Assert.Contains("Invalid or missing parameters.", b.Html);
+
+            string text = Text(b.Get("QueryDetail.aspx?server=" + sid + "&hash=" + hex).Html);
+            Assert.Contains("Query " + hex + " select * from orders where id = @p Plan Plan hash: 0xA1B2C3D400000009 Missing index (85%) Implicit conversion", text);
+            Assert.Contains("CREATE INDEX ix_orders_id ON orders (id)", text);
+            Assert.Contains("Executions 4 Worker time (ms) 1,000 250.00 Elapsed time (ms) 2,000 500.00 Logical reads 10,000 2,500", text);
+            Assert.Equal("<ShowPlanXML>new</ShowPlanXML>", b.Post("btnDownloadPlan", "Download plan (.sqlplan)").Html);
         }
     }
 }
