@@ -224,5 +224,34 @@ namespace Tests
             Assert.Contains("Executions 4 Worker time (ms) 1,000 250.00 Elapsed time (ms) 2,000 500.00 Logical reads 10,000 2,500", text);
             Assert.Equal("<ShowPlanXML>new</ShowPlanXML>", b.Post("btnDownloadPlan", "Download plan (.sqlplan)").Html);
         }
+
+        [Fact]
+        public void Alert_log_reports_show_a_jobs_CPU_samples_of_alerted_hours_its_connectivity_and_its_error_log()
+        {
+            string job = MonitoringJob("QSP-" + Guid.NewGuid().ToString("N").Substring(0, 6), 0);
+            DateTime at = DateTime.Now.AddHours(-1);
+            db.Exec("insert into AlertMe_Threshold_Definition (JobID, CategoryName, Parameter1, Parameter2, ThresholdRequired) values (@j, 'CPU', '80', '5', 1)", "@j", job);
+            db.Exec("insert into Alert_Session_Data_Found (JobID, DataPulledAtDateTime, Dismiss) values (@j, @t, 0)", "@j", job, "@t", at);
+            db.Exec("insert into Alert_CPU_Usage (JobID, SQLCPU_Usage, Idle_CPU_Percent, IdleCPU_Usage, EventDateTime, CreateDateTime, ThresholdCategoryName) values (@j, 91, 4, 5, @t, @t, 'CPU')", "@j", job, "@t", at);
+            db.Exec("insert into Alert_SQL_Server_Connectivity (JobID, ServerConnected, Descriptions, CreateDateTime) values (@j, 0, 'login timeout', @t)", "@j", job, "@t", at);
+            db.Exec("insert into Alert_SQL_Error_Log (JobID, LogDate, Descriptions) values (@j, @t, 'Error: 823, Severity: 24'), (@j, @t, 'This is an informational message only.')", "@j", job, "@t", at);
+
+            string text = Text(Open("QuestSQLPlanner.aspx").Post("DropDownListAlertServer", job, "DropDownListDashboardSinceLastNDays", "1", "ButtonAlertReportSubmit", "Submit").Html);
+            Assert.Matches(job + " 91 4 5 [^A-Z]+ CPU 80 5 ", text);
+            Assert.Contains("Server Not Reachable. login timeout", text);
+            Assert.Contains("Error: 823, Severity: 24", text);
+            Assert.DoesNotContain("informational message only", text);
+        }
+
+        [Fact]
+        public void The_audit_and_report_index_pages_link_their_pages_and_the_procedure_trend_popup_without_an_opener_stays_empty()
+        {
+            var b = Open("Analyse_SQL_Srvr_Audit_Dashboard.aspx");
+            Assert.Contains("href=\"Create_Srvr_Lvl_Audit_Job.aspx\"", b.Html);
+            Assert.Contains("href=\"Audit_Report_Overall.aspx\"", b.Html);
+            Assert.Contains("<a href=\"AnalyseLongQueries.aspx\">Long Running Queries</a>", b.Get("Analytical_Report_List.aspx").Html);
+            // No page sets the grid row that AnalyseSpecific_StProc_Popup reads (Session["GridView_SP_LVL_TREND_RPT"]).
+            Assert.Matches("<h3 id=\"SpecificWaitTypeName\"></h3>", b.Get("AnalyseSpecific_StProc_Popup.aspx").Html);
+        }
     }
 }
