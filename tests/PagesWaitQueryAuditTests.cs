@@ -54,28 +54,38 @@ namespace Tests
         }
 
         [Fact]
-        public void Wait_analysis_charts_each_servers_waits_and_its_top_queries_stop_at_outer_apply()
+        public void Wait_analysis_charts_waits_per_server_then_per_category_and_lists_the_top_queries_with_their_detail_link()
         {
             long sid = new Random().Next(100000, int.MaxValue);
-            string name = "WTA-" + sid;
+            string name = "WTA-" + sid, hex = "0x" + sid.ToString("X16");
+            byte[] hash = Enumerable.Reverse(BitConverter.GetBytes(sid)).ToArray();
             DateTime hour = DateTime.UtcNow.AddHours(-2).Date.AddHours(DateTime.UtcNow.AddHours(-2).Hour);
             db.Exec("insert into sqlp_wta_Monitored_Servers (ServerId, FriendlyName, HostName, IsActive) values (@id, @n, 'h', 1)", "@id", sid, "@n", name);
+            db.Exec("insert into sqlp_wta_SqlText (ServerId, SqlHash, IsAdHoc, SqlText) values (@id, @h, 1, 'update orders set state = 2')", "@id", sid, "@h", hash);
+            db.Exec("insert into sqlp_wta_QueryPlans (ServerId, SqlHash, Findings, LastSeenUtc) values (@id, @h, 'Scan;KeyLookup', @t)", "@id", sid, "@h", hash, "@t", hour);
+            db.Exec("insert into sqlp_wta_QueryStats (ServerId, SqlHash, IntervalUtc, ExecutionCount, TotalWorkerTimeMs, TotalElapsedTimeMs, TotalLogicalReads) values (@id, @h, @t, 10, 1, 1, 1), (@id, @h, @t2, 17, 34, 51, 68)", "@id", sid, "@h", hash, "@t", hour, "@t2", hour.AddMinutes(30));
             foreach (var w in new[] { Tuple.Create("PAGEIOLATCH_SH", 10, 1500), Tuple.Create("LCK_M_X", 11, 2500), Tuple.Create("LCK_M_X", -1560, 9000) })
-                db.Exec("insert into sqlp_wta_Minutely_Waits (ServerId, IntervalUtc, SqlHash, WaitType, DatabaseName, TotalWaitTimeMs, SampleCount) values (@id, @t, 0x0102030405060708, @w, 'db1', @ms, 1)",
-                    "@id", sid, "@t", hour.AddMinutes(w.Item2), "@w", w.Item1, "@ms", w.Item3);
+                db.Exec("insert into sqlp_wta_Minutely_Waits (ServerId, IntervalUtc, SqlHash, WaitType, DatabaseName, TotalWaitTimeMs, SampleCount) values (@id, @t, @h, @w, 'db1', @ms, 1)",
+                    "@id", sid, "@t", hour.AddMinutes(w.Item2), "@h", hash, "@w", w.Item1, "@ms", w.Item3);
+            Func<Browser, string> chart = p => WebUtility.HtmlDecode(Regex.Match(p.Html, "name=\"[^\"]*hfChartData\" value=\"([^\"]*)\"").Groups[1].Value);
 
+            // Last 24 hours, all servers: a series per server, its waits summed per hour (the sample of a day before is outside).
             var b = Open("WaitAnalysis.aspx");
+            Assert.Contains("\"" + name + "\":\"" + sid + "\"", chart(b));
+            Assert.Contains(name + " update orders set state = 2 LCK_M_X Locking / Blocking 2.5 s", Text(b.Html));
 
-            // Last 24 hours, all servers: one series per server, its waits summed per hour (the sample of 3 hours ago is outside).
-            string chart = WebUtility.HtmlDecode(Regex.Match(b.Html, "name=\"[^\"]*hfChartData\" value=\"([^\"]*)\"").Groups[1].Value);
-            Assert.Contains("\"serverMap\":{", chart);
-            Assert.Contains("\"" + name + "\":\"" + sid + "\"", chart);
-            string unit = Regex.Match(chart, "\"unit\":\"(\\w+)\"").Groups[1].Value;
-            double divisor = unit == "hr" ? 3600000 : unit == "min" ? 60000 : unit == "s" ? 1000 : 1;
-            string data = Regex.Match(chart, "\"label\":\"" + name + "\",\"data\":\\[([^\\]]*)\\]").Groups[1].Value;
-            Assert.Contains(Math.Round(4000 / divisor, 1).ToString(System.Globalization.CultureInfo.InvariantCulture), data.Split(','));
-            // The top-queries grid's OUTER APPLY over a subquery is not in the stand-in: the page's own error alert.
-            Assert.Contains("alert(\"Error: Incorrect syntax near", b.Html);
+            // The server's bar: a series per wait category; the grid with each wait's share, executions and plan findings.
+            b.Post("hfPickServer", sid.ToString(), "btnPickServer", "");
+            Assert.Contains("{\"label\":\"Locking / Blocking\",\"data\":[2.5],\"backgroundColor\":\"#d9534f\",\"hidden\":false},{\"label\":\"Disk I/O\",\"data\":[1.5]", chart(b));
+            Assert.Contains("update orders set state = 2 LCK_M_X Locking / Blocking 2.5 s 62.50 7 Scan Key lookup update orders set state = 2 PAGEIOLATCH_SH Disk I/O 1.5 s 37.50 7", Text(b.Html));
+            // A legend click hides a category from the chart and the grid.
+            b.Post("hfExcluded", "Disk I/O", "btnToggleCat", "");
+            Assert.Contains("\"label\":\"Disk I/O\",\"data\":[1.5],\"backgroundColor\":\"#337ab7\",\"hidden\":true", chart(b));
+            Assert.DoesNotContain("PAGEIOLATCH_SH", Text(b.Html));
+            Assert.Contains("Locking / Blocking 2.5 s 100.00 7", Text(b.Html));
+            string link = Regex.Match(b.Html, "href='(QueryDetail.aspx[^']*)'").Groups[1].Value;
+            Assert.Equal("QueryDetail.aspx?server=" + sid + "&hash=" + hex, link);
+            Assert.Contains("update orders set state = 2 Plan Plan hash: Scan Key lookup", Text(b.Get(link).Html));
         }
 
         [Fact]

@@ -36,11 +36,14 @@
                 <asp:Button ID="btnPickServer" runat="server" OnClick="btnPickServer_Click" />
             </span>
             <div style="height:300px"><canvas id="waitChart"></canvas></div>
-            <%-- Column 0 (server) is shown by the code in the All Servers overview only. --%>
+            <%-- Column 0 (server) is shown by the code in the All Servers overview only; one server's rows have no ServerName,
+                 and Mono's GridView binds hidden columns too, so the column reads it only where it is. --%>
             <asp:GridView ID="gvTop" runat="server" AutoGenerateColumns="false" AllowPaging="true" PageSize="10"
                 OnPageIndexChanging="gvTop_PageIndexChanging" OnDataBound="gvTop_DataBound" EmptyDataText="No waits in this window.">
                 <Columns>
-                    <asp:BoundField DataField="ServerName" HeaderText="Server" />
+                    <asp:TemplateField HeaderText="Server">
+                        <ItemTemplate><%# ((System.Data.DataRowView)Container.DataItem).Row.Table.Columns.Contains("ServerName") ? Eval("ServerName") : "" %></ItemTemplate>
+                    </asp:TemplateField>
                     <asp:TemplateField HeaderText="Query">
                         <ItemTemplate><a href='<%# DetailUrl(Eval("SidVal"), Eval("SqlHashHex")) %>'><%# Server.HtmlEncode(TrimSql(Eval("SqlText"))) %></a></ItemTemplate>
                     </asp:TemplateField>

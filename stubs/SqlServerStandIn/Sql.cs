@@ -436,10 +436,21 @@ sealed class Tr
 
 	// CROSS/OUTER APPLY of a system table-valued function (sys.dm_exec_sql_text(h), sys.dm_os_volume_stats(db, file), …):
 	// on a monitored server such a function is a table (sys_<name>) whose leading columns are its arguments, so the
-	// apply is an inner or left join on them. Any other apply is answered as unsupported.
+	// apply is an inner or left join on them. An apply of a TOP 1 select of columns of one table (WaitAnalysis:
+	// OUTER APPLY (SELECT TOP 1 pp.Findings FROM t AS pp WHERE ... ORDER BY ...) AS p) is a join to the row that the select
+	// picks, by rowid. Any other apply is answered as unsupported.
 	string Apply(List<JoinPart> parts)
 	{
 		string kind = Take().ToUpperInvariant() == "CROSS" ? "JOIN" : "LEFT JOIN"; i++;
+		if (P.O("(") && N().W("SELECT"))
+		{
+			i++; string q = Query(false), tail = lastTail; var inner = Parts; ExpO(")"); Parts = parts;
+			string a = Alias(false);
+			if (a == null || inner == null || inner.Count != 1 || inner[0].Real == null) throw Unsup(kind == "JOIN" ? "CROSS APPLY" : "OUTER APPLY");
+			string pick = Q(a) + ".rowid = (SELECT " + (inner[0].Alias != null ? Q(inner[0].Alias) : inner[0].Real) + ".rowid" + q.Substring(q.IndexOf(tail, StringComparison.Ordinal)) + ")";
+			parts.Add(new JoinPart { Kind = kind, Sql = inner[0].Real + " AS " + Q(a), Alias = a, Real = inner[0].Real, On = pick });
+			return " " + kind + " " + inner[0].Real + " AS " + Q(a) + " ON " + pick;
+		}
 		var name = Name();
 		if (name.Count < 2 || !"sys".Equals(name[name.Count - 2], OIC) || !P.O("(")) throw Unsup(kind == "JOIN" ? "CROSS APPLY" : "OUTER APPLY");
 		string table = MapTable(name);
@@ -707,7 +718,8 @@ sealed class Tr
 				continue;
 			}
 			string ns = Is("NOT") && (N().W("LIKE") || N().W("IN") || N().W("BETWEEN")) && i++ >= 0 ? " NOT" : "";
-			if (Acc("LIKE")) { var r = AddE(); l = B("(" + l.S + ns + " LIKE " + r.S + (Acc("ESCAPE") ? " ESCAPE " + AddE().S : "") + ")"); }
+			if (Is("LIKE") && N().K == 's' && N().S.Contains("[") && !N(2).W("ESCAPE") && i++ >= 0) { var r = AddE(); l = B("(" + ns + " __t('PATINDEX', " + r.S + ", " + l.S + ") > 0)"); }   // a [class] pattern, as PATINDEX matches it
+			else if (Acc("LIKE")) { var r = AddE(); l = B("(" + l.S + ns + " LIKE " + r.S + (Acc("ESCAPE") ? " ESCAPE " + AddE().S : "") + ")"); }
 			else if (Acc("IN"))
 			{
 				ExpO("("); string inner = Is("SELECT") || Is("WITH") ? Query(false) : ExprList(); ExpO(")");
