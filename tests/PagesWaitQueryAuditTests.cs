@@ -120,7 +120,8 @@ namespace Tests
             string name = "audit " + Guid.NewGuid().ToString("N").Substring(0, 8), console = Path.Combine("/tmp/sqlplanner/log", "Schedule_Log_GlobalErr" + DateTime.Today.ToString("MM-dd-yyyy") + ".txt");
             long consoleLog = File.Exists(console) ? new FileInfo(console).Length : 0;
 
-            var b = Open("Create_Srvr_Lvl_Audit_Job.aspx").Post("TextBoxServer", "127.0.0.1,1433", "TextBoxUser", "sa", "TextBoxPwd", "standin", "ButtonConnect", "Connect");
+            var server = new System.Data.SqlClient.SqlConnectionStringBuilder(db.ConnectionString);
+            var b = Open("Create_Srvr_Lvl_Audit_Job.aspx").Post("TextBoxServer", server.DataSource, "TextBoxUser", server.UserID, "TextBoxPwd", server.Password, "ButtonConnect", "Connect");
             Assert.Contains("FAILED_LOGIN_GROUP", b.Html);
             // With the groups ticked the specification is created on the server: the stand-in has no server audits.
             string connected = b.Html;
@@ -132,7 +133,7 @@ namespace Tests
             b.Post("txtbx_JobName", name, "TextBoxEmailAddress", "dba@example.org", "Button_CreateAudit_Job", "Create Audit Job");
             Assert.Contains("Server Level Audit Job Successfully Created.", b.Html);
             string job = (string)db.Exec("select JobID from JobMaster where JobName = @n and JobType = 21", "@n", name);
-            Assert.Equal("standin", CryptoEngine.Decrypt((string)db.Exec("select Pwd from AuditMe_Cred where JobID = @j and ServerAddress = '127.0.0.1,1433' and UserID = 'sa'", "@j", job), CryptoEngine.CredentialKey));
+            Assert.Equal(server.Password, CryptoEngine.Decrypt((string)db.Exec("select Pwd from AuditMe_Cred where JobID = @j and ServerAddress = @s and UserID = @u", "@j", job, "@s", server.DataSource, "@u", server.UserID), CryptoEngine.CredentialKey));
             Assert.Equal("SERVER_AUDIT_DATA", db.Exec("select CategoryName from AlertMe_Threshold_Definition where JobID = @j", "@j", job));
             string task = (string)db.Exec("select ScheduleName from ScheduleDetailMaster where JobID = @j and IsDataPullType = 1 and Frequency = '10'", "@j", job);
             string store = Environment.GetEnvironmentVariable("SCHTASKS_STORE") ?? "/tmp/sqlplanner/schtasks/tasks.tsv";
@@ -143,10 +144,10 @@ namespace Tests
             var list = b.Get("DashBoard_Monitored_JobList.aspx");
             string row = Regex.Match(list.Html, "GridView_AudiJobList\\$(ctl\\d+)\\$LinkButtonEditAuditJob(?:(?!LinkButtonEditAuditJob).)*?" + job, RegexOptions.Singleline).Groups[1].Value;
             b = list.Post("__EVENTTARGET", "ctl00$MainContent$GridView_AudiJobList$" + row + "$LinkButtonEditAuditJob");
-            Assert.Contains("value=\"127.0.0.1,1433\"", b.Html);
-            Assert.Contains("Ensure User has Admin Priviledge, Could not read Server", b.Post("TextBoxPwd", "standin", "ButtonConnect", "Connect").Html);
+            Assert.Contains("value=\"" + server.DataSource + "\"", b.Html);
+            Assert.Contains("Ensure User has Admin Priviledge, Could not read Server", b.Post("TextBoxPwd", server.Password, "ButtonConnect", "Connect").Html);
             Master("insert into sys.server_audit_specifications values (65536, 'SQLPlanner_ServerAudit_Specification'); insert into sys.server_audit_specification_details values (65536, 'FAILED_LOGIN_GROUP')");
-            b.Post("TextBoxPwd", "standin-2", "ButtonConnect", "Connect");
+            b.Post("TextBoxPwd", server.Password + "-2", "ButtonConnect", "Connect");
             Assert.Matches("checked=\"checked\"[^>]*>\\s*</td><td>FAILED_LOGIN_GROUP<", b.Html);
             Assert.Contains("value=\"" + name + "\"", b.Html);
             connected = b.Html;
@@ -156,7 +157,7 @@ namespace Tests
             b.Url = page;
             Assert.Contains("Server Level Audit Job Successfully Altered.", b.Post("txtbx_JobName", name + " v2", "TextBoxEmailAddress", "sec@example.org", "Button_AlterAudit_Job", "Alter").Html);
             Assert.Equal(name + " v2|sec@example.org", db.Exec("select JobName + '|' + JobExecutionStatusEmailRecepient from JobMaster where JobID = @j", "@j", job));
-            Assert.Equal("standin-2", CryptoEngine.Decrypt((string)db.Exec("select Pwd from AuditMe_Cred where JobID = @j and JobExecutionStatusEmailRecepient = 'sec@example.org'", "@j", job), CryptoEngine.CredentialKey));
+            Assert.Equal(server.Password + "-2", CryptoEngine.Decrypt((string)db.Exec("select Pwd from AuditMe_Cred where JobID = @j and JobExecutionStatusEmailRecepient = 'sec@example.org'", "@j", job), CryptoEngine.CredentialKey));
         }
 
         [Fact]
@@ -209,7 +210,8 @@ namespace Tests
             Assert.Contains("sql_batch_completed " + db1 + " usp_orders select * from orders 1 0.5 1 10 1 0 5 0600CD False False False", text);
 
             var links = Regex.Matches(b.Html, "href=\"(QryExecPlan.aspx[^\"]*)\"");
-            Assert.Equal("<ShowPlanXML>orders</ShowPlanXML>", b.Get(WebUtility.HtmlDecode(links[0].Groups[1].Value)).Html.Trim());
+            // The attachment is the stored plan (Mono's Response.End may let the page's markup follow it).
+            Assert.StartsWith("<ShowPlanXML>orders</ShowPlanXML>", b.Get(WebUtility.HtmlDecode(links[0].Groups[1].Value)).Html);
             Assert.Contains("Execution Plan was not found in SQL Server Cache", b.Get(WebUtility.HtmlDecode(links[1].Groups[1].Value)).Html);
         }
 
