@@ -970,7 +970,7 @@ namespace MySQLBackupWebApp
 
             if (TextBoxEnterPassword.Text.ToString() ==  TextBoxNewPassword.Text.ToString())
             {
-                ResetUserPassword(Session["User"].ToString(), TextBoxNewPassword.Text.ToString().Trim());
+                ResetUserPassword(Session["_APP_User_ID"].ToString(), TextBoxNewPassword.Text.ToString().Trim());
                 LabelpwdReset_Status.Text = "Password reset done successfully.";
 
             }

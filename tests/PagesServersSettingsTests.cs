@@ -1,0 +1,181 @@
+using System;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Threading;
+using DomainServerMonitoringSQLiteWinRM_W;
+using MySQLBackupWebApp;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// 002 pages, 4 of 4, through the web application: Windows servers, event logs, ITSM, PostgreSQL, Settings,
+    /// users and licence. Rows are put in first; the tests assert what the pages store and show.
+    /// </summary>
+    [Collection("sql")]
+    public class PagesServersSettingsTests : IClassFixture<WebAppFixture>
+    {
+        private readonly SqlServerFixture db;
+        private readonly WebAppFixture web;
+
+        public PagesServersSettingsTests(SqlServerFixture db, WebAppFixture web)
+        {
+            this.db = db;
+            this.web = web;
+        }
+
+        private static string Store => Environment.GetEnvironmentVariable("SCHTASKS_STORE") ?? "/tmp/sqlplanner/schtasks/tasks.tsv";
+
+        /// <summary>The posted name of the grid command link linkId in the row that shows text.</summary>
+        private static string RowLink(Browser b, string text, string linkId) =>
+            Regex.Match(b.Html, "<tr>(?:(?!</tr>).)*?" + Regex.Escape(text) + "(?:(?!</tr>).)*?__doPostBack\\(&#39;([^&]*\\$" + linkId + ")&#39;", RegexOptions.Singleline).Groups[1].Value;
+
+        private static void Until(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(condition());
+        }
+
+        private string Config(string parameter, string key) =>
+            Convert.ToString(db.Exec("select Val from ApplicationConfiguration where ParameterDetails = @p and Keys = @k", "@p", parameter, "@k", key));
+
+        [Fact]
+        public void Settings_mail_configuration_and_AI_tabs_save_and_reload_their_values()
+        {
+            var b = new Browser(web.Port).LogInAsAdmin().Get("Settings.aspx");
+            b.Post("__EVENTTARGET", "ctl00$MainContent$RadioButtonPublicEmailServer", "MailRoute", "RadioButtonPublicEmailServer");
+            b.Post("TextBoxSMTP", "127.0.0.1", "TextBoxPort", "2525", "TextBoxUserName", "alerts@corp.example", "TextBoxPassword", "smtp-secret", "CheckBoxEnableSSL", "on", "Buttonsmtp_save", "Save");
+            Assert.Contains("PUBLIC as preferred email setting has been configured to send email.", b.Html);
+            Assert.Equal("smtp-secret", CryptoEngine.Decrypt(Config("EMAILSETTING", "PASS"), CryptoEngine.CredentialKey));
+            Assert.Contains("value=\"2525\"", b.Get("Settings.aspx").Html);
+
+            b.Post("DropDownListQryHigherthanSec", "15", "DropDownListNQryToDisplay", "25", "TextBoxScriptPath", "/srv/scripts", "TextBoxAlwayOnSecondaryLagSeconds", "45", "ButtonSaveAppConfig", "Save");
+            Assert.Contains("Saved Successfully!", b.Html);
+            b.Post("DropDownList_APIProvider", "Anthropic", "TextBox_ApiKey", "key-1", "TextBox_Model", "model-1", "TextBox_MaxTokens", "900", "CheckBox_AgreeTerms", "on",
+                "__EVENTTARGET", b.Name("LinkButton_SaveAISettings"));
+            Assert.Contains("AI Configuration saved successfully", b.Html);
+
+            b.Get("Settings.aspx");
+            Assert.Contains("<option selected=\"selected\" value=\"15\">", b.Html);
+            Assert.Contains("<option selected=\"selected\" value=\"25\">", b.Html);
+            Assert.Contains("value=\"/srv/scripts\\\"", b.Html); // the code ends the folder with a backslash
+            Assert.Contains("<option selected=\"selected\" value=\"Anthropic\">", b.Html);
+            Assert.Contains("value=\"model-1\"", b.Html);
+            Assert.Equal("YES", Config("AI_Related_Settings", "Agree_with_RespectiveAPIProvider_Terms"));
+
+            // back to the default route, which empties the SMTP values
+            b.Post("__EVENTTARGET", "ctl00$MainContent$RadioButtonElasticEmail", "MailRoute", "RadioButtonElasticEmail").Post("Buttonsmtp_save", "Save");
+            Assert.Equal("DEFAULT", Config("EMAILSETTING", "DEFAULT_OR_PUBLIC"));
+            Assert.Equal("", Config("EMAILSETTING", "SMTP"));
+        }
+
+        [Fact]
+        public void Settings_users_tab_gives_server_access_resets_and_deletes_a_user_who_changes_the_password()
+        {
+            string user = "u" + Guid.NewGuid().ToString("N").Substring(0, 8), job1 = Guid.NewGuid().ToString(), job2 = Guid.NewGuid().ToString();
+            foreach (string job in new[] { job1, job2 })
+            {
+                db.Exec("insert into JobMaster (JobID, JobName, JobType, IsDeleted) values (@j, 'access', 8, 0); insert into AlertMe (JobID, ServerAddress, IsDeleted) values (@j, @s, 0)", "@j", job, "@s", "SRV-" + job.Substring(0, 8));
+            }
+            var admin = new Browser(web.Port).LogInAsAdmin().Get("Settings.aspx");
+            admin.Post("TextBoxUserID", user, "TextBoxPwd", "first-pw", "TextBoxEmail", "", "ListBox_ServerAccess", job1, "ButtonCreateUser", "Create User");
+            Assert.Contains(user + " User successfully created.", admin.Html);
+            Func<string> access = () => Convert.ToString(db.Exec("select max(m.JobID) from Application_User_Server_Access_Map m join Application_User u on u.UserID = m.UserID where u.UserName = @u", "@u", user));
+            Assert.Equal(job1, access());
+
+            // Server Access opens the popup for this user, with the user's server selected
+            admin.Get("Settings.aspx").Post("__EVENTTARGET", RowLink(admin.Get("Settings.aspx"), user, "LinkButtonServerAccess"));
+            Assert.Contains("window.open('User_Access_to_Srvr_PopUp.aspx'", admin.Html);
+            var popup = admin.Get("User_Access_to_Srvr_PopUp.aspx");
+            Assert.Contains("Assign '" + user + "' user's Access to Servers", System.Net.WebUtility.HtmlDecode(popup.Html));
+            Assert.Contains("<option selected=\"selected\" value=\"" + job1 + "\">", popup.Html);
+            popup.Post("ListBox_ServerAccess", job2, "ButtonSubmit", "Submit");
+            Assert.Contains("access to selected servers modified successfully.", popup.Html);
+            Assert.Equal(job2, access());
+
+            // Reset Password shows the new password; the user logs in with it and changes it on My Profile
+            admin.Get("Settings.aspx").Post("__EVENTTARGET", RowLink(admin, user, "LinkButtonResetPassword"));
+            string reset = Regex.Match(admin.Html, "reset to (\\w+) and").Groups[1].Value;
+            var self = new Browser(web.Port).LogIn(user, reset).Get("Settings.aspx");
+            self.Post("TextBoxEnterPassword", "new-pw-1", "TextBoxNewPassword", "new-pw-2", "ButtonChangePwd", "Change Password");
+            Assert.Contains("Entered Password did not match", self.Html);
+            self.Post("TextBoxEnterPassword", "new-pw-1", "TextBoxNewPassword", "new-pw-1", "ButtonChangePwd", "Change Password");
+            Assert.Contains("Password reset done successfully.", self.Html);
+            Assert.Equal("/Menu.aspx", new Browser(web.Port).Get("Menu.aspx").Post("TextBoxUserName", user, "TextBoxPassword", "new-pw-1", "ButtonLogin", "Login").Url.AbsolutePath);
+
+            admin.Get("Settings.aspx").Post("__EVENTTARGET", RowLink(admin, user, "LinkButtonDeleteUser"));
+            Assert.Contains(" user successfully deleted.", admin.Html);
+            Assert.Equal(0, Convert.ToInt32(db.Exec("select count(*) from Application_User where UserName = @u", "@u", user)));
+            Assert.Equal("", access());
+        }
+
+        [Fact]
+        public void Settings_Windows_server_tab_creates_stops_and_resumes_the_monitoring_tasks_and_keeps_the_escalation_lists()
+        {
+            var b = new Browser(web.Port).LogInAsAdmin().Get("Settings.aspx");
+            b.Post("DropDownList_os_srvr_sch", "10", "__EVENTTARGET", b.Name("LinkButton_OS_srvr_monitor_create"));
+            Assert.Contains("(SQLMaint_WinOS_Server_Mon_DataPull) Scheduled successfully created", b.Html);
+            Func<string, string> task = name => File.ReadAllLines(Store).FirstOrDefault(l => l.StartsWith(name + "\t")) ?? "";
+            Until(() => task("SQLMaint_WinOS_Server_EventLog_Mon_scheduled") != "" && task("SQLMaint_WinOS_Server_Mon_DataPull").Contains("\tEnabled\tMINUTE\t10\t"));
+            Assert.Contains("DomainServerMonitoringSQLiteWinRM_W.exe\"scheduled", task("SQLMaint_WinOS_Server_Mon_DataPull"));
+            Assert.Contains("SQLTaskRunConsoleApp.exe\"USP_ORCHESTRATE_SERVER_ALERTING_CHECKS", task("SQLMaint_WinOS_Server_Mon_orchestrate_server_alerting_checks"));
+            Assert.Contains("\"alert_email_sender", task("SQLMaint_WinOS_Server_alert_email_sender"));
+            Assert.Contains("\"event_log_mon_scheduled", task("SQLMaint_WinOS_Server_EventLog_Mon_scheduled"));
+
+            b.Post("__EVENTTARGET", b.Name("LinkButton_stop_native"));
+            Assert.Contains("Stopped and Disabled", b.Html);
+            Until(() => task("SQLMaint_WinOS_Server_Mon_orchestrate_server_alerting_checks").Contains("\tDisabled\t"));
+            b.Post("__EVENTTARGET", b.Name("LinkButton_Resume_ServerMon"));
+            Until(() => task("SQLMaint_WinOS_Server_Mon_DataPull").Contains("\tEnabled\t"));
+
+            b.Post("TextBox_FirstLevelEmail", "ops1@corp.example;ops2@corp.example", "TextBox_SecondLevelEmail", "lead@corp.example", "__EVENTTARGET", b.Name("LinkButton_SaveEmailEscalation"));
+            Assert.Contains("Email escalation settings saved successfully!", b.Html);
+            b.Get("Settings.aspx").Post("__EVENTTARGET", b.Name("LinkButton_LoadEmailEscalation"));
+            Assert.Contains("value=\"ops1@corp.example;ops2@corp.example\"", b.Html);
+            Assert.Equal("lead@corp.example", Config("OS_SERVERS_EMAIL_RECEIPIENT", "SERVER_ADMIN_SECOND_LEVEL_ESCALATION"));
+        }
+
+        [Fact]
+        public void Windows_server_thresholds_exclusions_and_event_log_selection_are_read_back_by_001()
+        {
+            string g1 = Guid.NewGuid().ToString(), g2 = Guid.NewGuid().ToString(), n1 = "W1-" + g1.Substring(0, 8), n2 = "W2-" + g2.Substring(0, 8);
+            db.Exec("insert into MonitoredServers (ServerGuid, Name, DNSHostName, IPAddress) values (@g1, @n1, @h1, '10.0.0.31'), (@g2, @n2, @h2, '10.0.0.32')",
+                "@g1", g1, "@n1", n1, "@h1", n1 + ".corp.example", "@g2", g2, "@n2", n2, "@h2", n2 + ".corp.example");
+            var b = new Browser(web.Port).LogInAsAdmin().Get("Servers_Create_Alert.aspx");
+            b.Post("ListBox_Individual_Server_Alerts", g1, "__EVENTTARGET", b.Name("ListBox_Individual_Server_Alerts"));
+            b.Post("ListBox_Individual_Server_Alerts", g1, "CheckBoxCPUCheck", "on", "ListBox_CPUUsagePercent", "80", "ListBox_CPUUsageMinute", "5", "ButtonSaveAlerts", "Save");
+            Assert.Contains("SUCCESS: All settings saved!", b.Html);
+            b.Get("Servers_Create_Alert.aspx").Post("ListBox_Individual_Server_Alerts", g1, "__EVENTTARGET", b.Name("ListBox_Individual_Server_Alerts"));
+            Assert.Matches("name=\"[^\"]*CheckBoxCPUCheck\" checked=\"checked\"", b.Html);
+            Assert.Matches("ListBox_CPUUsagePercent\".*?<option selected=\"selected\" value=\"80\">", Regex.Replace(b.Html, "\\s+", " "));
+            MethodInfo required = typeof(EmailAlertService).GetMethod("CheckIfThresholdRequired", BindingFlags.NonPublic | BindingFlags.Static);
+            using (var conn = new SqlConnection(db.ConnectionString))
+            {
+                conn.Open();
+                Assert.True((bool)required.Invoke(null, new object[] { conn, g1, "CPU" }));
+                Assert.False((bool)required.Invoke(null, new object[] { conn, g1, "MEMORY" }));
+            }
+
+            b.Get("ExcludedServersSelection.aspx").Post("txtSearchServer", n1, "btnSearch", "Search");
+            b.Post("__EVENTTARGET", b.Name("lnkExclude"));
+            Assert.Contains("Excluded from monitoring", b.Html);
+            b.Get("EventLogServerSelection.aspx").Post("txtSearchServer", n2, "btnSearch", "Search");
+            b.Post("__EVENTTARGET", b.Name("lnkAdd"));
+            Assert.Contains("Monitoring enabled", b.Html);
+            b.Post("chkWarning", "on", "__EVENTTARGET", b.Name("chkWarning"));
+
+            var sql = new SqlConnectionStringBuilder(db.ConnectionString);
+            var data = new SqlServerDataAccess(sql.DataSource, sql.InitialCatalog, sql.UserID, sql.Password, true);
+            Assert.Contains(n1 + ".corp.example", data.GetExcludedServersAsync().Result);
+            Assert.Contains(data.GetFilteredServersForEventLogMonitoringAsync().Result, s => s.ServerGuid == g2 && s.IPAddress == "10.0.0.32");
+            data.LoadWarningConfig();
+            Assert.Equal("1", data.WarningLogNeeded);
+        }
+    }
+}
