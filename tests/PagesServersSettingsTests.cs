@@ -118,6 +118,8 @@ namespace Tests
         [Fact]
         public void Settings_Windows_server_tab_creates_stops_and_resumes_the_monitoring_tasks_and_keeps_the_escalation_lists()
         {
+            // schtasks /create keeps a task that exists: start without the four
+            if (File.Exists(Store)) File.WriteAllLines(Store, File.ReadAllLines(Store).Where(l => !l.StartsWith("SQLMaint_WinOS_")));
             var b = new Browser(web.Port).LogInAsAdmin().Get("Settings.aspx");
             b.Post("DropDownList_os_srvr_sch", "10", "__EVENTTARGET", b.Name("LinkButton_OS_srvr_monitor_create"));
             Assert.Contains("(SQLMaint_WinOS_Server_Mon_DataPull) Scheduled successfully created", b.Html);
@@ -177,5 +179,124 @@ namespace Tests
             data.LoadWarningConfig();
             Assert.Equal("1", data.WarningLogNeeded);
         }
+
+        [Fact]
+        public void ServiceNow_settings_schedule_the_ticket_task_and_tickets_are_created_and_refreshed_against_the_stand_in()
+        {
+            string exe = Path.Combine(SqlServerFixture.RepoRoot, "stubs", "ServiceNowStandIn", "bin", "Debug", "ServiceNowStandIn.exe");
+            var serviceNow = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + exe + "\" 0 --user planner --password secret") { UseShellExecute = false, RedirectStandardOutput = true });
+            try
+            {
+                string line = serviceNow.StandardOutput.ReadLine(), url = line.Substring(line.IndexOf("http://", StringComparison.Ordinal));
+                var b = new Browser(web.Port).LogInAsAdmin().Get("Service_Now_Settings.aspx");
+                b.Post("txtServiceNowUser", "planner", "txtServiceNowPwd", "secret", "txtServiceNowUrl", url, "rblTicketCreationMode", "MANUAL", "btnSave", "Save");
+                Assert.Contains("ServiceNow configuration saved successfully and Scheduled service_now_auto_tkt job.", b.Html);
+                Until(() => File.ReadAllText(Store).Contains("DomainServerMonitoringSQLiteWinRM_W.exe\"service_now_auto_tkt"));
+                Assert.Contains("value=\"" + url + "\"", b.Get("Service_Now_Settings.aspx").Html);
+
+                string server = "SN-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                db.Exec("insert into ITSM_Ticket_Created_History (ServerName, Alert_Category_Name, Email_Msg, Ticket_Status) values (@s, 'MEMORY', 'memory alert text', @st)",
+                    "@s", server, "@st", ServiceNowClient.YetToSubmitStatus);
+                b.Get("ITSMTicketHistory.aspx");
+                b.Post(Regex.Match(b.Html, "<tr>(?:(?!</tr>).)*?" + server + "(?:(?!</tr>).)*?name=\"([^\"]*btnCreate)\"", RegexOptions.Singleline).Groups[1].Value, "Create ticket");
+                Match created = Regex.Match(b.Html, "ServiceNow ticket created. Number: (INC\\d+), State: New");
+                Assert.True(created.Success, b.Html);
+                string sysId = Convert.ToString(db.Exec("select Ticket_ITSM_SysID from ITSM_Ticket_Created_History where ServerName = @s", "@s", server));
+
+                // a service-desk agent resolves the incident; the bulk refresh brings the state back
+                var patch = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url.TrimEnd('/') + "/api/now/table/incident/" + sysId);
+                patch.Method = "PATCH";
+                patch.Credentials = new System.Net.NetworkCredential("planner", "secret");
+                patch.PreAuthenticate = true;
+                patch.Headers["Authorization"] = "Basic " + Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("planner:secret"));
+                patch.ContentType = "application/json";
+                using (var w = new StreamWriter(patch.GetRequestStream())) w.Write("{\"state\": \"6\"}");
+                patch.GetResponse().Dispose();
+                b.Post("btnBulkRefresh", "Refresh status from ServiceNow");
+                Assert.Contains("ITSM Ticket status refresh completed.", b.Html);
+                b.Post("ddlTicketStatusFilter", "Resolved", "btnApplyFilter", "Apply");
+                Assert.Matches("<td>" + server + "</td>.*?Resolved</span></td><td>" + created.Groups[1].Value + "</td>", Regex.Replace(b.Html, "\\s+", ""));
+            }
+            finally
+            {
+                serviceNow.Kill();
+            }
+        }
+
+        [Fact]
+        public void ITSM_ticket_frequency_and_conditions_are_stored_per_alert_category()
+        {
+            var b = new Browser(web.Port).LogInAsAdmin().Get("ITSM_Ticket_Create_Freq.aspx");
+            b.Post("ButtonSaveStatus", "Save");
+            Assert.Contains("Choose one or more Alert Category to update !", b.Html);
+            string row = RowName(b, "CPU", "chkRow").Replace("chkRow", "");
+            b.Post(row + "chkRow", "on", row + "TextBox_Duration", "45", row + "DropDownList_Freq", "Minute", "ButtonSaveStatus", "Save");
+            Assert.Contains("CPU, Duration : 45, Frequecy : Minute Saved.", b.Html);
+            Assert.Equal("45 Minute", db.Exec("select cast(Interval_Amount as varchar(10)) + ' ' + Interval_Type_Minute_Hour_Day from ITSM_New_Ticket_Creation_Time_Frequency where Alert_Category_Name = 'CPU'"));
+
+            b.Get("ITSM_Tkt_Create_Condition_List_Setting.aspx");
+            b.Post(RowName(b, "DISK_STORAGE", "chkIsRequired"), "on", "btnSave", "Save");
+            Assert.True(Convert.ToBoolean(db.Exec("select Is_Required from ITSM_AlertList_Tkt_Creation_Required where Alert_Category_Name = 'DISK_STORAGE'")));
+            Assert.Matches("name=\"[^\"]*chkIsRequired\" checked=\"checked\"", b.Get("ITSM_Tkt_Create_Condition_List_Setting.aspx").Html);
+        }
+
+        [Fact]
+        public void A_PostgreSQL_server_is_registered_with_its_task_and_its_dashboard_shows_its_collected_rows()
+        {
+            string name = "pg-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var b = new Browser(web.Port).LogInAsAdmin().Get("Create_PgAlert.aspx");
+            b.Post("txtDisplayName", name, "txtHostName", "127.0.0.1", "txtUserName", "postgres", "txtPassword", "wrong", "btnTestConnection", "Test connection");
+            Assert.Contains("Connection failed: ", b.Html);
+            b.Post("txtDisplayName", name, "txtHostName", "127.0.0.1", "txtUserName", "postgres", "txtPassword", "postgres", "btnTestConnection", "Test connection");
+            Assert.Contains("Connection to PostgreSQL succeeded.", b.Html);
+            b.Post("ddlFrequency", "15", "txtCpuPercent", "70", "btnSave", "Save");
+            int id = int.Parse(Regex.Match(b.Html, "PostgreSQL monitoring plan saved. PgServerId = (\\d+)").Groups[1].Value);
+            Assert.Equal("postgres", CryptoEngine.Decrypt(Convert.ToString(db.Exec("select PasswordEncrypted from PgServerMaster where PgServerId = @i", "@i", id)), CryptoEngine.CredentialKey));
+            Assert.Equal(70, Convert.ToInt32(db.Exec("select CpuPercentThreshold from PgAlertThreshold where PgServerId = @i", "@i", id)));
+            Until(() => File.ReadAllText(Store).Contains("SQLMaint_Schedule_PostgreSQL_Monitor\tEnabled\tMINUTE\t15\t"));
+            Assert.Contains("SQLTaskRunConsoleApp.exe\"monitor_postgresql", File.ReadAllText(Store));
+
+            // rows as the collector stores them, two samples a minute apart
+            DateTime t = new DateTime(2025, 7, 1, 10, 0, new Random().Next(60));
+            foreach (var s in new[] { Tuple.Create(0, 20, 5, 3, 1000), Tuple.Create(1, 30, 10, 7, 1600) })
+            {
+                DateTime at = t.AddMinutes(s.Item1);
+                db.Exec("insert into PgCpuUsageHistory (PgServerId, SampleTimeUtc, UserNormalPct, KernelPct) values (@i, @t, @u, @k); insert into PgMemoryUsageHistory (PgServerId, SampleTimeUtc, UsedGB) values (@i, @t, 4);" +
+                    "insert into PgConnectionsHistory (PgServerId, SampleTimeUtc, ActiveConnections) values (@i, @t, @c); insert into PgDbStatsHistory (PgServerId, SampleTimeUtc, DatabaseName) values (@i, @t, 'shop');" +
+                    "insert into PgTopQueriesHistory (PgServerId, SampleTimeUtc, DatabaseName, QueryText, TotalExecTimeMs) values (@i, @t, 'shop', 'select 1', @ms)",
+                    "@i", id, "@t", at, "@u", s.Item2, "@k", s.Item3, "@c", s.Item4, "@ms", s.Item5);
+            }
+            b.Get("PgHealthDashboard.aspx").Post("ddlServer", id.ToString(), "__EVENTTARGET", b.Name("ddlServer"));
+            Assert.Contains("<option value=\"shop\">shop</option>", b.Html);
+            b.Post("ddlServer", id.ToString(), "txtFrom", t.AddMinutes(-1).ToString("yyyy-MM-dd HH:mm:ss"), "txtTo", t.AddMinutes(2).ToString("yyyy-MM-dd HH:mm:ss"), "btnApply", "Apply");
+            Assert.Matches("lblCpu\">32.5<", b.Html);
+            Assert.Matches("lblConns\">7<", b.Html);
+            Assert.Matches("<td>shop</td><td>600(\\.0+)?</td>", b.Html);
+            db.Exec("update PgServerMaster set IsActive = 0 where PgServerId = @i", "@i", id);
+        }
+
+        [Fact]
+        public void Licence_activation_and_registration_reach_the_licence_server_stand_in_and_show_its_refusal()
+        {
+            var b = new Browser(web.Port).LogInAsAdmin().Get("Settings.aspx");
+            b.Post("TextBox_Lic_ID", "12", "TextBoxLicenceKey", "short", "TextBox_LicEmail", "me@corp.example", "Button_UpdateLicence", "Activate");
+            Assert.Contains("Please enter Valid Registration number , Licence key and email id(on which licence information was sent).", b.Html);
+            // the licence server refuses the login; the code reads the empty answer as a number and shows that error
+            b.Post("TextBox_Lic_ID", "600001", "TextBoxLicenceKey", "ABCDEFGHIJKLMN", "TextBox_LicEmail", "me@corp.example", "Button_UpdateLicence", "Activate");
+            Assert.Equal("/Settings.aspx", b.Url.AbsolutePath);
+            Assert.Contains("Input string was not in a correct format. , There was error while activating SQL Planner professional edition", b.Html);
+            b.Get("New_Lic_Validate.aspx").Post("TextBox_OTP", "123456", "Button_Submit_Licence_Validate", "Validate");
+            Assert.Contains("You Entered incorrect OTP", b.Html);
+
+            b.Get("RegistrationForm.aspx").Post("txtName", "Ann", "txtEmail", "ann@corp.example", "btnRegister", "Register");
+            Assert.Contains("You must accept the EULA.", b.Html);
+            b.Get("RegistrationForm.aspx").Post("txtName", "Ann", "txtEmail", "ann@corp.example", "chkEula", "on", "btnRegister", "Register");
+            Assert.Contains("alert('Registration failed: Login failed", b.Html);
+            Assert.NotEqual("YES", Convert.ToString(db.Exec("select val from ApplicationConfiguration where ParameterDetails = 'IS_SQLPLANNER_REGISTERED'")));
+        }
+
+        /// <summary>The posted name of the control controlId that comes before text in a grid row.</summary>
+        private static string RowName(Browser b, string text, string controlId) =>
+            Regex.Match(b.Html, "<tr>(?:(?!</tr>).)*?name=\"([^\"]*\\$" + controlId + ")\"(?:(?!</tr>).)*?>" + Regex.Escape(text) + "<", RegexOptions.Singleline).Groups[1].Value;
     }
 }

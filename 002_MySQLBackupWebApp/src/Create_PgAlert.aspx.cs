@@ -80,7 +80,7 @@ namespace MySQLBackupWebApp
                 }
                 else
                 {
-                    user_entered_password = CryptoEngine.Encrypt(ViewState["pwd"].ToString(), CryptoEngine.CredentialKey);
+                    user_entered_password = ViewState["pwd"].ToString(); // encrypted by Test connection already
                 }
                 int newId;
 
