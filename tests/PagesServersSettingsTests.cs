@@ -144,6 +144,24 @@ namespace Tests
         }
 
         [Fact]
+        public void Settings_housekeeping_purges_old_rows_and_the_satellite_tab_stops_at_the_linked_server()
+        {
+            string job = Guid.NewGuid().ToString();
+            db.Exec("insert into Alert_CPU_Usage (JobID, SQLCPU_Usage, CreateDateTime) values (@j, 50, @old), (@j, 60, getdate())", "@j", job, "@old", DateTime.Now.AddDays(-400));
+            var b = new Browser(web.Port).LogInAsAdmin().Get("Settings.aspx");
+            b.Post("DropDownListNDays", "365", "__EVENTTARGET", b.Name("LinkButton_DeleteAppOldData"));
+            Assert.Contains("Purge process initiated Successfully and running in background.", b.Html);
+            Until(() => Convert.ToInt32(db.Exec("select count(*) from Alert_CPU_Usage where JobID = @j", "@j", job)) == 1);
+            b.Post("__EVENTTARGET", b.Name("LinkButton_RefreshParamCache"));
+            Assert.Contains("Filter criteria cache updated.", b.Html);
+            Assert.Equal("/Index_Shrink_DB.aspx", b.Post("__EVENTTARGET", b.Name("LinkButton_CreateIndexDefragJob")).Url.AbsolutePath);
+
+            // the satellite's linked server is a host the stand-in lacks (sys.servers)
+            b.Get("Settings.aspx").Post("TextBoxSatelliteServer", "127.0.0.1,1433", "TextBoxSatelliteUser", "sa", "TextBoxSatellitePassword", "x", "TextBoxLocalClientSiteName", "site1", "Button_Add_Sat_Server", "Add Satellite Server");
+            Assert.Contains("Linked Server could not be created , Error - Invalid object name 'sys_servers'.", b.Html);
+        }
+
+        [Fact]
         public void Windows_server_thresholds_exclusions_and_event_log_selection_are_read_back_by_001()
         {
             string g1 = Guid.NewGuid().ToString(), g2 = Guid.NewGuid().ToString(), n1 = "W1-" + g1.Substring(0, 8), n2 = "W2-" + g2.Substring(0, 8);
