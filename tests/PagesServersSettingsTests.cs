@@ -196,6 +196,11 @@ namespace Tests
             Assert.Contains(data.GetFilteredServersForEventLogMonitoringAsync().Result, s => s.ServerGuid == g2 && s.IPAddress == "10.0.0.32");
             data.LoadWarningConfig();
             Assert.Equal("1", data.WarningLogNeeded);
+
+            b.Get("ExcludedServersSelection.aspx").Post("txtSearchServer", n1, "btnSearch", "Search").Post("__EVENTTARGET", b.Name("lnkInclude"));
+            Assert.DoesNotContain(n1 + ".corp.example", data.GetExcludedServersAsync().Result);
+            b.Get("EventLogServerSelection.aspx").Post("txtSearchServer", n2, "btnSearch", "Search").Post("__EVENTTARGET", b.Name("lnkRemove"));
+            Assert.DoesNotContain(data.GetFilteredServersForEventLogMonitoringAsync().Result, s => s.ServerGuid == g2);
         }
 
         [Fact]
@@ -311,6 +316,159 @@ namespace Tests
             b.Get("RegistrationForm.aspx").Post("txtName", "Ann", "txtEmail", "ann@corp.example", "chkEula", "on", "btnRegister", "Register");
             Assert.Contains("alert('Registration failed: Login failed", b.Html);
             Assert.NotEqual("YES", Convert.ToString(db.Exec("select val from ApplicationConfiguration where ParameterDetails = 'IS_SQLPLANNER_REGISTERED'")));
+        }
+
+        private string NewWindowsServer(string prefix)
+        {
+            string guid = Guid.NewGuid().ToString();
+            db.Exec("insert into MonitoredServers (ServerGuid, Name, DNSHostName, IPAddress) values (@g, @n, @h, '10.0.0.61')", "@g", guid, "@n", prefix + guid.Substring(0, 8), "@h", prefix + guid.Substring(0, 8) + ".corp.example");
+            return guid;
+        }
+
+        /// <summary>The page's text with its tags as one '|' each run (cells read |a|b|c|).</summary>
+        private static string Cells(string html) => Regex.Replace(Regex.Replace(Regex.Replace(html, "<[^>]+>", "|"), "\\s+", ""), "\\|+", "|");
+
+        [Fact]
+        public void Alert_list_counts_a_servers_alerts_by_severity_and_its_detail_lists_the_occurrences()
+        {
+            string g = NewWindowsServer("AL-"), name = "AL-" + g.Substring(0, 8);
+            foreach (var a in new[] { Tuple.Create("Warning", 30, 85), Tuple.Create("Warning", 20, 88), Tuple.Create("Critical", 10, 97) })
+            {
+                db.Exec("insert into Alert_Session_Data_Found_Warning_Critical (ServerGuid, ThresholdCategoryName, Warning_Or_Critical, EventDateServer_FromTime, EventDateServer_EndTime, Max_Value, Dismiss) values (@g, 'CPU', @s, @f, @e, @v, 0)",
+                    "@g", g, "@s", a.Item1, "@f", DateTime.Now.AddMinutes(-a.Item2), "@e", DateTime.Now.AddMinutes(1 - a.Item2), "@v", a.Item3);
+            }
+            var b = new Browser(web.Port).LogInAsAdmin().Get("AlertList.aspx").Post("ddlDays", "7", "txtServer", name, "btnSearch", "Search");
+            Assert.Contains("|" + name + "|CPU|Critical|1|", Cells(b.Html));
+            Assert.Contains("|" + name + "|CPU|Warning|2|", Cells(b.Html));
+            Assert.Contains("| Total: 2", Regex.Replace(b.Html, "<[^>]+>", "|"));
+
+            string detail = System.Net.WebUtility.HtmlDecode(Regex.Match(b.Html, "href=\"(AlertDetail.aspx\\?server=[^\"]*severity=Warning[^\"]*)\"").Groups[1].Value);
+            b.Get(detail);
+            Assert.Contains("2 occurances", b.Html);
+            Assert.Matches("\\|CPU\\|[^|]+\\|Warning\\|88\\|.*\\|CPU\\|[^|]+\\|Warning\\|85\\|", Cells(b.Html));
+        }
+
+        [Fact]
+        public void Server_disk_storage_shows_each_drives_latest_sample_and_sorts_by_free_space()
+        {
+            string g = NewWindowsServer("DS-"), name = "DS-" + g.Substring(0, 8);
+            foreach (var d in new[] { Tuple.Create("C:", 60.0, -30), Tuple.Create("C:", 14.0, -5), Tuple.Create("D:", 150.0, -5) })
+            {
+                db.Exec("insert into Srvr_DiskSpace_Usage (ServerGuid, DiskDriveName, FullSizeGB, FreeSpaceGB, UsedSpaceGB, UsedPercent, Timestamp) values (@g, @d, 200, @f, 200 - @f, 100 - @f / 2, @t)",
+                    "@g", g, "@d", d.Item1, "@f", d.Item2, "@t", DateTime.Now.AddMinutes(d.Item3));
+            }
+            var b = new Browser(web.Port).LogInAsAdmin().Get("ServerDiskStorage.aspx");
+            string cells = Cells(b.Html);
+            Assert.Contains("|" + name + "|C:|200.00|186.00|14.00|7%|", cells);   // the latest sample only, 93 % used
+            Assert.Contains("<span class='red'>7%</span>", b.Html);
+            Assert.Contains("|" + name + "|D:|200.00|50.00|150.00|75%|", cells);
+            Assert.DoesNotContain(name + "|C:|200.00|140.00|60.00|", cells);
+
+            b.Post("__EVENTTARGET", b.Name("lbtnSortByFreeSpace"));   // most free first
+            Assert.True(Cells(b.Html).IndexOf(name + "|D:", StringComparison.Ordinal) < Cells(b.Html).IndexOf(name + "|C:", StringComparison.Ordinal));
+            b.Post("__EVENTTARGET", b.Name("lbtnSortByFreeSpace"));   // least free first
+            Assert.True(Cells(b.Html).IndexOf(name + "|C:", StringComparison.Ordinal) < Cells(b.Html).IndexOf(name + "|D:", StringComparison.Ordinal));
+        }
+
+        [Fact]
+        public void Event_log_analytics_filters_a_selected_servers_entries_and_counts_them_per_hour_and_server()
+        {
+            string g = Guid.NewGuid().ToString(), name = "EV-" + g.Substring(0, 8);
+            db.Exec("insert into SelectedServers_ToMonitor_EventLog (ServerGuid, ServerName, DNSHostName, IPAddress, IsActive) values (@g, @n, 'ev.corp.example', '10.0.0.71', 1)", "@g", g, "@n", name);
+            foreach (var e in new[] { Tuple.Create("Error", "disk-bad", 5), Tuple.Create("Error", "disk-worse", 40), Tuple.Create("Warning", "slow", 70) })
+            {
+                db.Exec("insert into EventLogMonitoring (ServerGuid, ComputerName, EventLogSource, EventType, EventSource, Message, TimeGenerated) values (@g, @n, 'System', @t, 'Disk', @m, @at)",
+                    "@g", g, "@n", name, "@t", e.Item1, "@m", e.Item2, "@at", new DateTime(2026, 3, 2, 10, 0, 0).AddMinutes(e.Item3));
+            }
+            var b = new Browser(web.Port).LogInAsAdmin().Get("EventLogAnalytics.aspx");
+            b.Post("ListBox_Individual_Server_Select", g, "txtFromDate", "2026-03-02", "txtToDate", "2026-03-02", "ddlEventType", "Error", "btnSearch", "Search");
+            string cells = Cells(b.Html);
+            Assert.Contains("|" + name + "|System|Error|Disk|disk-worse|", cells);
+            Assert.Contains("|" + name + "|System|Error|Disk|disk-bad|", cells);
+            Assert.DoesNotContain("slow", cells);
+            string hourly = System.Net.WebUtility.HtmlDecode(Regex.Match(b.Html, "id=\"[^\"]*hdnChartJson\" [^>]*value=\"([^\"]*)\"").Groups[1].Value);
+            Assert.Contains("\"labels\":[\"2026-03-02 10:00\"],\"datasets\":[{\"label\":\"Error\",\"data\":[2]", hourly);
+            string perServer = System.Net.WebUtility.HtmlDecode(Regex.Match(b.Html, "id=\"[^\"]*hdnServerChartJson\" [^>]*value=\"([^\"]*)\"").Groups[1].Value);
+            Assert.Contains("\"labels\":[\"" + name + "\"],\"datasets\":[{\"label\":\"Error\",\"data\":[2]", perServer);
+        }
+
+        [Fact]
+        public void Process_analysis_ranks_a_servers_processes_and_opens_the_detail_chart_and_the_trend_popup()
+        {
+            string g = NewWindowsServer("PR-"), name = "PR-" + g.Substring(0, 8);
+            foreach (var p in new[] { Tuple.Create("sqlservr", 40, 30, 2, 0), Tuple.Create("sqlservr", 60, 50, 3, 1), Tuple.Create("w3wp", 10, 20, 7, 0) })
+            {
+                db.Exec("insert into Srvr_Process_by_Memory_Performance (ServerGuid, ProcessName, CPU_Percent, Memory_Percent, Network_MB, Timestamp) values (@g, @p, @c, @m, @n, @t)",
+                    "@g", g, "@p", p.Item1, "@c", p.Item2, "@m", p.Item3, "@n", p.Item4, "@t", new DateTime(2026, 3, 5, 10, p.Item5, 0));
+            }
+            var b = new Browser(web.Port).LogInAsAdmin().Get("ProcessAnalysisReport.aspx");
+            b.Post("ddlDateRange", "0", "txtStartDate", "2026-03-05", "txtEndDate", "2026-03-05", "ddlServer", g, "btnApplyFilter", "Apply");
+            string cpu = Cells(Regex.Match(b.Html, "id=\"[^\"]*gvCPUAnalysis\".*?</table>", RegexOptions.Singleline).Value);
+            Assert.Matches("\\|sqlservr\\|50.00\\|60.00\\|40.00\\|50.00\\|5.00\\|2\\|.*\\|w3wp\\|10.00\\|", cpu);
+            Assert.Contains("openProcessTrend(&#39;w3wp&#39;, &#39;" + g + "&#39;", b.Html);   // the network grid's rows open the trend popup
+
+            b.Post("ddlDateRange", "0", "txtStartDate", "2026-03-05", "txtEndDate", "2026-03-05", "ddlServer", g, Regex.Match(b.Html, "name=\"([^\"]*gvCPUAnalysis\\$ctl02\\$btnDetail)\"").Groups[1].Value, "Details");
+            Assert.Contains("window.open('Process_Individual_DetailedChart.aspx'", b.Html);
+            Assert.Matches("\\|sqlservr\\|[^|]+\\|40\\|40\\|30\\|2\\|.*\\|sqlservr\\|[^|]+\\|60\\|60\\|50\\|3\\|", Cells(b.Get("Process_Individual_DetailedChart.aspx").Html));
+
+            b.Get("ProcessTrendModal.aspx?process=w3wp&server=" + g + "&name=" + name + "&start=2026-03-05&end=2026-03-06");
+            Assert.Contains("GetTrendData", b.Html);
+        }
+
+        [Fact]
+        public void Service_and_IIS_detail_popups_opened_from_the_alert_details_report_list_the_down_samples()
+        {
+            string g = NewWindowsServer("SV-"), name = "SV-" + g.Substring(0, 8);
+            db.Exec("insert into Srvr_Windows_Services (ServerGuid, ServiceName, DisplayName, Status, StartupType, ErrorInfo, Timestamp) values (@g, 'MSSQLSERVER', 'SQL Server', 'Stopped', 'Automatic', 'service stopped', @t1), (@g, 'MSSQLSERVER', 'SQL Server', 'Stopped', 'Automatic', 'still stopped', @t2);" +
+                "insert into Srvr_IIS_Instances (ServerGuid, Name, Status, Category, State, ErrorInfo, Timestamp) values (@g, 'AppPool1', 'Stopped', 'AppPool', 'Stopped', 'pool down', @t2);" +
+                // the server's alert, which brings the user to its alert details report
+                "insert into Alert_Session_Data_Found_Warning_Critical (ServerGuid, ThresholdCategoryName, Warning_Or_Critical, EventDateServer_FromTime, EventDateServer_EndTime, Max_Value, Dismiss) values (@g, 'ServiceName', 'Warning', @t1, @t2, 1, 0)",
+                "@g", g, "@t1", DateTime.Now.AddMinutes(-30), "@t2", DateTime.Now.AddMinutes(-15));
+            var b = new Browser(web.Port).LogInAsAdmin().Get("AlertDetailsReport.aspx?server=" + g);
+            b.Post("__EVENTTARGET", b.Name("lnkServiceDetails"));
+            Assert.Contains("window.open('ServiceDetailsModal.aspx'", b.Html);
+            b.Get("ServiceDetailsModal.aspx");
+            Assert.Contains("lblServerName\">" + name + "<", b.Html);
+            Assert.Contains("lblTotalServices\">2<", b.Html);
+            Assert.Contains("still stopped", b.Html);
+
+            b.Get("AlertDetailsReport.aspx?server=" + g).Post("__EVENTTARGET", b.Name("lnkIISDetails"));
+            Assert.Contains("window.open('IIS_ServiceDetailModal.aspx'", b.Html);
+            b.Get("IIS_ServiceDetailModal.aspx");
+            Assert.Contains("lblRecordCount\">1<", b.Html);
+            Assert.Contains("pool down", b.Html);
+        }
+
+        [Fact]
+        public void Handover_notes_are_created_listed_and_edited()
+        {
+            string note = "Disk on SQL01 nearly full " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var b = new Browser(web.Port).LogInAsAdmin().Get("Handover_Notes_Listing.aspx").Post("Button_CreateNewHandover", "Create New Handover Note");
+            b.Post("FreeTextBox1", "ab", "btnSubmit", "Save");
+            Assert.Contains("Please enter Handover information.", b.Html);
+            b.Post("FreeTextBox1", "<p>" + note + "</p>", "btnSubmit", "Save");
+            Assert.Contains("Information Saved Successfully.", b.Html);
+
+            b.Get("Handover_Notes_Listing.aspx");
+            Assert.Contains("<p>" + note + "</p>", b.Html);
+            b.Post(Regex.Match(b.Html, Regex.Escape(note) + "(?:(?!</tr>).)*?name=\"([^\"]*btnEdit)\"", RegexOptions.Singleline).Groups[1].Value, "Edit");
+            Assert.Contains("&lt;p&gt;" + note, b.Html);
+            b.Post("FreeTextBox1", "<p>" + note + " extended</p>", "btnSubmit", "Save");
+            Assert.Equal("admin", db.Exec("select ModifyBy from HandoverNotes where Msg = @m", "@m", "<p>" + note + " extended</p>"));
+        }
+
+        [Fact]
+        public void Customers_holding_servers_are_added_edited_and_deleted()
+        {
+            string name = "Acme-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var b = new Browser(web.Port).LogInAsAdmin().Get("ServersOfCustomer.aspx").Post("txtName", name, "TextCity", "Pune", "txtCountry", "India", "btnAdd", "Add");
+            Func<string, string> command = c => Regex.Match(b.Html, Regex.Escape(name) + "(?:(?!</tr>).)*?&#39;(" + c + "\\$\\d+)&#39;", RegexOptions.Singleline).Groups[1].Value;
+            b.Post("__EVENTTARGET", "ctl00$MainContent$GridView1", "__EVENTARGUMENT", command("Edit"));
+            string row = Regex.Match(b.Html, "name=\"([^\"]*GridView1\\$ctl\\d+\\$)txtCity\" ").Groups[1].Value;
+            b.Post(row + "txtCity", "Mumbai", "__EVENTTARGET", row + "ctl00");
+            Assert.Equal("Mumbai", db.Exec("select City from Customer_Info_Holding_Server where Cust_Name = @n", "@n", name));
+            b.Post("__EVENTTARGET", "ctl00$MainContent$GridView1", "__EVENTARGUMENT", command("Delete"));
+            Assert.Equal(0, Convert.ToInt32(db.Exec("select count(*) from Customer_Info_Holding_Server where Cust_Name = @n", "@n", name)));
         }
 
         /// <summary>The posted name of the control controlId that comes before text in a grid row.</summary>
