@@ -73,6 +73,7 @@ namespace Tests
             b.Post("__EVENTTARGET", "ctl00$MainContent$RadioButtonElasticEmail", "MailRoute", "RadioButtonElasticEmail").Post("Buttonsmtp_save", "Save");
             Assert.Equal("DEFAULT", Config("EMAILSETTING", "DEFAULT_OR_PUBLIC"));
             Assert.Equal("", Config("EMAILSETTING", "SMTP"));
+            db.Exec("update ApplicationConfiguration set Val = 'none' where ParameterDetails = 'EMAILSETTING' and Keys = 'DEFAULT_OR_PUBLIC'"); // as seeded: no mail
         }
 
         [Fact]
@@ -159,6 +160,33 @@ namespace Tests
             // the satellite's linked server is a host the stand-in lacks (sys.servers)
             b.Get("Settings.aspx").Post("TextBoxSatelliteServer", "127.0.0.1,1433", "TextBoxSatelliteUser", "sa", "TextBoxSatellitePassword", "x", "TextBoxLocalClientSiteName", "site1", "Button_Add_Sat_Server", "Add Satellite Server");
             Assert.Contains("Linked Server could not be created , Error - Invalid object name 'sys_servers'.", b.Html);
+        }
+
+        [Fact]
+        public void Settings_monitoring_status_tab_stops_and_resumes_a_servers_task_and_monitoring()
+        {
+            string job = Guid.NewGuid().ToString(), task = "SQLMaint_Alert_" + job.Substring(0, 8), sql = new SqlConnectionStringBuilder(db.ConnectionString).DataSource;
+            db.Exec("insert into JobMaster (JobID, JobName, JobType, IsDeleted) values (@j, 'status', 8, 0); insert into ScheduleDetailMaster (JobID, ScheduleName) values (@j, @t);" +
+                "insert into AlertMe (JobID, ServerAddress, UserID, Pwd, Is_Monitoring, IsDeleted, Login_Authentication_Type) values (@j, @s, 'sa', @p, 1, 0, 'SQL Server Authentication')",
+                "@j", job, "@t", task, "@s", sql, "@p", CryptoEngine.Encrypt("standin", CryptoEngine.CredentialKey));
+            WebAppFixture.Run(Path.Combine(SqlServerFixture.RepoRoot, "stubs", "TaskScheduler", "schtasks"), "/create /sc minute /mo 5 /tn " + task + " /tr \"SQLTaskRunConsoleApp.exe " + job + "\"");
+            var b = new Browser(web.Port).LogInAsAdmin().Get("Settings.aspx");
+            b.Post("ButtonMonitoringStatus", "Save");
+            Assert.Contains("Choose one or more Server to update !", b.Html);
+            string check = RowName(b, job, "chkRow");
+            b.Post(check, "on", "MonitoringAction", "RadioButtonMonitoringStop", "ButtonMonitoringStatus", "Save");
+            // the extended events of the monitored server are a host the stand-in lacks
+            Assert.Contains(sql + " - Data pulling frequency disabled , Invalid object name \\u0027sys_server_event_sessions\\u0027.", b.Html);
+            Assert.False(Convert.ToBoolean(db.Exec("select Is_Monitoring from AlertMe where JobID = @j", "@j", job)));
+            Until(() => File.ReadAllText(Store).Contains(task + "\tDisabled\t"));
+            b.Post(RowName(b, job, "chkRow"), "on", "MonitoringAction", "RadioButtonMonitoringResume", "ButtonMonitoringStatus", "Save");
+            Assert.Contains(sql + " - Data pulling frequency enabled , ", b.Html);
+            Assert.True(Convert.ToBoolean(db.Exec("select Is_Monitoring from AlertMe where JobID = @j", "@j", job)));
+            Until(() => File.ReadAllText(Store).Contains(task + "\tEnabled\t"));
+
+            b.Post("DropDownList_SelectServer_ExEv_Modify", job, "__EVENTTARGET", b.Name("DropDownList_SelectServer_ExEv_Modify"));
+            b.Post("DropDownList_SelectServer_ExEv_Modify", job, "ButtonGetExEvStatus", "Get Status");
+            Assert.Contains("alert(\"Invalid object name \\u0027sys_server_event_sessions\\u0027.", b.Html);
         }
 
         [Fact]
