@@ -1,0 +1,143 @@
+using System;
+using System.Data.SqlClient;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading;
+using MySQLBackupWebApp;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The SQL Server alerting pages, the dashboards and the health reports, through the web application.</summary>
+    [Collection("sql")]
+    public class PagesAlertingDashboardTests : IClassFixture<WebAppFixture>
+    {
+        private readonly SqlServerFixture db;
+        private readonly WebAppFixture web;
+
+        public PagesAlertingDashboardTests(SqlServerFixture db, WebAppFixture web)
+        {
+            this.db = db;
+            this.web = web;
+        }
+
+        /// <summary>An alert job as CreateAlert stores it (JobMaster, AlertMe with the password encrypted, the data-pull schedule).</summary>
+        private string AlertJob(string server, string catalog = "master")
+        {
+            string job = Guid.NewGuid().ToString();
+            db.Exec("insert into JobMaster (JobID, JobName, JobDescription, JobType, IsDeleted, SendEmailOn, JobExecutionStatusEmailRecepient) values (@id, @name, '', 8, 0, 0, 'dba@example.org')",
+                "@id", job, "@name", "alert " + job);
+            db.Exec("insert into AlertMe (AlertID, JobID, ServerAddress, UserID, Pwd, DBName, SendEmailOn, EmailProfileID, JobExecutionStatusEmailRecepient, SQL_Hosted_OSType, PULL_QRY_PLAN_DATA, Login_Authentication_Type) " +
+                "values (@a, @id, @srv, 'sa', @pwd, @db, 0, 1, 'dba@example.org', 'WINDOWS', '0', 'SQL Server Authentication')",
+                "@a", Guid.NewGuid().ToString(), "@id", job, "@srv", server, "@pwd", CryptoEngine.Encrypt("standin", CryptoEngine.CredentialKey), "@db", catalog);
+            db.Exec("insert into ScheduleDetailMaster (JobID, ScheduleName, ScheduleStartDateTime, Sch_Description, Frequency, IsDataPullType) values (@id, @name, getdate(), 'Alert Data collector', '1', 1)",
+                "@id", job, "@name", "SQLMaint_AlertDataPull_" + job);
+            return job;
+        }
+
+        private void Alert(string job, string category, string severity, string message, double minutesAgo)
+        {
+            db.Exec("insert into Alert_Session_Data_Found (JobID, Alert_Category, Object_Name, Severity, Alert_Msg, Event_DateTime, Dismiss) values (@id, @c, 'obj', @s, @m, @t, 0)",
+                "@id", job, "@c", category, "@s", severity, "@m", message, "@t", DateTime.Now.AddMinutes(-minutesAgo));
+        }
+
+        /// <summary>Runs SQL on a database of the monitored server (the stand-in).</summary>
+        private void OnTarget(string catalog, string sql)
+        {
+            using (SqlConnection conn = new SqlConnection(new SqlConnectionStringBuilder(db.ConnectionString) { InitialCatalog = catalog }.ConnectionString))
+            {
+                conn.Open();
+                new SqlCommand(sql, conn).ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>The posted name of control id in the grid row that shows text.</summary>
+        private static string InRow(Browser b, string text, string id)
+        {
+            int at = b.Html.IndexOf(text, StringComparison.Ordinal);
+            Assert.True(at >= 0, text + " not shown");
+            int start = b.Html.LastIndexOf("<tr", at, StringComparison.Ordinal);
+            string row = b.Html.Substring(start, b.Html.IndexOf("</tr>", at, StringComparison.Ordinal) - start);
+            return Regex.Match(row, "[\\w$]+\\$" + Regex.Escape(id) + "\\b").Value;
+        }
+
+        private static string Text(Browser b) => Regex.Replace(Regex.Replace(b.Html, "<[^>]+>", " "), "\\s+", " ");
+
+        private static string Tasks()
+        {
+            string store = Environment.GetEnvironmentVariable("SCHTASKS_STORE") ?? "/tmp/sqlplanner/schtasks/tasks.tsv";
+            return File.Exists(store) ? File.ReadAllText(store) : "";
+        }
+
+        [Fact]
+        public void EditAlert_from_the_job_list_stores_the_thresholds_and_recreates_the_data_pull_task()
+        {
+            string catalog = "mon" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            OnTarget(catalog, "create table sys.databases (name nvarchar(128))");
+            OnTarget(catalog, "insert into sys.databases values ('" + catalog + "'), ('sales')");
+            string job = AlertJob(new SqlConnectionStringBuilder(db.ConnectionString).DataSource, catalog);
+            foreach (string category in new[] { "CPU", "RAM" })
+                db.Exec("insert into AlertMe_Threshold_Definition (JobID, CategoryName, Parameter1, Parameter2, ThresholdRequired, CreatedBy, PullData_Interval_Hour, PullData_LastPullDateTime) values (@id, @c, '60', '5', @r, 'CreatedBy', 0, getdate())",
+                    "@id", job, "@c", category, "@r", category == "CPU");
+
+            var b = new Browser(web.Port).LogInAsAdmin().Get("DashBoard_Monitored_JobList.aspx");
+            b.Post("__EVENTTARGET", InRow(b, job, "LinkButtonEditAlert"), "__EVENTARGUMENT", "");
+            Assert.Equal("/EditAlert.aspx", b.Url.AbsolutePath);
+
+            b.Post("DropDownList_AuthType", "Windows Authentication", "ConnectButton", "Connect");
+            Assert.Contains("Please enter user name in a format : Domain_name OR Computer_name\\\\UserName", b.Html);
+            b.Post("DropDownList_AuthType", "SQL Server Authentication", "PasswordTextBox", "standin", "ConnectButton", "Connect");
+            Assert.Contains("<option value=\"sales\">sales</option>", b.Html);
+            Assert.Contains("name=\"" + b.Name("CheckBoxCPUCheck") + "\" checked=\"checked\"", b.Html);
+
+            b.Post("DropDownListCPUUsagePercent", "75", "DropDownListCPUUsageMinute", "10", "CheckBoxRAMCheck", "on", "DropDownListRAMUsesPercent", "80", "DropDownListRAMHr", "2",
+                "DropDownListFrequency", "5", "Button1", "Save");
+            Assert.Contains("updated. Details - Select \\u0027SUCCESS\\u0027", b.Html);
+            Func<string, string> threshold = c => Convert.ToString(db.Exec("select Parameter1 + '/' + Parameter2 + '/' + cast(ThresholdRequired as varchar) from AlertMe_Threshold_Definition where JobID = @id and CategoryName = @c", "@id", job, "@c", c));
+            Assert.Equal("75/10/1", threshold("CPU"));
+            Assert.Equal("80/2/1", threshold("RAM"));
+            Assert.Equal("5", Convert.ToString(db.Exec("select Frequency from ScheduleDetailMaster where JobID = @id", "@id", job)));
+            string task = "SQLMaint_AlertDataPull_" + job + "\tEnabled\tMINUTE\t5\t";
+            for (int i = 0; i < 50 && !Tasks().Contains(task); i++) Thread.Sleep(100);
+            Assert.Matches(task + ".*\tSYSTEM\t\"[^\t]*SQLTaskRunConsoleApp.exe\"" + job + "\t", Tasks());
+        }
+
+        [Fact]
+        public void DashBoard_shows_the_CPU_alert_disk_and_deadlock_rows_and_opens_the_alert_popup_of_a_category()
+        {
+            string server = "SRV-" + Guid.NewGuid().ToString("N").Substring(0, 8), category = "CPU_" + server, job = AlertJob(server);
+            db.Exec("insert into Alert_CPU_Usage (JobID, SQLCPU_Usage, Idle_CPU_Percent, EventDateTime, CreateDateTime) values (@id, 30, 50, getdate(), getdate())", "@id", job);
+            Alert(job, category, "Critical", "CPU at 95 %", 30);
+            Alert(job, category, "Warning", "CPU at 85 %", 10);
+            db.Exec("insert into Alert_ServerDiskSpace (JobID, Drive_Name, Drive_Size_GB, Free_Space_GB, Space_Free_Percentage, CreateDateTime) values (@id, 'D:', 200, 50, 25, getdate())", "@id", job);
+            foreach (string e in new[] { "xml_deadlock_report", "blocked_process_report", "blocked_process_report" })
+                db.Exec("insert into Alert_Deadlock_Blocking_Event (JobID, Event_Name, EventDateTime) values (@id, @e, getdate())", "@id", job, "@e", e);
+
+            var b = new Browser(web.Port).LogInAsAdmin().Get("DashBoard.aspx");
+            string page = Text(b);
+            Assert.Matches(server + " [0-9/: ]+ 30 20 ", page);                                        // CPU: SQL Server 30 %, others 100 - 50 - 30
+            Assert.Contains(category + " 2 Find the most expensive queries of the period and tune them. CPU at 85 % 1 ", page);
+            Assert.Contains(server + " D: 200.00 150 50.00 25.00 ", page);
+            Assert.Matches(server + " 1 2 [0-9/: ]+", page);                                          // deadlocks, blocked sessions
+
+            b.Post(InRow(b, category, "btnAlertDetails"), "Details");
+            Assert.Contains("window.open('AnalyseSpecific_Alerts_AllServer_Popup.aspx'", b.Html);
+            page = Text(b.Get("AnalyseSpecific_Alerts_AllServer_Popup.aspx"));
+            Assert.Contains("Root cause CPU at 85 % Remedy Find the most expensive queries", page);
+            Assert.Matches(server + " Warning obj CPU at 85 % .* No " + server + " Critical obj CPU at 95 % .* No", page);
+        }
+
+        [Fact]
+        public void SQL_Srvr_Dashboard_shows_a_card_per_server_the_critical_first_with_its_latest_alert()
+        {
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8), idle = AlertJob("AAA-IDLE-" + tag), busy = AlertJob("ZZZ-BUSY-" + tag);
+            Alert(busy, "DISKDRIVE", "Warning", "Drive D: 12 % free", 20);
+            Alert(busy, "DISKDRIVE", "Critical", "Drive D: 4 % free", 5);
+
+            string page = Text(new Browser(web.Port).LogInAsAdmin().Get("SQL_Srvr_Dashboard.aspx"));
+            Assert.Contains("ZZZ-BUSY-" + tag + " Critical DISKDRIVE : Drive D: 4 % free CPU trend", page);
+            Assert.Contains("AAA-IDLE-" + tag + " Idle No open alerts. CPU trend", page);
+            Assert.True(page.IndexOf("ZZZ-BUSY-" + tag) < page.IndexOf("AAA-IDLE-" + tag));
+        }
+    }
+}
