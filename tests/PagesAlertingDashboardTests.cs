@@ -139,5 +139,77 @@ namespace Tests
             Assert.Contains("AAA-IDLE-" + tag + " Idle No open alerts. CPU trend", page);
             Assert.True(page.IndexOf("ZZZ-BUSY-" + tag) < page.IndexOf("AAA-IDLE-" + tag));
         }
+
+        [Fact]
+        public void CreateAlert_and_the_performance_KPI_report_stop_at_the_licence_read()
+        {
+            string job = AlertJob("KPI-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            var b = new Browser(web.Port).LogInAsAdmin().Get("CreateAlert.aspx");
+            Assert.Equal("/CustomError.aspx", b.Url.AbsolutePath);
+            Assert.Contains("Input string was not in a correct format.", b.Html);
+
+            b.Get("AnalyzeServerPerformanceKPI.aspx");                                             // the server list loads, Submit reads the licence
+            Assert.Contains("value=\"" + job + "\"", b.Html);
+            b.Post("DropDownListAlertServer", job, "DropDownListDashboardSinceLastNDay", "7", "ButtonAlertReportSubmit", "Submit");
+            Assert.Equal("/CustomError.aspx", b.Url.AbsolutePath);
+            Assert.Contains("Input string was not in a correct format.", b.Html);
+        }
+
+        [Fact]
+        public void CheckAlertsCrossedThreshold_lists_the_alert_jobs_and_titles_the_report_by_period()
+        {
+            string server = "CHK-" + Guid.NewGuid().ToString("N").Substring(0, 8), job = AlertJob(server);
+            var b = new Browser(web.Port).LogInAsAdmin().Get("CheckAlertsCrossedThreshold.aspx");
+            b.Post("DropDownListAlertServer", job, "DropDownListDashboardSinceLastNDay", "7", "ButtonAlertReportSubmit", "Submit");
+            Assert.Contains("Report is displayed for Server - " + server + " | alert " + job + ", Since last 7 days.", b.Html);
+            b.Post("DropDownListAlertServer", job, "DropDownListDashboardSinceLastNDay", "Custom Date", "TextBoxStartDate", "2026-03-01", "TextBoxEndDate", "2026-03-02", "ButtonAlertReportSubmit", "Submit");
+            Assert.Contains("Report is displayed for Server - " + server + " | alert " + job + ", from  : 2026-03-01 00:00:00.000 to : 2026-03-02 23:59:59.000", b.Html);
+        }
+
+        [Fact]
+        public void The_all_server_disk_and_database_space_reports_show_each_servers_latest_pull()
+        {
+            string server = "SPC-" + Guid.NewGuid().ToString("N").Substring(0, 8), job = AlertJob(server);
+            DateTime earlier = DateTime.Now.AddHours(-2), latest = DateTime.Now.AddMinutes(-1);
+            foreach (var d in new[] { Tuple.Create(earlier, 90m), Tuple.Create(latest, 20m) })
+                db.Exec("insert into Alert_ServerDiskSpace (JobID, Drive_Name, Drive_Size_GB, Free_Space_GB, Space_Free_Percentage, CreateDateTime) values (@id, 'E:', 500, @free, @free / 5, @t)",
+                    "@id", job, "@free", d.Item2, "@t", d.Item1);
+            foreach (var f in new[] { Tuple.Create("ROWS", 120m), Tuple.Create("ROWS", 80m), Tuple.Create("LOG", 30m) })
+                db.Exec("insert into Alert_DBSIZE (JobID, DB_Names, Logical_File_Name, File_Type, File_Size_MB, CreateDateTime) values (@id, 'sales', 'f', @type, @mb, @t)",
+                    "@id", job, "@type", f.Item1, "@mb", f.Item2, "@t", latest);
+
+            var b = new Browser(web.Port).LogInAsAdmin();
+            Assert.Contains(server + " E: 500.00 480 20.00 4.00 ", Text(b.Get("All_Server_Disk_Space_Rpt.aspx")));
+            Assert.DoesNotContain(server + " E: 500.00 410", Text(b));
+            Assert.Contains(server + " sales 200 30 230.00 2 1 ", Text(b.Get("Toolbox_Basic_DB_All_Server_DiskSpaceRpt.aspx")));
+        }
+
+        [Fact]
+        public void AnalyzeDB_Drive_Storage_reports_database_and_drive_sizes_and_opens_the_table_storage_popup()
+        {
+            string server = "STO-" + Guid.NewGuid().ToString("N").Substring(0, 8), job = AlertJob(server);
+            DateTime at = DateTime.Now.AddMinutes(-5);
+            foreach (var f in new[] { Tuple.Create("ROWS", 120m), Tuple.Create("LOG", 30m) })
+                db.Exec("insert into Alert_DBSIZE (JobID, DB_Names, Logical_File_Name, File_Type, File_Size_MB, CreateDateTime) values (@id, 'sales', @name, @type, @mb, @t)",
+                    "@id", job, "@name", "sales_" + f.Item1, "@type", f.Item1, "@mb", f.Item2, "@t", at);
+            db.Exec("insert into Alert_ServerDiskSpace (JobID, Drive_Name, Drive_Size_GB, Free_Space_GB, Space_Free_Percentage, CreateDateTime) values (@id, 'D:', 200, 50, 25, @t)", "@id", job, "@t", at);
+            foreach (var t in new[] { Tuple.Create("orders", "PK_orders", 1000, 12.5m), Tuple.Create("orders", "IX_date", 1000, 2.5m) })
+                db.Exec("insert into Alert_Database_Table_Index_Storage_Detail (JobID, DBNAME, Table_Name, Index_Name, Row_Count, Reserved_MB, CreateDateTime) values (@id, 'sales', @tb, @ix, @rows, @mb, @t)",
+                    "@id", job, "@tb", t.Item1, "@ix", t.Item2, "@rows", t.Item3, "@mb", t.Item4, "@t", at);
+
+            var b = new Browser(web.Port).LogInAsAdmin().Get("AnalyzeDB_Drive_Storage.aspx");
+            b.Post("DropDownListAlertServer", job, "DropDownListDashboardSinceLastNDay", "Custom Date", "TextBoxStartDate", "2026-03-02", "TextBoxEndDate", "2026-03-01", "ButtonAlertReportSubmit", "Submit");
+            Assert.Contains("Start date can not be greater than End date , Please correct Date filter criteria.", b.Html);
+            b.Post("DropDownListAlertServer", job, "DropDownListDashboardSinceLastNDay", "7", "ButtonAlertReportSubmit", "Submit");
+            string page = Text(b);
+            Assert.Contains(" sales 120 30 150.00 ", page);                                          // the overall grid
+            Assert.Contains(server + " D: 200.00 150 50.00 25.00 ", page);                           // the drive report
+
+            b.Post(InRow(b, ">sales</td>", "Button_Tbl_SPC_DATEWise"), "Tables");
+            Assert.Contains("window.open('AnalyzeDBHealth.aspx'", b.Html);
+            page = Text(b.Get("AnalyzeDBHealth.aspx"));
+            Assert.Contains("sales sales_ROWS ROWS 120.00 ", page);                                   // the files of the database
+            Assert.Matches("[0-9/: ]+ sales orders 2000 15.00 ", page);                               // the table's reserved MB and rows per pull
+        }
     }
 }
