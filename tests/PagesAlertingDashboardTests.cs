@@ -211,5 +211,64 @@ namespace Tests
             Assert.Contains("sales sales_ROWS ROWS 120.00 ", page);                                   // the files of the database
             Assert.Matches("[0-9/: ]+ sales orders 2000 15.00 ", page);                               // the table's reserved MB and rows per pull
         }
+
+        [Fact]
+        public void WatchLiveResourceUsage_stores_the_request_and_charts_the_chosen_servers_samples_of_the_window()
+        {
+            string server = "LIVE-" + Guid.NewGuid().ToString("N").Substring(0, 8), job = AlertJob(server);
+            foreach (var c in new[] { Tuple.Create(10, 40), Tuple.Create(50, 90) })                     // 10 and 50 minutes ago
+                db.Exec("insert into Alert_CPU_Usage (JobID, SQLCPU_Usage, Idle_CPU_Percent, EventDateTime, CreateDateTime) values (@id, @cpu, 10, @t, @t)",
+                    "@id", job, "@cpu", c.Item2, "@t", DateTime.Now.AddMinutes(-c.Item1));
+            db.Exec("insert into Alert_RAM_Usage (JobID, Total_Physical_Memory_GB, Total_Memory_Used_GB, Total_SQL_Server_instance_Memory_used_GB, CreateDateTime) values (@id, 64, 48, 32, @t)",
+                "@id", job, "@t", DateTime.Now.AddMinutes(-5));
+
+            var b = new Browser(web.Port).LogInAsAdmin().Get("WatchLiveResourceUsage_Rpt.aspx");
+            b.Post("DropDownListAlertServer", job, "DropDownListDashboardSinceLastNDay", "30", "ButtonWatchLiveReportSubmit", "Watch");
+            Assert.Equal("30|admin", Convert.ToString(db.Exec("select cast(FromLastN_Minutes as varchar) + '|' + UserLoginName from Watch_LiveReport_Request where Jobids = @ids", "@ids", job + "|||")));
+            string page = Text(b);
+            Assert.Matches(server + " [0-9/: ]+ 40 50 ", page);                                       // CPU: SQL Server 40 %, others 100 - 10 - 40
+            Assert.DoesNotContain(" 90 0 ", page);                                                   // the sample before the window
+            Assert.Matches(server + " [0-9/: ]+ 64.00 48.00 32.00", page);
+        }
+
+        [Fact]
+        public void LiveMonitor_charts_CPU_on_its_timer_and_the_sessions_grid_stops_at_the_stand_ins_error()
+        {
+            string server = "LM-" + Guid.NewGuid().ToString("N").Substring(0, 8), job = AlertJob(server);
+            db.Exec("insert into Alert_CPU_Usage (JobID, SQLCPU_Usage, Idle_CPU_Percent, EventDateTime, CreateDateTime) values (@id, 25, 60, getdate(), getdate())", "@id", job);
+
+            var b = new Browser(web.Port).LogInAsAdmin().Get("LiveMonitor.aspx");
+            Assert.DoesNotContain(server, b.Html);
+            b.Post("__EVENTTARGET", "ctl00$MainContent$Timer1", "__EVENTARGUMENT", "");
+            Assert.Matches(server + " [0-9/: ]+ 25 15 ", Text(b));
+            // The running sessions come from the repository server's DMVs, with OBJECT_SCHEMA_NAME (a host the stand-in is not).
+            Assert.Contains("alert(\"\\u0027OBJECT_SCHEMA_NAME\\u0027 is not a recognized built-in function name.", b.Html);
+        }
+
+        [Fact]
+        public void HighAvailabilityMonitoring_shows_replica_health_and_its_history_page_the_error_states_by_day()
+        {
+            string server = "AO-" + Guid.NewGuid().ToString("N").Substring(0, 8), job = AlertJob(server);
+            DateTime at = DateTime.Now.AddHours(-1);
+            foreach (var s in new[] { Tuple.Create("db1", true, "SYNCHRONIZED", false), Tuple.Create("db2", true, "NOT SYNCHRONIZING", true), Tuple.Create("db1", false, "SYNCHRONIZED", false) })
+                db.Exec("insert into Alert_AlwaysOn_DB_State (JobID, DBName, Is_Local, Synchronization_State_Desc, Is_Suspended, Suspend_Reason_Desc, Secondary_Lag_Seconds, CreateDateTime) values (@id, @db, @local, @state, @susp, @why, 7, @t)",
+                    "@id", job, "@db", s.Item1, "@local", s.Item2, "@state", s.Item3, "@susp", s.Item4, "@why", s.Item4 ? "SUSPEND_FROM_USER" : null, "@t", at);
+
+            var b = new Browser(web.Port).LogInAsAdmin().Get("HighAvailabilityMonitoring.aspx");
+            string page = Text(b);
+            Assert.Contains(server + " " + server + " PRIMARY NOT_HEALTHY 2 7 ", page);
+            Assert.Contains("db2 " + server + " PRIMARY NOT SYNCHRONIZING NOT_HEALTHY 7 SUSPEND_FROM_USER ", page);
+            Assert.Contains(server + " remote replica SECONDARY HEALTHY 1 7 ", page);
+
+            b.Post("ButtonHstry_SyncErr", "Synchronization error history");
+            Assert.Equal("/HighAvailability_AO_Hstry_Err.aspx", b.Url.AbsolutePath);
+            b.Post("DropDownListDashboardSinceLastNDay", "Custom Date", "TextBoxStartDate", "2026-03-02", "TextBoxEndDate", "2026-03-01", "ButtonAlertReportSubmit", "Submit");
+            Assert.Contains("Start date can not be greater than End date , Please correct Date filter criteria.", b.Html);
+            b.Post("DropDownListAlertServer", server, "DropDownListRole", "PRIMARY", "DropDownListDashboardSinceLastNDay", "7", "ButtonAlertReportSubmit", "Submit");
+            page = Text(b);
+            Assert.Contains(at.ToString("yyyy-MM-dd") + " " + server + " N/A " + server + " PRIMARY 1 ", page);
+            Assert.Contains(at.ToString("yyyy-MM-dd HH") + ":00 db2 " + server + " N/A " + server + " PRIMARY NOT SYNCHRONIZING SUSPENDED SUSPEND_FROM_USER 7 ", page);
+            Assert.DoesNotContain("db1 " + server + " N/A", page);
+        }
     }
 }

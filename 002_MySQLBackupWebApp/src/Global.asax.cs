@@ -21,7 +21,7 @@ namespace MySQLBackupWebApp
         protected void Application_PreRequestHandlerExecute(object sender, EventArgs e)
         {
             Page page = Context.Handler as Page;
-            if (page == null || !page.IsAsync)
+            if (page == null || !(page is IHttpAsyncHandler))
             {
                 return;
             }
