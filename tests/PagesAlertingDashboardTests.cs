@@ -270,5 +270,34 @@ namespace Tests
             Assert.Contains(at.ToString("yyyy-MM-dd HH") + ":00 db2 " + server + " N/A " + server + " PRIMARY NOT SYNCHRONIZING SUSPENDED SUSPEND_FROM_USER 7 ", page);
             Assert.DoesNotContain("db1 " + server + " N/A", page);
         }
+
+        [Fact]
+        public void AlertDetailsReport_shows_a_Windows_servers_alerts_and_top_processes_dismisses_an_alert_and_opens_the_process_chart()
+        {
+            string guid = Guid.NewGuid().ToString(), name = "WIN-" + guid.Substring(0, 8);
+            DateTime end = DateTime.Now.AddMinutes(-10).AddMilliseconds(-DateTime.Now.Millisecond);
+            db.Exec("insert into MonitoredServers (ServerGuid, Name) values (@g, @n)", "@g", guid, "@n", name);
+            db.Exec("insert into Alert_Session_Data_Found_Warning_Critical (ServerGuid, ThresholdCategoryName, Warning_Or_Critical, EventDateServer_FromTime, EventDateServer_EndTime, Max_Value, Dismiss) values (@g, 'CPU', 'Critical', @from, @end, 97, 0)",
+                "@g", guid, "@from", end.AddMinutes(-20), "@end", end);
+            foreach (var p in new[] { Tuple.Create("sqlservr", 60, 40, 20), Tuple.Create("sqlservr", 80, 50, 19), Tuple.Create("w3wp", 10, 20, 20) })
+                db.Exec("insert into Srvr_Process_by_Memory_Performance (ServerGuid, ProcessName, CPU_Percent, Memory_Percent, Network_MB, Timestamp) values (@g, @p, @c, @m, 2, @t)",
+                    "@g", guid, "@p", p.Item1, "@c", p.Item2, "@m", p.Item3, "@t", DateTime.Now.AddMinutes(-p.Item4));
+
+            var b = new Browser(web.Port).LogInAsAdmin().Get("AlertDetailsReport.aspx?server=" + guid);
+            string page = Text(b);
+            Assert.Contains("Affected servers Server Category Severity " + name + " CPU Critical ", page);
+            Assert.Contains(name + " &nbsp; sqlservr 70.00 80.00 4.00 2 " + name + " &nbsp; w3wp 10.00 10.00 2.00 1 ", page);   // by CPU
+            Assert.Contains(name + " &nbsp; sqlservr 45.00 50.00 2 " + name + " &nbsp; w3wp 20.00 20.00 1 ", page);                 // by memory
+
+            b.Post(InRow(b, "sqlservr", "BtnCPUPopup"), "CPU");
+            Assert.Contains("window.open('Process_Individual_DetailedChart.aspx'", b.Html);
+            b.Post("__EVENTTARGET", InRow(b, ">97<", "lnkDismiss"), "__EVENTARGUMENT", "");
+            Assert.Contains("Alert dismissed successfully", b.Html);
+            Assert.Equal(true, db.Exec("select Dismiss from Alert_Session_Data_Found_Warning_Critical where ServerGuid = @g", "@g", guid));
+
+            page = Text(b.Get("Process_Individual_DetailedChart.aspx"));
+            Assert.Contains("Process Resource Usage - sqlservr on " + name, page);
+            Assert.Matches(name + " sqlservr [0-9/: ]+ 60 60 40 2 " + guid + " " + name + " sqlservr [0-9/: ]+ 80 80 50 2", page);
+        }
     }
 }
