@@ -112,6 +112,11 @@ namespace Tests
             db.Exec("insert into Alert_ServerDiskSpace (JobID, Drive_Name, Drive_Size_GB, Free_Space_GB, Space_Free_Percentage, CreateDateTime) values (@id, 'D:', 200, 50, 25, getdate())", "@id", job);
             foreach (string e in new[] { "xml_deadlock_report", "blocked_process_report", "blocked_process_report" })
                 db.Exec("insert into Alert_Deadlock_Blocking_Event (JobID, Event_Name, EventDateTime) values (@id, @e, getdate())", "@id", job, "@e", e);
+            foreach (int status in new[] { 1, 0 })                                                     // a success, then a failure
+                db.Exec("insert into Alert_Agent_Job_History (JobID, Agent_Job_Name, Run_DateTime, Run_Status, Message) values (@id, 'nightly etl', @t, @s, @m)",
+                    "@id", job, "@t", DateTime.Now.AddMinutes(-30 - status), "@s", status, "@m", status == 0 ? "Step 2 failed" : "ok");
+            foreach (decimal cpu in new[] { 2m, 3.5m, 40m })                                            // two in 1 - 5 s, one in 30 s - 5 min
+                db.Exec("insert into Alert_LongRunningQuery_Monitoring_ExEv (JobID, QueryCompletedEndDatetime, CPU_Time_Sec, _database_name) values (@id, getdate(), @cpu, 'sales')", "@id", job, "@cpu", cpu);
 
             var b = new Browser(web.Port).LogInAsAdmin().Get("DashBoard.aspx");
             string page = Text(b);
@@ -119,12 +124,37 @@ namespace Tests
             Assert.Contains(category + " 2 Find the most expensive queries of the period and tune them. CPU at 85 % 1 ", page);
             Assert.Contains(server + " D: 200.00 150 50.00 25.00 ", page);
             Assert.Matches(server + " 1 2 [0-9/: ]+", page);                                          // deadlocks, blocked sessions
+            Assert.Matches(server + " nightly etl [0-9/: ]+ Fail 1 Step 2 failed ", page);
+            Assert.Matches("1 - 5 sec [0-9]+ [0-9]+ Server Database Queries (&nbsp; )?(.*? )?" + server + " sales 2 ", page);   // queries per CPU-time range, by server and database
+            Assert.Matches("30 sec - 5 min [0-9]+ [0-9]+ Server Database Queries (&nbsp; )?(.*? )?" + server + " sales 1 ", page);
 
             b.Post(InRow(b, category, "btnAlertDetails"), "Details");
             Assert.Contains("window.open('AnalyseSpecific_Alerts_AllServer_Popup.aspx'", b.Html);
             page = Text(b.Get("AnalyseSpecific_Alerts_AllServer_Popup.aspx"));
             Assert.Contains("Root cause CPU at 85 % Remedy Find the most expensive queries", page);
             Assert.Matches(server + " Warning obj CPU at 85 % .* No " + server + " Critical obj CPU at 95 % .* No", page);
+        }
+
+        [Fact]
+        public void DashBoard_dismisses_the_Windows_alerts_of_a_category_and_severity_and_refreshes_on_its_timer()
+        {
+            string guid = Guid.NewGuid().ToString(), category = "DISK_" + guid.Substring(0, 8), job = AlertJob("TICK-" + guid.Substring(0, 8));
+            foreach (string severity in new[] { "Warning", "Warning", "Critical" })
+                db.Exec("insert into Alert_Session_Data_Found_Warning_Critical (ServerGuid, ThresholdCategoryName, Warning_Or_Critical, EventDateServer_EndTime, Dismiss) values (@g, @c, @s, getdate(), 0)",
+                    "@g", guid, "@c", category, "@s", severity);
+
+            var b = new Browser(web.Port).LogInAsAdmin().Get("DashBoard.aspx");
+            Assert.Contains("Warning " + category + " 2 ", Text(b));
+            b.Post("__EVENTTARGET", InRow(b, ">Warning</td><td>" + category + "<", "lnkDismiss"), "__EVENTARGUMENT", "");
+            Assert.Contains("Alert dismissed successfully", b.Html);
+            Assert.Equal(2, Convert.ToInt32(db.Exec("select count(*) from Alert_Session_Data_Found_Warning_Critical where ServerGuid = @g and Dismiss = 1 and Warning_Or_Critical = 'Warning'", "@g", guid)));
+            Assert.DoesNotContain("Warning " + category, Text(b.Get("DashBoard.aspx")));
+            Assert.Contains("Critical " + category + " 1 ", Text(b));
+
+            // A minute later Timer1 refreshes the CPU chart, the alert list and the deadlock grid.
+            Alert(job, "TICK_" + category, "Warning", "tick alert", 1);
+            b.Post("__EVENTTARGET", "ctl00$MainContent$Timer1", "__EVENTARGUMENT", "");
+            Assert.Contains("TICK_" + category + " 1 Review the alert messages of the affected servers. tick alert 1 ", Text(b));
         }
 
         [Fact]
@@ -298,6 +328,22 @@ namespace Tests
             page = Text(b.Get("Process_Individual_DetailedChart.aspx"));
             Assert.Contains("Process Resource Usage - sqlservr on " + name, page);
             Assert.Matches(name + " sqlservr [0-9/: ]+ 60 60 40 2 " + guid + " " + name + " sqlservr [0-9/: ]+ 80 80 50 2", page);
+        }
+
+        [Fact]
+        public void The_Azure_CPU_tooltip_is_static_and_the_error_log_report_without_its_opener_shows_nothing()
+        {
+            var b = new Browser(web.Port).LogInAsAdmin().Get("Azure_CPU_GraphToolTip.aspx");
+            Assert.Contains("in percent of the limit of its service tier", b.Html);
+
+            // SQL_Srvr_Err_Log_Rpt reads Session values set by AnalyzeServerHealth, a page without code in the first commit:
+            // opened alone, its Page_Load swallows the missing value and renders no grid.
+            string job = AlertJob("ERR-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            db.Exec("insert into Alert_SQL_Error_Log (JobID, LogDate, Descriptions) values (@id, getdate(), 'Login failed for user sa')", "@id", job);
+            b.Get("SQL_Srvr_Err_Log_Rpt.aspx");
+            Assert.Equal("/SQL_Srvr_Err_Log_Rpt.aspx", b.Url.AbsolutePath);
+            Assert.DoesNotContain("Login failed for user sa", b.Html);
+            Assert.DoesNotContain("<table", b.Html);
         }
     }
 }
