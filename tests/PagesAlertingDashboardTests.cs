@@ -331,6 +331,35 @@ namespace Tests
         }
 
         [Fact]
+        public void AlertDetailsReport_computes_a_servers_uptime_services_down_and_disks_of_the_chosen_period()
+        {
+            string guid = Guid.NewGuid().ToString(), name = "WUP-" + guid.Substring(0, 8);
+            db.Exec("insert into MonitoredServers (ServerGuid, Name) values (@g, @n)", "@g", guid, "@n", name);
+            db.Exec("insert into Alert_Session_Data_Found_Warning_Critical (ServerGuid, ThresholdCategoryName, Warning_Or_Critical, EventDateServer_EndTime, Dismiss) values (@g, 'SERVICE', 'Warning', getdate(), 0)", "@g", guid);
+            foreach (int minutesAgo in new[] { 5, 10, 11, 12 })                                       // offline in 3 minutes of the last hour
+                db.Exec("insert into Srvr_Monitoring_Results (ServerGuid, ServerName, IsOnline, CPUUsage, MemoryUsagePercent, Timestamp) values (@g, @n, @on, 30, 40, @t)",
+                    "@g", guid, "@n", name, "@on", minutesAgo == 5, "@t", DateTime.Now.AddMinutes(-minutesAgo));
+            foreach (int minutesAgo in new[] { 20, 30 })
+                db.Exec("insert into Srvr_Windows_Services (ServerGuid, ServiceName, DisplayName, Status, ErrorInfo, Timestamp) values (@g, 'Spooler', 'Print Spooler', 'Stopped', 'stopped unexpectedly', @t)",
+                    "@g", guid, "@t", DateTime.Now.AddMinutes(-minutesAgo));
+            db.Exec("insert into Srvr_DiskSpace_Usage (ServerGuid, DiskDriveName, FullSizeGB, UsedSpaceGB, FreeSpaceGB, UsedPercent, Timestamp) values (@g, 'C:', 100, 93, 7, 93, @t)",
+                "@g", guid, "@t", DateTime.Now.AddHours(-3));
+
+            var b = new Browser(web.Port).LogInAsAdmin().Get("AlertDetailsReport.aspx?server=" + guid);
+            string page = Text(b);
+            Assert.Contains("Uptime: 99.79% Downtime: 0.21% Down: 3 min", page);                     // 3 of 24 x 60 minutes
+            Assert.Contains(name + " Spooler Print Spooler 2 ", page);
+            Assert.Contains(name + " C: 100.0 93.0 7.0 ", page);
+            Assert.Matches(guid + " " + name + " [0-9/: ]+ 30 40 DS_NetworkIO", page);                // the trend: online samples only
+
+            b.Post("ddlTimeRange", "1");                                                               // the last hour
+            page = Text(b);
+            Assert.Contains("Uptime: 95.00% Downtime: 5.00% Down: 3 min", page);
+            Assert.Contains(name + " Spooler Print Spooler 2 ", page);
+            Assert.DoesNotContain(name + " C:", page);
+        }
+
+        [Fact]
         public void The_Azure_CPU_tooltip_is_static_and_the_error_log_report_without_its_opener_shows_nothing()
         {
             var b = new Browser(web.Port).LogInAsAdmin().Get("Azure_CPU_GraphToolTip.aspx");
