@@ -103,7 +103,7 @@ namespace Tests
         }
 
         [Fact]
-        public void DashBoard_shows_the_CPU_alert_disk_and_deadlock_rows_and_opens_the_alert_popup_of_a_category()
+        public void DashBoard_shows_the_CPU_alert_disk_deadlock_agent_job_and_query_panels_of_the_monitoring_rows()
         {
             string server = "SRV-" + Guid.NewGuid().ToString("N").Substring(0, 8), category = "CPU_" + server, job = AlertJob(server);
             db.Exec("insert into Alert_CPU_Usage (JobID, SQLCPU_Usage, Idle_CPU_Percent, EventDateTime, CreateDateTime) values (@id, 30, 50, getdate(), getdate())", "@id", job);
@@ -118,8 +118,7 @@ namespace Tests
             foreach (decimal cpu in new[] { 2m, 3.5m, 40m })                                            // two in 1 - 5 s, one in 30 s - 5 min
                 db.Exec("insert into Alert_LongRunningQuery_Monitoring_ExEv (JobID, QueryCompletedEndDatetime, CPU_Time_Sec, _database_name) values (@id, getdate(), @cpu, 'sales')", "@id", job, "@cpu", cpu);
 
-            var b = new Browser(web.Port).LogInAsAdmin().Get("DashBoard.aspx");
-            string page = Text(b);
+            string page = Text(new Browser(web.Port).LogInAsAdmin().Get("DashBoard.aspx"));
             Assert.Matches(server + " [0-9/: ]+ 30 20 ", page);                                        // CPU: SQL Server 30 %, others 100 - 50 - 30
             Assert.Contains(category + " 2 Find the most expensive queries of the period and tune them. CPU at 85 % 1 ", page);
             Assert.Contains(server + " D: 200.00 150 50.00 25.00 ", page);
@@ -127,12 +126,29 @@ namespace Tests
             Assert.Matches(server + " nightly etl [0-9/: ]+ Fail 1 Step 2 failed ", page);
             Assert.Matches("1 - 5 sec [0-9]+ [0-9]+ Server Database Queries (&nbsp; )?(.*? )?" + server + " sales 2 ", page);   // queries per CPU-time range, by server and database
             Assert.Matches("30 sec - 5 min [0-9]+ [0-9]+ Server Database Queries (&nbsp; )?(.*? )?" + server + " sales 1 ", page);
+        }
 
+        [Fact]
+        public void The_alert_popup_opened_from_DashBoard_lists_a_categorys_alerts_by_server_and_exports_them()
+        {
+            string server = "POP-" + Guid.NewGuid().ToString("N").Substring(0, 8), category = "BACKUP_" + server, job = AlertJob(server), other = AlertJob(server + "-B");
+            Alert(job, category, "Critical", "no full backup for 9 days", 30);
+            Alert(job, category, "Warning", "no full backup for 8 days", 10);
+            Alert(other, category, "Warning", "no log backup for 2 hours", 40);
+
+            var b = new Browser(web.Port).LogInAsAdmin().Get("DashBoard.aspx");
             b.Post(InRow(b, category, "btnAlertDetails"), "Details");
             Assert.Contains("window.open('AnalyseSpecific_Alerts_AllServer_Popup.aspx'", b.Html);
-            page = Text(b.Get("AnalyseSpecific_Alerts_AllServer_Popup.aspx"));
-            Assert.Contains("Root cause CPU at 85 % Remedy Find the most expensive queries", page);
-            Assert.Matches(server + " Warning obj CPU at 85 % .* No " + server + " Critical obj CPU at 95 % .* No", page);
+            string page = Text(b.Get("AnalyseSpecific_Alerts_AllServer_Popup.aspx"));
+            Assert.Contains("Root cause no full backup for 8 days Remedy Check the backup jobs of the databases and run the missing backup.", page);
+            Assert.Matches(server + " Warning obj no full backup for 8 days .* No " + server + " Critical obj no full backup for 9 days .* No " + server + "-B Warning", page);
+
+            b.Post("DropDownList_Choose_Server", other);
+            Assert.Contains(server + "-B Warning obj no log backup for 2 hours", Text(b));
+            Assert.DoesNotContain("obj no full backup", Text(b));
+            b.Post("ButtonExport_Excel", "Export to Excel");
+            Assert.StartsWith("<style> .textmode { } </style>", b.Html);
+            Assert.Contains("<td class=\"textmode\">no log backup for 2 hours</td>", b.Html);
         }
 
         [Fact]
