@@ -86,7 +86,7 @@ namespace Tests
 
             b.Post("DropDownList_AuthType", "Windows Authentication", "ConnectButton", "Connect");
             Assert.Contains("Please enter user name in a format : Domain_name OR Computer_name\\\\UserName", b.Html);
-            b.Post("DropDownList_AuthType", "SQL Server Authentication", "PasswordTextBox", "standin", "ConnectButton", "Connect");
+            b.Post("DropDownList_AuthType", "SQL Server Authentication", "PasswordTextBox", "new-secret", "ConnectButton", "Connect");
             Assert.Contains("<option value=\"sales\">sales</option>", b.Html);
             Assert.Contains("name=\"" + b.Name("CheckBoxCPUCheck") + "\" checked=\"checked\"", b.Html);
 
@@ -94,6 +94,7 @@ namespace Tests
                 "DropDownListFrequency", "5", "Button1", "Save");
             Assert.Contains("updated. Details - Select \\u0027SUCCESS\\u0027", b.Html);
             Func<string, string> threshold = c => Convert.ToString(db.Exec("select Parameter1 + '/' + Parameter2 + '/' + cast(ThresholdRequired as varchar) from AlertMe_Threshold_Definition where JobID = @id and CategoryName = @c", "@id", job, "@c", c));
+            Assert.Equal("new-secret", CryptoEngine.Decrypt(Convert.ToString(db.Exec("select Pwd from AlertMe where JobID = @id", "@id", job)), CryptoEngine.CredentialKey));
             Assert.Equal("75/10/1", threshold("CPU"));
             Assert.Equal("80/2/1", threshold("RAM"));
             Assert.Equal("5", Convert.ToString(db.Exec("select Frequency from ScheduleDetailMaster where JobID = @id", "@id", job)));
@@ -256,6 +257,7 @@ namespace Tests
             page = Text(b.Get("AnalyzeDBHealth.aspx"));
             Assert.Contains("sales sales_ROWS ROWS 120.00 ", page);                                   // the files of the database
             Assert.Matches("[0-9/: ]+ sales orders 2000 15.00 ", page);                               // the table's reserved MB and rows per pull
+            Assert.Contains(" orders PK_orders 1000 12.50 ", page);                                      // tables and indexes of the latest pull
         }
 
         [Fact]
