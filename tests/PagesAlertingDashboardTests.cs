@@ -42,12 +42,14 @@ namespace Tests
         }
 
         /// <summary>Runs SQL on a database of the monitored server (the stand-in).</summary>
-        private void OnTarget(string catalog, string sql)
+        private void OnTarget(string catalog, string sql, string name, object value)
         {
             using (SqlConnection conn = new SqlConnection(new SqlConnectionStringBuilder(db.ConnectionString) { InitialCatalog = catalog }.ConnectionString))
             {
+                SqlCommand cmd = new SqlCommand(sql, conn);
+                cmd.Parameters.AddWithValue(name, value);
                 conn.Open();
-                new SqlCommand(sql, conn).ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
             }
         }
 
@@ -70,11 +72,10 @@ namespace Tests
         }
 
         [Fact]
-        public void EditAlert_from_the_job_list_stores_the_thresholds_and_recreates_the_data_pull_task()
+        public void EditAlert_from_the_job_list_stores_the_thresholds_and_password_and_reschedules_the_data_pull_task()
         {
             string catalog = "mon" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            OnTarget(catalog, "create table sys.databases (name nvarchar(128))");
-            OnTarget(catalog, "insert into sys.databases values ('" + catalog + "'), ('sales')");
+            OnTarget(catalog, "create table sys.databases (name nvarchar(128)); insert into sys.databases values (@name), ('sales')", "@name", catalog);
             string job = AlertJob(new SqlConnectionStringBuilder(db.ConnectionString).DataSource, catalog);
             foreach (string category in new[] { "CPU", "RAM" })
                 db.Exec("insert into AlertMe_Threshold_Definition (JobID, CategoryName, Parameter1, Parameter2, ThresholdRequired, CreatedBy, PullData_Interval_Hour, PullData_LastPullDateTime) values (@id, @c, '60', '5', @r, 'CreatedBy', 0, getdate())",
@@ -375,6 +376,10 @@ namespace Tests
             Assert.Contains("Uptime: 95.00% Downtime: 5.00% Down: 3 min", page);
             Assert.Contains(name + " Spooler Print Spooler 2 ", page);
             Assert.DoesNotContain(name + " C:", page);
+
+            b.Post("btnShowUptimeDetails", "Downtime details");                                        // the offline samples of the period
+            Assert.Contains("document.getElementById('uptimeDetailsModal').style.display='block';", b.Html);
+            Assert.Equal(3, Regex.Matches(b.Html, "<td>" + name + "</td><td>" + guid + "</td>").Count);
         }
 
         [Fact]
