@@ -237,9 +237,9 @@ namespace Tests
         {
             string server = "STO-" + Guid.NewGuid().ToString("N").Substring(0, 8), job = AlertJob(server);
             DateTime at = DateTime.Now.AddMinutes(-5);
-            foreach (var f in new[] { Tuple.Create("ROWS", 120m), Tuple.Create("LOG", 30m) })
-                db.Exec("insert into Alert_DBSIZE (JobID, DB_Names, Logical_File_Name, File_Type, File_Size_MB, CreateDateTime) values (@id, 'sales', @name, @type, @mb, @t)",
-                    "@id", job, "@name", "sales_" + f.Item1, "@type", f.Item1, "@mb", f.Item2, "@t", at);
+            foreach (var f in new[] { Tuple.Create("sales", "ROWS", 120m), Tuple.Create("sales", "LOG", 30m), Tuple.Create("hr", "ROWS", 40m) })
+                db.Exec("insert into Alert_DBSIZE (JobID, DB_Names, Logical_File_Name, File_Type, File_Size_MB, CreateDateTime) values (@id, @db, @name, @type, @mb, @t)",
+                    "@id", job, "@db", f.Item1, "@name", f.Item1 + "_" + f.Item2, "@type", f.Item2, "@mb", f.Item3, "@t", at);
             db.Exec("insert into Alert_ServerDiskSpace (JobID, Drive_Name, Drive_Size_GB, Free_Space_GB, Space_Free_Percentage, CreateDateTime) values (@id, 'D:', 200, 50, 25, @t)", "@id", job, "@t", at);
             foreach (var t in new[] { Tuple.Create("orders", "PK_orders", 1000, 12.5m), Tuple.Create("orders", "IX_date", 1000, 2.5m) })
                 db.Exec("insert into Alert_Database_Table_Index_Storage_Detail (JobID, DBNAME, Table_Name, Index_Name, Row_Count, Reserved_MB, CreateDateTime) values (@id, 'sales', @tb, @ix, @rows, @mb, @t)",
@@ -250,8 +250,12 @@ namespace Tests
             Assert.Contains("Start date can not be greater than End date , Please correct Date filter criteria.", b.Html);
             b.Post("DropDownListAlertServer", job, "DropDownListDashboardSinceLastNDay", "7", "ButtonAlertReportSubmit", "Submit");
             string page = Text(b);
-            Assert.Contains(" sales 120 30 150.00 ", page);                                          // the overall grid
+            Assert.Contains(" sales 120 30 150.00 hr 40 0 40.00 ", page);                            // the overall grid
+            Assert.Matches("[0-9]:[0-9]{2} hr 40 0 40.00 [0-9/: ]+ sales 120 30 150.00 ", page);      // the growth of each database
             Assert.Contains(server + " D: 200.00 150 50.00 25.00 ", page);                           // the drive report
+            b.Post("ListBoxListDatabase", "hr", "Button_DBStorage_Reload", "Reload");                  // the growth of the chosen database only
+            Assert.Matches("[0-9]:[0-9]{2} hr 40 0 40.00 ", Text(b));
+            Assert.DoesNotMatch("[0-9]:[0-9]{2} sales 120 ", Text(b));
 
             b.Post(InRow(b, ">sales</td>", "Button_Tbl_SPC_DATEWise"), "Tables");
             Assert.Contains("window.open('AnalyzeDBHealth.aspx'", b.Html);
