@@ -21,7 +21,8 @@ namespace MySQLBackupWebApp
         protected void Application_PreRequestHandlerExecute(object sender, EventArgs e)
         {
             Page page = Context.Handler as Page;
-            if (page == null || !(page is IHttpAsyncHandler))
+            // (Mono's Page.IsAsync stays false; the page compiled from Async="true" is an IHttpAsyncHandler.)
+            if (!(page is IHttpAsyncHandler))
             {
                 return;
             }
