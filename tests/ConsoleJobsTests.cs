@@ -5,8 +5,6 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
-using System.Security.Cryptography;
 using MySQLBackupWebApp;
 using MySQLBackupWebApp.Shared;
 using Npgsql;

@@ -53,22 +53,11 @@ namespace Tests
             }
         }
 
-        /// <summary>The posted name of control id in the grid row that shows text.</summary>
-        private static string InRow(Browser b, string text, string id)
-        {
-            int at = b.Html.IndexOf(text, StringComparison.Ordinal);
-            Assert.True(at >= 0, text + " not shown");
-            int start = b.Html.LastIndexOf("<tr", at, StringComparison.Ordinal);
-            string row = b.Html.Substring(start, b.Html.IndexOf("</tr>", at, StringComparison.Ordinal) - start);
-            return Regex.Match(row, "[\\w$]+\\$" + Regex.Escape(id) + "\\b").Value;
-        }
-
         private static string Text(Browser b) => Regex.Replace(Regex.Replace(b.Html, "<[^>]+>", " "), "\\s+", " ");
 
         private static string Tasks()
         {
-            string store = Environment.GetEnvironmentVariable("SCHTASKS_STORE") ?? "/tmp/sqlplanner/schtasks/tasks.tsv";
-            return File.Exists(store) ? File.ReadAllText(store) : "";
+            return File.Exists(WebAppFixture.SchtasksStore) ? File.ReadAllText(WebAppFixture.SchtasksStore) : "";
         }
 
         [Fact]
@@ -82,7 +71,7 @@ namespace Tests
                     "@id", job, "@c", category, "@r", category == "CPU");
 
             var b = new Browser(web.Port).LogInAsAdmin().Get("DashBoard_Monitored_JobList.aspx");
-            b.Post("__EVENTTARGET", InRow(b, job, "LinkButtonEditAlert"), "__EVENTARGUMENT", "");
+            b.Post("__EVENTTARGET", b.Name("LinkButtonEditAlert", job), "__EVENTARGUMENT", "");
             Assert.Equal("/EditAlert.aspx", b.Url.AbsolutePath);
 
             b.Post("DropDownList_AuthType", "Windows Authentication", "ConnectButton", "Connect");
@@ -139,7 +128,7 @@ namespace Tests
             Alert(other, category, "Warning", "no log backup for 2 hours", 40);
 
             var b = new Browser(web.Port).LogInAsAdmin().Get("DashBoard.aspx");
-            b.Post(InRow(b, category, "btnAlertDetails"), "Details");
+            b.Post(b.Name("btnAlertDetails", category), "Details");
             Assert.Contains("window.open('AnalyseSpecific_Alerts_AllServer_Popup.aspx'", b.Html);
             string page = Text(b.Get("AnalyseSpecific_Alerts_AllServer_Popup.aspx"));
             Assert.Contains("Root cause no full backup for 8 days Remedy Check the backup jobs of the databases and run the missing backup.", page);
@@ -163,7 +152,7 @@ namespace Tests
 
             var b = new Browser(web.Port).LogInAsAdmin().Get("DashBoard.aspx");
             Assert.Contains("Warning " + category + " 2 ", Text(b));
-            b.Post("__EVENTTARGET", InRow(b, ">Warning</td><td>" + category + "<", "lnkDismiss"), "__EVENTARGUMENT", "");
+            b.Post("__EVENTTARGET", b.Name("lnkDismiss", ">Warning</td><td>" + category + "<"), "__EVENTARGUMENT", "");
             Assert.Contains("Alert dismissed successfully", b.Html);
             Assert.Equal(2, Convert.ToInt32(db.Exec("select count(*) from Alert_Session_Data_Found_Warning_Critical where ServerGuid = @g and Dismiss = 1 and Warning_Or_Critical = 'Warning'", "@g", guid)));
             Assert.DoesNotContain("Warning " + category, Text(b.Get("DashBoard.aspx")));
@@ -257,7 +246,7 @@ namespace Tests
             Assert.Matches("[0-9]:[0-9]{2} hr 40 0 40.00 ", Text(b));
             Assert.DoesNotMatch("[0-9]:[0-9]{2} sales 120 ", Text(b));
 
-            b.Post(InRow(b, ">sales</td>", "Button_Tbl_SPC_DATEWise"), "Tables");
+            b.Post(b.Name("Button_Tbl_SPC_DATEWise", ">sales</td>"), "Tables");
             Assert.Contains("window.open('AnalyzeDBHealth.aspx'", b.Html);
             page = Text(b.Get("AnalyzeDBHealth.aspx"));
             Assert.Contains("sales sales_ROWS ROWS 120.00 ", page);                                   // the files of the database
@@ -342,9 +331,9 @@ namespace Tests
             Assert.Contains(name + " &nbsp; sqlservr 70.00 80.00 4.00 2 " + name + " &nbsp; w3wp 10.00 10.00 2.00 1 ", page);   // by CPU
             Assert.Contains(name + " &nbsp; sqlservr 45.00 50.00 2 " + name + " &nbsp; w3wp 20.00 20.00 1 ", page);                 // by memory
 
-            b.Post(InRow(b, "sqlservr", "BtnCPUPopup"), "CPU");
+            b.Post(b.Name("BtnCPUPopup", "sqlservr"), "CPU");
             Assert.Contains("window.open('Process_Individual_DetailedChart.aspx'", b.Html);
-            b.Post("__EVENTTARGET", InRow(b, ">97<", "lnkDismiss"), "__EVENTARGUMENT", "");
+            b.Post("__EVENTTARGET", b.Name("lnkDismiss", ">97<"), "__EVENTARGUMENT", "");
             Assert.Contains("Alert dismissed successfully", b.Html);
             Assert.Equal(true, db.Exec("select Dismiss from Alert_Session_Data_Found_Warning_Critical where ServerGuid = @g", "@g", guid));
 

@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using MySQLBackupWebApp;
 using Xunit;
+using static Tests.WebAppFixture;
 
 namespace Tests
 {
@@ -38,17 +39,17 @@ namespace Tests
             Assert.Contains("Input string was not in a correct format.", b.Html);
 
             string address = "SQL-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            string job = StoreBackupJob(out string name, "Sales", address);
+            string job = SchtasksStoreBackupJob(out string name, "Sales", address);
             b.Get("DashBoard_Monitored_JobList.aspx").Post("__EVENTTARGET", b.Name("DropDownList_ServersList"), "DropDownList_ServersList", address);
             Assert.Single(Regex.Matches(b.Html, ">Execute now<").Cast<Match>());   // the server's one job
-            Click(b, name, "LinkButtonJobInfo");
+            b.Post("__EVENTTARGET", b.Name("LinkButtonJobInfo", name), "__EVENTARGUMENT", "");
             Assert.Contains("Server = " + address + ", Database = Sales, Backup Type = FULL, storagetype = SERVER_DISK, Backup file Location = /var/backups/", b.Html);
 
             string console = Path.Combine(WebLog, "Schedule_Log_GlobalErr" + DateTime.Today.ToString("MM-dd-yyyy") + ".txt");
             Func<int> stops = () => File.Exists(console) ? Regex.Matches(File.ReadAllText(console), "SQLTaskRunConsoleApp.Program.Main").Count : 0;
             int before = stops();
             var started = System.Threading.Tasks.Task.Run(() => Until(() => Directory.GetDirectories("/proc").Any(p => Read(p + "/cmdline").Contains("SQLTaskRunConsoleApp.exe\0" + job))));
-            Click(b, name, "LinkButtonExecNow");
+            b.Post("__EVENTTARGET", b.Name("LinkButtonExecNow", name), "__EVENTARGUMENT", "");
             Assert.Contains("Selected Backup Job has successfully Started and Executing..", b.Html);
             Assert.Equal("Running in background..", db.Exec("select JobRunningStatus from JobMaster where JobID = @id", "@id", job));
             started.Wait();   // the console program ran with the JobID and stopped at its licence gate
@@ -60,9 +61,9 @@ namespace Tests
         public void Editing_a_backup_job_stores_the_chosen_database_type_and_password_and_its_backup_folder()
         {
             string catalog = MonitoredServer("Sales", "Archive");
-            string job = StoreBackupJob(out string name, "Sales");
+            string job = SchtasksStoreBackupJob(out string name, "Sales");
             var b = new Browser(web.Port).LogInAsAdmin().Get("DashBoard_Monitored_JobList.aspx");
-            Click(b, name, "LinkButtonEditJob");
+            b.Post("__EVENTTARGET", b.Name("LinkButtonEditJob", name), "__EVENTARGUMENT", "");
             Assert.Equal("/Default_Edit.aspx", b.Url.AbsolutePath);
             b.Post("PasswordTextBox", "new-secret", "TextBoxDefDB", catalog, "ConnectButton", "Connect");
             Assert.Contains("value=\"Archive\"", b.Html);
@@ -89,9 +90,9 @@ namespace Tests
         [Fact]
         public void A_job_is_scheduled_rescheduled_unscheduled_and_deleted_through_the_Task_Scheduler_stand_in()
         {
-            string job = StoreBackupJob(out string name, "Sales");
+            string job = SchtasksStoreBackupJob(out string name, "Sales");
             var b = new Browser(web.Port).LogInAsAdmin().Get("DashBoard_Monitored_JobList.aspx");
-            Click(b, name, "LinkButtonSchedule");
+            b.Post("__EVENTTARGET", b.Name("LinkButtonSchedule", name), "__EVENTARGUMENT", "");
             Assert.Equal("/CreateSchedule.aspx", b.Url.AbsolutePath);
             b.Post("__EVENTTARGET", M + "RadioButtonDaily", "ScheduleType", "RadioButtonDaily")
              .Post("__EVENTTARGET", M + "RadioButtonSchDailyOccurOnceat", "DailyOccur", "RadioButtonSchDailyOccurOnceat")
@@ -112,10 +113,10 @@ namespace Tests
             Until(() => Task(task) == "" && Task(weekly).StartsWith(weekly + "\tEnabled\tWEEKLY\t1\t22:15\t"));
             b.Post("Button1", "Delete Schedule");
             Until(() => Task(weekly) == "");
-            Assert.Contains("schtasks /end /tn " + weekly.Replace(" ", "\\ ") + " /f", File.ReadAllText(Store + ".log"));   // stopped first
+            Assert.Contains("schtasks /end /tn " + weekly.Replace(" ", "\\ ") + " /f", File.ReadAllText(SchtasksStore + ".log"));   // stopped first
             Assert.Equal(0L, Convert.ToInt64(db.Exec("select count(*) from ScheduleDetailMaster where JobID = @id", "@id", job)));
 
-            Click(b.Get("DashBoard_Monitored_JobList.aspx"), name, "LinkButtonDeleteJob");
+            b.Get("DashBoard_Monitored_JobList.aspx").Post("__EVENTTARGET", b.Name("LinkButtonDeleteJob", name), "__EVENTARGUMENT", "");
             Assert.DoesNotContain(name, b.Html);
             Assert.Equal(0L, Convert.ToInt64(db.Exec("select count(*) from BackupJobConfiguration where JobID = @id", "@id", job)));
         }
@@ -137,7 +138,7 @@ namespace Tests
             Assert.Equal("script-secret", CryptoEngine.Decrypt((string)db.Exec("select S.Password from DB_Scripter S inner join JobMaster J on S.JobID = J.JobID where J.JobName = @n", "@n", name), CryptoEngine.CredentialKey));
 
             // Execute now scripts through SMO, whose Microsoft.Data.SqlClient does not start under Mono: the run is logged as failed.
-            Click(b.Get("DashBoard_Monitored_JobList.aspx"), name, "LinkButtonExecNow");
+            b.Get("DashBoard_Monitored_JobList.aspx").Post("__EVENTTARGET", b.Name("LinkButtonExecNow", name), "__EVENTARGUMENT", "");
             Assert.Contains("Microsoft.Data.SqlClient", (string)db.Exec("select L.LogDescription from JobLog L inner join JobMaster J on L.JobID = J.JobID where J.JobName = @n", "@n", name));
         }
 
@@ -159,7 +160,7 @@ namespace Tests
             Assert.Equal("FULLDB", db.Exec("select ShinkDB_AtWhichLevel from Index_Shrink_Stats where JobID = @id", "@id", job));
 
             // Execute now runs the stored commands on the server; the stand-in has no DBCC, the run is logged as failed.
-            Click(b, name, "LinkButtonExecNow");
+            b.Post("__EVENTTARGET", b.Name("LinkButtonExecNow", name), "__EVENTARGUMENT", "");
             Assert.Equal("Error, Check Log.", db.Exec("select JobRunningStatus from JobMaster where JobID = @id", "@id", job));
             Assert.Contains("DBCC", (string)db.Exec("select LogDescription from JobLog where JobID = @id and JobExecutionSuccessOrFail = 0", "@id", job));
         }
@@ -214,7 +215,7 @@ namespace Tests
         [Fact]
         public void Both_log_pages_list_the_runs_of_the_chosen_job_and_an_empty_date_gets_its_message()
         {
-            string job = StoreBackupJob(out string name, "Sales");
+            string job = SchtasksStoreBackupJob(out string name, "Sales");
             DateTime at = DateTime.Today.AddDays(-1).AddHours(9);
             foreach (var run in new[] { Tuple.Create("full backup ok", true), Tuple.Create("disk full", false) })
             {
@@ -259,9 +260,9 @@ namespace Tests
             Assert.Contains(name, b.Html);   // EditJob lists the jobs
         }
 
-        /// <summary>Stores a backup job as the wizard (_Default) does on save: its configuration with the password under the
+        /// <summary>SchtasksStores a backup job as the wizard (_Default) does on save: its configuration with the password under the
         /// credentials key, the prepared commands, the job and its restore-test row.</summary>
-        private string StoreBackupJob(out string name, string database, string address = null)
+        private string SchtasksStoreBackupJob(out string name, string database, string address = null)
         {
             string job = Guid.NewGuid().ToString();
             name = "backup " + job.Substring(0, 8);
@@ -306,32 +307,15 @@ namespace Tests
         }
 
         /// <summary>Posts a grid's link button of the row that shows this text.</summary>
-        private static Browser Click(Browser b, string rowText, string link)
-        {
-            string row = Regex.Match(b.Html, "<tr[^>]*>(?:(?!</tr>).)*" + Regex.Escape(rowText) + ".*?</tr>", RegexOptions.Singleline).Value;
-            return b.Post("__EVENTTARGET", Regex.Match(row, "__doPostBack\\(&#39;([^&]*\\$" + link + ")&#39;").Groups[1].Value, "__EVENTARGUMENT", "");
-        }
-
-        private static string Store => Environment.GetEnvironmentVariable("SCHTASKS_STORE") ?? "/tmp/sqlplanner/schtasks/tasks.tsv";
-
         /// <summary>The Task Scheduler stand-in's line of a task, or "".</summary>
         private static string Task(string name)
         {
-            return File.Exists(Store) ? File.ReadAllLines(Store).FirstOrDefault(l => l.StartsWith(name + "\t")) ?? "" : "";
+            return File.Exists(SchtasksStore) ? File.ReadAllLines(SchtasksStore).FirstOrDefault(l => l.StartsWith(name + "\t")) ?? "" : "";
         }
 
         private static string Read(string file)
         {
             try { return File.ReadAllText(file); } catch (IOException) { return ""; } catch (UnauthorizedAccessException) { return ""; }
-        }
-
-        private static void Until(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.True(condition());
         }
     }
 }

@@ -4,10 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using System.Threading;
 using DomainServerMonitoringSQLiteWinRM_W;
 using MySQLBackupWebApp;
 using Xunit;
+using static Tests.WebAppFixture;
 
 namespace Tests
 {
@@ -27,20 +27,6 @@ namespace Tests
             this.web = web;
         }
 
-        private static string Store => Environment.GetEnvironmentVariable("SCHTASKS_STORE") ?? "/tmp/sqlplanner/schtasks/tasks.tsv";
-
-        /// <summary>The posted name of the grid command link linkId in the row that shows text.</summary>
-        private static string RowLink(Browser b, string text, string linkId) =>
-            Regex.Match(b.Html, "<tr>(?:(?!</tr>).)*?" + Regex.Escape(text) + "(?:(?!</tr>).)*?__doPostBack\\(&#39;([^&]*\\$" + linkId + ")&#39;", RegexOptions.Singleline).Groups[1].Value;
-
-        private static void Until(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.True(condition());
-        }
 
         private string Config(string parameter, string key) =>
             Convert.ToString(db.Exec("select Val from ApplicationConfiguration where ParameterDetails = @p and Keys = @k", "@p", parameter, "@k", key));
@@ -91,7 +77,7 @@ namespace Tests
             Assert.Equal(job1, access());
 
             // Server Access opens the popup for this user, with the user's server selected
-            admin.Get("Settings.aspx").Post("__EVENTTARGET", RowLink(admin.Get("Settings.aspx"), user, "LinkButtonServerAccess"));
+            admin.Get("Settings.aspx").Post("__EVENTTARGET", admin.Name("LinkButtonServerAccess", user));
             Assert.Contains("window.open('User_Access_to_Srvr_PopUp.aspx'", admin.Html);
             var popup = admin.Get("User_Access_to_Srvr_PopUp.aspx");
             Assert.Contains("Assign '" + user + "' user's Access to Servers", System.Net.WebUtility.HtmlDecode(popup.Html));
@@ -101,7 +87,7 @@ namespace Tests
             Assert.Equal(job2, access());
 
             // Reset Password shows the new password; the user logs in with it and changes it on My Profile
-            admin.Get("Settings.aspx").Post("__EVENTTARGET", RowLink(admin, user, "LinkButtonResetPassword"));
+            admin.Get("Settings.aspx").Post("__EVENTTARGET", admin.Name("LinkButtonResetPassword", user));
             string reset = Regex.Match(admin.Html, "reset to (\\w+) and").Groups[1].Value;
             var self = new Browser(web.Port).LogIn(user, reset).Get("Settings.aspx");
             self.Post("TextBoxEnterPassword", "new-pw-1", "TextBoxNewPassword", "new-pw-2", "ButtonChangePwd", "Change Password");
@@ -110,7 +96,7 @@ namespace Tests
             Assert.Contains("Password reset done successfully.", self.Html);
             Assert.Equal("/Menu.aspx", new Browser(web.Port).Get("Menu.aspx").Post("TextBoxUserName", user, "TextBoxPassword", "new-pw-1", "ButtonLogin", "Login").Url.AbsolutePath);
 
-            admin.Get("Settings.aspx").Post("__EVENTTARGET", RowLink(admin, user, "LinkButtonDeleteUser"));
+            admin.Get("Settings.aspx").Post("__EVENTTARGET", admin.Name("LinkButtonDeleteUser", user));
             Assert.Contains(" user successfully deleted.", admin.Html);
             Assert.Equal(0, Convert.ToInt32(db.Exec("select count(*) from Application_User where UserName = @u", "@u", user)));
             Assert.Equal("", access());
@@ -120,11 +106,11 @@ namespace Tests
         public void Settings_Windows_server_tab_creates_stops_and_resumes_the_monitoring_tasks_and_keeps_the_escalation_lists()
         {
             // schtasks /create keeps a task that exists: start without the four
-            if (File.Exists(Store)) File.WriteAllLines(Store, File.ReadAllLines(Store).Where(l => !l.StartsWith("SQLMaint_WinOS_")));
+            if (File.Exists(SchtasksStore)) File.WriteAllLines(SchtasksStore, File.ReadAllLines(SchtasksStore).Where(l => !l.StartsWith("SQLMaint_WinOS_")));
             var b = new Browser(web.Port).LogInAsAdmin().Get("Settings.aspx");
             b.Post("DropDownList_os_srvr_sch", "10", "__EVENTTARGET", b.Name("LinkButton_OS_srvr_monitor_create"));
             Assert.Contains("(SQLMaint_WinOS_Server_Mon_DataPull) Scheduled successfully created", b.Html);
-            Func<string, string> task = name => File.ReadAllLines(Store).FirstOrDefault(l => l.StartsWith(name + "\t")) ?? "";
+            Func<string, string> task = name => File.ReadAllLines(SchtasksStore).FirstOrDefault(l => l.StartsWith(name + "\t")) ?? "";
             Until(() => task("SQLMaint_WinOS_Server_EventLog_Mon_scheduled") != "" && task("SQLMaint_WinOS_Server_Mon_DataPull").Contains("\tEnabled\tMINUTE\t10\t"));
             Assert.Contains("DomainServerMonitoringSQLiteWinRM_W.exe\"scheduled", task("SQLMaint_WinOS_Server_Mon_DataPull"));
             Assert.Contains("SQLTaskRunConsoleApp.exe\"USP_ORCHESTRATE_SERVER_ALERTING_CHECKS", task("SQLMaint_WinOS_Server_Mon_orchestrate_server_alerting_checks"));
@@ -173,16 +159,16 @@ namespace Tests
             var b = new Browser(web.Port).LogInAsAdmin().Get("Settings.aspx");
             b.Post("ButtonMonitoringStatus", "Save");
             Assert.Contains("Choose one or more Server to update !", b.Html);
-            string check = RowName(b, job, "chkRow");
+            string check = b.Name("chkRow", ">" + job + "<");
             b.Post(check, "on", "MonitoringAction", "RadioButtonMonitoringStop", "ButtonMonitoringStatus", "Save");
             // the extended events of the monitored server are a host the stand-in lacks
             Assert.Contains(sql + " - Data pulling frequency disabled , Invalid object name \\u0027sys_server_event_sessions\\u0027.", b.Html);
             Assert.False(Convert.ToBoolean(db.Exec("select Is_Monitoring from AlertMe where JobID = @j", "@j", job)));
-            Until(() => File.ReadAllText(Store).Contains(task + "\tDisabled\t"));
-            b.Post(RowName(b, job, "chkRow"), "on", "MonitoringAction", "RadioButtonMonitoringResume", "ButtonMonitoringStatus", "Save");
+            Until(() => File.ReadAllText(SchtasksStore).Contains(task + "\tDisabled\t"));
+            b.Post(b.Name("chkRow", ">" + job + "<"), "on", "MonitoringAction", "RadioButtonMonitoringResume", "ButtonMonitoringStatus", "Save");
             Assert.Contains(sql + " - Data pulling frequency enabled , ", b.Html);
             Assert.True(Convert.ToBoolean(db.Exec("select Is_Monitoring from AlertMe where JobID = @j", "@j", job)));
-            Until(() => File.ReadAllText(Store).Contains(task + "\tEnabled\t"));
+            Until(() => File.ReadAllText(SchtasksStore).Contains(task + "\tEnabled\t"));
 
             b.Post("DropDownList_SelectServer_ExEv_Modify", job, "__EVENTTARGET", b.Name("DropDownList_SelectServer_ExEv_Modify"));
             b.Post("DropDownList_SelectServer_ExEv_Modify", job, "ButtonGetExEvStatus", "Get Status");
@@ -242,7 +228,7 @@ namespace Tests
                 var b = new Browser(web.Port).LogInAsAdmin().Get("Service_Now_Settings.aspx");
                 b.Post("txtServiceNowUser", "planner", "txtServiceNowPwd", "secret", "txtServiceNowUrl", url, "rblTicketCreationMode", "MANUAL", "btnSave", "Save");
                 Assert.Contains("ServiceNow configuration saved successfully and Scheduled service_now_auto_tkt job.", b.Html);
-                Until(() => File.ReadAllText(Store).Contains("DomainServerMonitoringSQLiteWinRM_W.exe\"service_now_auto_tkt"));
+                Until(() => File.ReadAllText(SchtasksStore).Contains("DomainServerMonitoringSQLiteWinRM_W.exe\"service_now_auto_tkt"));
                 Assert.Contains("value=\"" + url + "\"", b.Get("Service_Now_Settings.aspx").Html);
 
                 string server = "SN-" + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -280,13 +266,13 @@ namespace Tests
             var b = new Browser(web.Port).LogInAsAdmin().Get("ITSM_Ticket_Create_Freq.aspx");
             b.Post("ButtonSaveStatus", "Save");
             Assert.Contains("Choose one or more Alert Category to update !", b.Html);
-            string row = RowName(b, "CPU", "chkRow").Replace("chkRow", "");
+            string row = b.Name("chkRow", ">CPU<").Replace("chkRow", "");
             b.Post(row + "chkRow", "on", row + "TextBox_Duration", "45", row + "DropDownList_Freq", "Minute", "ButtonSaveStatus", "Save");
             Assert.Contains("CPU, Duration : 45, Frequecy : Minute Saved.", b.Html);
             Assert.Equal("45 Minute", db.Exec("select cast(Interval_Amount as varchar(10)) + ' ' + Interval_Type_Minute_Hour_Day from ITSM_New_Ticket_Creation_Time_Frequency where Alert_Category_Name = 'CPU'"));
 
             b.Get("ITSM_Tkt_Create_Condition_List_Setting.aspx");
-            b.Post(RowName(b, "DISK_STORAGE", "chkIsRequired"), "on", "btnSave", "Save");
+            b.Post(b.Name("chkIsRequired", ">DISK_STORAGE<"), "on", "btnSave", "Save");
             Assert.True(Convert.ToBoolean(db.Exec("select Is_Required from ITSM_AlertList_Tkt_Creation_Required where Alert_Category_Name = 'DISK_STORAGE'")));
             Assert.Matches("name=\"[^\"]*chkIsRequired\" checked=\"checked\"", b.Get("ITSM_Tkt_Create_Condition_List_Setting.aspx").Html);
         }
@@ -304,8 +290,8 @@ namespace Tests
             int id = int.Parse(Regex.Match(b.Html, "PostgreSQL monitoring plan saved. PgServerId = (\\d+)").Groups[1].Value);
             Assert.Equal("postgres", CryptoEngine.Decrypt(Convert.ToString(db.Exec("select PasswordEncrypted from PgServerMaster where PgServerId = @i", "@i", id)), CryptoEngine.CredentialKey));
             Assert.Equal(70, Convert.ToInt32(db.Exec("select CpuPercentThreshold from PgAlertThreshold where PgServerId = @i", "@i", id)));
-            Until(() => File.ReadAllText(Store).Contains("SQLMaint_Schedule_PostgreSQL_Monitor\tEnabled\tMINUTE\t15\t"));
-            Assert.Contains("SQLTaskRunConsoleApp.exe\"monitor_postgresql", File.ReadAllText(Store));
+            Until(() => File.ReadAllText(SchtasksStore).Contains("SQLMaint_Schedule_PostgreSQL_Monitor\tEnabled\tMINUTE\t15\t"));
+            Assert.Contains("SQLTaskRunConsoleApp.exe\"monitor_postgresql", File.ReadAllText(SchtasksStore));
 
             // rows as the collector stores them, two samples a minute apart
             DateTime t = new DateTime(2025, 7, 1, 10, 0, new Random().Next(60));
@@ -499,8 +485,5 @@ namespace Tests
             Assert.Equal(0, Convert.ToInt32(db.Exec("select count(*) from Customer_Info_Holding_Server where Cust_Name = @n", "@n", name)));
         }
 
-        /// <summary>The posted name of the control controlId that comes before text in a grid row.</summary>
-        private static string RowName(Browser b, string text, string controlId) =>
-            Regex.Match(b.Html, "<tr>(?:(?!</tr>).)*?name=\"([^\"]*\\$" + controlId + ")\"(?:(?!</tr>).)*?>" + Regex.Escape(text) + "<", RegexOptions.Singleline).Groups[1].Value;
     }
 }

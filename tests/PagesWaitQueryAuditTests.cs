@@ -5,6 +5,7 @@ using System.Net;
 using System.Text.RegularExpressions;
 using MySQLBackupWebApp;
 using Xunit;
+using static Tests.WebAppFixture;
 
 namespace Tests
 {
@@ -27,11 +28,6 @@ namespace Tests
 
         private static string Text(string html) => WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(html, "<[^>]+>", " "), "\\s+", " "));
 
-        private static void Until(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++) System.Threading.Thread.Sleep(100);
-            Assert.True(condition());
-        }
 
         /// <summary>Runs a batch on the master database of the stand-in as a monitored server.</summary>
         private void Master(string sql)

@@ -4,12 +4,12 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using MySQLBackupWebApp;
 using Xunit;
+using static Tests.WebAppFixture;
 
 namespace Tests
 {
@@ -41,6 +41,19 @@ namespace Tests
                 throw new InvalidOperationException(file + " " + args + " failed: " + output);
             }
             return output;
+        }
+
+        /// <summary>The file where the Task Scheduler stand-in keeps the tasks (start-web.sh's default).</summary>
+        public static string SchtasksStore => Environment.GetEnvironmentVariable("SCHTASKS_STORE") ?? "/tmp/sqlplanner/schtasks/tasks.tsv";
+
+        /// <summary>Waits up to ten seconds for the condition, then asserts it.</summary>
+        public static void Until(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(condition());
         }
 
         private string Script(string action) => Run("bash", "\"" + Path.Combine(SqlServerFixture.RepoRoot, "start-web.sh") + "\" " + action + " " + Port);
@@ -91,11 +104,13 @@ namespace Tests
             return Send(Url.AbsolutePath.TrimStart('/') + Url.Query, string.Join("&", form.Select(f => f.Key + "=" + WebUtility.UrlEncode(f.Value))), true);
         }
 
-        /// <summary>The posted name of a control of the page last read (its ID, or the name itself).</summary>
-        public string Name(string id)
+        /// <summary>The posted name of a control of the page last read (its ID, or the name itself); with rowText, of the
+        /// control in the first table row that shows that text.</summary>
+        public string Name(string id, string rowText = null)
         {
             if (id.Contains("$") || id.StartsWith("__")) return id;
-            Match m = Regex.Match(Html, "(?:name=\"|__doPostBack\\((?:'|&#39;))([^\"'&]*\\$" + Regex.Escape(id) + ")(?:\"|'|&#39;)");
+            string html = rowText == null ? Html : Regex.Match(Html, "<tr[^>]*>(?:(?!</tr>).)*?" + Regex.Escape(rowText) + ".*?</tr>", RegexOptions.Singleline).Value;
+            Match m = Regex.Match(html, "(?:name=\"|__doPostBack\\((?:'|&#39;))([^\"'&]*\\$" + Regex.Escape(id) + ")(?:\"|'|&#39;)");
             return m.Success ? m.Groups[1].Value : id;
         }
 
@@ -273,13 +288,5 @@ namespace Tests
             Assert.Equal(new[] { 4m, 1m }, (System.Collections.Generic.List<decimal>)get("Network"));
         }
 
-        private static void Until(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.True(condition());
-        }
     }
 }
