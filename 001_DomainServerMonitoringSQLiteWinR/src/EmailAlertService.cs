@@ -399,6 +399,7 @@ namespace DomainServerMonitoringSQLiteWinRM_W
             catch (Exception ex)
             {
                 Logger.LogError($"Error sending email for server: {emailConfig.ServerAddress} {ex}");
+                throw;
             }
         }
 
@@ -662,6 +663,7 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                       + JobName.ToString()
 
                       + " , Failed to Execute, Error " + e.Message);
+                throw;
             }
 
         }
@@ -868,6 +870,7 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                     catch (Exception eSendDBmail)
                     {
                         Logger.LogError("\r \n" + DateTime.Now.ToString() + " SQL Planner Domain server monitoring tool Background Email send using DBMAIL profile had Error : {0} " + eSendDBmail.Message);
+                        throw;
                     }   
                 }
 
@@ -885,7 +888,11 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                     values.Add("bodyHtml", body.ToString());
                     values.Add("isTransactional", "1");
 
-                    Send("https://api.elasticemail.com/v2/email/send", values);
+                    string sendResult = Send("https://api.elasticemail.com/v2/email/send", values);
+                    if (sendResult != null && sendResult.StartsWith("Exception caught: "))
+                    {
+                        throw new InvalidOperationException(sendResult);
+                    }
 
 
                 }
