@@ -88,9 +88,13 @@ namespace DomainServerMonitoringSQLiteWinRM_W
             }
             catch (Exception ex)
             {
-                // Any error escaping a mode ends here, but a MessageBox still shows, which blocks
-                // an unattended run until someone closes it.
+                // Any error escaping a mode ends here; the ticket workflow mode exits with code 1
+                // instead of showing a MessageBox, so an unattended run is not blocked.
                 Logger.LogError("Fatal error", ex);
+                if (args.Length > 0 && args[0].ToLower() == "service_now_auto_tkt")
+                {
+                    Environment.Exit(1);
+                }
                 MessageBox.Show("Fatal error: " + ex.Message);
             }
         }
@@ -217,13 +221,17 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                 try
                 {
                     // The token only stops the wait, not DiscoverServers itself, which has already
-                    // started; it is also only checked before Task.Run starts its work, so a slow
-                    // discovery is not cut off at 900 seconds.
+                    // started; a slow discovery is abandoned at 900 seconds.
                     using (var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(900)))
                     {
                         var discoverTask = engine.DiscoverServers(AppConfigManager.AutoDiscoverServers);
 
-                        discoveredServers = await Task.Run(async () => await discoverTask, cts.Token);
+                        var timeoutTask = Task.Delay(System.Threading.Timeout.Infinite, cts.Token);
+                        if (await Task.WhenAny(discoverTask, timeoutTask) == timeoutTask)
+                        {
+                            throw new OperationCanceledException(cts.Token);
+                        }
+                        discoveredServers = await discoverTask;
                     }
 
                     Console.WriteLine($"      ✓ Discovered {discoveredServers.Count} servers");
@@ -257,8 +265,7 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                 try
                 {
                     // Allows the full sampling duration plus 2 minutes, so 30 minutes of
-                    // monitoring waits up to 32; as with discovery, the token is only checked
-                    // before the work starts.
+                    // monitoring waits up to 32; as with discovery, only the wait is cut off.
                     using (var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromMinutes(AppConfigManager.MonitoringDurationMinutes + 2)))
                     {
                         var monitorTask = engine.StartMonitoringCycle(
@@ -266,7 +273,12 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                             AppConfigManager.MonitoringIntervalSeconds
                         );
 
-                        await Task.Run(async () => await monitorTask, cts.Token);
+                        var timeoutTask = Task.Delay(System.Threading.Timeout.Infinite, cts.Token);
+                        if (await Task.WhenAny(monitorTask, timeoutTask) == timeoutTask)
+                        {
+                            throw new OperationCanceledException(cts.Token);
+                        }
+                        await monitorTask;
                     }
                 }
                 catch (OperationCanceledException)
@@ -514,7 +526,12 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                     using (var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromMinutes(20)))
                     {
                         var monitorTask = engine.MonitorEventLogsAsync(sqlDataAccess, filteredServers);
-                        await Task.Run(async () => await monitorTask, cts.Token);
+                        var timeoutTask = Task.Delay(System.Threading.Timeout.Infinite, cts.Token);
+                        if (await Task.WhenAny(monitorTask, timeoutTask) == timeoutTask)
+                        {
+                            throw new OperationCanceledException(cts.Token);
+                        }
+                        await monitorTask;
                     }
                 }
                 catch (OperationCanceledException)
