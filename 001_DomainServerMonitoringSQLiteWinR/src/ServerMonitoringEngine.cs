@@ -138,9 +138,9 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                             if (string.IsNullOrEmpty(server.ServerGuid))
                             {
                                 // A GUID derived from the host name is the same every run, so
-                                // database rows keep matching across restarts. This throws if the
-                                // DNS host name is null.
-                                server.ServerGuid = GenerateDeterministicGuid(server.DNSHostName);
+                                // database rows keep matching across restarts. The name is used
+                                // when the DNS host name is null.
+                                server.ServerGuid = GenerateDeterministicGuid(server.DNSHostName ?? server.Name);
                             }
                         }
                         await sqlDataAccess.BulkInsertServersAsync(discoveredServers);
@@ -387,7 +387,7 @@ namespace DomainServerMonitoringSQLiteWinRM_W
             {
                 // Use RootDSE for better LDAP performance - don't guess domain names
                 string ldapPath = string.IsNullOrEmpty(domainName) ?
-                    "LDAP://RootDSE" :
+                    "LDAP://" + GetDefaultNamingContext(username, password) :
                     $"LDAP://{domainName}";
 
                 using (var entry = new DirectoryEntry(ldapPath, username, password, AuthenticationTypes.Secure))
@@ -655,16 +655,24 @@ namespace DomainServerMonitoringSQLiteWinRM_W
 
                             // --- BLOCK 3: Disk Space (EVERY 40s PER SERVER) ---
                             string serverKey = server.ServerGuid ?? server.DNSHostName;
-                            if (!lastDiskSpaceCheckPerServer.ContainsKey(serverKey))
+                            bool diskSpaceDue;
+                            lock (lastDiskSpaceCheckPerServer)
                             {
-                                lastDiskSpaceCheckPerServer[serverKey] = DateTime.MinValue;
+                                if (!lastDiskSpaceCheckPerServer.ContainsKey(serverKey))
+                                {
+                                    lastDiskSpaceCheckPerServer[serverKey] = DateTime.MinValue;
+                                }
+                                diskSpaceDue = (DateTime.Now - lastDiskSpaceCheckPerServer[serverKey]).TotalSeconds >= 40;
                             }
 
-                            if ((DateTime.Now - lastDiskSpaceCheckPerServer[serverKey]).TotalSeconds >= 40)
+                            if (diskSpaceDue)
                             {
                                 Logger.LogInfo($"Collecting disk space for {server.Name}");
                                 await CollectDiskSpace(runspace, result, server);
-                                lastDiskSpaceCheckPerServer[serverKey] = DateTime.Now;
+                                lock (lastDiskSpaceCheckPerServer)
+                                {
+                                    lastDiskSpaceCheckPerServer[serverKey] = DateTime.Now;
+                                }
                             }
 
                             // --- BLOCK 4: Windows Services (EVERY 30s GLOBAL) ---
@@ -1615,6 +1623,14 @@ namespace DomainServerMonitoringSQLiteWinRM_W
             return null;
         }
 
+        internal static string GetDefaultNamingContext(string username, string password)
+        {
+            using (var rootDse = new DirectoryEntry("LDAP://RootDSE", username, password, AuthenticationTypes.Secure))
+            {
+                return rootDse.Properties["defaultNamingContext"].Value?.ToString();
+            }
+        }
+
 
 
 
@@ -1657,19 +1673,21 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                     DateTime lastCheckTime = DateTime.MinValue;
 
                     // On the first run for a server the window reaches back 24 hours. After that
-                    // it starts at the time the previous run finished, so every event between two
-                    // runs falls inside exactly one window.
-                    if (!lastEventLogCheckPerServer.ContainsKey(serverKey))
+                    // it starts at the time the previous run began its queries.
+                    lock (lastEventLogCheckPerServer)
                     {
-                        // FIRST TIME FOR THIS SERVER - Start from the last 24 hours
-                        lastEventLogCheckPerServer[serverKey] = DateTime.Now.AddHours(-24);
-                        lastCheckTime = lastEventLogCheckPerServer[serverKey];
-                        Logger.LogInfo($"First-time Event Log check for {server.Name}: Starting from {lastCheckTime:yyyy-MM-dd HH:mm:ss}");
-                    }
-                    else
-                    {
-                        // NOT FIRST TIME - Get last check time
-                        lastCheckTime = lastEventLogCheckPerServer[serverKey];
+                        if (!lastEventLogCheckPerServer.ContainsKey(serverKey))
+                        {
+                            // FIRST TIME FOR THIS SERVER - Start from the last 24 hours
+                            lastEventLogCheckPerServer[serverKey] = DateTime.Now.AddHours(-24);
+                            lastCheckTime = lastEventLogCheckPerServer[serverKey];
+                            Logger.LogInfo($"First-time Event Log check for {server.Name}: Starting from {lastCheckTime:yyyy-MM-dd HH:mm:ss}");
+                        }
+                        else
+                        {
+                            // NOT FIRST TIME - Get last check time
+                            lastCheckTime = lastEventLogCheckPerServer[serverKey];
+                        }
                     }
 
                     // ✅ Check ONLY these 3 logs
@@ -1686,6 +1704,9 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                     }
 
                    
+
+                    DateTime nextCheckTime = DateTime.Now;
+                    int failedLogs = 0;
 
                     foreach (var logName in logsToCheck)
                     {
@@ -1733,6 +1754,7 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                                     string exceptionError = string.Join("; ", ps.Streams.Error.Select(e => e.ToString()));
 
                                     Logger.LogWarning($"PowerShell warnings from {server.Name} ({logName}): {exceptionError}");
+                                    failedLogs++;
                                 }
 
                                 foreach (var item in response)
@@ -1782,16 +1804,24 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                         catch (Exception ex)
                         {
                             Logger.LogError($"Error collecting {logName} logs from {server.Name}: {ex.Message}");
+                            failedLogs++;
                         }
                     }
 
                     // ✅ UPDATE LAST CHECK TIME: Use ServerGuid as key
-                    lastEventLogCheckPerServer[serverKey] = DateTime.Now;
+                    if (failedLogs < logsToCheck.Length)
+                    {
+                        lock (lastEventLogCheckPerServer)
+                        {
+                            lastEventLogCheckPerServer[serverKey] = nextCheckTime;
+                        }
+                    }
                 }
             }
             catch (Exception ex)
             {
                 Logger.LogError($"Error in CollectWindowsEventLogsAsync for {server.Name}: {ex.Message}");
+                throw;
             }
 
             return eventLogs;
@@ -1871,10 +1901,9 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                             try
                             {
                                 // The first successful mechanism ends the loop; an exception from
-                                // the connection moves on to the next mechanism. Because
-                                // CollectWindowsEventLogsAsync catches its own exceptions and
-                                // returns an empty list, a failed connection still counts as
-                                // connected here, and later mechanisms are not tried.
+                                // the connection moves on to the next mechanism.
+                                // CollectWindowsEventLogsAsync rethrows a failed connection, so
+                                // later mechanisms are tried.
                                 PSCredential credential;
                                 if (authMethod == AuthenticationMechanism.Kerberos)
                                 {

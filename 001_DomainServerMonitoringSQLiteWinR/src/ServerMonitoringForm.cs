@@ -549,11 +549,11 @@ namespace DomainServerMonitoringSQLiteWinRM_W
             {
                 // Use LDAP with optimized settings
                 string ldapPath = string.IsNullOrEmpty(domainName)
-                    ? "LDAP://RootDSE"
+                    ? "LDAP://" + ServerMonitoringEngine.GetDefaultNamingContext(username, password)
                     : $"LDAP://{domainName}";
 
-                // An empty domain name binds to RootDSE instead of a domain path. A null user name
-                // and password bind as the current user.
+                // An empty domain name searches the domain named by RootDSE's
+                // defaultNamingContext. A null user name and password bind as the current user.
                 using (var entry = new DirectoryEntry(ldapPath, username, password,
                     AuthenticationTypes.Secure))
                 {
