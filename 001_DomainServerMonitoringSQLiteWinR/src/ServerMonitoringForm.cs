@@ -40,6 +40,7 @@ namespace DomainServerMonitoringSQLiteWinRM_W
         private System.Windows.Forms.Timer monitorTimer;
         private List<ServerInfo> selectedServersContinuous;
         private bool isMonitoringActive = false;
+        private bool isTickInProgress = false;
         private SqlServerDataAccess sqlServerDataAccess;
         private bool useSqlServer = false;
         private DateTime monitoringStartTime;
@@ -68,6 +69,7 @@ namespace DomainServerMonitoringSQLiteWinRM_W
         /// disk-space collection for each server.
         /// </summary>
         private Dictionary<string, DateTime> lastDiskSpaceCheckPerServer = new Dictionary<string, DateTime>();
+        private Dictionary<string, DateTime> lastServiceCheckPerServer = new Dictionary<string, DateTime>();
 
         public ServerMonitoringForm()
         {
@@ -350,6 +352,7 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                     // a new one from the current text boxes.
                     useSqlServer = false;
                     sqlServerDataAccess = null;
+                    buttonDiscover.Enabled = true;
                     checkBoxEnableSqlServer.Text = "Enable SQL Server";
                     Logger.LogInfo($"SQL Server disabled - didnot select.");
 
@@ -737,6 +740,8 @@ namespace DomainServerMonitoringSQLiteWinRM_W
         /// </summary>
         private async void MonitorTimer_Tick(object sender, EventArgs e)
         {
+            if (isTickInProgress) return;
+            isTickInProgress = true;
             // Incremented before the duration check, so the first tick is 1. The count shown on
             // completion includes this last tick, which collects nothing; at 3 s per tick over 5
             // minutes about 100 ticks pass.
@@ -791,6 +796,7 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                                 // is not refilled here.
                                 if (!discoveredServers.Any(s => s.DNSHostName == newServer.DNSHostName))
                                 {
+                                    newServer.ServerGuid = GenerateDeterministicGuid(newServer.DNSHostName ?? newServer.Name);
                                     discoveredServers.Add(newServer);
                                     selectedServersContinuous.Add(newServer);
                                     Logger.LogInfo($"✓ New server discovered: {newServer.Name}");
@@ -862,6 +868,10 @@ namespace DomainServerMonitoringSQLiteWinRM_W
             {
                 Logger.LogError($"Critical error in MonitorTimer_Tick: {ex.Message}");
             }
+            finally
+            {
+                isTickInProgress = false;
+            }
         }
 
         /// <summary>
@@ -899,9 +909,9 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                     // reuses it.
                     if (string.IsNullOrEmpty(server.ServerGuid))
                     {
-                        // Derived from DNSHostName, so the same host gets the same ServerGuid in
-                        // every session.
-                        server.ServerGuid = GenerateDeterministicGuid(server.DNSHostName);
+                        // Derived from DNSHostName, or Name when it is missing, so the same host
+                        // gets the same ServerGuid in every session.
+                        server.ServerGuid = GenerateDeterministicGuid(server.DNSHostName ?? server.Name);
                         Logger.LogInfo($"✓ Generated GUID for {server.Name}: {server.ServerGuid}");
                     }
 
@@ -1071,7 +1081,7 @@ namespace DomainServerMonitoringSQLiteWinRM_W
 
                         using (var runspace = RunspaceFactory.CreateRunspace(connectionInfo))
                         {
-                            runspace.Open();
+                            await Task.Run(() => runspace.Open());
                             // Online means the runspace opened; a collector failing later does not
                             // set it back to false.
                             result.IsOnline = true;
@@ -1118,13 +1128,15 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                             }
 
                             // 5️⃣ Windows Services - EVERY 30 SECONDS
-                            if ((DateTime.Now - lastServiceCheck).TotalSeconds >= 30)
+                            if (!lastServiceCheckPerServer.ContainsKey(serverKey))
+                                lastServiceCheckPerServer[serverKey] = DateTime.MinValue;
+
+                            if ((DateTime.Now - lastServiceCheckPerServer[serverKey]).TotalSeconds >= 30)
                             {
-                                // lastServiceCheck is one field for all servers, unlike the
-                                // per-server disk dictionary. It is set as soon as one server's
-                                // service list has been collected.
+                                // Tracked per server with the same key as the disk dictionary,
+                                // and set once this server's service list has been collected.
                                 await CollectWindowsServices(runspace, result, server);
-                                lastServiceCheck = DateTime.Now;
+                                lastServiceCheckPerServer[serverKey] = DateTime.Now;
                             }
 
                             // 6️⃣ IIS MONITORING - EVERY INTERVAL (INTEGRATED)
