@@ -40,10 +40,10 @@ namespace MySQLBackupWebApp
                     // load the same data again. If the server is not in the list, the session
                     // value is cleared here.
                     LoadServerDropdown();
-                    LoadAllData(Session["_Win_Server_ServerGuid_newGUI"].ToString());
+                    LoadAllData(Session["_Win_Server_ServerGuid_newGUI"]?.ToString() ?? "ALL");
                     // LoadAllData also binds the disk grid, so on first load the grid is bound
                     // twice.
-                    BindDiskStorageGrid(Session["_Win_Server_ServerGuid_newGUI"].ToString());
+                    BindDiskStorageGrid(Session["_Win_Server_ServerGuid_newGUI"]?.ToString() ?? "ALL");
                 }
                 catch (Exception ex)
                 {
@@ -416,7 +416,7 @@ namespace MySQLBackupWebApp
                 }
                 // After the postback the uptime labels and chart script are rebuilt for the
                 // current session server.
-                LoadUptimeDowntimeData(Session["_Win_Server_ServerGuid_newGUI"].ToString());
+                LoadUptimeDowntimeData(Session["_Win_Server_ServerGuid_newGUI"]?.ToString() ?? "ALL");
             }
             catch (Exception ex)
             {
