@@ -121,8 +121,15 @@ namespace MySQLBackupWebApp
             // The page index must be set before re-binding, otherwise the grid renders the old
             // page.
             GridViewDiskSpaceAnalyze.PageIndex = e.NewPageIndex;
-            // Not wrapped here, but the method reports its own errors through an alert.
-            LoadAllSrvrDiskSpaceInGrid();
+            // Wrapped so that failures raised before the method's own try are also shown as an alert.
+            try { LoadAllSrvrDiskSpaceInGrid(); }
+            catch (Exception ex)
+            {
+                var serializer = new JavaScriptSerializer();
+                var message = serializer.Serialize(ex.Message.ToString());
+                string script = string.Format("alert({0});", message);
+                ScriptManager.RegisterClientScriptBlock(this.Page, this.Page.GetType(), "", script, true);
+            }
         }
 
         /// <summary>
