@@ -137,8 +137,9 @@ namespace MySQLBackupWebApp
                     // ViewState.
                     ViewState["StDt"] = StartDatetime.ToString();
 
+                    // An end date typed without a time is moved to the end of that day.
                     dt_Startdate = Convert.ToDateTime(TextBoxEndDate.Text);
-                    EndDatetime = dt_Startdate.ToString("yyyy-MM-dd HH:mm:ss.fff");
+                    EndDatetime = (dt_Startdate.TimeOfDay == TimeSpan.Zero ? dt_Startdate.AddDays(1).AddSeconds(-1) : dt_Startdate).ToString("yyyy-MM-dd HH:mm:ss.fff");
                     ViewState["EdDt"] = EndDatetime.ToString();
 
                     // Returns before the panel is shown and before the session job id is changed,
@@ -262,10 +263,9 @@ namespace MySQLBackupWebApp
         {
             // Relative range: a @SinceLastDays of 7 gives a start of midnight seven days before
             // today and an end of 23:59:59.000 today. The value must be numeric text, because SQL
-            // casts it to int. Only the job and the date range are passed here. The procedure's
-            // own defaults apply to every other filter.
+            // casts it to int. The job, the date range and every filter are passed here.
             string cmdText = "declare @startDate datetime= dateadd(day, -cast(@SinceLastDays as int), cast(getdate() as date)), @EndDate datetime =cast(cast(cast(getdate() as date) as varchar)+ ' 23:59:59.000' as datetime) ; " +
-                           "exec [usp_get_long_running_qry_exEv]  @JobID = @JobID,@FromDatetime =@startDate,@EndDatetime = @EndDate ";
+                           "exec [usp_get_long_running_qry_exEv]  @JobID = @JobID,@FromDatetime =@startDate,@EndDatetime = @EndDate,@QryEventName = @QryEventName,@CPU_Duration =  @CPU_Duration,@Qryduration = @Qryduration, @database = @database, @ClientAppName = @ClientAppName, @SqlUser = @SqlUser,@OrderByColumn = @OrderByColumn,@OrderByAscDesc =@OrderByAscDesc, @ReportLevel = @ReportLevel, @Qry_Mining_Filter = @Qry_Mining_Filter, @QRY_RANGE_ID = @QRY_RANGE_ID ;";
 
             // "Custom Date" replaces the relative batch entirely, so the int cast never sees that
             // text. The ViewState dates are used instead, and all filters are forwarded.
@@ -701,10 +701,13 @@ namespace MySQLBackupWebApp
 
                 // Colours are set inline on each cell, because the page stylesheet is not part of
                 // the downloaded file.
-                GridView_Exp_Qry.HeaderRow.BackColor = Color.White;
-                foreach (TableCell cell in GridView_Exp_Qry.HeaderRow.Cells)
+                if (GridView_Exp_Qry.HeaderRow != null)
                 {
-                    cell.BackColor = GridView_Exp_Qry.HeaderStyle.BackColor;
+                    GridView_Exp_Qry.HeaderRow.BackColor = Color.White;
+                    foreach (TableCell cell in GridView_Exp_Qry.HeaderRow.Cells)
+                    {
+                        cell.BackColor = GridView_Exp_Qry.HeaderStyle.BackColor;
+                    }
                 }
                 foreach (GridViewRow row in GridView_Exp_Qry.Rows)
                 {
