@@ -297,7 +297,9 @@ namespace MySQLBackupWebApp
                         // without depending on culture.
                         StDt = Convert.ToDateTime(TextBoxStartDate.Text).ToString("yyyy-MM-dd HH:mm:ss.fff");
                         ViewState["StDt"] = StDt.ToString();
-                        EdDt = Convert.ToDateTime(TextBoxEndDate.Text).ToString("yyyy-MM-dd HH:mm:ss.fff");
+                        // An end date typed without a time is moved to the end of that day.
+                        DateTime dtEndDate = Convert.ToDateTime(TextBoxEndDate.Text);
+                        EdDt = (dtEndDate.TimeOfDay == TimeSpan.Zero ? dtEndDate.AddDays(1).AddSeconds(-1) : dtEndDate).ToString("yyyy-MM-dd HH:mm:ss.fff");
                         ViewState["EdDt"] = EdDt.ToString();
 
                         // The date check runs after the dates are stored in view state, so
@@ -568,7 +570,7 @@ namespace MySQLBackupWebApp
             // fewer than six cells throws here.
             for (int i = 0; i < 2; i++)
             {
-                e.Row.Cells[i].ToolTip = string.Format(e.Row.Cells[5].Text.ToString());
+                e.Row.Cells[i].ToolTip = e.Row.Cells[5].Text.ToString();
             }
         }
         protected void Open_ServerLevelAlert_rpt(object sender, EventArgs e)
