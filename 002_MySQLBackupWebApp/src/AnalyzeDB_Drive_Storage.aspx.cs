@@ -162,7 +162,8 @@ namespace MySQLBackupWebApp
                         // its dates in ViewState.
                         StartDate = Convert.ToDateTime(TextBoxStartDate.Text).ToString("yyyy-MM-dd HH:mm:ss.fff");
                         ViewState["StDt"] = StartDate.ToString();
-                        EndDate = Convert.ToDateTime(TextBoxEndDate.Text).ToString("yyyy-MM-dd HH:mm:ss.fff");
+                        DateTime dtEndDate = Convert.ToDateTime(TextBoxEndDate.Text);
+                        EndDate = (dtEndDate.TimeOfDay == TimeSpan.Zero ? dtEndDate.AddDays(1).AddSeconds(-1) : dtEndDate).ToString("yyyy-MM-dd HH:mm:ss.fff");
                         ViewState["EdDt"] = EndDate.ToString();
 
                         if (Convert.ToDateTime(TextBoxStartDate.Text) > Convert.ToDateTime(TextBoxEndDate.Text))
@@ -638,7 +639,8 @@ namespace MySQLBackupWebApp
             {
                 StartDate = Convert.ToDateTime(TextBoxStartDate.Text).ToString("yyyy-MM-dd HH:mm:ss.fff");
                 ViewState["StDt"] = StartDate.ToString();
-                EndDate = Convert.ToDateTime(TextBoxEndDate.Text).ToString("yyyy-MM-dd HH:mm:ss.fff");
+                DateTime dtEndDate = Convert.ToDateTime(TextBoxEndDate.Text);
+                EndDate = (dtEndDate.TimeOfDay == TimeSpan.Zero ? dtEndDate.AddDays(1).AddSeconds(-1) : dtEndDate).ToString("yyyy-MM-dd HH:mm:ss.fff");
                 ViewState["EdDt"] = EndDate.ToString();
 
                 if (Convert.ToDateTime(TextBoxStartDate.Text) > Convert.ToDateTime(TextBoxEndDate.Text))
@@ -694,7 +696,8 @@ namespace MySQLBackupWebApp
             {
                 StartDate = Convert.ToDateTime(TextBoxStartDate.Text).ToString("yyyy-MM-dd HH:mm:ss.fff");
                 ViewState["StDt"] = StartDate.ToString();
-                EndDate = Convert.ToDateTime(TextBoxEndDate.Text).ToString("yyyy-MM-dd HH:mm:ss.fff");
+                DateTime dtEndDate = Convert.ToDateTime(TextBoxEndDate.Text);
+                EndDate = (dtEndDate.TimeOfDay == TimeSpan.Zero ? dtEndDate.AddDays(1).AddSeconds(-1) : dtEndDate).ToString("yyyy-MM-dd HH:mm:ss.fff");
                 ViewState["EdDt"] = EndDate.ToString();
 
                 if (Convert.ToDateTime(TextBoxStartDate.Text) > Convert.ToDateTime(TextBoxEndDate.Text))

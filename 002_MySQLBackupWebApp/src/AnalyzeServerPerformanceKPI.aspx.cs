@@ -169,9 +169,8 @@ namespace MySQLBackupWebApp
                 // exactly or the default day-count query runs, and casting that text to int fails.
                 if (sinceLastHowManyDay == "Custom Date")
                 {
-                    // The custom range is passed straight through. The end time is whatever the
-                    // user typed, so a date with no time ends at midnight and the last day is not
-                    // included.
+                    // The custom range is passed straight through. An end date typed without a
+                    // time is moved to the end of that day when the range is read.
                     sqlquery = "declare @startDate datetime=  @RptStDt,  @EndDate datetime =@RptEdDt ; exec usp_rpt_srvr_performace_cntr  @JobID = @RptJobID,@StartDate =@startDate,@EndDate = @EndDate ,@RecordType = 'NUMBEROFCONNECTION_DETAILS' ,@RptLevel = 'DB' ";
                 }
 
@@ -321,9 +320,9 @@ namespace MySQLBackupWebApp
 
                     DT = DT + "<script>";
                     DT = DT + "new Chart(document.getElementById(\"line-chart-Perf_Cntr_CachePage\").getContext('2d'), { type: 'line', data: {labels: [";
-                    // With zero rows the Literal is not assigned. It keeps the text from the
-                    // previous render, which ASP.NET restores from ViewState, so an empty result
-                    // can leave the last chart on screen.
+                    LiteralCachePage.Text = "";
+                    // The Literal is emptied first, so with zero rows no chart from a previous
+                    // render stays on screen.
                     if (dt.Rows.Count > 0)
                     {
                         string p = "";
@@ -425,6 +424,7 @@ namespace MySQLBackupWebApp
 
                     DT = DT + "<script>";
                     DT = DT + "new Chart(document.getElementById(\"line-chart-Perf_Cntr_DBPage\").getContext('2d'), { type: 'line', data: {labels: [";
+                    LiteralDatabasePages.Text = "";
                     if (dt.Rows.Count > 0)
                     {
                         string p = "";
@@ -513,6 +513,7 @@ namespace MySQLBackupWebApp
 
                     DT = DT + "<script>";
                     DT = DT + "new Chart(document.getElementById(\"line-chart-Perf_Cntr_SQLCacheMemory\").getContext('2d'), { type: 'line', data: {labels: [";
+                    LiteralSQLCacheMemory.Text = "";
                     if (dt.Rows.Count > 0)
                     {
                         string p = "";
@@ -598,6 +599,7 @@ namespace MySQLBackupWebApp
 
                     DT = DT + "<script>";
                     DT = DT + "new Chart(document.getElementById(\"line-chart-Perf_Cntr_PageLifeExpectencyinseconds\").getContext('2d'), { type: 'line', data: {labels: [";
+                    LiteralPageLifeExpectencyinseconds.Text = "";
                     if (dt.Rows.Count > 0)
                     {
                         string p = "";
@@ -687,6 +689,7 @@ namespace MySQLBackupWebApp
 
                     DT = DT + "<script>";
                     DT = DT + "new Chart(document.getElementById(\"line-chart-Perf_Cntr_BufferCacheHitRatio\").getContext('2d'), { type: 'line', data: {labels: [";
+                    LiteralBufferCacheHitRatio.Text = "";
                     if (dt.Rows.Count > 0)
                     {
                         string p = "";
@@ -775,6 +778,7 @@ namespace MySQLBackupWebApp
 
                     DT = DT + "<script>";
                     DT = DT + "new Chart(document.getElementById(\"line-chart-Perf_Cntr_Checkpointpagessec\").getContext('2d'), { type: 'line', data: {labels: [";
+                    LiteralCheckpointpagessec.Text = "";
                     if (dt.Rows.Count > 0)
                     {
                         string p = "";
@@ -864,6 +868,7 @@ namespace MySQLBackupWebApp
 
                     DT = DT + "<script>";
                     DT = DT + "new Chart(document.getElementById(\"line-chart-Perf_Cntr_LockMemory\").getContext('2d'), { type: 'line', data: {labels: [";
+                    LiteralLockMemory.Text = "";
                     if (dt.Rows.Count > 0)
                     {
                         string p = "";
@@ -954,6 +959,7 @@ namespace MySQLBackupWebApp
 
                     DT = DT + "<script>";
                     DT = DT + "new Chart(document.getElementById(\"line-chart-Perf_Cntr_BufferPoolMemory\").getContext('2d'), { type: 'line', data: {labels: [";
+                    LiteralBufferPoolMemory.Text = "";
                     if (dt.Rows.Count > 0)
                     {
                         string p = "";
@@ -1055,6 +1061,7 @@ namespace MySQLBackupWebApp
 
                     DT = DT + "<script>";
                     DT = DT + "new Chart(document.getElementById(\"line-chart-Perf_Cntr_LAZYWRITES_SEC\").getContext('2d'), { type: 'line', data: {labels: [";
+                    LiteralLazyWrite.Text = "";
                     if (dt.Rows.Count > 0)
                     {
                         string p = "";
@@ -1147,6 +1154,7 @@ namespace MySQLBackupWebApp
 
                     DT = DT + "<script>";
                     DT = DT + "new Chart(document.getElementById(\"line-chart-Perf_Cntr_tb_perf_SQL_COMPILATION\").getContext('2d'), { type: 'line', data: {labels: [";
+                    LiteralSQLCompliation.Text = "";
                     if (dt.Rows.Count > 0)
                     {
                         string p = "";
@@ -1256,7 +1264,8 @@ namespace MySQLBackupWebApp
                     // ViewState is written before the order check. A rejected range still leaves
                     // its dates in ViewState, though no report is built from them on this request.
                     ViewState["StDt"] = dtm_StartDate.ToString();
-                    dtm_EndDate = Convert.ToDateTime(TextBoxEndDate.Text).ToString("yyyy-MM-dd HH:mm:ss.fff");
+                    DateTime dtEndDate = Convert.ToDateTime(TextBoxEndDate.Text);
+                    dtm_EndDate = (dtEndDate.TimeOfDay == TimeSpan.Zero ? dtEndDate.AddDays(1).AddSeconds(-1) : dtEndDate).ToString("yyyy-MM-dd HH:mm:ss.fff");
                     ViewState["EdDt"] = dtm_EndDate.ToString();
 
                     // Equal start and end are allowed. Only a start strictly after the end is

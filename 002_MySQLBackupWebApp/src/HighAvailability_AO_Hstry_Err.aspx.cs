@@ -57,8 +57,8 @@ namespace MySQLBackupWebApp
             if (sinceLastHowManyDay == "Custom Date")
             {
                 // In custom mode the bounds are the exact strings saved by the submit handler in
-                // yyyy-MM-dd HH:mm:ss.fff form, so a date typed without a time ends at midnight at
-                // the start of that day.
+                // yyyy-MM-dd HH:mm:ss.fff form; an end date typed without a time was moved there to
+                // the end of that day.
                 sqllast = "declare @v_FromDateTime datetime = @StartDate " +
                " , @v_ToDate datetime = @EndDate ; " +
                " exec [usp_get_always_on_historical_errors] @Rpt_type='OVERALL_DATE_LEVEL', " +
@@ -249,7 +249,8 @@ namespace MySQLBackupWebApp
                     // changes ViewState; the early return keeps that range from being queried.
                     this.ViewState["StDt"] = strtdate.ToString();
 
-                    endtdate = Convert.ToDateTime(TextBoxEndDate.Text).ToString("yyyy-MM-dd HH:mm:ss.fff");
+                    DateTime dtEndDate = Convert.ToDateTime(TextBoxEndDate.Text);
+                    endtdate = (dtEndDate.TimeOfDay == TimeSpan.Zero ? dtEndDate.AddDays(1).AddSeconds(-1) : dtEndDate).ToString("yyyy-MM-dd HH:mm:ss.fff");
                     this.ViewState["EdDt"] = endtdate.ToString();
 
                     // Convert.ToDateTime uses the server's culture, so the text boxes must match
