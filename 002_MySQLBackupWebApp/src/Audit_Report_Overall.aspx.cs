@@ -201,10 +201,12 @@ namespace MySQLBackupWebApp
             if (period == "Custom Date")
             {
                 // Dates are reformatted to yyyy-MM-dd HH:mm:ss.fff before being put between quotes
-                // in the SQL. An unparsable entry throws here, and this handler does not catch it.
+                // in the SQL. An end date typed without a time is moved to the end of that day. An
+                // unparsable entry throws here, and this handler does not catch it.
                 StartDt = Convert.ToDateTime(TextBoxStartDate.Text).ToString("yyyy-MM-dd HH:mm:ss.fff");
                 Session["StDt"] = StartDt.ToString();
-                EndDt = Convert.ToDateTime(TextBoxEndDate.Text).ToString("yyyy-MM-dd HH:mm:ss.fff");
+                DateTime dtEndDate = Convert.ToDateTime(TextBoxEndDate.Text);
+                EndDt = (dtEndDate.TimeOfDay == TimeSpan.Zero ? dtEndDate.AddDays(1).AddSeconds(-1) : dtEndDate).ToString("yyyy-MM-dd HH:mm:ss.fff");
                 Session["EdDt"] = EndDt.ToString();
 
                 // The start and end values are already stored in Session before this check. A
