@@ -115,9 +115,9 @@ namespace MySQLBackupWebApp
                 }
                 catch (Exception ex)
                 {
-                    Windows.MessageBox.Show("Could not generate SQL CPU Chart graph , " +
-                        "the command had error : " +
-                        ex.Message, Windows.MessageBoxButton.OK.ToString());
+                    System.Diagnostics.Trace.TraceError("Could not generate SQL CPU Chart graph , " +
+                        "the command had error : " + ex);
+                    ch.Titles.Add("Could not generate SQL CPU Chart graph");
                 }
                 finally
                 {
@@ -221,9 +221,9 @@ namespace MySQLBackupWebApp
                 }
                 catch (Exception ex)
                 {
-                    Windows.MessageBox.Show("Could not generate SQL Server RAM Chart graph , " +
-                        "the command had error : " +
-                        ex.Message, Windows.MessageBoxButton.OK.ToString());
+                    System.Diagnostics.Trace.TraceError("Could not generate SQL Server RAM Chart graph , " +
+                        "the command had error : " + ex);
+                    ch.Titles.Add("Could not generate SQL Server RAM Chart graph");
                 }
                 finally
                 {

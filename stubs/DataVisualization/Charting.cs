@@ -209,6 +209,9 @@ namespace System.Web.UI.DataVisualization.Charting
 
         public SeriesCollection Series { get; } = new SeriesCollection();
 
+        /// <summary>Titles, rendered as lines of text above the tables.</summary>
+        public Collection<string> Titles { get; } = new Collection<string>();
+
         protected override HtmlTextWriterTag TagKey => HtmlTextWriterTag.Div;
 
         protected override void RenderContents(HtmlTextWriter writer)
@@ -216,6 +219,13 @@ namespace System.Web.UI.DataVisualization.Charting
             Axis axisX = ChartAreas.Count > 0 ? ChartAreas[0].AxisX : null;
             Axis axisY = ChartAreas.Count > 0 ? ChartAreas[0].AxisY : null;
             string xFormat = axisX?.LabelStyle.Format;
+
+            foreach (string title in Titles)
+            {
+                writer.RenderBeginTag(HtmlTextWriterTag.P);
+                writer.WriteEncodedText(title);
+                writer.RenderEndTag();
+            }
 
             foreach (Series series in Series)
             {
