@@ -97,19 +97,20 @@ Order by J.CreateDate Asc", conn))
             ReportViewerNo_Of_Connection_Count.Visible = true;
             ReportViewerNo_Of_Connection_Count_Srvr_Level.Visible = true;
 
-            // The start date is padded to midnight and the end date to 23:59:59.000, so a range
-            // covering one day, for example 2024-01-05 to 2024-01-05, includes that whole day.
-            string StartDate = TextBoxStartDate.Text.ToString() + " 00:00:00.000";
-            // Convert.ToDateTime throws on an empty or unparseable text box; this happens before
-            // the try block, so the exception is not turned into a browser alert.
-            DateTime excep = Convert.ToDateTime(StartDate);
-            ViewState["StDt"] = StartDate.ToString();
-
-            string EndDate = TextBoxEndDate.Text.ToString() + " 23:59:59.000";
-            DateTime excep1 = Convert.ToDateTime(EndDate);
-            ViewState["EdDt"] = EndDate.ToString();
             try
             {
+                // The start date is padded to midnight and the end date to 23:59:59.000, so a range
+                // covering one day, for example 2024-01-05 to 2024-01-05, includes that whole day.
+                string StartDate = TextBoxStartDate.Text.ToString() + " 00:00:00.000";
+                // Convert.ToDateTime throws on an empty or unparseable text box; this happens inside
+                // the try block, so the exception is turned into a browser alert.
+                DateTime excep = Convert.ToDateTime(StartDate);
+                ViewState["StDt"] = StartDate.ToString();
+
+                string EndDate = TextBoxEndDate.Text.ToString() + " 23:59:59.000";
+                DateTime excep1 = Convert.ToDateTime(EndDate);
+                ViewState["EdDt"] = EndDate.ToString();
+
                 string J = DropDownListAlertServer.SelectedValue.ToString();
 
                 // The return value is not used here; on any failure the method returns "0".
@@ -200,25 +201,26 @@ Order by J.CreateDate Asc", conn))
             // even when the first half's noise filters would drop them; UNION also removes rows
             // repeated across both halves. Each half is capped at 1000 rows separately, so up to
             // 2000 rows can come back.
-            string query = @"SELECT distinct top 1000 ServerAddress, LogDate,cast(Descriptions as nvarchar(max)) Descriptions FROM [Alert_SQL_Error_Log] e  with(nolock) 
+            string query = @"SELECT * FROM (SELECT distinct top 1000 ServerAddress, LogDate,cast(Descriptions as nvarchar(max)) Descriptions FROM [Alert_SQL_Error_Log] e  with(nolock) 
 inner join [dbo].[AlertMe] a  with(nolock) on e.JobID = a.JobID 
 where cast(LogDate as date) >= dateadd(day, -cast(@Days as int), cast(getdate() as date)) and e.JobID = @JobID 
 and Descriptions not like '%found 0 errors and repaired 0 errors%'
 and Descriptions not like '%This is an informational message only%'
   and Descriptions not like 'Logging SQL Server messages in file%' 
  and Descriptions not like 'Registry startup parameters%'  
+order by LogDate desc) e1
 union 
-select distinct top 1000 ServerAddress, LogDate,cast(Descriptions as nvarchar(max)) Descriptions FROM
+select * from (select distinct top 1000 ServerAddress, LogDate,cast(Descriptions as nvarchar(max)) Descriptions FROM
 [Alert_SQL_Error_Log] e with(nolock)
 inner join [dbo].[AlertMe] a with(nolock) on e.JobID = a.JobID 
-where cast(LogDate as date) >= dateadd(day, -cast(@Days as int), cast(getdate() as date)) and e.JobID = @JobID and Descriptions like '%" + "\"" + "RESOLVING%" + "\"" + "' " + @" order by LogDate desc";
+where cast(LogDate as date) >= dateadd(day, -cast(@Days as int), cast(getdate() as date)) and e.JobID = @JobID and Descriptions like '%" + "\"" + "RESOLVING%" + "\"" + "' " + @" order by LogDate desc) e2 order by LogDate desc";
 
             // For "Custom Date" the grids filter by @StartDate/@EndDate, which are taken from
             // ViewState; ButtonAlertReportSubmit_Click must have stored them earlier in the same
             // page lifetime, or the bounds stay as the empty strings set on first load.
             if (sinceLastHowManyDay == "Custom Date")
             {
-                query = @"SELECT distinct top 1000 ServerAddress, LogDate,cast(Descriptions as nvarchar(max)) Descriptions 
+                query = @"SELECT * FROM (SELECT distinct top 1000 ServerAddress, LogDate,cast(Descriptions as nvarchar(max)) Descriptions 
  FROM [Alert_SQL_Error_Log] e  with(nolock) 
 inner join [dbo].[AlertMe] a  with(nolock) on e.JobID = a.JobID 
 where cast(LogDate as date) >= @StartDate and cast(LogDate  as date) <= @EndDate  and e.JobID = @JobID 
@@ -226,11 +228,12 @@ and Descriptions not like '%found 0 errors and repaired 0 errors%'
 and Descriptions not like '%This is an informational message only%'
   and Descriptions not like 'Logging SQL Server messages in file%' 
  and Descriptions not like 'Registry startup parameters%'  
+order by LogDate desc) e1
 union 
-select distinct top 1000 ServerAddress, LogDate,cast(Descriptions as nvarchar(max)) Descriptions FROM
+select * from (select distinct top 1000 ServerAddress, LogDate,cast(Descriptions as nvarchar(max)) Descriptions FROM
 [Alert_SQL_Error_Log] e with(nolock)
 inner join [dbo].[AlertMe] a with(nolock) on e.JobID = a.JobID 
-where cast(LogDate as date) >= @StartDate and cast(LogDate  as date) <= @EndDate and e.JobID = @JobID and Descriptions like '%" + "\"" + "RESOLVING%" + "\"" + "' " + @" order by LogDate desc";
+where cast(LogDate as date) >= @StartDate and cast(LogDate  as date) <= @EndDate and e.JobID = @JobID and Descriptions like '%" + "\"" + "RESOLVING%" + "\"" + "' " + @" order by LogDate desc) e2 order by LogDate desc";
             }
 
             string connectionString111 = System.Configuration.ConfigurationManager.ConnectionStrings["SQLPlanner_Compact_DB"].ConnectionString;
