@@ -25,9 +25,9 @@ namespace MySQLBackupWebApp.Controls
                 updatePanel1.Visible = false;
                 ButtonSavePath.Visible = false;
             }
-            // Root drives are re-read from the server on every load once browse credentials are in
-            // session, replacing any expanded nodes.
-            if (Session["BrowseServer"] != null && !string.IsNullOrEmpty((Session["BrowseServer"].ToString())) && Session["UserID"] != null & Session["Pwd"] != null)
+            // Root drives are read from the server on the first load once browse credentials are in
+            // session.
+            if (!IsPostBack && Session["BrowseServer"] != null && !string.IsNullOrEmpty((Session["BrowseServer"].ToString())) && Session["UserID"] != null & Session["Pwd"] != null)
             {
                 BindRoots();
             }
@@ -81,7 +81,10 @@ namespace MySQLBackupWebApp.Controls
         {
             // Cleared before rendering so path segments from this request do not leak into the
             // next one.
-            resultNodes.Clear();
+            lock (resultNodes)
+            {
+                resultNodes.Clear();
+            }
             // Routes tree clicks to a client-side handler, which raises the check and select
             // postbacks handled below.
             RestoreBackupFile_tvwItems.Attributes.Add("OnClick", "client_OnTreeNodeCheckedRest(event)");
@@ -153,25 +156,28 @@ namespace MySQLBackupWebApp.Controls
             // folder does not add duplicate children.
             if (RestoreBackupFile_tvwItems.SelectedNode.ChildNodes.Count <= 0)
             {
-                resultNodes.Clear();
-                GetNodesToRoot(RestoreBackupFile_tvwItems.SelectedNode);
-
-                int j = 0;
-                bool I = true;
-                Session["nodepath1"] = "";
-                // Walks resultNodes backwards to build a root-first path with a trailing
-                // backslash, e.g. ["Backup", "E:"] gives "E:\Backup\".
-                for (int i = resultNodes.Count; i > 0; i--)
+                lock (resultNodes)
                 {
-                    if (I)
+                    resultNodes.Clear();
+                    GetNodesToRoot(RestoreBackupFile_tvwItems.SelectedNode);
+
+                    int j = 0;
+                    bool I = true;
+                    Session["nodepath1"] = "";
+                    // Walks resultNodes backwards to build a root-first path with a trailing
+                    // backslash, e.g. ["Backup", "E:"] gives "E:\Backup\".
+                    for (int i = resultNodes.Count; i > 0; i--)
                     {
-                        j = resultNodes.Count - 1;
-                        I = false;
-                    }
-                    if (j >= 0)
-                    {
-                        Session["nodepath1"] = Session["nodepath1"].ToString() + resultNodes[j].ToString() + "\\";
-                        j--;
+                        if (I)
+                        {
+                            j = resultNodes.Count - 1;
+                            I = false;
+                        }
+                        if (j >= 0)
+                        {
+                            Session["nodepath1"] = Session["nodepath1"].ToString() + resultNodes[j].ToString() + "\\";
+                            j--;
+                        }
                     }
                 }
 
@@ -206,6 +212,8 @@ namespace MySQLBackupWebApp.Controls
         /// </summary>
         protected void tvwItems_TreeNodeCheckChanged(object sender, TreeNodeEventArgs e)
         {
+            lock (resultNodes)
+            {
             resultNodes.Clear();
             string tCheckValue = e.Node.Text.ToString();
             if (e.Node.Checked == true)
@@ -232,6 +240,7 @@ namespace MySQLBackupWebApp.Controls
                         }
                     }
                 }
+            }
             }
         }
 
