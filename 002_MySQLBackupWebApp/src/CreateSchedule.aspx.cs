@@ -336,7 +336,12 @@ namespace MySQLBackupWebApp
                     }
                 }
                 // Removes the trailing comma, so "1,3," becomes "1,3". With no day selected the
-                // length is 0 and Substring(0, -1) throws.
+                // submit stops and asks for a day.
+                if (Week_Selected_String.Length == 0)
+                {
+                    SubmitStatusDisplayInLabel("Please select at least one day of the week.");
+                    return;
+                }
                 Week_Selected_String = Week_Selected_String.Substring(0, Week_Selected_String.ToString().Length - 1);
 
                 if (RadioButtonWeeklyOccurOnce.Checked)
