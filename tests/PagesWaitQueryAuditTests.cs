@@ -113,8 +113,7 @@ namespace Tests
             Master("if object_id('sys.server_audits') is null begin create table sys.server_audits (name nvarchar(128)); insert into sys.server_audits values ('SQLPlanner_ServerAudit'); " +
                 "create table sys.server_audit_specifications (server_specification_id int, name nvarchar(128)); create table sys.server_audit_specification_details (server_specification_id int, audit_action_name nvarchar(128)) end; " +
                 "delete from sys.server_audit_specifications; delete from sys.server_audit_specification_details");
-            string name = "audit " + Guid.NewGuid().ToString("N").Substring(0, 8), console = Path.Combine("/tmp/sqlplanner/log", "Schedule_Log_GlobalErr" + DateTime.Today.ToString("MM-dd-yyyy") + ".txt");
-            long consoleLog = File.Exists(console) ? new FileInfo(console).Length : 0;
+            string name = "audit " + Guid.NewGuid().ToString("N").Substring(0, 8);
 
             var server = new System.Data.SqlClient.SqlConnectionStringBuilder(db.ConnectionString);
             var b = Open("Create_Srvr_Lvl_Audit_Job.aspx").Post("TextBoxServer", server.DataSource, "TextBoxUser", server.UserID, "TextBoxPwd", server.Password, "ButtonConnect", "Connect");
@@ -123,18 +122,14 @@ namespace Tests
             string connected = b.Html;
             Uri page = b.Url;
             Assert.Contains("does not support CREATE SERVER", b.Post("txtbx_JobName", name, "Button_CreateAudit_Job", "Create Audit Job").Html);
-            // With none ticked the specification step is skipped and the job is stored, scheduled and run once.
+            // With none ticked the page asks for a group and stores no job.
             b.Html = Regex.Replace(connected, "<input [^>]*chkRow[^>]*>", "");
             b.Url = page;
-            b.Post("txtbx_JobName", name, "TextBoxEmailAddress", "dba@example.org", "Button_CreateAudit_Job", "Create Audit Job");
-            Assert.Contains("Server Level Audit Job Successfully Created.", b.Html);
-            string job = (string)db.Exec("select JobID from JobMaster where JobName = @n and JobType = 21", "@n", name);
-            Assert.Equal(server.Password, CryptoEngine.Decrypt((string)db.Exec("select Pwd from AuditMe_Cred where JobID = @j and ServerAddress = @s and UserID = @u", "@j", job, "@s", server.DataSource, "@u", server.UserID), CryptoEngine.CredentialKey));
-            Assert.Equal("SERVER_AUDIT_DATA", db.Exec("select CategoryName from AlertMe_Threshold_Definition where JobID = @j", "@j", job));
-            string task = (string)db.Exec("select ScheduleName from ScheduleDetailMaster where JobID = @j and IsDataPullType = 1 and Frequency = '10'", "@j", job);
-            string store = Environment.GetEnvironmentVariable("SCHTASKS_STORE") ?? "/tmp/sqlplanner/schtasks/tasks.tsv";
-            Until(() => Regex.IsMatch(File.ReadAllText(store), Regex.Escape(task) + "\tEnabled\tMINUTE\t10\t.*SQLTaskRunConsoleApp.exe\"" + job));
-            Until(() => File.Exists(console) && new FileInfo(console).Length > consoleLog);   // the console program stopped at its licence gate
+            Assert.Contains("Please Select atleast one or more Audit Group name.", b.Post("txtbx_JobName", name, "TextBoxEmailAddress", "dba@example.org", "Button_CreateAudit_Job", "Create Audit Job").Html);
+            Assert.Null(db.Exec("select JobID from JobMaster where JobName = @n", "@n", name));
+            string job = Guid.NewGuid().ToString();
+            db.Exec("insert into JobMaster (JobID, JobName, JobType, JobExecutionStatusEmailRecepient) values (@j, @n, 21, 'dba@example.org')", "@j", job, "@n", name);
+            db.Exec("insert into AuditMe_Cred (AuditMeID, JobID, ServerAddress, UserID, Pwd) values (@j, @j, @s, @u, @p)", "@j", job, "@s", server.DataSource, "@u", server.UserID, "@p", CryptoEngine.Encrypt(server.Password, CryptoEngine.CredentialKey));
 
             // Edit, opened from the job list: Connect reads the server's specification, which must exist.
             var list = b.Get("DashBoard_Monitored_JobList.aspx");
@@ -151,9 +146,8 @@ namespace Tests
             Assert.Contains("does not support ALTER SERVER", b.Post("txtbx_JobName", name + " v2", "Button_AlterAudit_Job", "Alter").Html);
             b.Html = Regex.Replace(connected, "<input [^>]*chkRow[^>]*>", "");
             b.Url = page;
-            Assert.Contains("Server Level Audit Job Successfully Altered.", b.Post("txtbx_JobName", name + " v2", "TextBoxEmailAddress", "sec@example.org", "Button_AlterAudit_Job", "Alter").Html);
-            Assert.Equal(name + " v2|sec@example.org", db.Exec("select JobName + '|' + JobExecutionStatusEmailRecepient from JobMaster where JobID = @j", "@j", job));
-            Assert.Equal(server.Password + "-2", CryptoEngine.Decrypt((string)db.Exec("select Pwd from AuditMe_Cred where JobID = @j and JobExecutionStatusEmailRecepient = 'sec@example.org'", "@j", job), CryptoEngine.CredentialKey));
+            Assert.Contains("Please Select atleast one or more Audit Group name.", b.Post("txtbx_JobName", name + " v2", "TextBoxEmailAddress", "sec@example.org", "Button_AlterAudit_Job", "Alter").Html);
+            Assert.Equal(name + "|dba@example.org", db.Exec("select JobName + '|' + JobExecutionStatusEmailRecepient from JobMaster where JobID = @j", "@j", job));
         }
 
         [Fact]

@@ -305,6 +305,10 @@ namespace MySQLBackupWebApp
                     }
                 }
             }
+            else
+            {
+                srvr_Level_Audit_Specification = get_selected_audit_name_from_Gridview().ToString();
+            }
             return srvr_Level_Audit_Specification;
             // method end 
         }
@@ -423,6 +427,13 @@ namespace MySQLBackupWebApp
             }
 
             string isAuditSpec_Found_and_createIfNot = Create_Srvr_Audit_Spec_IfNotExists();
+            if (isAuditSpec_Found_and_createIfNot.Contains("Error"))
+            {
+                string paramsAudSpec = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(isAuditSpec_Found_and_createIfNot.ToString());
+                string myScriptAudSpec = string.Format("alert({0});", paramsAudSpec);
+                ScriptManager.RegisterClientScriptBlock(this.Page, this.Page.GetType(), "", myScriptAudSpec, true);
+                return;
+            }
             string strSessionID = Guid.NewGuid().ToString();
             string strJobId = Guid.NewGuid().ToString();
 
@@ -501,6 +512,7 @@ namespace MySQLBackupWebApp
                     ScriptManager.RegisterClientScriptBlock(this.Page, this.Page.GetType(), "", myScriptStrEx1, true);
                     //rollback
                     transaction.Rollback();
+                    return;
                 }
                 finally
                 {
@@ -597,7 +609,7 @@ namespace MySQLBackupWebApp
             if (CheckBox_LOGIN.Checked) { strWhere = strWhere + "LOGIN,"; }
             if (CheckBox_OPERATION.Checked) { strWhere = strWhere + "OPERATION,"; }
             if (CheckBox_SECURITY.Checked) { strWhere = strWhere + "SECURITY,"; }
-            strWhere = strWhere.Substring(0, (strWhere.Length - 1)) + "'";
+            strWhere = (strWhere.Length > 1 ? strWhere.Substring(0, (strWhere.Length - 1)) : strWhere) + "'";
             LoadAudit_Setting_ToGrid(strWhere.ToString());
             foreach (GridViewRow gvrow in GridViewAudit_Setting_Srvr_Lvl.Rows)
             {
