@@ -238,7 +238,7 @@ namespace MySQLBackupWebApp
             // An invariant format with milliseconds lets SQL Server read the value regardless of
             // the page culture.
             string StartDate = startDate.ToString("yyyy-MM-dd HH:mm:ss.fff");
-            string EndDate = endDate.ToString("yyyy-MM-dd HH:mm:ss.fff");
+            string EndDate = endDate.Date.AddDays(1).ToString("yyyy-MM-dd HH:mm:ss.fff");
             string SenderPersonName = " ";
             if (jobIds != null)
             {
@@ -281,7 +281,7 @@ namespace MySQLBackupWebApp
                                                             ") bkpMedia " +
                                                             " on  bkpMedia.LogFileID = l.LogFileID "+
                                                             "where M.IsDeleted = 0 " +
-                                                            "and L.CreateDatetime between ' " + StartDate + "' and '" + EndDate + "' " +
+                                                            "and L.CreateDatetime >= ' " + StartDate + "' and L.CreateDatetime < '" + EndDate + "' " +
                                                             "and JobExecutionSuccessOrFail in (" + SenderEmailAddressName + ") "+
                                                             SenderPersonName +
                                                             "order by L.CreateDatetime " + OrderByClause + " ";
