@@ -100,7 +100,7 @@ namespace MySQLBackupWebApp
                 + "    when SERVERPROPERTY('EngineEdition') = 8 then 'Azure SQL Managed Instance' " 
                 + "          else cast(SERVERPROPERTY('EngineEdition') as nvarchar(10)) end "
                 + " SELECT @OS_Name OS_Type  " ;
-            string strOSCheckConnString = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};", Session["Aud_Server_Name"].ToString(), "master", Session["Aud_SQL_User"].ToString(), Session["Aud_SQL_User_Pwd"].ToString());
+            string strOSCheckConnString = new SqlConnectionStringBuilder { DataSource = Session["Aud_Server_Name"].ToString(), InitialCatalog = "master", UserID = Session["Aud_SQL_User"].ToString(), Password = Session["Aud_SQL_User_Pwd"].ToString() }.ConnectionString;
             using (SqlConnection cn = new SqlConnection(strOSCheckConnString))
             {
                 if (cn.State == ConnectionState.Closed)
@@ -120,7 +120,7 @@ namespace MySQLBackupWebApp
                     + "insert into @DirNames EXEC master.dbo.xp_fixeddrives "
                     + "select DriveName from @DirNames ";
                 //connection string - start 
-                string strConnString = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};", Session["Aud_Server_Name"].ToString(), "master", Session["Aud_SQL_User"].ToString(), Session["Aud_SQL_User_Pwd"].ToString());
+                string strConnString = new SqlConnectionStringBuilder { DataSource = Session["Aud_Server_Name"].ToString(), InitialCatalog = "master", UserID = Session["Aud_SQL_User"].ToString(), Password = Session["Aud_SQL_User_Pwd"].ToString() }.ConnectionString;
                 //connection string - end                 
                 using (SqlDataAdapter sda = new SqlDataAdapter(strSQLQuery, strConnString))
                 {
@@ -239,7 +239,7 @@ namespace MySQLBackupWebApp
             if (action_to_do.ToString() == "CHECK_AUD_EXISTS")
                 srvr_Level_Audit_CreateCommand = check_srvr_Level_Audit_CreateCommand;
 
-            string strConnString = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};", Session["Aud_Server_Name"].ToString(), "master", Session["Aud_SQL_User"].ToString(), Session["Aud_SQL_User_Pwd"].ToString());
+            string strConnString = new SqlConnectionStringBuilder { DataSource = Session["Aud_Server_Name"].ToString(), InitialCatalog = "master", UserID = Session["Aud_SQL_User"].ToString(), Password = Session["Aud_SQL_User_Pwd"].ToString() }.ConnectionString;
             try
             {
             using (SqlConnection cn = new SqlConnection(strConnString))
@@ -290,7 +290,7 @@ namespace MySQLBackupWebApp
                     + "   Select 'SQLPLANNER_SERVERAUDIT_SPECIFICATION_DONOT_EXISTS' "
                     + " end";
 
-                string strConnString = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};", Session["Aud_Server_Name"].ToString(), "master", Session["Aud_SQL_User"].ToString(), Session["Aud_SQL_User_Pwd"].ToString());
+                string strConnString = new SqlConnectionStringBuilder { DataSource = Session["Aud_Server_Name"].ToString(), InitialCatalog = "master", UserID = Session["Aud_SQL_User"].ToString(), Password = Session["Aud_SQL_User_Pwd"].ToString() }.ConnectionString;
                 using (SqlConnection cn = new SqlConnection(strConnString))
                 {
                     if (cn.State == ConnectionState.Closed)

@@ -18,6 +18,12 @@ namespace MySQLBackupWebApp
 {
     public partial class DBScriptor : System.Web.UI.Page
     {
+        protected void Page_Init(object sender, EventArgs e)
+        {
+            // Registered before the posted view state is read, so that it is decrypted as well.
+            Page.RegisterRequiresViewStateEncryption();
+        }
+
         protected void Page_Load(object sender, EventArgs e)
         {   
          if (!IsPostBack)
@@ -107,7 +113,7 @@ namespace MySQLBackupWebApp
             ViewState["DefaultDBtoConnect"] = TextBoxDefDB.Text.ToString();
 
 
-            string MySQLCon = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};", ViewState["ServerName"].ToString(), ViewState["DefaultDBtoConnect"].ToString(), ViewState["UserID"].ToString(), ViewState["Password"].ToString());
+            string MySQLCon = new SqlConnectionStringBuilder { DataSource = ViewState["ServerName"].ToString(), InitialCatalog = ViewState["DefaultDBtoConnect"].ToString(), UserID = ViewState["UserID"].ToString(), Password = ViewState["Password"].ToString() }.ConnectionString;
             String GetDBNames = "select * from sys.databases where state_desc = 'ONLINE' ";
 
            
@@ -151,7 +157,7 @@ namespace MySQLBackupWebApp
             string sMySQLVersn = "";
             sMySQLVersn = "use [" + ViewState["SelectedDBForScript"].ToString().Replace("]", "]]") + "] SELECT TABLE_NAME TableNames FROM information_schema.tables WHERE TABLE_TYPE ='BASE TABLE' and TABLE_NAME <> 'sysdiagrams' and TABLE_CATALOG = @TableCatalog  order by TABLE_NAME asc";
 
-            string MySQLCon = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};", ViewState["ServerName"].ToString(), ViewState["DefaultDBtoConnect"].ToString(), ViewState["UserID"].ToString(), ViewState["Password"].ToString());
+            string MySQLCon = new SqlConnectionStringBuilder { DataSource = ViewState["ServerName"].ToString(), InitialCatalog = ViewState["DefaultDBtoConnect"].ToString(), UserID = ViewState["UserID"].ToString(), Password = ViewState["Password"].ToString() }.ConnectionString;
 
             try
             {
@@ -227,7 +233,7 @@ namespace MySQLBackupWebApp
             _OptionCreateScriptDataOn = false;
             _OptionCreateScriptDropsOn = false;
             _OptionCreateScriptSchemaOn = false;
-            _OptionScriptDriWithIndexesOn = true;
+            _OptionScriptDriWithIndexesOn = false;
             _OptionIncludeIfNotExistsOn = false;
             _OptionScriptDriUserDefinedFunctionsOn = false;
             _OptionScriptDriViewsOn = false;
@@ -418,6 +424,7 @@ namespace MySQLBackupWebApp
                     string errormsg = new JavaScriptSerializer().Serialize(ex.Message.ToString());
                     string script = string.Format("alert({0});", errormsg);
                     ScriptManager.RegisterClientScriptBlock(Page, Page.GetType(), "", script, true);
+                    return;
                 }
 
                 finally

@@ -1839,14 +1839,7 @@ namespace MySQLBackupWebApp
 
             string connstring = ConfigurationManager.ConnectionStrings["SQLPlanner_Compact_DB"].ConnectionString;
 
-            string connstring2 = @"Data Source=" +
-            server.ToString() +
-            @";Initial Catalog=" +
-            databasename.ToString() + ";" +
-            "User ID=" +
-            userid.ToString() + ";" +
-            "Password=" +
-            passwrd.ToString() + ";";
+            string connstring2 = new SqlConnectionStringBuilder { DataSource = server.ToString(), InitialCatalog = databasename.ToString(), UserID = userid.ToString(), Password = passwrd.ToString() }.ConnectionString;
 
             try
             {
