@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
+using System.Text;
 using DatabaseManager.Core;
 
 namespace DatabaseManager.Providers
@@ -23,9 +24,12 @@ namespace DatabaseManager.Providers
             // service name, so no tnsnames entry is needed.
             int port = _info.Port.HasValue ? _info.Port.Value : 1521;
             string descriptor = "(DESCRIPTION=(ADDRESS=(PROTOCOL=TCP)(HOST=" + _info.Host + ")(PORT=" + port + "))(CONNECT_DATA=(SERVICE_NAME=" + service + ")))";
-            // Values are concatenated as they stand, so a password holding ';' or '=' would split
-            // the connection string at that point.
-            return "Data Source=" + descriptor + ";User Id=" + _info.Username + ";Password=" + _info.Password + ";Connection Timeout=15;";
+            // The password is appended through the connection string builder, which quotes it when
+            // it holds ';' or '='; the other values are concatenated as they stand.
+            var sb = new StringBuilder("Data Source=" + descriptor + ";User Id=" + _info.Username + ";");
+            DbConnectionStringBuilder.AppendKeyValuePair(sb, "Password", _info.Password);
+            sb.Append(";Connection Timeout=15;");
+            return sb.ToString();
         }
 
         public override List<DatabaseObject> GetDatabases()
