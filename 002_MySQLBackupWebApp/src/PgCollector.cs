@@ -518,7 +518,8 @@ namespace MySQLBackupWebApp
             sb.AppendFormat("Port={0};", cfg.Port);
             sb.AppendFormat("Database={0};", cfg.DatabaseName);
             sb.AppendFormat("Username={0};", cfg.UserName);
-            sb.AppendFormat("Password={0};", cfg.DecryptedPassword);
+            System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(sb, "Password", cfg.DecryptedPassword);
+            sb.Append(';');
             if (cfg.UseSsl)
                 sb.Append("Ssl Mode=Require;");
             return sb.ToString();

@@ -26,7 +26,8 @@ namespace DatabaseManager.Providers
             sb.Append("Host=").Append(_info.Host).Append(';');
             sb.Append("Port=").Append(_info.Port.HasValue ? _info.Port.Value : 5432).Append(';');
             sb.Append("Username=").Append(_info.Username).Append(';');
-            sb.Append("Password=").Append(_info.Password).Append(';');
+            DbConnectionStringBuilder.AppendKeyValuePair(sb, "Password", _info.Password);
+            sb.Append(';');
             sb.Append("Database=").Append(db).Append(';');
             sb.Append("Timeout=15;");
             // Without UseEncryption no SSL Mode is written, so Npgsql's own default applies.
@@ -168,15 +169,18 @@ namespace DatabaseManager.Providers
                 "  ON pk.table_schema=c.table_schema AND pk.table_name=c.table_name AND pk.column_name=c.column_name " +
                 "WHERE c.table_schema NOT IN ('pg_catalog','information_schema') " +
                 "ORDER BY c.table_name, c.ordinal_position";
-            // Joining constraint_column_usage by constraint name alone pairs each local column
-            // with every referenced column, so a two-column key yields four rows.
+            // Referenced columns are matched by their position in the unique constraint, so each
+            // local column is paired with its own referenced column.
             const string fkSql =
                 "SELECT tc.table_name, kcu.column_name, ccu.table_name, ccu.column_name " +
                 "FROM information_schema.table_constraints tc " +
                 "JOIN information_schema.key_column_usage kcu " +
                 "  ON kcu.constraint_name=tc.constraint_name AND kcu.table_schema=tc.table_schema " +
-                "JOIN information_schema.constraint_column_usage ccu " +
-                "  ON ccu.constraint_name=tc.constraint_name AND ccu.table_schema=tc.table_schema " +
+                "JOIN information_schema.referential_constraints rc " +
+                "  ON rc.constraint_name=tc.constraint_name AND rc.constraint_schema=tc.table_schema " +
+                "JOIN information_schema.key_column_usage ccu " +
+                "  ON ccu.constraint_name=rc.unique_constraint_name AND ccu.constraint_schema=rc.unique_constraint_schema " +
+                "  AND ccu.ordinal_position=kcu.position_in_unique_constraint " +
                 "WHERE tc.constraint_type='FOREIGN KEY' AND tc.table_schema NOT IN ('pg_catalog','information_schema')";
             // No parameters here: the database is chosen by the connection, and the queries span
             // all user schemas.
