@@ -55,7 +55,7 @@ namespace MySQLBackupWebApp
                     {
                         // Any failure while opening or querying is caught here, so the page still
                         // renders with an unbound selector.
-                        MessageBox.Show("SQLCE command had error : " + ex.Message, System.Windows.MessageBoxButton.OK.ToString());
+                        ClientScript.RegisterStartupScript(GetType(), "SqlCeError", "alert('" + HttpUtility.JavaScriptStringEncode("SQLCE command had error : " + ex.Message) + "');", true);
                     }
                     finally
                     {
