@@ -230,6 +230,10 @@ namespace MySQLBackupWebApp
                         }
                     }
                 }
+                else
+                {
+                    _srvr_audit_spec_results = "Error - Please Select atleast one or more Audit Group name.";
+                }
             }
             catch (Exception ex)
             {
@@ -353,6 +357,12 @@ namespace MySQLBackupWebApp
                CheckBox_LOGIN.Checked = true;
                CheckBox_OPERATION.Checked = true;
                CheckBox_SECURITY.Checked = true;
+            }
+            if (audit_cat_csv == "'")
+            {
+                string script = String.Format("alert({0});", new System.Web.Script.Serialization.JavaScriptSerializer().Serialize("Please Select atleast one Audit Category."));
+                ScriptManager.RegisterClientScriptBlock(this.Page, this.Page.GetType(), "", script, true);
+                return;
             }
             audit_cat_csv = audit_cat_csv.Substring(0, audit_cat_csv.Length - 1) + "'";
 
