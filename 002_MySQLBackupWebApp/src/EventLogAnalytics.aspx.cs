@@ -301,7 +301,7 @@ namespace MySQLBackupWebApp
             {
                 using (SqlCommand cmd = con.CreateCommand())
                 {
-                    // TOP 50 is taken after grouping and the ascending sort on _cnt. It limits the
+                    // TOP 50 is taken after grouping and the descending sort on _cnt. It limits the
                     // number of server and event-type pairs returned, not the number of servers.
                     cmd.CommandText = @"
                     SELECT top 50 ComputerName,EventType, Count(*) _cnt
@@ -312,7 +312,7 @@ namespace MySQLBackupWebApp
                         AND (@EventType IS NULL OR EventType = @EventType)
                         AND (@FromDate IS NULL OR Cast(TimeGenerated as date) >= Cast(@FromDate as date))
                         AND (@ToDate IS NULL OR Cast(TimeGenerated as date) <= Cast(@ToDate as date))
-                    Group by ComputerName,EventType  Order by _cnt
+                    Group by ComputerName,EventType  Order by _cnt DESC
                      ";
 
                     string server = ListBox_Individual_Server_Select.SelectedValue;
