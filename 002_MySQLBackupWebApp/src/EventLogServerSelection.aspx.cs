@@ -232,6 +232,21 @@ namespace MySQLBackupWebApp
                 return;
             }
 
+            Boolean read_only = Convert.ToBoolean(Session["Roles"]);
+
+            if (read_only == false)
+            {
+                string popupScript = "alert('Read-Only Access: Permission Denied.');";
+                ScriptManager.RegisterClientScriptBlock(
+                    this.Page,
+                    this.Page.GetType(),
+                    "",
+                    popupScript,
+                    true
+                );
+                return;
+            }
+
             int rowIndex = Convert.ToInt32(e.CommandArgument);
             DataKey dataKey = gvServers.DataKeys[rowIndex];
             if (dataKey == null)
