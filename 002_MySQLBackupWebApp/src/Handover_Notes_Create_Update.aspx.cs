@@ -13,15 +13,14 @@ namespace MySQLBackupWebApp
     public partial class Handover_Notes_Create_Update : System.Web.UI.Page
     {
         /// <summary>
-        /// The edit flag must already be in Session; a missing key throws here because ToString is
-        /// called on null.
+        /// The edit flag is read from Session; a missing key is treated as not editing.
         /// </summary>
         protected void Page_Load(object sender, EventArgs e)
         {
 
             if (!IsPostBack)
             {
-                if (Session["Edit_HandOverNote"].ToString() == "YES")
+                if (Convert.ToString(Session["Edit_HandOverNote"]) == "YES")
                 {
                     BindGridview(Session["HandOverNote_id"].ToString());
 
@@ -112,7 +111,7 @@ namespace MySQLBackupWebApp
                     SqlCommand obj_command = null;
                     // The same session flag as on load picks update or insert, so the id in
                     // Session must belong to the note being edited.
-                    if (Session["Edit_HandOverNote"].ToString() == "YES")
+                    if (Convert.ToString(Session["Edit_HandOverNote"]) == "YES")
                     {
                         obj_command = new SqlCommand(" update HandoverNotes set Msg =@Msg, ModifyBy=@ModifyBy, ModifyOn= getdate() where id= @id", objConn, objTran);
                         obj_command.Parameters.AddWithValue("@ModifyBy", Session["User"].ToString());
@@ -137,7 +136,7 @@ namespace MySQLBackupWebApp
                     // Wraps the note HTML in the header and content divs to form the mail body.
                     strsendEmail = strsendEmail + FreeTextBox1.Text + strsendEmail_2;
 
-                    if (Session["Edit_HandOverNote"].ToString() == "YES")
+                    if (Convert.ToString(Session["Edit_HandOverNote"]) == "YES")
                     {
                         emailBody = "User - " + Session["User"].ToString() + " modified Handover Notes.";
                     }
