@@ -87,9 +87,9 @@ namespace MySQLBackupWebApp
                 // The button sits inside a grid row, so its naming container is the row, and that
                 // row's index selects the matching data key.
                 GridViewRow gridRow = (GridViewRow)(sender as Button).NamingContainer;
-                // Convert.ToInt16 throws OverflowException for ids above 32767; that error is
-                // shown as an alert, not as a redirect.
-                Session["HandOverNote_id"] = Convert.ToInt16(gvdetails.DataKeys[gridRow.RowIndex].Value);
+                // Convert.ToInt32 throws OverflowException for ids outside the int range; that
+                // error is shown as an alert, not as a redirect.
+                Session["HandOverNote_id"] = Convert.ToInt32(gvdetails.DataKeys[gridRow.RowIndex].Value);
                 // Response.Redirect(string) ends the response with a ThreadAbortException; the
                 // catch below takes it as well, although ASP.NET rethrows it at the end of the
                 // handler.
