@@ -219,8 +219,8 @@ namespace MySQLBackupWebApp
                     html.Append("<div class='service-item-field'>");
                     html.Append("<span class='service-item-label'>🔄 State</span>");
                     html.Append("<span class='service-item-value'>");
-                    // The state label passes an unrecognised value through unencoded, so an odd
-                    // state string reaches the markup as is.
+                    // The state label encodes an unrecognised value before it reaches the
+                    // markup.
                     html.Append(GetStateLabel(service["State"]?.ToString()));
                     html.Append("</span></div>");
 
@@ -314,8 +314,8 @@ namespace MySQLBackupWebApp
             }
             else
             {
-                // Unmatched values are shown in upper case without HTML encoding.
-                displayText = healthStatus;
+                // Unmatched values are shown in upper case, HTML encoded.
+                displayText = WebUtility.HtmlEncode(healthStatus);
             }
 
             return "<span class=\"" + badgeClass + "\">" + displayText + "</span>";
@@ -351,8 +351,8 @@ namespace MySQLBackupWebApp
             }
             else
             {
-                // As with status, unmatched severities appear upper-cased and unencoded.
-                displayText = severity;
+                // As with status, unmatched severities appear upper-cased and encoded.
+                displayText = WebUtility.HtmlEncode(severity);
             }
 
             return "<span class=\"status-badge " + badgeClass + "\">" + displayText + "</span>";
@@ -371,7 +371,7 @@ namespace MySQLBackupWebApp
             if (state == "STOPPED") return "⏹️ Stopped";
             if (state == "STOPPING") return "⏳ Stopping";
             if (state == "STARTING") return "⏳ Starting";
-            return state;
+            return WebUtility.HtmlEncode(state);
         }
 
         /// <summary>
