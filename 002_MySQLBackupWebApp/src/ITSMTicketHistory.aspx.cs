@@ -226,6 +226,7 @@ namespace MySQLBackupWebApp
 
         protected async void gvTickets_RowCommand(object sender, GridViewCommandEventArgs e)
         {
+            if (!EnsureAuthenticated() || !Convert.ToBoolean(Session["Roles"])) { return; }
             try
             {
                 if (e.CommandName == "CreateTicket" &&
@@ -247,6 +248,7 @@ namespace MySQLBackupWebApp
 
         protected async void gvTickets_RowDeleting(object sender, GridViewDeleteEventArgs e)
         {
+            if (!EnsureAuthenticated()) { return; }
             int id = Convert.ToInt32(gvTickets.DataKeys[e.RowIndex].Values["ID"]);
 
             await DeleteRowAsync(id);
@@ -376,6 +378,7 @@ namespace MySQLBackupWebApp
         }
         protected async void btnBulkRefresh_Click(object sender, EventArgs e)
         {
+            if (!EnsureAuthenticated() || !Convert.ToBoolean(Session["Roles"])) { return; }
             try
             {
                 await GetLatestNewTicketsIntoSQLPlannerAsync();
