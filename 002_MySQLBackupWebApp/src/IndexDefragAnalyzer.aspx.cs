@@ -162,8 +162,14 @@ namespace MySQLBackupWebApp
 
             // The connection goes to master and takes its password from the session. The
             // 300-second value covers only opening the connection, not running the query.
-            string connString = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3}; Connection Timeout=300;",
-                TextBoxServer.Text.ToString(), "master", TextBoxUser.Text.ToString(), Session["IndexAnalyserSrvrPwd"].ToString());
+            string connString = new SqlConnectionStringBuilder
+            {
+                DataSource = TextBoxServer.Text.ToString(),
+                InitialCatalog = "master",
+                UserID = TextBoxUser.Text.ToString(),
+                Password = Session["IndexAnalyserSrvrPwd"].ToString(),
+                ConnectTimeout = 300
+            }.ConnectionString;
 
             try
             {
@@ -226,8 +232,13 @@ namespace MySQLBackupWebApp
             string strSql_getDBList = "SELECT  name " +
                                  "FROM    sys.databases with(nolock) where upper(state_Desc) = 'ONLINE' AND upper(user_Access_desc) = 'MULTI_USER' order by name ";
 
-            string connString = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};",
-                TextBoxServer.Text.ToString(), "master", TextBoxUser.Text.ToString(), Session["IndexAnalyserSrvrPwd"].ToString());
+            string connString = new SqlConnectionStringBuilder
+            {
+                DataSource = TextBoxServer.Text.ToString(),
+                InitialCatalog = "master",
+                UserID = TextBoxUser.Text.ToString(),
+                Password = Session["IndexAnalyserSrvrPwd"].ToString()
+            }.ConnectionString;
 
             using (SqlConnection connection = new SqlConnection(connString))
             {
@@ -434,8 +445,13 @@ namespace MySQLBackupWebApp
 
             DateTime timeStart = DateTime.Now;// get current time
             DateTime timeEnd = DateTime.Now;
-            string connString = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};",
-            TextBoxServer.Text.ToString(), "master", TextBoxUser.Text.ToString(), Session["IndexAnalyserSrvrPwd"].ToString());
+            string connString = new SqlConnectionStringBuilder
+            {
+                DataSource = TextBoxServer.Text.ToString(),
+                InitialCatalog = "master",
+                UserID = TextBoxUser.Text.ToString(),
+                Password = Session["IndexAnalyserSrvrPwd"].ToString()
+            }.ConnectionString;
             try
             {
                 using (SqlConnection connection = new SqlConnection(connString))
