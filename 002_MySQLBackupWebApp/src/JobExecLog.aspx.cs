@@ -186,6 +186,11 @@ namespace MySQLBackupWebApp
                 // catch below.
                 DateTime StartDate = Convert.ToDateTime(TextBoxStartDate.Text);
                 DateTime EndDate = Convert.ToDateTime(TextBoxEndDate.Text);
+                // A date entered without a time of day covers the whole end day.
+                if (EndDate.TimeOfDay == TimeSpan.Zero)
+                {
+                    EndDate = EndDate.AddDays(1).AddMilliseconds(-3);
+                }
 
                 string ExecStatus = DropDownListExecStatus.SelectedValue.ToString();
                 string OrderBy = DropDownListOrderBy.SelectedValue.ToString();
