@@ -26,7 +26,7 @@ namespace MySQLBackupWebApp
 
         if (Session["sinceLastHowManyDay"].ToString() == "Custom Date")
         {
-          sql = string.Format("declare @startDate datetime = '" + Session["StDt"]?.ToString() + "', @EndDate datetime = '" + Session["EdDt"]?.ToString() + "' ; " +
+          sql = string.Format("declare @startDate datetime = '" + Session["StDt"]?.ToString().Replace("'", "''") + "', @EndDate datetime = '" + Session["EdDt"]?.ToString().Replace("'", "''") + "' ; " +
   "exec usp_get_Audit_reports  @action_names =" + Session["Aud_ActionName"]?.ToString() + ", @class_type_desc ='', @user_names =" + Session["Aud_User"]?.ToString() + ",@db_names ='', @from_date =@startDate, @to_date =@EndDate, @Rpt_Type ='DETAILED_AUDIT_DATA',@jobID = " + Session["Aud_JobID"].ToString() + " , @N_records = 65500 ");
 
         }
@@ -100,10 +100,13 @@ namespace MySQLBackupWebApp
 
         //To Export all pages
         this.GridView_UserLevelAudit_Txn_Granular_Details.AllowPaging = false;
-        this.GridView_UserLevelAudit_Txn_Granular_Details.HeaderRow.BackColor = System.Drawing.Color.White;
-        foreach (TableCell cell in this.GridView_UserLevelAudit_Txn_Granular_Details.HeaderRow.Cells)
+        if (this.GridView_UserLevelAudit_Txn_Granular_Details.HeaderRow != null)
         {
-          cell.BackColor = GridView_UserLevelAudit_Txn_Granular_Details.HeaderStyle.BackColor;
+          this.GridView_UserLevelAudit_Txn_Granular_Details.HeaderRow.BackColor = System.Drawing.Color.White;
+          foreach (TableCell cell in this.GridView_UserLevelAudit_Txn_Granular_Details.HeaderRow.Cells)
+          {
+            cell.BackColor = GridView_UserLevelAudit_Txn_Granular_Details.HeaderStyle.BackColor;
+          }
         }
         foreach (GridViewRow row in this.GridView_UserLevelAudit_Txn_Granular_Details.Rows)
         {
