@@ -109,7 +109,7 @@ namespace MySQLBackupWebApp
                 SqlCommand cmdChart = new SqlCommand(
                     @"SELECT h.SampleTimeUtc, (UserNormalPct + KernelPct) as CpuUse, UsedGB 
                       FROM PgCpuUsageHistory h 
-                      JOIN PgMemoryUsageHistory m ON h.SampleTimeUtc = m.SampleTimeUtc
+                      JOIN PgMemoryUsageHistory m ON h.SampleTimeUtc = m.SampleTimeUtc AND m.PgServerId = h.PgServerId
                       WHERE h.PgServerId=@sid AND h.SampleTimeUtc BETWEEN @f AND @t 
                       ORDER BY h.SampleTimeUtc", conn);
                 cmdChart.Parameters.AddWithValue("@sid", sid);
