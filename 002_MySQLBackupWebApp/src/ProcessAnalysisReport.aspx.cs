@@ -209,6 +209,9 @@ public partial class ProcessAnalysisReport : System.Web.UI.Page
             // This is the last tick of the end date's day, so an end of 14:30 is stored as
             // 23:59:59.9999999 of that day.
             Session["EndDate"] = endDate.Date.AddDays(1).AddTicks(-1);
+            // The RowDataBound handlers read these to build the trend links.
+            ViewState["StartDate"] = startDate.ToString("yyyy-MM-dd");
+            ViewState["EndDate"] = endDate.ToString("yyyy-MM-dd");
 
             // Load CPU Analysis
             string Category_Focused = "CPU";
@@ -228,7 +231,8 @@ public partial class ProcessAnalysisReport : System.Web.UI.Page
             UpdateSummary(startDate, endDate, serverGuid);
 
             HideLoading();
-            HideError();
+            if (!ClientScript.IsStartupScriptRegistered(this.GetType(), "showError"))
+                HideError();
         }
         catch (Exception ex)
         {
@@ -550,6 +554,7 @@ public partial class ProcessAnalysisReport : System.Web.UI.Page
                 FROM Srvr_Process_by_Memory_Performance WITH(NOLOCK)
                 WHERE Timestamp >= @StartDate 
                     AND Timestamp <= @EndDate
+                    AND (@ServerGuid IS NULL OR ServerGuid = @ServerGuid)
             ";
 
             using (SqlConnection conn = new SqlConnection(
@@ -560,6 +565,10 @@ public partial class ProcessAnalysisReport : System.Web.UI.Page
                     cmd.CommandTimeout = 30;
                     cmd.Parameters.AddWithValue("@StartDate", startDate);
                     cmd.Parameters.AddWithValue("@EndDate", endDate);
+                    if (!string.IsNullOrEmpty(serverGuid))
+                        cmd.Parameters.AddWithValue("@ServerGuid", serverGuid);
+                    else
+                        cmd.Parameters.AddWithValue("@ServerGuid", DBNull.Value);
 
                     conn.Open();
                     using (SqlDataReader reader = cmd.ExecuteReader())
