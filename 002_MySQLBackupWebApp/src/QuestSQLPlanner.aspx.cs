@@ -276,12 +276,11 @@ namespace MySQLBackupWebApp
                     con.Open();
                 }
 
-                // The date cutoff keeps the current time of day. With 1 day at 14:00, the cutoff
-                // is yesterday at 14:00, and a row from yesterday casts to yesterday's midnight,
-                // which is below it, so in practice only today's rows pass. This report does not
+                // The date cutoff is cast to a date. With 1 day at 14:00, the cutoff is yesterday's
+                // midnight, so all of yesterday's rows and today's rows pass. This report does not
                 // apply the dismiss filter, and it is capped at 2000 rows.
                 string query = " SELECT TOP 2000 [ServerAddress]      ,case when [ServerConnected] = '0' then 'Server Not Reachable.' else 'Connection Successful.' end [ServerConnected]," +
-                               "[Descriptions]      ,[CreateDateTime]   FROM  [Alert_SQL_Server_Connectivity] c inner join [AlertMe] a on c.jobid = a.jobid  where cast(c.CreateDateTime as date) >= dateadd(day, -" + sinceLastHowManyDay.ToString() + ", getdate())"+
+                               "[Descriptions]      ,[CreateDateTime]   FROM  [Alert_SQL_Server_Connectivity] c inner join [AlertMe] a on c.jobid = a.jobid  where cast(c.CreateDateTime as date) >= cast(dateadd(day, -" + sinceLastHowManyDay.ToString() + ", getdate()) as date)"+
                                 "  and c.JobID = @JobID order by [ServerConnected] desc,CreateDateTime desc";
 
                 ReportViewerServerConnectivity.LocalReport.Refresh();
@@ -320,10 +319,10 @@ namespace MySQLBackupWebApp
                     con.Open();
                 }
 
-                // The cast to date shortens the window in the same way as the connectivity report.
+                // Both sides are cast to date, as in the connectivity report, so the oldest day is included whole.
                 // Output is capped at 1000 rows, and the dismiss filter is not applied.
                 string query = "SELECT top 1000 ServerAddress, LogDate,Descriptions  FROM [Alert_SQL_Error_Log] e inner join [dbo].[AlertMe] a on e.JobID = a.JobID " +
-                               " where cast(LogDate as date) >= dateadd(day, -" + sinceLastHowManyDay.ToString() + ", getdate()) and e.JobID = @JobID " +
+                               " where cast(LogDate as date) >= cast(dateadd(day, -" + sinceLastHowManyDay.ToString() + ", getdate()) as date) and e.JobID = @JobID " +
                                 " and Descriptions not like '%This is an informational message only%'  " +
                                 " and Descriptions not like 'Logging SQL Server messages in file%'  and Descriptions not like 'Registry startup parameters%' order by LogDate desc";
 
