@@ -12,6 +12,12 @@ namespace MySQLBackupWebApp
 {
     public partial class SQLServerPathBrowser : UserControl
     {
+        protected void Page_Init(object sender, EventArgs e)
+        {
+            // The password label is kept in view state, so the page's view state is encrypted.
+            Page.RegisterRequiresViewStateEncryption();
+        }
+
         protected void Page_Load(object sender, EventArgs e)
         {
             // On first load start with an empty, hidden browser
@@ -23,11 +29,11 @@ namespace MySQLBackupWebApp
             }
 
             // Only bind roots when we actually have authentication info stored in Session.
-            if (Session["BrowseServer"] != null && !string.IsNullOrEmpty(Session["BrowseServer"].ToString())
+            if (!IsPostBack && Session["BrowseServer"] != null && !string.IsNullOrEmpty(Session["BrowseServer"].ToString())
                 && (Session["UserID"] != null & Session["Pwd"] != null))
             {
-                // This runs on every request, including postbacks, so the roots are rebuilt and
-                // child nodes that were loaded earlier are dropped.
+                // This runs on the first request only; on postbacks the tree keeps the nodes
+                // that were loaded earlier.
                 BindRoots();
             }
         }
@@ -70,8 +76,7 @@ namespace MySQLBackupWebApp
 
         private void Page_PreRender(object sender, EventArgs e)
         {
-            // resultNodes is static, so every request and user shares it. It is cleared before
-            // each path build for this reason.
+            // resultNodes is cleared before each path build.
             resultNodes.Clear();
             tvwItems.Attributes.Add("OnClick", "client_OnTreeNodeChecked(event)");
         }
@@ -252,7 +257,7 @@ namespace MySQLBackupWebApp
         protected void Button_SavePath(object sender, EventArgs e)
         {
             // Copy the composed path from Session into the user-visible textbox
-            this.TextBoxSelPath.Text = Session["path"].ToString();
+            this.TextBoxSelPath.Text = Convert.ToString(Session["path"]);
             tvwItems.CollapseAll();
 
             // Hide the browser UI once user commits the path
@@ -260,6 +265,6 @@ namespace MySQLBackupWebApp
             ButtonSavePath.Visible = false;
         }
 
-        public static List<string> resultNodes = new List<string>();
+        public List<string> resultNodes = new List<string>();
     }
 }
