@@ -37,6 +37,12 @@ namespace MySQLBackupWebApp
                                     EXEC [usp_SQL_Server_Dashboard_Cart_Report] 
                                                    @FromDate=@startDate,@ToDate=@EndDate,@UserID=@UserID";
 
+            if (Session["_APP_User_ID"] == null)
+            {
+                FormsAuthentication.RedirectToLoginPage();
+                return;
+            }
+
             DataTable dt = GetData(SQLQ, Session["_APP_User_ID"].ToString());
             List<ServerCard> cards = BuildServerCards(dt);
             rptServers.DataSource = cards
