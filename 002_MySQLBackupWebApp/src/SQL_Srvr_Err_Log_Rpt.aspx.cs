@@ -13,7 +13,7 @@ namespace MySQLBackupWebApp
     {
         /// <summary>
         /// Reads the job, day range and hosting type from Session; any error, a missing key
-        /// included, is caught and only collected into a local string.
+        /// included, is caught and shown as an alert.
         /// </summary>
         protected void Page_Load(object sender, EventArgs e)
         {
@@ -25,6 +25,8 @@ namespace MySQLBackupWebApp
             catch (Exception ex)
             {
                 strMsg = strMsg + "Error while generating SQL Server Log Error Report - " + ex.Message.ToString() + System.Environment.NewLine;
+                string script = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(strMsg);
+                ScriptManager.RegisterClientScriptBlock(Page, this.Page.GetType(), "PageLoadErr", string.Format("alert({0});", script), true);
             }
         }
 
@@ -216,8 +218,8 @@ namespace MySQLBackupWebApp
                         SqlCommand objDetailCmd = new SqlCommand(" exec usp_get_sql_log_err_detail @Jobid=@Jobid, @SinceLastNday=@SinceLastNday , @StartDate=@StartDate , @ToDate=@ToDate,@Desc=@Desc ");
                         objDetailCmd.Parameters.AddWithValue("@Jobid", Session["Srvr_JobID"].ToString());
                         objDetailCmd.Parameters.AddWithValue("@SinceLastNday", Session["Srvr_sinceLastHowManyDay"].ToString());
-                        objDetailCmd.Parameters.AddWithValue("@StartDate", Session["StDt"].ToString());
-                        objDetailCmd.Parameters.AddWithValue("@ToDate", Session["EdDt"].ToString());
+                        objDetailCmd.Parameters.AddWithValue("@StartDate", Session["StDt"]?.ToString() ?? "");
+                        objDetailCmd.Parameters.AddWithValue("@ToDate", Session["EdDt"]?.ToString() ?? "");
                         objDetailCmd.Parameters.AddWithValue("@Desc", strerrSinceDesceriptions);
                         gvSubOfErrSinceDesc.DataSource = GetLogDetail(objDetailCmd);
 
