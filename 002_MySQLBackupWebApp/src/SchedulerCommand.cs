@@ -31,6 +31,8 @@ namespace MySQLBackupWebApp
                 ApplicationFullPathName = StripQuotes(ApplicationFullPathName);
                 ApplicationArg = StripQuotes(ApplicationArg);
                 StartTime = StripQuotesAndWhitespace(StartTime);
+                // schtasks /sd takes the short date's order with "/" between the parts.
+                StartDate = StripQuotesAndWhitespace(StartDate?.Replace(System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.DateSeparator, "/"));
                 DaysNames = StripQuotesAndWhitespace(DaysNames);
                 RecurAtEveryNWeek = StripQuotesAndWhitespace(RecurAtEveryNWeek);
                 SelectedHourTimeValue = StripQuotesAndWhitespace(SelectedHourTimeValue);
@@ -60,7 +62,7 @@ namespace MySQLBackupWebApp
                 }
                 if (ScheduleSelection_1_daily_week == "ONCE")
                 {
-                    cmd_str = "/create /sc once /ru SYSTEM /st " + StartTime.ToString()
+                    cmd_str = "/create /sc once /ru SYSTEM /st " + StartTime.ToString() + (string.IsNullOrEmpty(StartDate) ? string.Empty : " /sd " + StartDate)
                     + " /tn " + "\"" + ScheduledJobName.ToString() + "\"" + " /tr " + "\"\\\"" + ApplicationFullPathName.ToString() + "\\\"" + ApplicationArg.ToString() + "\"";
 
                     Process proc = new Process();
