@@ -114,8 +114,7 @@ namespace SchemaComparison.Engine
             foreach (var kv in source.Tables)
             {
                 var t = kv.Value;
-                // Excluded tables are skipped for create and alter, but AddDropUnits does not
-                // consult exclusions, so a target-only excluded table still gets a DROP unit.
+                // Excluded tables are skipped for create and alter; AddDropUnits skips them too.
                 if (_options.IsExcluded(t.Schema, t.QualifiedName)) continue;
                 if (!target.Tables.ContainsKey(kv.Key))
                 {
@@ -232,6 +231,16 @@ namespace SchemaComparison.Engine
             {
                 if (!kv.Value.IsPrimaryKey && !srcIdx.ContainsKey(kv.Key))
                     addDrop.Add("  DROP INDEX " + Tick(kv.Value.Name));
+            }
+
+            // primary key
+            var srcPk = FindPrimaryKey(s);
+            var tgtPk = FindPrimaryKey(t);
+            if ((srcPk == null) != (tgtPk == null)
+                || (srcPk != null && !StringEq(JoinKeyColumns(srcPk.KeyColumns), JoinKeyColumns(tgtPk.KeyColumns))))
+            {
+                if (tgtPk != null) addDrop.Add("  DROP PRIMARY KEY");
+                if (srcPk != null) addDrop.Add("  ADD PRIMARY KEY (" + JoinKeyColumns(srcPk.KeyColumns) + ")");
             }
 
             // foreign keys
@@ -370,23 +379,23 @@ namespace SchemaComparison.Engine
             // Order is triggers, procedures, functions, views, then tables, so dependents are
             // removed before the tables they use.
             foreach (var kv in target.Triggers)
-                if (!source.Triggers.ContainsKey(kv.Key))
+                if (!source.Triggers.ContainsKey(kv.Key) && !_options.IsExcluded(kv.Value.Schema, kv.Value.QualifiedName))
                     units.Add(new ScriptUnit(DbObjectKind.Trigger, kv.Value.QualifiedName, DiffStatus.OnlyInTarget,
                         "DROP TRIGGER IF EXISTS " + Tick(kv.Value.Name) + ";"));
             foreach (var kv in target.Procedures)
-                if (!source.Procedures.ContainsKey(kv.Key))
+                if (!source.Procedures.ContainsKey(kv.Key) && !_options.IsExcluded(kv.Value.Schema, kv.Value.QualifiedName))
                     units.Add(new ScriptUnit(DbObjectKind.StoredProcedure, kv.Value.QualifiedName, DiffStatus.OnlyInTarget,
                         "DROP PROCEDURE IF EXISTS " + Tick(kv.Value.Name) + ";"));
             foreach (var kv in target.Functions)
-                if (!source.Functions.ContainsKey(kv.Key))
+                if (!source.Functions.ContainsKey(kv.Key) && !_options.IsExcluded(kv.Value.Schema, kv.Value.QualifiedName))
                     units.Add(new ScriptUnit(DbObjectKind.Function, kv.Value.QualifiedName, DiffStatus.OnlyInTarget,
                         "DROP FUNCTION IF EXISTS " + Tick(kv.Value.Name) + ";"));
             foreach (var kv in target.Views)
-                if (!source.Views.ContainsKey(kv.Key))
+                if (!source.Views.ContainsKey(kv.Key) && !_options.IsExcluded(kv.Value.Schema, kv.Value.QualifiedName))
                     units.Add(new ScriptUnit(DbObjectKind.View, kv.Value.QualifiedName, DiffStatus.OnlyInTarget,
                         "DROP VIEW IF EXISTS " + Tick(kv.Value.Name) + ";"));
             foreach (var kv in target.Tables)
-                if (!source.Tables.ContainsKey(kv.Key))
+                if (!source.Tables.ContainsKey(kv.Key) && !_options.IsExcluded(kv.Value.Schema, kv.Value.QualifiedName))
                     units.Add(new ScriptUnit(DbObjectKind.Table, kv.Value.QualifiedName, DiffStatus.OnlyInTarget,
                         "DROP TABLE IF EXISTS " + Tick(kv.Value.Name) + ";"));
         }
