@@ -85,7 +85,7 @@ namespace SchemaComparison.Engine
             sb.AppendLine("-- Connect to the target database before running. In psql:");
             // The name is double-quoted the same way as identifiers, with any embedded quotes
             // doubled.
-            sb.AppendLine("--   \\connect " + Quote(target.DatabaseName));
+            sb.AppendLine("--   \\connect " + Quote(Safe(target.DatabaseName)));
             sb.AppendLine("-- Review every statement. PostgreSQL DDL is transactional; run inside a transaction.");
             sb.AppendLine("-- ============================================================");
             sb.AppendLine();
@@ -93,7 +93,7 @@ namespace SchemaComparison.Engine
         }
 
         /// <summary>
-        /// The order is drops first, then tables, sequences, views, functions, procedures and
+        /// The order is drops first, then sequences, tables, views, functions, procedures and
         /// triggers. Tables and sequences exist before modules that may reference them are
         /// replaced.
         /// </summary>
@@ -103,6 +103,15 @@ namespace SchemaComparison.Engine
             var units = new System.Collections.Generic.List<ScriptUnit>();
             AddDropUnits(source, target, units);
 
+            foreach (var kv in source.Sequences)
+            {
+                var s = kv.Value;
+                if (_options.IsExcluded(s.Schema, s.QualifiedName)) continue;
+                // Existing sequences are never altered; only missing ones are created.
+                if (!target.Sequences.ContainsKey(kv.Key))
+                    units.Add(new ScriptUnit(DbObjectKind.Sequence, s.QualifiedName,
+                        DiffStatus.OnlyInSource, BuildCreateSequence(s)));
+            }
             foreach (var kv in source.Tables)
             {
                 var t = kv.Value;
@@ -121,15 +130,6 @@ namespace SchemaComparison.Engine
                         units.Add(new ScriptUnit(DbObjectKind.Table, t.QualifiedName,
                             DiffStatus.Different, alter));
                 }
-            }
-            foreach (var kv in source.Sequences)
-            {
-                var s = kv.Value;
-                if (_options.IsExcluded(s.Schema, s.QualifiedName)) continue;
-                // Existing sequences are never altered; only missing ones are created.
-                if (!target.Sequences.ContainsKey(kv.Key))
-                    units.Add(new ScriptUnit(DbObjectKind.Sequence, s.QualifiedName,
-                        DiffStatus.OnlyInSource, BuildCreateSequence(s)));
             }
             AddModuleUnits(source.Views, target.Views, units);
             AddModuleUnits(source.Functions, target.Functions, units);
@@ -183,6 +183,12 @@ namespace SchemaComparison.Engine
 
             var tCols = ColumnsByName(t);
             var sCols = ColumnsByName(s);
+            // A changed primary key is dropped before the column changes and added after them.
+            var sPk = FindPrimaryKey(s);
+            var tPk = FindPrimaryKey(t);
+            bool pkChanged = (sPk == null) != (tPk == null) || (sPk != null && IndexSignature(sPk) != IndexSignature(tPk));
+            if (pkChanged && tPk != null)
+                lines.Add("ALTER TABLE " + q + " DROP CONSTRAINT " + Quote(tPk.Name) + ";");
 
             foreach (var c in SortColumns(s.Columns))
             {
@@ -211,12 +217,9 @@ namespace SchemaComparison.Engine
                         : "ALTER TABLE " + q + " ALTER COLUMN " + Quote(c.Name)
                             + " SET DEFAULT " + c.DefaultDefinition + ";");
             }
-            // Any target column the source lacks is dropped along with its data.
-            foreach (var c in t.Columns)
-            {
-                if (!sCols.ContainsKey(c.Name.ToLowerInvariant()))
-                    lines.Add("ALTER TABLE " + q + " DROP COLUMN " + Quote(c.Name) + ";");
-            }
+            if (pkChanged && sPk != null)
+                lines.Add("ALTER TABLE " + q + " ADD CONSTRAINT " + Quote(string.IsNullOrEmpty(sPk.Name) ? s.Name + "_pkey" : sPk.Name)
+                    + " PRIMARY KEY (" + JoinKeyColumns(sPk.KeyColumns) + ");");
 
             var sIndexes = IndexesByName(s);
             var tIndexes = IndexesByName(t);
@@ -248,6 +251,13 @@ namespace SchemaComparison.Engine
             foreach (var kv in tFks)
                 if (!sFks.ContainsKey(kv.Key))
                     lines.Add("ALTER TABLE " + q + " DROP CONSTRAINT " + Quote(kv.Value.Name) + ";");
+            // Any target column the source lacks is dropped along with its data, after the index
+            // and key changes, because dropping it also drops the indexes and keys that use it.
+            foreach (var c in t.Columns)
+            {
+                if (!sCols.ContainsKey(c.Name.ToLowerInvariant()))
+                    lines.Add("ALTER TABLE " + q + " DROP COLUMN " + Quote(c.Name) + ";");
+            }
 
             if (lines.Count == 0) return "";
             var sb = new StringBuilder();
@@ -372,27 +382,32 @@ namespace SchemaComparison.Engine
             // Drops run dependents first: procedures, functions and views, then sequences, and
             // tables last.
             foreach (var kv in target.Procedures)
-                if (!source.Procedures.ContainsKey(kv.Key))
+                if (!source.Procedures.ContainsKey(kv.Key)
+                    && !_options.IsExcluded(kv.Value.Schema, kv.Value.QualifiedName))
                     units.Add(new ScriptUnit(DbObjectKind.StoredProcedure, kv.Value.QualifiedName,
                         DiffStatus.OnlyInTarget, "DROP PROCEDURE IF EXISTS "
                         + QName(kv.Value.Schema, kv.Value.Name) + ";"));
             foreach (var kv in target.Functions)
-                if (!source.Functions.ContainsKey(kv.Key))
+                if (!source.Functions.ContainsKey(kv.Key)
+                    && !_options.IsExcluded(kv.Value.Schema, kv.Value.QualifiedName))
                     units.Add(new ScriptUnit(DbObjectKind.Function, kv.Value.QualifiedName,
                         DiffStatus.OnlyInTarget, "DROP FUNCTION IF EXISTS "
                         + QName(kv.Value.Schema, kv.Value.Name) + ";"));
             foreach (var kv in target.Views)
-                if (!source.Views.ContainsKey(kv.Key))
+                if (!source.Views.ContainsKey(kv.Key)
+                    && !_options.IsExcluded(kv.Value.Schema, kv.Value.QualifiedName))
                     units.Add(new ScriptUnit(DbObjectKind.View, kv.Value.QualifiedName,
                         DiffStatus.OnlyInTarget, "DROP VIEW IF EXISTS "
                         + QName(kv.Value.Schema, kv.Value.Name) + ";"));
             foreach (var kv in target.Sequences)
-                if (!source.Sequences.ContainsKey(kv.Key))
+                if (!source.Sequences.ContainsKey(kv.Key)
+                    && !_options.IsExcluded(kv.Value.Schema, kv.Value.QualifiedName))
                     units.Add(new ScriptUnit(DbObjectKind.Sequence, kv.Value.QualifiedName,
                         DiffStatus.OnlyInTarget, "DROP SEQUENCE IF EXISTS "
                         + QName(kv.Value.Schema, kv.Value.Name) + ";"));
             foreach (var kv in target.Tables)
-                if (!source.Tables.ContainsKey(kv.Key))
+                if (!source.Tables.ContainsKey(kv.Key)
+                    && !_options.IsExcluded(kv.Value.Schema, kv.Value.QualifiedName))
                     units.Add(new ScriptUnit(DbObjectKind.Table, kv.Value.QualifiedName,
                         DiffStatus.OnlyInTarget, "DROP TABLE IF EXISTS "
                         + QName(kv.Value.Schema, kv.Value.Name) + ";"));
