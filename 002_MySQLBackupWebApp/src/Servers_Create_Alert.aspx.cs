@@ -322,6 +322,20 @@ namespace MySQLBackupWebApp
                 }
                 String ServerGuid = ListBox_Individual_Server_Alerts.SelectedValue;
 
+                // Start from the default values so a category without stored settings shows defaults
+                CheckBoxCPUCheck.Checked = false;
+                CheckBoxMemoryCheck.Checked = false;
+                CheckBoxStorageCheck.Checked = false;
+                CheckBox_ServerDown.Checked = false;
+                CheckBox_ServiceNotRunning.Checked = false;
+                CheckBox_IIS_Req.Checked = false;
+                SetListBoxValue(ListBox_CPUUsageMinute, "20");
+                SetListBoxValue(ListBox_CPUUsagePercent, "85");
+                SetListBoxValue(ListBox_Memory_UsageMinutes, "20");
+                SetListBoxValue(ListBox_MemoryUsagePercent, "85");
+                SetListBoxValue(ListBox_FreeStorage, "20");
+                SetListBoxValue(ListBox_DiskFreeByGB, "40");
+
                 // Update statistics for each category when servers change
                 LoadAlertThresholdSettings(ServerGuid, "CPU");
                 LoadAlertThresholdSettings(ServerGuid, "MEMORY");
@@ -366,28 +380,38 @@ namespace MySQLBackupWebApp
                 bool serviceRequired = Convert.ToBoolean(CheckBox_ServiceNotRunning.Checked);
                 bool iisRequired = Convert.ToBoolean(CheckBox_IIS_Req.Checked);
 
+                bool allSaved = true;
+
                 // Process CPU alerts
-                save_alert_settings(ServerGuid, "CPU", cpuRequired
+                allSaved &= save_alert_settings(ServerGuid, "CPU", cpuRequired
                     , ListBox_CPUUsagePercent.SelectedValue, ListBox_CPUUsageMinute.SelectedValue
-                    );
+                    ) >= 0;
 
                 // Process memory alerts
-                save_alert_settings(ServerGuid, "MEMORY", memoryRequired
+                allSaved &= save_alert_settings(ServerGuid, "MEMORY", memoryRequired
                     , ListBox_MemoryUsagePercent.SelectedValue, ListBox_Memory_UsageMinutes.SelectedValue
-                    );
+                    ) >= 0;
 
 
-                save_alert_settings(ServerGuid, "DISK_STORAGE", stocarequired
+                allSaved &= save_alert_settings(ServerGuid, "DISK_STORAGE", stocarequired
                     , ListBox_FreeStorage.SelectedValue, ListBox_DiskFreeByGB.SelectedValue
-                    );
+                    ) >= 0;
 
-                save_alert_settings(ServerGuid, "SERVER_DOWN", isServerDown, "", "");
-                save_alert_settings(ServerGuid, "ServiceName", serviceRequired, "", "");
-                save_alert_settings(ServerGuid, "IIS_Service", iisRequired, "", "");
+                allSaved &= save_alert_settings(ServerGuid, "SERVER_DOWN", isServerDown, "", "") >= 0;
+                allSaved &= save_alert_settings(ServerGuid, "ServiceName", serviceRequired, "", "") >= 0;
+                allSaved &= save_alert_settings(ServerGuid, "IIS_Service", iisRequired, "", "") >= 0;
 
                 // Success message
-                ScriptManager.RegisterClientScriptBlock(Page, Page.GetType(), "alert",
-                    "alert('SUCCESS: All settings saved!');", true);
+                if (allSaved)
+                {
+                    ScriptManager.RegisterClientScriptBlock(Page, Page.GetType(), "alert",
+                        "alert('SUCCESS: All settings saved!');", true);
+                }
+                else
+                {
+                    ScriptManager.RegisterClientScriptBlock(Page, Page.GetType(), "alert",
+                        "alert('ERROR: Some settings were not saved.');", true);
+                }
             }
             catch (Exception ex)
             {
