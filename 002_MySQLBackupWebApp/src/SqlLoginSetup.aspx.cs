@@ -56,6 +56,8 @@ namespace MySQLBackupWebApp
 
             // msdb access for backup history
             sb.AppendLine("USE msdb;");
+            sb.AppendLine("IF NOT EXISTS (SELECT name FROM sys.database_principals WHERE name = '" + windowsUser.Replace("'", "''") + "')");
+            sb.AppendLine("    CREATE USER [" + safeUser + "] FOR LOGIN [" + safeUser + "];");
             sb.AppendLine("GRANT SELECT ON dbo.backupset TO [" + safeUser + "];");
             sb.AppendLine("GRANT SELECT ON dbo.backupmediafamily TO [" + safeUser + "];");
             sb.AppendLine();
