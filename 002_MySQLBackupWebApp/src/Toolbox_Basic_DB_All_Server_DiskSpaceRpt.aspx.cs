@@ -80,6 +80,9 @@ namespace MySQLBackupWebApp
         GridViewDBSpaceAnalyze.HeaderRow.TableSection = TableRowSection.TableHeader;
       }
 
+      if (e.Row.RowType == DataControlRowType.Pager)
+        return;
+
       for (int i = 0; i < 9; i++)
       {
         e.Row.Cells[i].ToolTip = e.Row.Cells[7].Text;
