@@ -20,7 +20,6 @@ namespace MySQLBackupWebApp
             
             CurrentView = isMobileView ? "Mobile" : "Desktop";
             AlternateView = isMobileView ? "Desktop" : "Mobile";
-            AlternateView = "Desktop";
             var switchViewRouteName = "AspNet.FriendlyUrls.SwitchView";
             // Without the Friendly URLs switch-view route there is no target to link to, so the
             // control hides itself instead of rendering a dead link.
