@@ -31,6 +31,7 @@ namespace MySQLBackupWebApp
         // Per-server colors: golden-angle hue steps crossed with 3 saturation x 3 lightness levels,
         // 256 entries. Built once at class load.
         private static readonly string[] ServerPalette = BuildServerPalette(256);
+        private HashSet<string> keptSeries;   // series the last chart kept unfolded
         private static string RepositoryCs
         {
             get { return ConfigurationManager.ConnectionStrings["SQLPlanner_Compact_DB"].ConnectionString; }
@@ -297,6 +298,7 @@ namespace MySQLBackupWebApp
             // Everything ranked below that is summed into "Other".
             int maxTotals = AllServers ? 30 : topN;
             var keep = new HashSet<string>(totals.OrderByDescending(kv => kv.Value).Take(maxTotals).Select(kv => kv.Key), StringComparer.Ordinal);
+            keptSeries = keep;
 
             var chart = new Dictionary<string, long[]>(StringComparer.Ordinal);
             foreach (var br in bucketRows)
@@ -377,12 +379,17 @@ namespace MySQLBackupWebApp
             string excludeSql = "";
             if (excluded.Count > 0)
             {
+                string col = serverId == 0 ? "ISNULL((SELECT ms2.FriendlyName FROM dbo.sqlp_wta_Monitored_Servers ms2 WHERE ms2.ServerId = w.ServerId), CONVERT(VARCHAR(20), w.ServerId))" : WaitCategorySql("w.WaitType");
+                string op = " NOT IN (";
+                if (keptSeries != null && excluded.Contains("Other"))
+                { var ex0 = excluded; excluded = keptSeries.Where(k => !ex0.Contains(k)).ToList(); op = " IN ("; }
                 var ps = new string[excluded.Count];
                 for (int i = 0; i < excluded.Count; i++) ps[i] = "@x" + i;
                 // One @xN parameter is created per excluded category, and these must match the
-                // names added in the loop below. The category CASE is reapplied here so exclusions
-                // hit the same buckets the chart uses.
-                excludeSql = " AND " + WaitCategorySql("w.WaitType") + " NOT IN (" + string.Join(",", ps) + ")";
+                // names added in the loop below. The category CASE (or, in the overview, the server
+                // name) is reapplied here so exclusions hit the same series the chart uses. A hidden
+                // "Other" also hides the series folded into it, so only the kept, shown ones are listed.
+                excludeSql = excluded.Count == 0 ? " AND 1=0" : " AND " + col + op + string.Join(",", ps) + ")";
             }
             // In All Servers mode ServerId is projected so a row can hand its own server off to QueryDetail.
             bool AllServers = (serverId == 0);
