@@ -195,10 +195,13 @@ namespace MySQLBackupWebApp
                 //To Export all pages
                 GridView_Specific_Server_Alert_List.AllowPaging = false;
 
-                GridView_Specific_Server_Alert_List.HeaderRow.BackColor = Color.White;
-                foreach (TableCell cell in GridView_Specific_Server_Alert_List.HeaderRow.Cells)
+                if (GridView_Specific_Server_Alert_List.HeaderRow != null)
                 {
-                    cell.BackColor = GridView_Specific_Server_Alert_List.HeaderStyle.BackColor;
+                    GridView_Specific_Server_Alert_List.HeaderRow.BackColor = Color.White;
+                    foreach (TableCell cell in GridView_Specific_Server_Alert_List.HeaderRow.Cells)
+                    {
+                        cell.BackColor = GridView_Specific_Server_Alert_List.HeaderStyle.BackColor;
+                    }
                 }
                 foreach (GridViewRow row in GridView_Specific_Server_Alert_List.Rows)
                 {

@@ -250,12 +250,15 @@ namespace MySQLBackupWebApp
                 GridView_Waits_Qry_ThreadWise.AllowPaging = false;
                 GridPopulateForWaitBy_Qry_threadWise(Session["JobID_WaitPopupRpt"].ToString(), Session["sinceLastHowManyDay_WaitPopupRpt"].ToString(), this.ViewState["dbname"].ToString(), this.ViewState["waittypes"].ToString());
                 // Change the header row background color
-                GridView_Waits_Qry_ThreadWise.HeaderRow.BackColor = Color.White;
-                // Change the header row's cells background color
-                foreach (TableCell cell in GridView_Waits_Qry_ThreadWise.HeaderRow.Cells)
+                if (GridView_Waits_Qry_ThreadWise.HeaderRow != null)
                 {
-                    // Set background color for the header cells
-                    cell.BackColor = GridView_Waits_Qry_ThreadWise.HeaderStyle.BackColor; // Match the header row style
+                    GridView_Waits_Qry_ThreadWise.HeaderRow.BackColor = Color.White;
+                    // Change the header row's cells background color
+                    foreach (TableCell cell in GridView_Waits_Qry_ThreadWise.HeaderRow.Cells)
+                    {
+                        // Set background color for the header cells
+                        cell.BackColor = GridView_Waits_Qry_ThreadWise.HeaderStyle.BackColor; // Match the header row style
+                    }
                 }
                 // Row colors are set on each cell because the rendered HTML is opened outside the
                 // page's stylesheet. Even RowIndex values get the alternating color here.
