@@ -74,12 +74,7 @@ namespace MySQLBackupWebApp
 
 
 
-                using (SqlConnection cn = new SqlConnection(String.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};",
-                                                                                                ViewState["ServerName"].ToString(),
-                                                                                                "master",
-                                                                                                ViewState["UserID"].ToString(),
-                                                                                                ViewState["Password"].ToString()
-                                                                                                                    )))
+                using (SqlConnection cn = new SqlConnection(new SqlConnectionStringBuilder { DataSource = ViewState["ServerName"].ToString(), InitialCatalog = "master", UserID = ViewState["UserID"].ToString(), Password = ViewState["Password"].ToString() }.ConnectionString))
                 {
 
 
@@ -197,12 +192,7 @@ namespace MySQLBackupWebApp
 
             string restoreCommandText = "DECLARE @Path VARCHAR(1000)= REPLACE(@BackupFilePath, '''', ''''''), @RestoreDataPath NVARCHAR(max)= REPLACE(@DataFilePath, '''', '''''')   ,@RestoreLogPath NVARCHAR(max)= REPLACE(@LogFilePath, '''', '''''')  Declare @DBName Nvarchar(100) = QUOTENAME(@RestoreDBName)  Create Table #TABLERestoreCK (LogicalName VARCHAR(128) , [PhysicalName] VARCHAR(128) ,    [Type] VARCHAR ,  [FileGroupName] VARCHAR(128) , [Size] VARCHAR(128) ,  [MaxSize] VARCHAR(128) , [FileId] VARCHAR(128) ,  [CreateLSN] VARCHAR(128) ,    [DropLSN] VARCHAR(128) ,  [UniqueId] VARCHAR(128) , [ReadOnlyLSN] VARCHAR(128) ,[ReadWriteLSN] VARCHAR(128) ,[BackupSizeInBytes] VARCHAR(128) , [SourceBlockSize] VARCHAR(128) ,[FileGroupId] VARCHAR(128),[LogGroupGUID] VARCHAR(128), [DifferentialBaseLSN] VARCHAR(128),[DifferentialBaseGUID] VARCHAR(128) , [IsReadOnly] VARCHAR(128) , [IsPresent] VARCHAR(128) , [TDEThumbprint] VARCHAR(128) )   if (SELECT CAST(SERVERPROPERTY('ProductMajorVersion')  AS INT)) >=14 alter Table #TABLERestoreCK add SnapshotUrl VARCHAR(528)   DECLARE @LogicalNameData VARCHAR(128) ,    @LogicalNameLog VARCHAR(128) INSERT INTO #TABLERestoreCK EXEC( 'RESTORE FILELISTONLY    FROM DISK=''' + @Path + '''   ') DECLARE @restoreScript NVARCHAR(max)='RESTORE DATABASE ' + QUOTENAME(@RestoreDBName) + ' FROM DISK =''' + @Path + '''  WITH FILE = 1 '  SELECT @restoreScript +=CHAR(10) + ' ,MOVE  ''' +  LogicalName + ''' TO ''' +   @RestoreDataPath  + LogicalName + RIGHT(PhysicalName,4) + ''''    FROM #TABLERestoreCK      WHERE Type = 'D' SELECT @restoreScript += ' ,MOVE  ''' +  LogicalName + ''' TO ''' + @RestoreLogPath  + LogicalName + '.ldf''' FROM #TABLERestoreCK   WHERE Type = 'L'  SET @restoreScript += ' , NOUNLOAD " + WithRecoveryOption.ToString() + overwrite_ReplaceOption.ToString() + WithReplication.ToString() + ", STATS = 10 '   exec (@restoreScript) ; Drop Table #TABLERestoreCK ; ";
 
-            string connectionstr = String.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};",
-                                                                                                ViewState["ServerName"].ToString(),
-                                                                                                "master",
-                                                                                                ViewState["UserID"].ToString(),
-                                                                                                ViewState["Password"].ToString()
-                                                                                                                );
+            string connectionstr = new SqlConnectionStringBuilder { DataSource = ViewState["ServerName"].ToString(), InitialCatalog = "master", UserID = ViewState["UserID"].ToString(), Password = ViewState["Password"].ToString() }.ConnectionString;
             try
             {
 
@@ -328,12 +318,7 @@ namespace MySQLBackupWebApp
             Panel_Browse_Options.Visible = false;
             GridView_BackupSet.Visible = false;
 
-            string connectionstr = String.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};",
-                                                                                                ViewState["ServerName"].ToString(),
-                                                                                                "master",
-                                                                                                ViewState["UserID"].ToString(),
-                                                                                                ViewState["Password"].ToString()
-                                                                                                                );
+            string connectionstr = new SqlConnectionStringBuilder { DataSource = ViewState["ServerName"].ToString(), InitialCatalog = "master", UserID = ViewState["UserID"].ToString(), Password = ViewState["Password"].ToString() }.ConnectionString;
 
             string sqlDB = "select '- Select Database' database_name union SELECT distinct database_name FROM    msdb.dbo.backupset b with(nolock),  msdb.dbo.backupmediafamily mf  with(nolock) WHERE    b.media_set_id = mf.media_set_id";
 
@@ -382,12 +367,7 @@ namespace MySQLBackupWebApp
                           " when upper(b.[type]) = 'F' then 'File or filegroup'         when upper(b.[type]) = 'G' then 'Differential file'       when upper(b.[type]) = 'P' then 'Partial'   when upper(b.[type]) = 'Q' then 'Differential partial'          end BackupType, first_lsn,last_lsn,position FROM msdb.dbo.backupset b, msdb.dbo.backupmediafamily mf " +
                           " WHERE b.media_set_id = mf.media_set_id and upper(b.[type]) = @BackupType and Upper(database_name) = @FilterDBName order by backup_start_date desc";
 
-            string connectionstr = String.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};",
-                                                                                                ViewState["ServerName"].ToString(),
-                                                                                                "master",
-                                                                                                ViewState["UserID"].ToString(),
-                                                                                                ViewState["Password"].ToString()
-                                                                                                                );
+            string connectionstr = new SqlConnectionStringBuilder { DataSource = ViewState["ServerName"].ToString(), InitialCatalog = "master", UserID = ViewState["UserID"].ToString(), Password = ViewState["Password"].ToString() }.ConnectionString;
 
             try
             {

@@ -85,16 +85,22 @@ namespace MySQLBackupWebApp
 
             ViewState["TransactionLogBackup"] = "N";
 
-            ViewState["DefaultDBtoConnect"] = "";
+            if (!IsPostBack)
+            {
+                ViewState["DefaultDBtoConnect"] = "";
 
-            ViewState["scheduleID"] = Guid.NewGuid().ToString();
+                ViewState["scheduleID"] = Guid.NewGuid().ToString();
+            }
 
             ViewState["CheckBoxPErformCheckSum"] = "";
             ViewState["DBFileNAME"] = "";
 
             ViewState["EncryptionSetting"] = "";
 
-            ViewState["SQLEdition"] = "";
+            if (!IsPostBack)
+            {
+                ViewState["SQLEdition"] = "";
+            }
 
             ViewState["credential_Url_store"] = "";
             Session["BrowseServer"] = "";
@@ -136,7 +142,7 @@ namespace MySQLBackupWebApp
         protected void FetchDatabaseCertificates(string server, string uid, string pwd, string dbname)
         {
 
-            string connString = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};", server.ToString(), dbname.ToString(), uid.ToString(), pwd.ToString());
+            string connString = new SqlConnectionStringBuilder { DataSource = server.ToString(), InitialCatalog = dbname.ToString(), UserID = uid.ToString(), Password = pwd.ToString() }.ConnectionString;
 
             string query = "select name cert_name from sys.certificates where pvt_key_encryption_type_desc <> 'NO_PRIVATE_KEY' ";
 
@@ -203,7 +209,7 @@ namespace MySQLBackupWebApp
             Session["Pwd_ascx"] = PasswordTextBox.Text.ToString();
 
 
-            string connString = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};", ServerNametxtbox.Text, ViewState["DefaultDBtoConnect"].ToString()    , UserIDTextBox.Text, HiddenFieldPassword.Value);
+            string connString = new SqlConnectionStringBuilder { DataSource = ServerNametxtbox.Text, InitialCatalog = ViewState["DefaultDBtoConnect"].ToString(), UserID = UserIDTextBox.Text, Password = HiddenFieldPassword.Value }.ConnectionString;
 
             string query = "select * from sys.databases where state_desc = 'ONLINE' ";
 
@@ -710,7 +716,7 @@ namespace MySQLBackupWebApp
             
 
 
-                var ServerConString = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};", ServerNametxtbox.Text, ViewState["DefaultDBtoConnect"].ToString(), UserIDTextBox.Text, HiddenFieldPassword.Value);
+                var ServerConString = new SqlConnectionStringBuilder { DataSource = ServerNametxtbox.Text, InitialCatalog = ViewState["DefaultDBtoConnect"].ToString(), UserID = UserIDTextBox.Text, Password = HiddenFieldPassword.Value }.ConnectionString;
 
 
                 string BackupCmd = ViewState["PreparedSQL1"].ToString();

@@ -74,11 +74,13 @@ namespace MySQLBackupWebApp
             HiddenFieldUserID.Value = UserIDTextBox.Text.ToString();
             HiddenFieldPassword.Value = PasswordTextBox.Text.ToString();
             ViewState["DefaultDBtoConnect"] = TextBoxDefDB.Text.ToString();
-            string strConnection = String.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};",
-                                                        ServerNametxtbox.Text,
-                                                        ViewState["DefaultDBtoConnect"].ToString(),
-                                                        UserIDTextBox.Text,
-                                                        HiddenFieldPassword.Value);
+            string strConnection = new SqlConnectionStringBuilder
+            {
+                DataSource = ServerNametxtbox.Text,
+                InitialCatalog = ViewState["DefaultDBtoConnect"].ToString(),
+                UserID = UserIDTextBox.Text,
+                Password = HiddenFieldPassword.Value
+            }.ConnectionString;
             String strSQL = "select * from sys.databases where state_desc = 'ONLINE' ";
 
             try

@@ -57,16 +57,22 @@ namespace MySQLBackupWebApp
             ViewState["DiffBackup"] = "N";
             ViewState["TransactionLogBackup"] = "N";
 
-            ViewState["DefaultDBtoConnect"] = "";
+            if (!IsPostBack)
+            {
+                ViewState["DefaultDBtoConnect"] = "";
 
-            ViewState["scheduleID"] = Guid.NewGuid().ToString(); ;
+                ViewState["scheduleID"] = Guid.NewGuid().ToString(); ;
+            }
 
 
             ViewState["CheckBoxPErformCheckSum"] = "";
             
             ViewState["DBFileNAME"] = "";
             ViewState["EncryptionSetting"] = "";
-            ViewState["SQLEdition"] = "";
+            if (!IsPostBack)
+            {
+                ViewState["SQLEdition"] = "";
+            }
 
             Session["BrowseServer"] = "";
             Session["UserID"] = "";
@@ -178,11 +184,13 @@ namespace MySQLBackupWebApp
 
         protected void FetchDatabaseCertificates(String server, String uid, String pwd, String dbname)
         {
-            string connectionString = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};",
-                                server.ToString(),
-                                "master",
-                                uid.ToString(),
-                                pwd.ToString());
+            string connectionString = new SqlConnectionStringBuilder
+            {
+                DataSource = server.ToString(),
+                InitialCatalog = "master",
+                UserID = uid.ToString(),
+                Password = pwd.ToString()
+            }.ConnectionString;
             string dbCmdText = "select name cert_name from sys.certificates where pvt_key_encryption_type_desc <> 'NO_PRIVATE_KEY' ";
             try
             {
@@ -236,11 +244,13 @@ namespace MySQLBackupWebApp
             Session["BackupStorageAdded"] = "NO";
 
 
-            String connectionString = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};",
-                                    ServerNametxtbox.Text,
-                                    ViewState["DefaultDBtoConnect"].ToString(),
-                                    UserIDTextBox.Text,
-                                    HiddenFieldPassword.Value);
+            String connectionString = new SqlConnectionStringBuilder
+            {
+                DataSource = ServerNametxtbox.Text,
+                InitialCatalog = ViewState["DefaultDBtoConnect"].ToString(),
+                UserID = UserIDTextBox.Text,
+                Password = HiddenFieldPassword.Value
+            }.ConnectionString;
 
             string dbCmdText = "select * from sys.databases where state_desc = 'ONLINE' ";
             try
@@ -380,7 +390,7 @@ namespace MySQLBackupWebApp
             if (CheckBoxRestoreYesNo.Checked)
             {
                 ViewState["TestServerSharedDir"] = TextBoxSharedDir.Text.ToString();
-                if (ViewState["TestServerSharedDir"].ToString().Substring(ViewState["TestServerSharedDir"].ToString().Length - 1, 1) != @"\")
+                if (ViewState["TestServerSharedDir"].ToString().Length > 0 && !ViewState["TestServerSharedDir"].ToString().EndsWith(@"\"))
                 {
                     ViewState["TestServerSharedDir"] = ViewState["TestServerSharedDir"].ToString() + @"\";
                 }
@@ -670,7 +680,7 @@ namespace MySQLBackupWebApp
             if (CheckBoxRestoreYesNo.Checked)
             {
                 ViewState["TestServerSharedDir"] = TextBoxSharedDir.Text.ToString();
-                if (ViewState["TestServerSharedDir"].ToString().Substring(ViewState["TestServerSharedDir"].ToString().Length - 1, 1) != @"\")
+                if (ViewState["TestServerSharedDir"].ToString().Length > 0 && !ViewState["TestServerSharedDir"].ToString().EndsWith(@"\"))
                 {
                     ViewState["TestServerSharedDir"] = ViewState["TestServerSharedDir"].ToString() + @"\";
                 }
@@ -1058,11 +1068,13 @@ namespace MySQLBackupWebApp
             }
 
 
-            String mSQLConnString = string.Format("Data Source={0};Initial Catalog={1};User ID={2};Password={3};",
-                               ServerNametxtbox.Text,
-                               ViewState["DefaultDBtoConnect"].ToString(),
-                               UserIDTextBox.Text,
-                               HiddenFieldPassword.Value);
+            String mSQLConnString = new SqlConnectionStringBuilder
+            {
+                DataSource = ServerNametxtbox.Text,
+                InitialCatalog = ViewState["DefaultDBtoConnect"].ToString(),
+                UserID = UserIDTextBox.Text,
+                Password = HiddenFieldPassword.Value
+            }.ConnectionString;
 
             string getCommandPrepareForExecution = ViewState["PreparedSQL1"].ToString();
 
