@@ -205,6 +205,7 @@ namespace SQLTaskRunConsoleApp
 
             //backup final email status
             string restore_command_final = "";
+            string restore_command_base = "";
 
             string Send_Email_Status = "";
             string email_status_message = " The Job Executed Successfully";
@@ -216,7 +217,7 @@ namespace SQLTaskRunConsoleApp
 
 
             // Special argument values pick a utility mode instead of a JobID. The alerting and
-            // rollup modes return after success, but the PostgreSQL and WaitsAnalysis modes fall
+            // rollup modes return when they end, but the PostgreSQL and WaitsAnalysis modes fall
             // through to the JobID lookup below with args[0] as the JobID.
             if (args[0].ToString().ToUpper() == "USP_ORCHESTRATE_SERVER_ALERTING_CHECKS")
             {
@@ -243,11 +244,13 @@ namespace SQLTaskRunConsoleApp
                     }
                 catch (SqlException ex1)
                 {
-
+                    LogWriter.LogWrite("\r \n" + System.DateTime.Now.ToString() + " Error: Backend USP_ORCHESTRATE_SERVER_ALERTING_CHECKS method Error " + ex1.Message, fileName);
+                    return;
                 }         
                 catch (Exception ex1)
                 {
-
+                    LogWriter.LogWrite("\r \n" + System.DateTime.Now.ToString() + " Error: Backend USP_ORCHESTRATE_SERVER_ALERTING_CHECKS method Error " + ex1.Message, fileName);
+                    return;
                 }
 
             }
@@ -307,7 +310,7 @@ namespace SQLTaskRunConsoleApp
                     // UnhandledExceptionTrapper.
                     string wait_analysis_all_jobs_path = WebConfigurationManager.AppSettings["LogFilePath"] + string.Format("SQL_WaitAnalysisRollup_Error_{0:yyyyMMdd_HHmmss}.txt", DateTime.Now);
                     LogWriter.LogWrite("\r" + System.DateTime.Now.ToString() + "Error: Backend SQL_WaitAnalysisRollup method Error " + ex1.Message, wait_analysis_all_jobs_path);
-
+                    return;
                 }
             }
             
@@ -438,7 +441,7 @@ namespace SQLTaskRunConsoleApp
                                     }
 
                                     SQLEditionOfBackup   = reader[23].ToString();
-                                    restore_command_final = reader[24].ToString();
+                                    restore_command_base = reader[24].ToString();
                                     DB_compatibility_version_of_source = reader[24].ToString();
                                     StorageLocationID = reader[25].ToString();
 
@@ -557,8 +560,8 @@ namespace SQLTaskRunConsoleApp
                                                             quiet_rstr_output = CommandOutput.ToString();
                                                             // Each file name is appended to the restore command
                                                             // read from the configuration. With several
-                                                            // databases the value grows on every row.
-                                                            restore_command_final += CommandOutput;
+                                                            // databases the value is rebuilt on every row.
+                                                            restore_command_final = restore_command_base + CommandOutput;
                                                             // This quoted copy is only for log text. The paths
                                                             // below use the unquoted quiet_rstr_output.
                                                             CommandOutput = "\"" + CommandOutput.ToString() + "\"";
@@ -1063,6 +1066,8 @@ namespace SQLTaskRunConsoleApp
                                 }
                                 catch (Exception ex1)
                                 {
+                                    LogWriter.LogWrite("\r \n" + System.DateTime.Now.ToString() + " Backup task - Scheduler : Job - " + JobName.ToString() + " , could not read backup database list, Error " + ex1.Message, fileName);
+                                    LogWriter.UpdateJobStatus(args[0].ToString(), "Error, Check Log.", "1");
                                 }
                         }
                     }
@@ -1810,6 +1815,7 @@ namespace SQLTaskRunConsoleApp
                             LogWriter.LogWrite("\r \n" + System.DateTime.Now.ToString() + " The SQL Maintainance Background Application completed Database Scripting , job name " + JobName.ToString(), fileName);
 
                             LogWriter.InsertLog_In_CE_JobLog(job_CEDB_Running_id, args[0].ToString(), LogfilePathOnly, "Schedule Mode - Database scripting Executed Successfully", jobrun_check_datetime, jobrun_check_datetime_end, true, "", "", fileName, "0");
+                            Send_Email_Status = "SUCCESS";
                             LogWriter.UpdateJobStatus(args[0].ToString(), "Idle", "1");
 
                         }
