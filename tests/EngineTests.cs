@@ -156,6 +156,18 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void MariaDb_AChangedOrMissingPrimaryKey_IsSyncedByTheScript()
+        {
+            using (var src = new TempDb(EngineServers.My, "CREATE TABLE order_lines (id int, no int NOT NULL, PRIMARY KEY (id, no)); CREATE TABLE notes (id int PRIMARY KEY);"))
+            using (var tgt = new TempDb(EngineServers.My, "CREATE TABLE order_lines (id int PRIMARY KEY, no int NOT NULL); CREATE TABLE notes (id int NOT NULL);"))
+            {
+                var run = CompareAndSync(SC.DbPlatform.MySql, EngineServers.My, src.Name, tgt.Name);
+                Assert.Contains("ADD PRIMARY KEY (`id`, `no`)", run.Item2);
+                Assert.All(run.Item3.Differences, d => Assert.Equal(SC.DiffStatus.Identical, d.Status));
+            }
+        }
+
         private static SC.SchemaModel Model(string db, params SC.TableModel[] tables)
         {
             var m = new SC.SchemaModel { DatabaseName = db };
