@@ -86,9 +86,9 @@ namespace Tests
         }
 
         /// <summary>Reads both databases, compares, writes the script, runs it on the target and compares again.</summary>
-        private static Tuple<SC.ComparisonResult, string, SC.ComparisonResult> CompareAndSync(SC.DbPlatform platform, DM.ConnectionInfo server, string source, string target)
+        private static Tuple<SC.ComparisonResult, string, SC.ComparisonResult> CompareAndSync(SC.DbPlatform platform, DM.ConnectionInfo server, string source, string target, SC.ComparisonOptions opts = null)
         {
-            var opts = new SC.ComparisonOptions();
+            opts = opts ?? new SC.ComparisonOptions();
             SC.ISchemaProvider p = SC.ProviderFactory.Create(platform);
             SC.SchemaModel s = p.ReadSchema(EngineServers.Schema(server, source), opts);
             SC.SchemaModel t = p.ReadSchema(EngineServers.Schema(server, target), opts);
@@ -165,6 +165,21 @@ namespace Tests
                 var run = CompareAndSync(SC.DbPlatform.MySql, EngineServers.My, src.Name, tgt.Name);
                 Assert.Contains("ADD PRIMARY KEY (`id`, `no`)", run.Item2);
                 Assert.All(run.Item3.Differences, d => Assert.Equal(SC.DiffStatus.Identical, d.Status));
+            }
+        }
+
+        [Fact]
+        public void PostgreSql_ANewTableUsingANewSequence_IsCreatedAfterIt_AndExcludedTablesAreNotDropped()
+        {
+            using (var src = new TempDb(EngineServers.Pg, "CREATE SEQUENCE invoice_no; CREATE TABLE invoices (id int PRIMARY KEY DEFAULT nextval('invoice_no'));"))
+            using (var tgt = new TempDb(EngineServers.Pg, "CREATE TABLE archive_2024 (id int);"))
+            {
+                var opts = new SC.ComparisonOptions { IncludeDropsForTargetOnlyObjects = true };
+                opts.ExcludedObjects.Add("public.archive_*");
+                var run = CompareAndSync(SC.DbPlatform.PostgreSql, EngineServers.Pg, src.Name, tgt.Name, opts);
+                Assert.All(run.Item3.Differences, d => Assert.Equal(SC.DiffStatus.Identical, d.Status));
+                Assert.DoesNotContain("archive_2024", run.Item2);
+                EngineServers.Run(EngineServers.Pg, tgt.Name, "INSERT INTO invoices DEFAULT VALUES; SELECT id FROM archive_2024");
             }
         }
 
