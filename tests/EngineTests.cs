@@ -357,6 +357,24 @@ namespace Tests
         }
 
         [Fact]
+        public void PostgreSql_APasswordWithASemicolon_LogsIn()
+        {
+            string role = "eng_" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            EngineServers.Run(EngineServers.Pg, null, "CREATE ROLE " + role + " LOGIN PASSWORD 'pa;ss=word'");
+            try
+            {
+                DM.ConnectionInfo user = EngineServers.Pg;
+                user.Username = role;
+                user.Password = "pa;ss=word";
+                Assert.True(DMP.ProviderFactory.GetProvider(user).TestConnection());
+            }
+            finally
+            {
+                EngineServers.Run(EngineServers.Pg, null, "DROP ROLE " + role);
+            }
+        }
+
+        [Fact]
         public void WrongPassword_AndCancelledQuery_ComeBackAsErrors()
         {
             DM.ConnectionInfo wrong = EngineServers.Pg;
