@@ -85,6 +85,26 @@ namespace Tests
         }
 
         [Fact]
+        public void Wait_analysis_overview_leaves_a_server_hidden_in_the_legend_out_of_the_top_queries()
+        {
+            long sid = new Random().Next(100000, int.MaxValue - 1);
+            DateTime hour = DateTime.UtcNow.AddHours(-2).Date.AddHours(DateTime.UtcNow.AddHours(-2).Hour);
+            foreach (long id in new[] { sid, sid + 1 })
+            {
+                byte[] hash = Enumerable.Reverse(BitConverter.GetBytes(id)).ToArray();
+                db.Exec("insert into sqlp_wta_Monitored_Servers (ServerId, FriendlyName, HostName, IsActive) values (@id, @n, 'h', 1)", "@id", id, "@n", "WTO-" + id);
+                db.Exec("insert into sqlp_wta_SqlText (ServerId, SqlHash, IsAdHoc, SqlText) values (@id, @h, 1, @t)", "@id", id, "@h", hash, "@t", "select state from orders" + id);
+                db.Exec("insert into sqlp_wta_Minutely_Waits (ServerId, IntervalUtc, SqlHash, WaitType, DatabaseName, TotalWaitTimeMs, SampleCount) values (@id, @t, @h, 'LCK_M_X', 'db1', 2500, 1)", "@id", id, "@t", hour.AddMinutes(10), "@h", hash);
+            }
+
+            var b = Open("WaitAnalysis.aspx");
+            Assert.Contains("orders" + sid, Text(b.Html));
+            b.Post("hfExcluded", "WTO-" + sid, "btnToggleCat", "");
+            Assert.DoesNotContain("orders" + sid, Text(b.Html));
+            Assert.Contains("WTO-" + (sid + 1) + " select state from orders" + (sid + 1) + " LCK_M_X", Text(b.Html));
+        }
+
+        [Fact]
         public void IO_analysis_reports_file_reads_writes_and_latency_and_a_reversed_custom_period_gets_its_message()
         {
             string job = MonitoringJob("IOSRV-" + Guid.NewGuid().ToString("N").Substring(0, 6), 0);
