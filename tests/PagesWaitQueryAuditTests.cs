@@ -206,6 +206,18 @@ namespace Tests
         }
 
         [Fact]
+        public void Audit_report_for_a_custom_period_of_today_as_plain_dates_counts_todays_events()
+        {
+            string job = Guid.NewGuid().ToString(), server = "AUDC-" + job.Substring(0, 8), today = (string)db.Exec("select convert(varchar(10), getdate(), 120)");
+            db.Exec("insert into JobMaster (JobID, JobName, JobType) values (@j, 'audit report', 21)", "@j", job);
+            db.Exec("insert into AuditMe_Cred (AuditMeID, JobID, ServerAddress, UserID) values (@j, @j, @s, 'sa')", "@j", job, "@s", server);
+            db.Exec("insert into Audit_Srvr_Lvl_Event (JobID, Event_Time, Action_ID, Succeeded, Class_Type, Server_Principal_Name, Database_Name, Object_Name, Statement) values (@j, getdate(), 'LGIF', 0, 'SL', 'mallory', '', '', '')", "@j", job);
+
+            var b = Open("Audit_Report_Overall.aspx").Post("DropDownListDashboardSinceLastNDay", "Custom Date", "TextBoxStartDate", today, "TextBoxEndDate", today, "ButtonAuditReportSubmit", "Submit");
+            Assert.Contains(server + " 1 1 1 ", Text(b.Html));
+        }
+
+        [Fact]
         public void Long_queries_sum_a_days_executions_per_plan_and_the_plan_link_downloads_the_stored_plan_or_says_it_is_gone()
         {
             string job = MonitoringJob("LQ-" + Guid.NewGuid().ToString("N").Substring(0, 6), 0), db1 = "lq" + job.Substring(0, 8);
