@@ -238,6 +238,19 @@ namespace Tests
         }
 
         [Fact]
+        public void Long_queries_over_the_last_days_apply_the_chosen_CPU_time_filter()
+        {
+            string job = MonitoringJob("LQF-" + Guid.NewGuid().ToString("N").Substring(0, 6), 0);
+            foreach (double cpu in new[] { 2.5, 0.5 })
+                db.Exec("insert into Alert_LongRunningQuery_Monitoring_ExEv (JobID, Qry_event_name, QueryCompletedEndDatetime, CPU_Time_Sec, duration, logical_reads, physical_reads, writes, row_count, _object_name, _statement, _database_name, plan_handle, IMPLICIT_CONVERSIONS_Found, INDEX_SCAN_Found, Missing_INDEX_Found) " +
+                    "values (@j, 'sql_batch_completed', dateadd(minute, -10, getdate()), @cpu, @cpu, 1, 0, 0, 1, 'usp_orders', @st, 'salesdb', @st, 0, 0, 0)", "@j", job, "@cpu", cpu, "@st", "select cpu " + cpu);
+
+            string text = Text(Open("AnalyseLongQueries.aspx").Post("DropDownListAlertServer", job, "DropDownListDashboardSinceLastNDay", "1", "TextBoxCPUDuration", "1", "ButtonAlertReportSubmit", "Submit").Html);
+            Assert.Contains("select cpu 2.5", text);
+            Assert.DoesNotContain("select cpu 0.5", text);
+        }
+
+        [Fact]
         public void Query_detail_shows_a_statements_text_latest_plan_findings_and_statistics_and_downloads_the_plan()
         {
             long sid = new Random().Next(100000, int.MaxValue);
