@@ -260,6 +260,22 @@ namespace Tests
             Assert.Contains(name, b.Html);   // EditJob lists the jobs
         }
 
+        [Fact]
+        public void The_scripting_page_keeps_the_password_out_of_its_view_state_and_stores_an_unticked_Indexes_option()
+        {
+            string name = "script " + Guid.NewGuid().ToString("N"), shop = "shop_" + name.Substring(7, 8), catalog = MonitoredServer(shop);
+            OnServer(shop, "create table INFORMATION_SCHEMA.TABLES (TABLE_CATALOG nvarchar(128), TABLE_NAME nvarchar(128), TABLE_TYPE nvarchar(20))");
+            OnServer(shop, "insert into INFORMATION_SCHEMA.TABLES values (@c, N'Orders', N'BASE TABLE')", "@c", shop);
+            var b = new Browser(web.Port).LogInAsAdmin().Get("DBScriptor.aspx")
+                .Post("ServerNametxtbox", server.DataSource, "UserIDTextBox", server.UserID, "PasswordTextBox", "script-secret", "TextBoxDefDB", catalog, "ConnectButton", "Connect")
+                .Post("__EVENTTARGET", M + "DatabaseCheckBoxList$0", M + "DatabaseCheckBoxList$0", shop);
+            string viewState = Regex.Match(b.Html, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
+            Assert.DoesNotContain("script-secret", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(viewState)));
+
+            b.Post("txtbx_JobName", name, "ListBoxListTablesName", "Orders", "TextBoxFileName", "orders", "CheckBoxIndexes", "", "Button1", "Save");
+            Assert.False(Convert.ToBoolean(db.Exec("select S.S_OptionIndexes from DB_Scripter S inner join JobMaster J on S.JobID = J.JobID where J.JobName = @n", "@n", name)));
+        }
+
         /// <summary>SchtasksStores a backup job as the wizard (_Default) does on save: its configuration with the password under the
         /// credentials key, the prepared commands, the job and its restore-test row.</summary>
         private string SchtasksStoreBackupJob(out string name, string database, string address = null)
