@@ -276,6 +276,20 @@ namespace Tests
             Assert.False(Convert.ToBoolean(db.Exec("select S.S_OptionIndexes from DB_Scripter S inner join JobMaster J on S.JobID = J.JobID where J.JobName = @n", "@n", name)));
         }
 
+        [Fact]
+        public void The_index_analyser_connects_with_a_password_that_holds_a_semicolon()
+        {
+            string shop = "shop_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            OnServer("master", "if object_id('sys.databases') is null create table sys.databases (database_id int, name nvarchar(128), state_desc nvarchar(60), user_access_desc nvarchar(60))");
+            OnServer("master", "insert into sys.databases (database_id, name, state_desc, user_access_desc) values (7, @n, N'ONLINE', N'MULTI_USER')", "@n", shop);
+            var b = new Browser(web.Port).LogInAsAdmin().Get("IndexDefragAnalyzer.aspx")
+                .Post("TextBoxServer", server.DataSource, "TextBoxUser", server.UserID, "TextBoxPwd", "Spring;2024", M + "ImageButtonIndexFilter.x", "4", M + "ImageButtonIndexFilter.y", "4");
+            Assert.Contains("selected=\"selected\" value=\"" + shop + "\"", b.Html);
+
+            b.Post("ListBoxListDBName", shop, "TextBoxFragmentation", "30", "ButtonConnect", "Analyse");
+            Assert.Contains("Invalid object name \\u0027sys.dm_db_index_physical_stats\\u0027.", b.Html);   // connected; a host these machines lack
+        }
+
         /// <summary>SchtasksStores a backup job as the wizard (_Default) does on save: its configuration with the password under the
         /// credentials key, the prepared commands, the job and its restore-test row.</summary>
         private string SchtasksStoreBackupJob(out string name, string database, string address = null)
