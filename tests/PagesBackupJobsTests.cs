@@ -290,6 +290,15 @@ namespace Tests
             Assert.Contains("Invalid object name \\u0027sys.dm_db_index_physical_stats\\u0027.", b.Html);   // connected; a host these machines lack
         }
 
+        [Fact]
+        public void The_login_setup_script_maps_the_login_to_a_user_in_msdb_before_granting_there()
+        {
+            var b = new Browser(web.Port).LogInAsAdmin().Get("SqlLoginSetup.aspx")
+                .Post("txtWindowsUser", "CORP\\svc_planner", "btnGenerateScript", "Generate Script");
+            int user = b.Html.IndexOf("CREATE USER [CORP\\svc_planner] FOR LOGIN [CORP\\svc_planner];");
+            Assert.InRange(user, b.Html.IndexOf("USE msdb;"), b.Html.IndexOf("GRANT SELECT ON dbo.backupset TO [CORP\\svc_planner];"));
+        }
+
         /// <summary>SchtasksStores a backup job as the wizard (_Default) does on save: its configuration with the password under the
         /// credentials key, the prepared commands, the job and its restore-test row.</summary>
         private string SchtasksStoreBackupJob(out string name, string database, string address = null)
