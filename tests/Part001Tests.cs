@@ -175,6 +175,67 @@ namespace Tests
         }
 
         [Fact]
+        public void Alert_email_that_could_not_be_sent_is_not_marked_sent_and_goes_out_on_the_next_run()
+        {
+            string guid = Guid.NewGuid().ToString(), host = "retry-" + guid.Substring(0, 8) + ".corp.example";
+            db.Exec("insert into MonitoredServers (ServerGuid, Name, DNSHostName, IPAddress) values (@g, 'RETRY01', @h, '10.0.0.8')", "@g", guid, "@h", host);
+            db.Exec("exec usp_get_set_win_Server_Alert_Threshold_Settings @action_type = 'UPD', @ServerGuid = @g, @CategoryType = 'CPU', @IsRequired = 1, @ThresholdLimit_Primary = '80', @ThresholdLimit1_Secondary = '5'", "@g", guid);
+            db.Exec("insert into Srvr_Monitoring_Results (ServerGuid, ServerName, IsOnline, CPUUsage, Timestamp) values (@g, 'RETRY01', 1, 96, dateadd(minute, -2, getdate())), (@g, 'RETRY01', 1, 97, dateadd(minute, -1, getdate()))", "@g", guid);
+            db.Exec("exec USP_ORCHESTRATE_SERVER_ALERTING_CHECKS");
+
+            var smtp = new TcpListener(IPAddress.Loopback, 0);
+            smtp.Start();
+            var mails = new List<string>();
+            var settings = new[] { ("DEFAULT_OR_PUBLIC", "PUBLIC"), ("SMTP", "127.0.0.1"), ("PORT", FreePort().ToString()), ("SSL_REQUIRED", "0"), ("USER", "alerts@corp.example"),
+                ("PASS", MySQLBackupWebApp.CryptoEngine.Encrypt("smtp-secret", MySQLBackupWebApp.CryptoEngine.CredentialKey)) };
+            var before = settings.Select(s => db.Exec("select Val from ApplicationConfiguration where ParameterDetails = 'EMAILSETTING' and Keys = @k", "@k", s.Item1)).ToList();
+            object recipients = db.Exec("select Val from ApplicationConfiguration where ParameterDetails = 'OS_SERVERS_EMAIL_RECEIPIENT' and Keys = 'SERVER_ADMIN_FIRST_LEVEL_ESCALATION'");
+            try
+            {
+                foreach (var (k, v) in settings)
+                {
+                    db.Exec("update ApplicationConfiguration set Val = @v where ParameterDetails = 'EMAILSETTING' and Keys = @k", "@k", k, "@v", v);
+                }
+                db.Exec("update ApplicationConfiguration set Val = 'ops1@corp.example' where ParameterDetails = 'OS_SERVERS_EMAIL_RECEIPIENT' and Keys = 'SERVER_ADMIN_FIRST_LEVEL_ESCALATION'");
+
+                // The mail server is not listening: the send fails and the alert stays unsent.
+                var failed = RunMode("alert_email_sender");
+                Assert.True(failed.ExitCode == 0, failed.Log);
+                Assert.Null(db.Exec("select Email_Sent_Until from Win_Server_Alert_Email_Sent where ServerGuid = @g and ThresholdCategoryName = 'CPU' and Email_Sent_Until is not null", "@g", guid));
+
+                new Thread(() => ServeSmtp(smtp, mails)) { IsBackground = true }.Start();
+                db.Exec("update ApplicationConfiguration set Val = @v where ParameterDetails = 'EMAILSETTING' and Keys = 'PORT'", "@v", ((IPEndPoint)smtp.LocalEndpoint).Port.ToString());
+                var sent = RunMode("alert_email_sender");
+
+                Assert.True(sent.ExitCode == 0, sent.Log);
+                Assert.Single(mails, m => m.Contains("Subject: Critical - CPU Alert Detected  At server: " + host));
+            }
+            finally
+            {
+                smtp.Stop();
+                for (int i = 0; i < settings.Length; i++)
+                {
+                    db.Exec("update ApplicationConfiguration set Val = @v where ParameterDetails = 'EMAILSETTING' and Keys = @k", "@k", settings[i].Item1, "@v", before[i]);
+                }
+                db.Exec("update ApplicationConfiguration set Val = @v where ParameterDetails = 'OS_SERVERS_EMAIL_RECEIPIENT' and Keys = 'SERVER_ADMIN_FIRST_LEVEL_ESCALATION'", "@v", recipients);
+            }
+        }
+
+        [Fact]
+        public void Event_log_mode_tries_every_authentication_mechanism_and_reports_an_unreachable_server()
+        {
+            string name = "evt-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            db.Exec("insert into SelectedServers_ToMonitor_EventLog (ServerGuid, ServerName, DNSHostName, IsActive) values (@g, @n, @d, 1)",
+                "@g", Guid.NewGuid().ToString(), "@n", name, "@d", name + ".corp.example");
+
+            var run = RunMode("event_log_mon_scheduled");
+
+            Assert.True(run.ExitCode == 0, run.Log);
+            Assert.Contains("Failed to collect event logs from " + name, run.Log);
+            Assert.Contains(" ✗ " + name + ": Connection failed", run.Log);
+        }
+
+        [Fact]
         public void ServiceNow_mode_opens_an_incident_for_each_waiting_row_when_automatic()
         {
             StartServiceNow("AUTOMATIC");
