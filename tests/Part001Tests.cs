@@ -538,13 +538,14 @@ namespace Tests
                             {
                                 seen.Add(string.Join("\n", form.Controls.Cast<Control>().Select(c => $"{c.GetType().Name} '{c.Text}' {(c.Enabled ? "enabled" : "disabled")}")));
                                 step = 1;
-                                ((Button)button("Discover Servers")).PerformClick();
+                                // Clicked outside this Tick: Mono's timer doesn't tick again while a message box opened in its Tick is up.
+                                form.BeginInvoke((Action)(() => ((Button)button("Discover Servers")).PerformClick()));
                             }
                             else if (step == 1 && servers.Items.Count > 0 && Application.OpenForms.Count == 1)
                             {
                                 step = 2;
                                 for (int i = 0; i < servers.Items.Count; i++) servers.SetItemChecked(i, true);
-                                ((Button)button("Start Monitoring")).PerformClick();
+                                form.BeginInvoke((Action)(() => ((Button)button("Start Monitoring")).PerformClick()));
                             }
                             else if (step == 2 && grid.Rows.Count > 0)
                             {
