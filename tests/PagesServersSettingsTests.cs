@@ -111,7 +111,8 @@ namespace Tests
             b.Post("DropDownList_os_srvr_sch", "10", "__EVENTTARGET", b.Name("LinkButton_OS_srvr_monitor_create"));
             Assert.Contains("(SQLMaint_WinOS_Server_Mon_DataPull) Scheduled successfully created", b.Html);
             Func<string, string> task = name => File.ReadAllLines(SchtasksStore).FirstOrDefault(l => l.StartsWith(name + "\t")) ?? "";
-            Until(() => task("SQLMaint_WinOS_Server_EventLog_Mon_scheduled") != "" && task("SQLMaint_WinOS_Server_Mon_DataPull").Contains("\tEnabled\tMINUTE\t10\t"));
+            Until(() => task("SQLMaint_WinOS_Server_EventLog_Mon_scheduled") != "" && task("SQLMaint_WinOS_Server_Mon_orchestrate_server_alerting_checks") != ""
+                && task("SQLMaint_WinOS_Server_alert_email_sender") != "" && task("SQLMaint_WinOS_Server_Mon_DataPull").Contains("\tEnabled\tMINUTE\t10\t"));
             Assert.Contains("DomainServerMonitoringSQLiteWinRM_W.exe\"scheduled", task("SQLMaint_WinOS_Server_Mon_DataPull"));
             Assert.Contains("SQLTaskRunConsoleApp.exe\"USP_ORCHESTRATE_SERVER_ALERTING_CHECKS", task("SQLMaint_WinOS_Server_Mon_orchestrate_server_alerting_checks"));
             Assert.Contains("\"alert_email_sender", task("SQLMaint_WinOS_Server_alert_email_sender"));
