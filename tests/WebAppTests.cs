@@ -246,6 +246,21 @@ namespace Tests
             Assert.Throws<InvalidOperationException>(() => WebAppFixture.Run("schtasks", "/query /tn \"Backup job 1\""));
         }
 
+        [Fact]
+        public void A_one_time_task_is_created_for_the_chosen_start_date()
+        {
+            string store = Path.Combine(Path.GetTempPath(), "backend-tests", "schtasks-" + Guid.NewGuid().ToString("N"), "tasks.tsv");
+            Environment.SetEnvironmentVariable("SCHTASKS_STORE", store);
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(SqlServerFixture.RepoRoot, "stubs", "TaskScheduler") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Func<string> task = () => File.Exists(store) ? File.ReadAllText(store) : "";
+
+            // As CreateSchedule passes a one-time schedule: the calendar's short date and the time.
+            string day = DateTime.Today.AddDays(3).ToShortDateString();
+            SchedulerCommand.Schedule_CreateJob("Backup once", "/opt/SQLTaskRunConsoleApp.exe", "JOB-2", day, "10:30", "ONCE", "", "", "1", "", "");
+            Until(() => task().StartsWith("Backup once\tEnabled\tONCE\t1\t10:30\t"));
+            Assert.Contains("/st 10:30 /sd " + day + " /tn", task());
+        }
+
         // Page methods, in-process (the dashboard's against the view and function of Database/150_Pages_Dashboards.sql).
         [Fact]
         public void The_SQL_Server_dashboard_CPU_trend_sums_the_samples_of_each_minute()
