@@ -261,6 +261,25 @@ namespace Tests
             Assert.Contains("/st 10:30 /sd " + day + " /tn", task());
         }
 
+        [Fact]
+        public void Both_log_pages_list_the_runs_of_the_end_day()
+        {
+            string job = Guid.NewGuid().ToString(), name = "idx " + job.Substring(0, 8), address = "SQL-" + job.Substring(0, 8);
+            db.Exec("insert into JobMaster (JobID, JobName, JobDescription, JobType, IsDeleted) values (@id, @n, 'index job', 3, 0)", "@id", job, "@n", name);
+            db.Exec("insert into Index_Shrink_Stats (JobID, ServerAddress, UserID, PWD, DBName, CreatedDateTime, SQLCommand) values (@id, @s, 'sa', '', 'Sales', getdate(), '')", "@id", job, "@s", address);
+            db.Exec("insert into JobLog (LogFileID, JobID, LogDescription, JobExecutionStartDatetime, JobExecutionEndDatetime, JobExecutionSuccessOrFail, CreateDatetime) values (@l, @id, 'rebuilt today', @at, @at, 1, @at)",
+                "@l", Guid.NewGuid().ToString(), "@id", job, "@at", DateTime.Now);
+
+            // DBLogMngmt's first load fills the last 30 days up to today.
+            var b = new Browser(web.Port).LogInAsAdmin().Get("DBLogMngmt.aspx").Post("ListBoxListJobName", job, "ButtonShowLog", "Show Log");
+            Assert.Contains("rebuilt today", b.Html);
+
+            b.Get("JobExecLog.aspx").Post("__EVENTTARGET", b.Name("ListBoxListServerNames"), "ListBoxListServerNames", address);
+            b.Post("ListBoxListServerNames", address, "ListBoxListJobName", job, "TextBoxStartDate", DateTime.Today.AddDays(-1).ToShortDateString(),
+                "TextBoxEndDate", DateTime.Today.ToShortDateString(), "ButtonShowLog", "Show Log");
+            Assert.Contains("rebuilt today", b.Html);
+        }
+
         // Page methods, in-process (the dashboard's against the view and function of Database/150_Pages_Dashboards.sql).
         [Fact]
         public void The_SQL_Server_dashboard_CPU_trend_sums_the_samples_of_each_minute()
