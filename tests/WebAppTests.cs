@@ -280,6 +280,25 @@ namespace Tests
             Assert.Contains("rebuilt today", b.Html);
         }
 
+        [Fact]
+        public void A_weekly_schedule_without_a_day_asks_for_one()
+        {
+            string job = Guid.NewGuid().ToString(), name = "idx " + job.Substring(0, 8);
+            db.Exec("insert into JobMaster (JobID, JobName, JobDescription, JobType, IsDeleted) values (@id, @n, 'index job', 3, 0)", "@id", job, "@n", name);
+            db.Exec("insert into Index_Shrink_Stats (JobID, ServerAddress, UserID, PWD, DBName, CreatedDateTime, SQLCommand) values (@id, 'SQL-IDX', 'sa', '', 'Sales', getdate(), '')", "@id", job);
+
+            var b = new Browser(web.Port).LogInAsAdmin().Get("DashBoard_Monitored_JobList.aspx");
+            b.Post("__EVENTTARGET", b.Name("LinkButtonSchedule", name), "__EVENTARGUMENT", "");
+            Assert.Equal("/CreateSchedule.aspx", b.Url.AbsolutePath);
+            b.Post("__EVENTTARGET", "ctl00$MainContent$RadioButtonWeekly", "ScheduleType", "RadioButtonWeekly")
+             .Post("__EVENTTARGET", "ctl00$MainContent$RadioButtonWeeklyOccurOnce", "WeeklyOccur", "RadioButtonWeeklyOccurOnce");
+            // No day ticked: a browser posts nothing for the list box.
+            b.Html = Regex.Replace(b.Html, "<select [^>]*WeekdaysList.*?</select>", "", RegexOptions.Singleline);
+            b.Post("timeformat24Hour_weekly", "22:15", "ButtonSubmit", "Submit");
+            Assert.Contains("Please select at least one day of the week.", b.Html);
+            Assert.Equal(0L, Convert.ToInt64(db.Exec("select count(*) from ScheduleDetailMaster where JobID = @id", "@id", job)));
+        }
+
         // Page methods, in-process (the dashboard's against the view and function of Database/150_Pages_Dashboards.sql).
         [Fact]
         public void The_SQL_Server_dashboard_CPU_trend_sums_the_samples_of_each_minute()
