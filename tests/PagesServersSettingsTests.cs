@@ -486,5 +486,18 @@ namespace Tests
             Assert.Equal(0, Convert.ToInt32(db.Exec("select count(*) from Customer_Info_Holding_Server where Cust_Name = @n", "@n", name)));
         }
 
+        [Fact]
+        public void A_handover_note_page_opened_directly_saves_a_new_note_and_a_note_with_an_id_above_32767_opens_for_editing()
+        {
+            string note = "Tape library offline " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var b = new Browser(web.Port).LogInAsAdmin().Get("Handover_Notes_Create_Update.aspx");   // no edit flag in the session
+            b.Post("FreeTextBox1", "<p>" + note + "</p>", "btnSubmit", "Save");
+            Assert.Contains("Information Saved Successfully.", b.Html);
+            db.Exec("SET IDENTITY_INSERT HandoverNotes ON; insert into HandoverNotes (id, Msg, CreatedBy, CreateDate) select max(id) + 32768, @m, 'admin', getdate() from HandoverNotes; SET IDENTITY_INSERT HandoverNotes OFF", "@m", "<p>" + note + " again</p>");
+            b.Get("Handover_Notes_Listing.aspx");
+            b.Post(Regex.Match(b.Html, Regex.Escape(note + " again") + "(?:(?!</tr>).)*?name=\"([^\"]*btnEdit)\"", RegexOptions.Singleline).Groups[1].Value, "Edit");
+            Assert.Contains("&lt;p&gt;" + note + " again", b.Html);
+        }
+
     }
 }
