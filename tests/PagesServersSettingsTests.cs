@@ -499,5 +499,18 @@ namespace Tests
             Assert.Contains("&lt;p&gt;" + note + " again", b.Html);
         }
 
+        [Fact]
+        public void A_read_only_user_cannot_run_the_ITSM_bulk_status_refresh()
+        {
+            string user = "r" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var admin = new Browser(web.Port).LogInAsAdmin().Get("Settings.aspx");
+            admin.Post("TextBoxUserID", user, "TextBoxPwd", "first-pw", "TextBoxEmail", "", "ButtonCreateUser", "Create User");   // "Read only" is the default role
+            Assert.Contains(user + " User successfully created.", admin.Html);
+            var b = new Browser(web.Port).LogIn(user, "first-pw").Get("ITSMTicketHistory.aspx");
+            b.Post("btnBulkRefresh", "Refresh status from ServiceNow");
+            Assert.Matches("id=\"[^\"]*lblInfo\"[^>]*></span>", b.Html);
+            Assert.Matches("id=\"[^\"]*lblError\"[^>]*></span>", b.Html);
+        }
+
     }
 }
