@@ -512,5 +512,18 @@ namespace Tests
             Assert.Matches("id=\"[^\"]*lblError\"[^>]*></span>", b.Html);
         }
 
+        [Fact]
+        public void Process_analysis_summary_and_trend_links_follow_the_selected_server_and_dates()
+        {
+            string g1 = NewWindowsServer("PS-"), g2 = NewWindowsServer("PS-");
+            db.Exec("insert into Srvr_Process_by_Memory_Performance (ServerGuid, ProcessName, CPU_Percent, Memory_Percent, Network_MB, Timestamp) values (@g1, 'sqlservr', 40, 30, 2, @t), (@g2, 'w3wp', 10, 20, 7, @t)",
+                "@g1", g1, "@g2", g2, "@t", new DateTime(2026, 3, 9, 10, 0, 0));
+            var b = new Browser(web.Port).LogInAsAdmin().Get("ProcessAnalysisReport.aspx");
+            b.Post("ddlDateRange", "0", "txtStartDate", "2026-03-09", "txtEndDate", "2026-03-09", "ddlServer", g1, "btnApplyFilter", "Apply");
+            Assert.Contains("getElementById('lblServerCount').innerText = '1'", b.Html);
+            Assert.Contains("getElementById('lblProcessCount').innerText = '1'", b.Html);
+            Assert.Matches("openProcessTrend\\(&#39;sqlservr&#39;, &#39;" + g1 + "&#39;, &#39;[^&]*&#39;, &#39;2026-03-09&#39;, &#39;2026-03-09&#39;\\)", b.Html);
+        }
+
     }
 }
