@@ -376,6 +376,21 @@ namespace Tests
         }
 
         [Fact]
+        public void AlertDetailsReport_for_a_server_without_recent_alerts_loads_the_sections_of_all_servers()
+        {
+            string guid = Guid.NewGuid().ToString(), name = "WNA-" + guid.Substring(0, 8);
+            db.Exec("insert into MonitoredServers (ServerGuid, Name) values (@g, @n)", "@g", guid, "@n", name);
+            db.Exec("insert into Srvr_DiskSpace_Usage (ServerGuid, DiskDriveName, FullSizeGB, UsedSpaceGB, FreeSpaceGB, UsedPercent, Timestamp) values (@g, 'E:', 200, 150, 50, 75, @t)",
+                "@g", guid, "@t", DateTime.Now.AddHours(-1));
+
+            var b = new Browser(web.Port).LogInAsAdmin().Get("AlertDetailsReport.aspx?server=" + guid);   // not in the filter: All Servers
+            Assert.DoesNotContain("Error loading alert details", b.Html);
+            Assert.Contains(name + " E: 200.0 150.0 50.0 ", Text(b));
+            b.Post("btnShowUptimeDetails", "Downtime details");
+            Assert.DoesNotContain("Error loading uptime details", b.Html);
+        }
+
+        [Fact]
         public void The_Azure_CPU_tooltip_is_static_and_the_error_log_report_without_its_opener_shows_nothing()
         {
             var b = new Browser(web.Port).LogInAsAdmin().Get("Azure_CPU_GraphToolTip.aspx");
