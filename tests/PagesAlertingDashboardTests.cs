@@ -391,6 +391,24 @@ namespace Tests
         }
 
         [Fact]
+        public void Servers_Create_Alert_shows_and_saves_the_defaults_for_a_server_without_stored_thresholds()
+        {
+            string g1 = Guid.NewGuid().ToString(), g2 = Guid.NewGuid().ToString();
+            db.Exec("insert into MonitoredServers (ServerGuid, Name) values (@g1, @n1), (@g2, @n2)", "@g1", g1, "@n1", "WT1-" + g1.Substring(0, 8), "@g2", g2, "@n2", "WT2-" + g2.Substring(0, 8));
+            db.Exec("insert into Win_Server_Alert_Threshold_Settings (ServerGuid, CategoryType, Is_Required, ThresholdLimit_Primary, ThresholdLimit1_Secondary) values (@g, 'CPU', 1, '60', '5')", "@g", g1);
+
+            var b = new Browser(web.Port).LogInAsAdmin().Get("Servers_Create_Alert.aspx");
+            b.Post("ListBox_Individual_Server_Alerts", g1, "__EVENTTARGET", b.Name("ListBox_Individual_Server_Alerts"));
+            Assert.Matches("name=\"[^\"]*CheckBoxCPUCheck\" checked=\"checked\"", b.Html);
+            b.Post("ListBox_Individual_Server_Alerts", g2, "__EVENTTARGET", b.Name("ListBox_Individual_Server_Alerts"));
+            Assert.DoesNotMatch("name=\"[^\"]*CheckBoxCPUCheck\" checked=\"checked\"", b.Html);
+            Assert.Matches("ListBox_CPUUsagePercent\".*?<option selected=\"selected\" value=\"85\">", Regex.Replace(b.Html, "\\s+", " "));
+            b.Post("ButtonSaveAlerts", "Save");
+            Assert.Contains("SUCCESS: All settings saved!", b.Html);
+            Assert.Equal("0/85/20", Convert.ToString(db.Exec("select cast(Is_Required as varchar) + '/' + ThresholdLimit_Primary + '/' + ThresholdLimit1_Secondary from Win_Server_Alert_Threshold_Settings where ServerGuid = @g and CategoryType = 'CPU'", "@g", g2)));
+        }
+
+        [Fact]
         public void The_Azure_CPU_tooltip_is_static_and_the_error_log_report_without_its_opener_shows_nothing()
         {
             var b = new Browser(web.Port).LogInAsAdmin().Get("Azure_CPU_GraphToolTip.aspx");
