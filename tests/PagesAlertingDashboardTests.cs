@@ -178,6 +178,17 @@ namespace Tests
         }
 
         [Fact]
+        public void SQL_Srvr_Dashboard_sends_a_user_whose_session_expired_to_Login()
+        {
+            var b = new Browser(web.Port).LogInAsAdmin();
+            var expired = new Browser(web.Port);                                                       // the login ticket without the session
+            foreach (System.Net.Cookie c in b.Cookies.GetCookies(new Uri(b.Url, "/")))
+                if (c.Name != "ASP.NET_SessionId") expired.Cookies.Add(c);
+            expired.Get("SQL_Srvr_Dashboard.aspx");
+            Assert.Equal("/Login.aspx", expired.Url.AbsolutePath);
+        }
+
+        [Fact]
         public void CreateAlert_and_the_performance_KPI_report_stop_at_the_licence_read()
         {
             string job = AlertJob("KPI-" + Guid.NewGuid().ToString("N").Substring(0, 8));
