@@ -266,6 +266,19 @@ namespace Tests
         }
 
         [Fact]
+        public void AnalyzeDB_Drive_Storage_custom_range_of_one_day_includes_that_days_pulls()
+        {
+            string server = "ONE-" + Guid.NewGuid().ToString("N").Substring(0, 8), job = AlertJob(server);
+            DateTime at = DateTime.Now.AddMinutes(-5);
+            db.Exec("insert into Alert_DBSIZE (JobID, DB_Names, Logical_File_Name, File_Type, File_Size_MB, CreateDateTime) values (@id, 'hr', 'hr_ROWS', 'ROWS', 40, @t)", "@id", job, "@t", at);
+
+            var b = new Browser(web.Port).LogInAsAdmin().Get("AnalyzeDB_Drive_Storage.aspx");
+            string d = at.ToString("yyyy-MM-dd");
+            b.Post("DropDownListAlertServer", job, "DropDownListDashboardSinceLastNDay", "Custom Date", "TextBoxStartDate", d, "TextBoxEndDate", d, "ButtonAlertReportSubmit", "Submit");
+            Assert.Matches("[0-9]:[0-9]{2} hr 40 0 40.00 ", Text(b));
+        }
+
+        [Fact]
         public void WatchLiveResourceUsage_stores_the_request_and_charts_the_chosen_servers_samples_of_the_window()
         {
             string server = "LIVE-" + Guid.NewGuid().ToString("N").Substring(0, 8), job = AlertJob(server);
