@@ -382,7 +382,10 @@ namespace MySQLBackupWebApp
                 string col = serverId == 0 ? "ISNULL((SELECT ms2.FriendlyName FROM dbo.sqlp_wta_Monitored_Servers ms2 WHERE ms2.ServerId = w.ServerId), CONVERT(VARCHAR(20), w.ServerId))" : WaitCategorySql("w.WaitType");
                 string op = " NOT IN (";
                 if (keptSeries != null && excluded.Contains("Other"))
-                { var ex0 = excluded; excluded = keptSeries.Where(k => !ex0.Contains(k)).ToList(); op = " IN ("; }
+                {
+                    excluded = keptSeries.Except(excluded).ToList();
+                    op = " IN (";
+                }
                 var ps = new string[excluded.Count];
                 for (int i = 0; i < excluded.Count; i++) ps[i] = "@x" + i;
                 // One @xN parameter is created per excluded category, and these must match the
