@@ -62,7 +62,6 @@ namespace DomainServerMonitoringSQLiteWinRM_W
         // Cached metrics to avoid repeated collection
         private DateTime lastDiskSpaceCheck = DateTime.MinValue;
         private DateTime lastProcessCheck = DateTime.MinValue;
-        private DateTime lastServiceCheck = DateTime.MinValue;
         private DateTime lastIISCheck = DateTime.MinValue;
         /// <summary>
         /// Keyed by ServerGuid, or DNSHostName when there is no GUID; holds the time of the last
