@@ -1366,8 +1366,8 @@ namespace MySQLBackupWebApp
 
                                 if (RadioButtonMonitoringStop.Checked)
                                 {
-                                    SchedulerCommand.Schedule_StopRunningJob(row.Cells[6].Text.ToString().ToString());
-                                    SchedulerCommand.Schedule_DisableJob(row.Cells[6].Text.ToString().ToString());
+                                    SchedulerCommand.Schedule_StopRunningJob(row.Cells[6].Text.ToString());
+                                    SchedulerCommand.Schedule_DisableJob(row.Cells[6].Text.ToString());
                                     Success_Msg = Success_Msg + row.Cells[1].Text.ToString() + " - Data pulling frequency disabled , ";
 
 
@@ -1385,14 +1385,14 @@ namespace MySQLBackupWebApp
                                 else if (RadioButtonMonitoringResume.Checked)
                                 {
                                      
-                                    SchedulerCommand.Schedule_EnableJob(row.Cells[6].Text.ToString().ToString());
+                                    SchedulerCommand.Schedule_EnableJob(row.Cells[6].Text.ToString());
                                     Success_Msg = Success_Msg + row.Cells[1].Text.ToString() + " - Data pulling frequency enabled , ";
 
                                     if (OS_Type.ToString() != "SQL Database (ManagedDB)")                                       //  Azure SQL DB does not allow this procedure
                                     {
                                         Success_Msg = Success_Msg +
                                       start_stop_extended_event_on_remote_srvr(row.Cells[1].Text.ToString(),
-                                       row.Cells[4].Text.ToString().ToString(),
+                                       row.Cells[4].Text.ToString(),
                                        CryptoEngine.Decrypt(row.Cells[5].Text.ToString(), CryptoEngine.CredentialKey), sql_cmdStart, "master", row.Cells[7].Text.ToString());
                                     }
 
@@ -1485,8 +1485,8 @@ namespace MySQLBackupWebApp
 
                                 if (RadioButton_Audit_Stop.Checked)
                                 {
-                                    SchedulerCommand.Schedule_StopRunningJob(row.Cells[6].Text.ToString().ToString());
-                                    SchedulerCommand.Schedule_DisableJob(row.Cells[6].Text.ToString().ToString());
+                                    SchedulerCommand.Schedule_StopRunningJob(row.Cells[6].Text.ToString());
+                                    SchedulerCommand.Schedule_DisableJob(row.Cells[6].Text.ToString());
                                     Success_Msg = Success_Msg + row.Cells[1].Text.ToString() + " - Data pulling frequency disabled , ";
 
 
@@ -1504,7 +1504,7 @@ namespace MySQLBackupWebApp
                                 else if (RadioButton_Audit_Resume.Checked)
                                 {
 
-                                    SchedulerCommand.Schedule_EnableJob(row.Cells[6].Text.ToString().ToString());
+                                    SchedulerCommand.Schedule_EnableJob(row.Cells[6].Text.ToString());
                                     Success_Msg = Success_Msg + row.Cells[1].Text.ToString() + " - Data pulling frequency enabled , ";
 
 
@@ -1512,7 +1512,7 @@ namespace MySQLBackupWebApp
                                     {
                                         Success_Msg = Success_Msg +
                                       start_stop_extended_event_on_remote_srvr(row.Cells[1].Text.ToString(),
-                                       row.Cells[4].Text.ToString().ToString(),
+                                       row.Cells[4].Text.ToString(),
                                        CryptoEngine.Decrypt(row.Cells[5].Text.ToString(), CryptoEngine.CredentialKey), sql_cmdStart, "master", "SQL Server Authentication");
                                     }
 
