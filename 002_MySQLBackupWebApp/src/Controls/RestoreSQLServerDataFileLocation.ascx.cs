@@ -13,10 +13,10 @@ namespace MySQLBackupWebApp.Controls
     public partial class RestoreSQLServerDataFileLocation : System.Web.UI.UserControl
     {
         /// <summary>
-        /// Shared by every instance of this control across all requests and sessions; each handler
-        /// clears it before filling it.
+        /// The selected node's path segments, held by this control instance for one request; each
+        /// handler clears it before filling it.
         /// </summary>
-        public static List<string> resultNodes = new List<string>();
+        public List<string> resultNodes = new List<string>();
         protected void Page_Load(object sender, EventArgs e)
         {
             if (!IsPostBack)

@@ -13,10 +13,10 @@ namespace MySQLBackupWebApp.Controls
     public partial class Restore_BrowseBackupfile : System.Web.UI.UserControl
     {
         /// <summary>
-        /// Shared by every instance of this control across all requests and sessions; each handler
-        /// clears it before filling it.
+        /// The selected node's path segments, held by this control instance for one request; each
+        /// handler clears it before filling it.
         /// </summary>
-        public static List<string> resultNodes = new List<string>();
+        public List<string> resultNodes = new List<string>();
         protected void Page_Load(object sender, EventArgs e)
         {
             if (!IsPostBack)
@@ -81,10 +81,7 @@ namespace MySQLBackupWebApp.Controls
         {
             // Cleared before rendering so path segments from this request do not leak into the
             // next one.
-            lock (resultNodes)
-            {
-                resultNodes.Clear();
-            }
+            resultNodes.Clear();
             // Routes tree clicks to a client-side handler, which raises the check and select
             // postbacks handled below.
             RestoreBackupFile_tvwItems.Attributes.Add("OnClick", "client_OnTreeNodeCheckedRest(event)");
@@ -156,28 +153,25 @@ namespace MySQLBackupWebApp.Controls
             // folder does not add duplicate children.
             if (RestoreBackupFile_tvwItems.SelectedNode.ChildNodes.Count <= 0)
             {
-                lock (resultNodes)
-                {
-                    resultNodes.Clear();
-                    GetNodesToRoot(RestoreBackupFile_tvwItems.SelectedNode);
+                resultNodes.Clear();
+                GetNodesToRoot(RestoreBackupFile_tvwItems.SelectedNode);
 
-                    int j = 0;
-                    bool I = true;
-                    Session["nodepath1"] = "";
-                    // Walks resultNodes backwards to build a root-first path with a trailing
-                    // backslash, e.g. ["Backup", "E:"] gives "E:\Backup\".
-                    for (int i = resultNodes.Count; i > 0; i--)
+                int j = 0;
+                bool I = true;
+                Session["nodepath1"] = "";
+                // Walks resultNodes backwards to build a root-first path with a trailing
+                // backslash, e.g. ["Backup", "E:"] gives "E:\Backup\".
+                for (int i = resultNodes.Count; i > 0; i--)
+                {
+                    if (I)
                     {
-                        if (I)
-                        {
-                            j = resultNodes.Count - 1;
-                            I = false;
-                        }
-                        if (j >= 0)
-                        {
-                            Session["nodepath1"] = Session["nodepath1"].ToString() + resultNodes[j].ToString() + "\\";
-                            j--;
-                        }
+                        j = resultNodes.Count - 1;
+                        I = false;
+                    }
+                    if (j >= 0)
+                    {
+                        Session["nodepath1"] = Session["nodepath1"].ToString() + resultNodes[j].ToString() + "\\";
+                        j--;
                     }
                 }
 
@@ -212,8 +206,6 @@ namespace MySQLBackupWebApp.Controls
         /// </summary>
         protected void tvwItems_TreeNodeCheckChanged(object sender, TreeNodeEventArgs e)
         {
-            lock (resultNodes)
-            {
             resultNodes.Clear();
             string tCheckValue = e.Node.Text.ToString();
             if (e.Node.Checked == true)
@@ -240,7 +232,6 @@ namespace MySQLBackupWebApp.Controls
                         }
                     }
                 }
-            }
             }
         }
 
