@@ -43,15 +43,14 @@ namespace MySQLBackupWebApp
         {
             // Query to execute the stored procedure
             string query = "Exec usp_all_srvr_disk_space_rpt @UserId;";
-            // Throws NullReferenceException when the session has no user id, which happens before
-            // the inner try and reaches the caller's catch.
-            string userId = Session["_APP_User_ID"].ToString();
-
             // Retrieve the connection string for the SQLPlanner_Compact_DB database
             string connectionString = ConfigurationManager.ConnectionStrings["SQLPlanner_Compact_DB"].ConnectionString;
 
             try
             {
+                // A session without a user id throws here and is reported by the catch below.
+                string userId = Session["_APP_User_ID"].ToString();
+
                 // Use a using block for proper resource management (Dispose the connection and adapter)
                 using (SqlConnection conn = new SqlConnection(connectionString))
                 {
@@ -121,15 +120,8 @@ namespace MySQLBackupWebApp
             // The page index must be set before re-binding, otherwise the grid renders the old
             // page.
             GridViewDiskSpaceAnalyze.PageIndex = e.NewPageIndex;
-            // Wrapped so that failures raised before the method's own try are also shown as an alert.
-            try { LoadAllSrvrDiskSpaceInGrid(); }
-            catch (Exception ex)
-            {
-                var serializer = new JavaScriptSerializer();
-                var message = serializer.Serialize(ex.Message.ToString());
-                string script = string.Format("alert({0});", message);
-                ScriptManager.RegisterClientScriptBlock(this.Page, this.Page.GetType(), "", script, true);
-            }
+            // Not wrapped here, but the method reports its own errors through an alert.
+            LoadAllSrvrDiskSpaceInGrid();
         }
 
         /// <summary>
