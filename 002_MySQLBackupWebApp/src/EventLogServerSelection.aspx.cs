@@ -63,9 +63,12 @@ namespace MySQLBackupWebApp
             }
         }
 
-        protected void chkWarning_CheckedChanged(object sender, EventArgs e)
+        /// <summary>
+        /// Tells a read-only user (Session["Roles"] false) that changes are not allowed; true when
+        /// the user was refused.
+        /// </summary>
+        private bool ReadOnlyUserRefused()
         {
-
             Boolean read_only = Convert.ToBoolean(Session["Roles"]);
 
             if (read_only == false)
@@ -78,6 +81,16 @@ namespace MySQLBackupWebApp
                     popupScript,
                     true
                 );
+                return true;
+            }
+            return false;
+        }
+
+        protected void chkWarning_CheckedChanged(object sender, EventArgs e)
+        {
+
+            if (ReadOnlyUserRefused())
+            {
                 return;
             }
 
@@ -232,18 +245,8 @@ namespace MySQLBackupWebApp
                 return;
             }
 
-            Boolean read_only = Convert.ToBoolean(Session["Roles"]);
-
-            if (read_only == false)
+            if (ReadOnlyUserRefused())
             {
-                string popupScript = "alert('Read-Only Access: Permission Denied.');";
-                ScriptManager.RegisterClientScriptBlock(
-                    this.Page,
-                    this.Page.GetType(),
-                    "",
-                    popupScript,
-                    true
-                );
                 return;
             }
 
