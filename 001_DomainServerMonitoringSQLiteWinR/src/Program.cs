@@ -226,11 +226,7 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                     {
                         var discoverTask = engine.DiscoverServers(AppConfigManager.AutoDiscoverServers);
 
-                        var timeoutTask = Task.Delay(System.Threading.Timeout.Infinite, cts.Token);
-                        if (await Task.WhenAny(discoverTask, timeoutTask) == timeoutTask)
-                        {
-                            throw new OperationCanceledException(cts.Token);
-                        }
+                        await WaitOrCancelAsync(discoverTask, cts.Token);
                         discoveredServers = await discoverTask;
                     }
 
@@ -273,12 +269,7 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                             AppConfigManager.MonitoringIntervalSeconds
                         );
 
-                        var timeoutTask = Task.Delay(System.Threading.Timeout.Infinite, cts.Token);
-                        if (await Task.WhenAny(monitorTask, timeoutTask) == timeoutTask)
-                        {
-                            throw new OperationCanceledException(cts.Token);
-                        }
-                        await monitorTask;
+                        await WaitOrCancelAsync(monitorTask, cts.Token);
                     }
                 }
                 catch (OperationCanceledException)
@@ -526,12 +517,7 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                     using (var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromMinutes(20)))
                     {
                         var monitorTask = engine.MonitorEventLogsAsync(sqlDataAccess, filteredServers);
-                        var timeoutTask = Task.Delay(System.Threading.Timeout.Infinite, cts.Token);
-                        if (await Task.WhenAny(monitorTask, timeoutTask) == timeoutTask)
-                        {
-                            throw new OperationCanceledException(cts.Token);
-                        }
-                        await monitorTask;
+                        await WaitOrCancelAsync(monitorTask, cts.Token);
                     }
                 }
                 catch (OperationCanceledException)
@@ -554,6 +540,18 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                 Logger.LogError($"Error in ExecuteScheduledEventLogMonitoring: {ex.Message}");
                 throw;
             }
+        }
+        /// <summary>
+        /// Waits for the task, or throws OperationCanceledException when the token fires first;
+        /// the task itself is not stopped, only the wait is cut off.
+        /// </summary>
+        private static async Task WaitOrCancelAsync(Task task, System.Threading.CancellationToken token)
+        {
+            if (await Task.WhenAny(task, Task.Delay(System.Threading.Timeout.Infinite, token)) != task)
+            {
+                throw new OperationCanceledException(token);
+            }
+            await task;
         }
         /// <summary>
         /// Mode "service_now_auto_tkt": runs its three steps in this order. The status list must
