@@ -88,6 +88,19 @@ namespace Tests
         }
 
         [Fact]
+        public void The_backup_job_editor_keeps_the_password_out_of_the_page_and_its_view_state()
+        {
+            string catalog = MonitoredServer("Sales");
+            string job = SchtasksStoreBackupJob(out string name, "Sales");
+            var b = new Browser(web.Port).LogInAsAdmin().Get("DashBoard_Monitored_JobList.aspx");
+            b.Post("__EVENTTARGET", b.Name("LinkButtonEditJob", name), "__EVENTARGUMENT", "");
+            b.Post("PasswordTextBox", "edit-secret", "TextBoxDefDB", catalog, "ConnectButton", "Connect");
+            string viewState = Regex.Match(b.Html, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
+            Assert.DoesNotContain("edit-secret", b.Html);
+            Assert.DoesNotContain("edit-secret", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(viewState)));
+        }
+
+        [Fact]
         public void A_job_is_scheduled_rescheduled_unscheduled_and_deleted_through_the_Task_Scheduler_stand_in()
         {
             string job = SchtasksStoreBackupJob(out string name, "Sales");
@@ -163,6 +176,19 @@ namespace Tests
             b.Post("__EVENTTARGET", b.Name("LinkButtonExecNow", name), "__EVENTARGUMENT", "");
             Assert.Equal("Error, Check Log.", db.Exec("select JobRunningStatus from JobMaster where JobID = @id", "@id", job));
             Assert.Contains("DBCC", (string)db.Exec("select LogDescription from JobLog where JobID = @id and JobExecutionSuccessOrFail = 0", "@id", job));
+        }
+
+        [Fact]
+        public void The_index_job_page_keeps_the_password_out_of_the_page_and_its_view_state_and_stores_it_with_the_job()
+        {
+            string name = "index " + Guid.NewGuid().ToString("N");
+            var b = ConnectedIndexJobPage("index-secret", "Sales");
+            string viewState = Regex.Match(b.Html, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
+            Assert.DoesNotContain("index-secret", b.Html);
+            Assert.DoesNotContain("index-secret", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(viewState)));
+
+            b.Post("txtbx_JobName", name, "ButtonSaveJob", "Save");
+            Assert.Equal("index-secret", CryptoEngine.Decrypt((string)db.Exec("select I.PWD from Index_Shrink_Stats I inner join JobMaster J on I.JobID = J.JobID where J.JobName = @n", "@n", name), CryptoEngine.CredentialKey));
         }
 
         [Fact]
@@ -316,6 +342,14 @@ namespace Tests
                 "@id", job, "@n", name, "@d", "backup of " + database);
             db.Exec("insert into BackupFile_Restore_Test_Server (JobID, RestoreToAnotherTestSrvr) values (@id, 0)", "@id", job);
             return job;
+        }
+
+        /// <summary>The index job page connected with this password to a monitored server that lists the database, which is ticked.</summary>
+        private Browser ConnectedIndexJobPage(string password, string database)
+        {
+            return new Browser(web.Port).LogInAsAdmin().Get("Index_Shrink_DB.aspx")
+                .Post("ServerNametxtbox", server.DataSource, "UserIDTextBox", server.UserID, "PasswordTextBox", password, "TextBoxDefDB", MonitoredServer(database), "ConnectButton", "Connect")
+                .Post("__EVENTTARGET", M + "DatabaseCheckBoxList$0", M + "DatabaseCheckBoxList$0", database);
         }
 
         /// <summary>A catalog of the stand-in as the monitored server's default database, listing these databases online.</summary>

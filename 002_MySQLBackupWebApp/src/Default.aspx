@@ -16,7 +16,7 @@
     <asp:HiddenField ID="HiddenFieldAuthenticationType" runat="server" />
     <asp:HiddenField ID="HiddenFieldServerName" runat="server" />
     <asp:HiddenField ID="HiddenFieldUserID" runat="server" />
-    <asp:HiddenField ID="HiddenFieldPassword" runat="server" />
+    <asp:HiddenField ID="HiddenFieldPassword" runat="server" Visible="false" />
     <asp:HiddenField ID="HiddenFieldJobName" runat="server" />
     <asp:HiddenField ID="HiddenFieldJobDescription" runat="server" />
     <asp:HiddenField ID="HiddenFieldSendEmailSelection" runat="server" />
