@@ -101,6 +101,18 @@ namespace Tests
         }
 
         [Fact]
+        public void Editing_a_backup_job_keeps_the_backup_folder_that_connect_read()
+        {
+            string catalog = MonitoredServer("Sales");
+            string job = SchtasksStoreBackupJob(out string name, "Sales");
+            var b = new Browser(web.Port).LogInAsAdmin().Get("DashBoard_Monitored_JobList.aspx");
+            b.Post("__EVENTTARGET", b.Name("LinkButtonEditJob", name), "__EVENTARGUMENT", "");
+            b.Post("PasswordTextBox", "edit-secret", "TextBoxDefDB", catalog, "ConnectButton", "Connect")
+             .Post("ButtonGoToRestoreStep2", "Next").Post("ButtonGoToFinalProperty", "Next").Post("Button1", "Save Job");
+            Assert.Equal("/var/backups/", db.Exec("select StorageLocationPath from BackupJobConfiguration where JobID = @id", "@id", job));
+        }
+
+        [Fact]
         public void A_job_is_scheduled_rescheduled_unscheduled_and_deleted_through_the_Task_Scheduler_stand_in()
         {
             string job = SchtasksStoreBackupJob(out string name, "Sales");

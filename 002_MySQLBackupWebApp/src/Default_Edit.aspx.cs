@@ -73,7 +73,10 @@ namespace MySQLBackupWebApp
 
             Session["path"] = "";
 
-            ViewState["StorageLocation"] = "";
+            if (!IsPostBack)
+            {
+                ViewState["StorageLocation"] = "";
+            }
 
             ViewState["PreparedSQL1"] = "";
 
