@@ -203,6 +203,36 @@ namespace Tests
             Assert.Equal("index-secret", CryptoEngine.Decrypt((string)db.Exec("select I.PWD from Index_Shrink_Stats I inner join JobMaster J on I.JobID = J.JobID where J.JobName = @n", "@n", name), CryptoEngine.CredentialKey));
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void An_index_rebuild_job_alone_or_after_a_data_file_shrink_rebuilds_the_tables_when_run_now(bool shrinkDataFiles)
+        {
+            string name = "rebuild " + Guid.NewGuid().ToString("N"), shop = "shop_" + name.Substring(8, 8);
+            OnServer(shop, "create table sys.objects (name nvarchar(128), schema_id int, type char(2), is_ms_shipped bit); create table sys.schemas (schema_id int, name nvarchar(128)); " +
+                "create table sys.master_files (database_id int, name nvarchar(128), type_desc nvarchar(60)); create table sys.databases (database_id int, name nvarchar(128))");
+            OnServer(shop, "insert into sys.objects values (N'Orders', 1, 'U', 0); insert into sys.schemas values (1, N'dbo')");
+            var b = ConnectedIndexJobPage(server.Password, shop);
+            if (shrinkDataFiles)
+            {
+                b.Post("__EVENTTARGET", M + "CheckBox_Shrink", "CheckBox_Shrink", "on").Post("ShrinkLevel", "RadioButtonDataFile");
+            }
+            b.Post("__EVENTTARGET", M + "CheckBoxRebuild", "CheckBoxRebuild", "on").Post("txtbx_JobName", name, "ButtonSaveJob", "Save");
+            string job = (string)db.Exec("select JobID from JobMaster where JobName = @n and JobType = 3", "@n", name);
+
+            b.Post("__EVENTTARGET", b.Name("LinkButtonExecNow", name), "__EVENTARGUMENT", "");
+            Assert.Contains("Rebuilding of Index on table - Orders completed.", (string)db.Exec("select LogDescription from JobLog where JobID = @id and JobExecutionSuccessOrFail = 1", "@id", job));
+        }
+
+        [Fact]
+        public void The_SQL_shown_for_an_online_index_rebuild_rebuilds_online_only()
+        {
+            var b = ConnectedIndexJobPage(server.Password, "Sales").Post("__EVENTTARGET", M + "CheckBoxRebuild", "CheckBoxRebuild", "on")
+                .Post("CheckBoxWithOnline", "on", "PreparedSQLCmdShowButton", "Show SQL");
+            Assert.Contains("ONLINE = ON", b.Html);
+            Assert.Single(Regex.Matches(b.Html, "ALTER INDEX ALL").Cast<Match>());
+        }
+
         [Fact]
         public void The_restore_wizard_collects_file_folders_and_options_and_stops_at_RESTORE_on_the_stand_in()
         {

@@ -216,10 +216,13 @@ namespace MySQLBackupWebApp
                                               "  inner join sys.schemas s on o.schema_id = s.schema_id " +
                                               "  where type='u' and is_ms_shipped=0; exec (@sql1) ";
                 }
-                sqlCommand = sqlCommand + " Declare @sql1 nvarchar(max)='';  select @sql1=@sql1+ 'ALTER INDEX ALL ON ['+ s.name+ '].['+ o.name+'] " +
-                                          "REBUILD WITH (FILLFACTOR =" + FillFactor.ToString() + " ) ; Print ''Rebuilding of Index on table - '+  o.name +' completed. ''; ' from sys.objects o " +
-                                          "  inner join sys.schemas s on o.schema_id = s.schema_id " +
-                                          "  where type='u' and is_ms_shipped=0 ; exec (@sql1) ";
+                else
+                {
+                    sqlCommand = sqlCommand + " Declare @sql1 nvarchar(max)='';  select @sql1=@sql1+ 'ALTER INDEX ALL ON ['+ s.name+ '].['+ o.name+'] " +
+                                              "REBUILD WITH (FILLFACTOR =" + FillFactor.ToString() + " ) ; Print ''Rebuilding of Index on table - '+  o.name +' completed. ''; ' from sys.objects o " +
+                                              "  inner join sys.schemas s on o.schema_id = s.schema_id " +
+                                              "  where type='u' and is_ms_shipped=0 ; exec (@sql1) ";
+                }
             }
 
             if (CheckBoxReorganize.Checked)
@@ -293,10 +296,13 @@ namespace MySQLBackupWebApp
                                               "  inner join sys.schemas s on o.schema_id = s.schema_id " +
                                               "  where type='u' and is_ms_shipped=0; exec (@sql1) ";
                 }
-                sqlCommand = sqlCommand + " Declare @sql nvarchar(max)='';  select @sql=@sql+ 'ALTER INDEX ALL ON ['+ s.name+ '].['+ o.name+'] " +
-                                          "REBUILD WITH (FILLFACTOR =" + FillFactor.ToString() + " ) ; Print ''Rebuilding of Index on table - '+  o.name +' completed. ''; ' from sys.objects o " +
-                                          "  inner join sys.schemas s on o.schema_id = s.schema_id " +
-                                          "  where type='u' and is_ms_shipped=0";
+                else
+                {
+                    sqlCommand = sqlCommand + " Declare @sql1 nvarchar(max)='';  select @sql1=@sql1+ 'ALTER INDEX ALL ON ['+ s.name+ '].['+ o.name+'] " +
+                                              "REBUILD WITH (FILLFACTOR =" + FillFactor.ToString() + " ) ; Print ''Rebuilding of Index on table - '+  o.name +' completed. ''; ' from sys.objects o " +
+                                              "  inner join sys.schemas s on o.schema_id = s.schema_id " +
+                                              "  where type='u' and is_ms_shipped=0 ; exec (@sql1) ";
+                }
             }
 
             Boolean ReorganiseIndexRequired = false;
