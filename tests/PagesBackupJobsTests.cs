@@ -234,6 +234,19 @@ namespace Tests
         }
 
         [Fact]
+        public void Only_an_index_job_that_purges_with_days_given_changes_the_purge_setting()
+        {
+            object days = db.Exec("select Val from ApplicationConfiguration where Keys = 'PURGE_OLD_MONITORING_DATA'");
+            ConnectedIndexJobPage(server.Password, "Sales").Post("txtbx_JobName", "index " + Guid.NewGuid().ToString("N"), "TextBoxSQLPlanner_Purge_Days", "3", "ButtonSaveJob", "Save");
+            Assert.Equal(days, db.Exec("select Val from ApplicationConfiguration where Keys = 'PURGE_OLD_MONITORING_DATA'"));
+            ConnectedIndexJobPage(server.Password, "Sales").Post("txtbx_JobName", "index " + Guid.NewGuid().ToString("N"), "CheckBoxSQLPlanner_Purge", "on", "TextBoxSQLPlanner_Purge_Days", "", "ButtonSaveJob", "Save");
+            Assert.Equal(days, db.Exec("select Val from ApplicationConfiguration where Keys = 'PURGE_OLD_MONITORING_DATA'"));
+            ConnectedIndexJobPage(server.Password, "Sales").Post("txtbx_JobName", "index " + Guid.NewGuid().ToString("N"), "CheckBoxSQLPlanner_Purge", "on", "TextBoxSQLPlanner_Purge_Days", "3", "ButtonSaveJob", "Save");
+            Assert.Equal("3", db.Exec("select Val from ApplicationConfiguration where Keys = 'PURGE_OLD_MONITORING_DATA'"));
+            db.Exec("update ApplicationConfiguration set Val = @v where Keys = 'PURGE_OLD_MONITORING_DATA'", "@v", days);
+        }
+
+        [Fact]
         public void The_restore_wizard_collects_file_folders_and_options_and_stops_at_RESTORE_on_the_stand_in()
         {
             var b = new Browser(web.Port).LogInAsAdmin().Get("DBRestore.aspx")

@@ -372,7 +372,7 @@ namespace MySQLBackupWebApp
 
                 string strSQL = "Insert into [JobMaster] ([JobID],[JobName],[JobDescription],[JobType],[IsDeleted],SendEmailOn,JobExecutionStatusEmailRecepient) " +
                               "Values (@JobID,@JobName,@JobDescription,@JobType,@IsDeleted,@SendEmailOn,@JobExecutionStatusEmailRecepient) " +
-                              "update [ApplicationConfiguration] set val = @retain_days where [Keys] = 'PURGE_OLD_MONITORING_DATA' ";
+                              "update [ApplicationConfiguration] set val = @retain_days where [Keys] = 'PURGE_OLD_MONITORING_DATA' and @Purge = 1 and @retain_days <> '' ";
                 using (SqlCommand cmd = new SqlCommand(strSQL, conn_SQLPlanner_Compact_DB))
                 {
                     cmd.Parameters.AddWithValue("@JobID", JobID.ToString());
@@ -383,6 +383,7 @@ namespace MySQLBackupWebApp
                     cmd.Parameters.AddWithValue("@SendEmailOn", DropDownList_SendEmailCondition.SelectedValue);
                     cmd.Parameters.AddWithValue("@JobExecutionStatusEmailRecepient", TextBoxEmailAddress.Text.ToString());
                     cmd.Parameters.AddWithValue("@retain_days", TextBoxSQLPlanner_Purge_Days.Text.ToString());
+                    cmd.Parameters.AddWithValue("@Purge", CheckBoxSQLPlanner_Purge.Checked);
                     cmd.CommandType = CommandType.Text;
                     cmd.ExecuteNonQuery();
                     cmd.Dispose();
