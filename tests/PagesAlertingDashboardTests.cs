@@ -94,6 +94,22 @@ namespace Tests
         }
 
         [Fact]
+        public void EditAlert_keeps_the_password_out_of_its_view_state_and_saves_with_it()
+        {
+            string catalog = "mon" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            OnTarget(catalog, "create table sys.databases (name nvarchar(128)); insert into sys.databases values (@name)", "@name", catalog);
+            string job = AlertJob(new SqlConnectionStringBuilder(db.ConnectionString).DataSource, catalog);
+            var b = new Browser(web.Port).LogInAsAdmin().Get("DashBoard_Monitored_JobList.aspx");
+            b.Post("__EVENTTARGET", b.Name("LinkButtonEditAlert", job), "__EVENTARGUMENT", "")
+                .Post("DropDownList_AuthType", "SQL Server Authentication", "PasswordTextBox", "edit-secret", "ConnectButton", "Connect");
+            string viewState = Regex.Match(b.Html, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
+            Assert.DoesNotContain("edit-secret", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(viewState)));
+
+            b.Post("Button1", "Save");
+            Assert.Equal("edit-secret", CryptoEngine.Decrypt(Convert.ToString(db.Exec("select Pwd from AlertMe where JobID = @id", "@id", job)), CryptoEngine.CredentialKey));
+        }
+
+        [Fact]
         public void DashBoard_shows_the_CPU_alert_disk_deadlock_agent_job_and_query_panels_of_the_monitoring_rows()
         {
             string server = "SRV-" + Guid.NewGuid().ToString("N").Substring(0, 8), category = "CPU_" + server, job = AlertJob(server);
