@@ -110,6 +110,32 @@ namespace Tests
         }
 
         [Fact]
+        public void EditAlert_saves_the_data_and_log_file_size_alerts_ticked_or_unticked_without_a_chosen_database()
+        {
+            string catalog = "mon" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            OnTarget(catalog, "create table sys.databases (name nvarchar(128)); insert into sys.databases values (@name)", "@name", catalog);
+            string job = AlertJob(new SqlConnectionStringBuilder(db.ConnectionString).DataSource, catalog);
+            foreach (string category in new[] { "MDFSIZE", "LDFSIZE" })
+                db.Exec("insert into AlertMe_Threshold_Definition (JobID, CategoryName, Parameter1, Parameter2, ThresholdRequired, CreatedBy, PullData_Interval_Hour, PullData_LastPullDateTime) values (@id, @c, '', '10', @r, 'CreatedBy', 4, getdate())",
+                    "@id", job, "@c", category, "@r", category == "MDFSIZE");
+            var b = new Browser(web.Port).LogInAsAdmin().Get("DashBoard_Monitored_JobList.aspx");
+            b.Post("__EVENTTARGET", b.Name("LinkButtonEditAlert", job), "__EVENTARGUMENT", "")
+                .Post("DropDownList_AuthType", "SQL Server Authentication", "PasswordTextBox", "standin", "ConnectButton", "Connect");
+
+            // No database chosen in either list: a browser posts nothing for the list boxes.
+            b.Html = Regex.Replace(b.Html, "<select [^>]*ListBoxListDB_(MdfSizeCheck|LdfCheck).*?</select>", "", RegexOptions.Singleline);
+            b.Post("CheckBoxDBMdfSizeCheck", "", "CheckBoxLogFileSizeCheck", "on", "Button1", "Save");
+            Func<string, bool> required = c => Convert.ToBoolean(db.Exec("select ThresholdRequired from AlertMe_Threshold_Definition where JobID = @id and CategoryName = @c", "@id", job, "@c", c));
+            Assert.False(required("MDFSIZE"));
+            Assert.True(required("LDFSIZE"));
+
+            b.Html = Regex.Replace(b.Html, "<select [^>]*ListBoxListDB_(MdfSizeCheck|LdfCheck).*?</select>", "", RegexOptions.Singleline);
+            b.Post("CheckBoxDBMdfSizeCheck", "on", "CheckBoxLogFileSizeCheck", "", "Button1", "Save");
+            Assert.True(required("MDFSIZE"));
+            Assert.False(required("LDFSIZE"));
+        }
+
+        [Fact]
         public void DashBoard_shows_the_CPU_alert_disk_deadlock_agent_job_and_query_panels_of_the_monitoring_rows()
         {
             string server = "SRV-" + Guid.NewGuid().ToString("N").Substring(0, 8), category = "CPU_" + server, job = AlertJob(server);

@@ -972,7 +972,7 @@ namespace MySQLBackupWebApp
                 try
                 {
                     CategoryName = "MDFSIZE";
-                    Parameter1 = ListBoxListDB_MdfSizeCheck.SelectedItem.Value.ToString();
+                    Parameter1 = ListBoxListDB_MdfSizeCheck.SelectedValue.ToString();
                     Parameter2 = TxtMDFSIZE.Text.ToString();
                     PullData_Interval_Hour = 4;
                     InsertThresholdDefinition(JobID, CategoryName, Parameter1, Parameter2, false, CreatedBy, PullData_Interval_Hour, PullData_LastPullDateTime, "UPDATE");
@@ -998,6 +998,7 @@ namespace MySQLBackupWebApp
                         }
                     }
 
+                    if (SelectedValues.Length > 0)
                     SelectedValues = SelectedValues.Substring(0, SelectedValues.Length - 1);
 
 
@@ -1019,7 +1020,7 @@ namespace MySQLBackupWebApp
                 try
                 {
                     CategoryName = "LDFSIZE";
-                    Parameter1 = ListBoxListDB_LdfCheck.SelectedItem.Value.ToString();
+                    Parameter1 = ListBoxListDB_LdfCheck.SelectedValue.ToString();
                     Parameter2 = TxtLDFSize.Text.ToString();
                     PullData_Interval_Hour = 4;
                     InsertThresholdDefinition(JobID, CategoryName, Parameter1, Parameter2, false, CreatedBy, PullData_Interval_Hour, PullData_LastPullDateTime, "UPDATE");
