@@ -854,6 +854,7 @@ namespace MySQLBackupWebApp
                     var message = js.Serialize(ex.Message.ToString());
                     string script = string.Format("alert({0});", message);
                     ScriptManager.RegisterClientScriptBlock(Page, Page.GetType(), "", script, true);
+                    return;
                 }
                 finally
                 {
