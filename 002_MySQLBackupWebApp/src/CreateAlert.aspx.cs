@@ -21,6 +21,12 @@ namespace MySQLBackupWebApp
 {
     public partial class CreateAlert : System.Web.UI.Page
     {
+        protected void Page_Init(object sender, EventArgs e)
+        {
+            // Registered before the posted view state is read, so that it is decrypted as well.
+            Page.RegisterRequiresViewStateEncryption();
+        }
+
         protected void Page_Load(object sender, EventArgs e)
         {
             DisableActionControlsForNonAdmin();
