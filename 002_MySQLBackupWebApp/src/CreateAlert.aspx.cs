@@ -1090,7 +1090,7 @@ namespace MySQLBackupWebApp
                     {
                         CategoryName = "MDFSIZE";
                         // threshold defition
-                        Parameter1 = ListBoxListDB_MdfSizeCheck.SelectedItem.Value.ToString();
+                        Parameter1 = ListBoxListDB_MdfSizeCheck.SelectedValue.ToString();
                         Parameter2 = TxtMDFSIZE.Text.ToString();
 
                         PullData_Interval_Hour = 12;
@@ -1149,7 +1149,7 @@ namespace MySQLBackupWebApp
                     {
                         CategoryName = "LDFSIZE";
                         // threshold defition
-                        Parameter1 = ListBoxListDB_LdfCheck.SelectedItem.Value.ToString();
+                        Parameter1 = ListBoxListDB_LdfCheck.SelectedValue.ToString();
                         Parameter2 = TxtLDFSize.Text.ToString();
                         PullData_Interval_Hour = 12;
                         InsertThresholdDefinition(STATUS, CategoryName, Parameter1, Parameter2, false, username, PullData_Interval_Hour, PullData_LastPullDateTime);
@@ -1219,7 +1219,7 @@ namespace MySQLBackupWebApp
                     {
                         CategoryName = "DBSTORAGEMONITORING";
                         // threshold defition
-                        Parameter1 = ListBoxDBTocheckForStorageDetails.SelectedItem.Value.ToString();
+                        Parameter1 = ListBoxDBTocheckForStorageDetails.SelectedValue.ToString();
                         Parameter2 = "NOT_REQUIRED";
                         PullData_Interval_Hour = 12;
                         InsertThresholdDefinition(STATUS, CategoryName, Parameter1, Parameter2, false, username, PullData_Interval_Hour, PullData_LastPullDateTime);
