@@ -821,6 +821,7 @@ namespace MySQLBackupWebApp
                         var message = new JavaScriptSerializer().Serialize(err.Message.ToString());
                         var script = string.Format("alert({0});", message);
                         ScriptManager.RegisterClientScriptBlock(this.Page, this.Page.GetType(), "", script, true);
+                        return;
 
                     }
                     finally
