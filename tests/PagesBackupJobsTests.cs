@@ -265,6 +265,18 @@ namespace Tests
         }
 
         [Fact]
+        public void The_restore_wizard_asks_for_the_data_and_log_file_locations_when_none_is_chosen()
+        {
+            var b = new Browser(web.Port).LogInAsAdmin().Get("DBRestore.aspx")
+                .Post("ServerNametxtbox", server.DataSource, "UserIDTextBox", server.UserID, "PasswordTextBox", server.Password, "ConnectButton", "Connect")
+                .Post("__EVENTTARGET", M + "RadioButton_Browse", "BackupSource", "RadioButton_Browse")
+                .Post("TextBoxDBName", "SalesCopy", M + "Restore_BrowseBackupfile$TextBoxSelPath", "/var/backups/Sales_full.bak", "ButtonGoToStep2", "Next")
+                .Post("ButtonGoToStep3", "Next").Post("ButtonGoToStep4", "Next").Post("ButtonRestore", "Restore");
+            Assert.Equal("/DBRestore.aspx", b.Url.AbsolutePath);
+            Assert.Contains("alert(\"Please select the data and log file locations.\");", b.Html);
+        }
+
+        [Fact]
         public void The_login_setup_page_writes_the_least_privilege_script_and_runs_it_on_the_server()
         {
             var b = new Browser(web.Port).LogInAsAdmin().Get("SqlLoginSetup.aspx").Post("btnGenerateScript", "Generate Script");

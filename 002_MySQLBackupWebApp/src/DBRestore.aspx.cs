@@ -144,6 +144,12 @@ namespace MySQLBackupWebApp
 
             string RestoreDBName = TextBoxDBName.Text.ToString();
             ViewState["SelectedDBFileNameLocation"] = Restore_BrowseBackupfile.TextBoxServerDiskSelectedPath.ToString();
+            // Every data and log file is moved into the chosen folders, so both must be given.
+            if (RestoreSQLServerDataFileLocation.TextBoxServerDiskSelectedPath.Length == 0 || RestoreSQLServerLogFileLocation.TextBoxServerDiskSelectedPath.Length == 0)
+            {
+                ScriptManager.RegisterClientScriptBlock(Page, Page.GetType(), "someKey", "alert(\"Please select the data and log file locations.\");", true);
+                return;
+            }
             string mdfRestorPath = RestoreSQLServerDataFileLocation.TextBoxServerDiskSelectedPath.ToString();
             if (mdfRestorPath.Substring(mdfRestorPath.ToString().Length - 1, 1) != "\\")
             {
