@@ -767,7 +767,7 @@ namespace MySQLBackupWebApp
                     "', @RestoreDataPath NVARCHAR(max)= '" + SqlLiteral(TestServer_RestoreDirectoryPath.ToString()) + "'   ,@RestoreLogPath NVARCHAR(max)= '" + SqlLiteral(TestServer_RestoreDirectoryPath.ToString()) + "'  " +
                     " Declare @DBName Nvarchar(100) = N'" + SqlLiteral(TestServer_DBName.ToString()) + "'  " +
                     " Create Table #TABLERestoreCK (LogicalName VARCHAR(128) , [PhysicalName] VARCHAR(128) ,    [Type] VARCHAR ,  [FileGroupName] VARCHAR(128) , [Size] VARCHAR(128) ,  [MaxSize] VARCHAR(128) , [FileId] VARCHAR(128) ,  [CreateLSN] VARCHAR(128) ,    [DropLSN] VARCHAR(128) ,  [UniqueId] VARCHAR(128) , [ReadOnlyLSN] VARCHAR(128) ,[ReadWriteLSN] VARCHAR(128) ,[BackupSizeInBytes] VARCHAR(128) , [SourceBlockSize] VARCHAR(128) ,[FileGroupId] VARCHAR(128),[LogGroupGUID] VARCHAR(128), [DifferentialBaseLSN] VARCHAR(128),[DifferentialBaseGUID] VARCHAR(128) , [IsReadOnly] VARCHAR(128) , [IsPresent] VARCHAR(128) , [TDEThumbprint] VARCHAR(128) ) " +
-                    " if (SELECT CAST(SERVERPROPERTY('ProductMajorVersion')  AS INT)) >=14 alter Table #TABLERestoreCK add SnapshotUrl VARCHAR(528)  " +
+                    " if (SELECT CAST(SERVERPROPERTY('ProductMajorVersion')  AS INT)) >=13 alter Table #TABLERestoreCK add SnapshotUrl VARCHAR(528)  " +
                     " DECLARE @LogicalNameData VARCHAR(128) ,    @LogicalNameLog VARCHAR(128) " +
                     "INSERT INTO #TABLERestoreCK EXEC( 'RESTORE FILELISTONLY    FROM DISK=''' + replace(@Path, '''', '''''') + '''   ')" +
                     " DECLARE @restoreScript NVARCHAR(max)='RESTORE DATABASE ' +'" + SqlLiteral(dbIdentifier) + "'+' FROM DISK =''' + replace(@Path, '''', '''''') + '''  WITH FILE = 1 '" +

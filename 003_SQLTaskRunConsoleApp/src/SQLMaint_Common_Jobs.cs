@@ -694,7 +694,7 @@ namespace SQLTaskRunConsoleApp
                 ",[ReadWriteLSN] VARCHAR(128) ,[BackupSizeInBytes] VARCHAR(128) ," +
                 " [SourceBlockSize] VARCHAR(128) ,[FileGroupId] VARCHAR(128),[LogGroupGUID] VARCHAR(128), [DifferentialBaseLSN] VARCHAR(128)," +
                 "[DifferentialBaseGUID] VARCHAR(128) , [IsReadOnly] VARCHAR(128) , [IsPresent] VARCHAR(128) , [TDEThumbprint] VARCHAR(128) ) " +
-                "  if (SELECT CAST(SERVERPROPERTY('ProductMajorVersion')  AS INT)) >=14 " +" alter Table #TABLERestoreCK add SnapshotUrl VARCHAR(528) "+
+                "  if (SELECT CAST(SERVERPROPERTY('ProductMajorVersion')  AS INT)) >=13 " +" alter Table #TABLERestoreCK add SnapshotUrl VARCHAR(528) "+
                 "   DECLARE @LogicalNameData VARCHAR(128) ,   @LogicalNameLog VARCHAR(128) " +
                 "INSERT INTO #TABLERestoreCK EXEC( 'RESTORE FILELISTONLY    FROM DISK=''' + @Restore_Verify_Path + '''   ') " +
 
