@@ -171,6 +171,23 @@ namespace Tests
         }
 
         [Fact]
+        public void Deleting_an_audit_job_whose_server_cannot_be_reached_still_deletes_the_job_and_its_task()
+        {
+            string job = Guid.NewGuid().ToString(), task = "SQLMaint_Audit_" + job.Substring(0, 8);
+            db.Exec("insert into JobMaster (JobID, JobName, JobType) values (@j, @n, 21)", "@j", job, "@n", "audit " + job.Substring(0, 8));
+            db.Exec("insert into AuditMe_Cred (AuditMeID, JobID, ServerAddress, UserID, Pwd) values (@j, @j, '127.0.0.1,1', 'sa', @p)", "@j", job, "@p", CryptoEngine.Encrypt("standin", CryptoEngine.CredentialKey));   // nothing listens on port 1
+            db.Exec("insert into ScheduleDetailMaster (JobID, ScheduleName, Sch_Description, Frequency, IsDataPullType) values (@j, @t, 'Pull', '5', 1)", "@j", job, "@t", task);
+            Run(Path.Combine(SqlServerFixture.RepoRoot, "stubs", "TaskScheduler", "schtasks"), "/create /sc minute /mo 5 /tn " + task + " /tr \"SQLTaskRunConsoleApp.exe " + job + "\"");
+
+            var list = Open("DashBoard_Monitored_JobList.aspx");
+            string row = Regex.Match(list.Html, "GridView_AudiJobList\\$(ctl\\d+)\\$LinkButtonDeleteAudit(?:(?!LinkButtonDeleteAudit).)*?" + job, RegexOptions.Singleline).Groups[1].Value;
+            var b = list.Post("__EVENTTARGET", "ctl00$MainContent$GridView_AudiJobList$" + row + "$LinkButtonDeleteAudit");
+            Assert.Contains("Error - SQL Planner Server Audit could not drop on this server due to - ", b.Html);
+            Assert.Null(db.Exec("select JobID from JobMaster where JobID = @j", "@j", job));
+            Until(() => !File.ReadAllText(SchtasksStore).Contains(task + "\t"));
+        }
+
+        [Fact]
         public void Audit_reports_count_a_jobs_events_per_server_user_and_action_and_the_popup_lists_and_filters_them()
         {
             string job = Guid.NewGuid().ToString(), server = "AUD-" + job.Substring(0, 8);

@@ -1228,7 +1228,17 @@ namespace MySQLBackupWebApp
 
                 Session["JobID"] = e.CommandArgument;
 
-                Drop_SQL_Audit_Definition(Session["JobID"].ToString());
+                // A server that cannot be reached keeps its audit, but the job, its data and its schedule are still deleted.
+                try
+                {
+                    Drop_SQL_Audit_Definition(Session["JobID"].ToString());
+                }
+                catch (Exception ex)
+                {
+                    string msgs = new JavaScriptSerializer().Serialize(" Error - SQL Planner Server Audit could not drop on this server due to - " + ex.Message.ToString());
+                    string script = string.Format("alert({0});", msgs);
+                    ScriptManager.RegisterClientScriptBlock(this.Page, this.Page.GetType(), "", script, true);
+                }
 
 
 
