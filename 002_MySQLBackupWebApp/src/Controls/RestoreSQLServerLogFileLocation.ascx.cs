@@ -25,9 +25,9 @@ namespace MySQLBackupWebApp.Controls
                 updatePanel1.Visible = false;
                 ButtonSavePath.Visible = false;
             }
-            // Root drives are re-read from the server on every load once browse credentials are in
-            // session, replacing any expanded nodes.
-            if (Session["BrowseServer"] != null && !string.IsNullOrEmpty((Session["BrowseServer"].ToString())) && Session["UserID"] != null & Session["Pwd"] != null)
+            // Root drives are read from the server on the first load once browse credentials are in
+            // session.
+            if (!IsPostBack && Session["BrowseServer"] != null && !string.IsNullOrEmpty((Session["BrowseServer"].ToString())) && Session["UserID"] != null & Session["Pwd"] != null)
             {
                 BindRoots();
             }
