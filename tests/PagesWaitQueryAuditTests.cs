@@ -188,6 +188,25 @@ namespace Tests
         }
 
         [Fact]
+        public void Deleting_an_audit_job_reaches_its_server_with_a_stored_password_that_holds_a_semicolon()
+        {
+            // The server is the stand-in's master database, which holds no audit specification to drop.
+            Master("if object_id('sys.server_audits') is null begin create table sys.server_audits (name nvarchar(128)); insert into sys.server_audits values ('SQLPlanner_ServerAudit'); " +
+                "create table sys.server_audit_specifications (server_specification_id int, name nvarchar(128)); create table sys.server_audit_specification_details (server_specification_id int, audit_action_name nvarchar(128)) end; " +
+                "delete from sys.server_audit_specifications; delete from sys.server_audit_specification_details");
+            var server = new System.Data.SqlClient.SqlConnectionStringBuilder(db.ConnectionString);
+            string job = Guid.NewGuid().ToString();
+            db.Exec("insert into JobMaster (JobID, JobName, JobType) values (@j, @n, 21)", "@j", job, "@n", "audit " + job.Substring(0, 8));
+            db.Exec("insert into AuditMe_Cred (AuditMeID, JobID, ServerAddress, UserID, Pwd) values (@j, @j, @s, @u, @p)", "@j", job, "@s", server.DataSource, "@u", server.UserID, "@p", CryptoEngine.Encrypt("audit;secret", CryptoEngine.CredentialKey));
+
+            var list = Open("DashBoard_Monitored_JobList.aspx");
+            string row = Regex.Match(list.Html, "GridView_AudiJobList\\$(ctl\\d+)\\$LinkButtonDeleteAudit(?:(?!LinkButtonDeleteAudit).)*?" + job, RegexOptions.Singleline).Groups[1].Value;
+            var b = list.Post("__EVENTTARGET", "ctl00$MainContent$GridView_AudiJobList$" + row + "$LinkButtonDeleteAudit");
+            Assert.DoesNotContain("could not drop on this server", b.Html);
+            Assert.Null(db.Exec("select JobID from JobMaster where JobID = @j", "@j", job));
+        }
+
+        [Fact]
         public void Audit_reports_count_a_jobs_events_per_server_user_and_action_and_the_popup_lists_and_filters_them()
         {
             string job = Guid.NewGuid().ToString(), server = "AUD-" + job.Substring(0, 8);

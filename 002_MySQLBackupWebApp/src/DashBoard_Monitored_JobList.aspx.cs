@@ -1363,7 +1363,7 @@ namespace MySQLBackupWebApp
   DROP SERVER AUDIT [SQLPlanner_ServerAudit] 
   
   end ";
-            string conn = string.Format(@"Data Source={0};Initial Catalog={1};User ID={2};Password={3};", serverAddr.ToString(), "master", userid.ToString(), pwd.ToString());
+            string conn = new SqlConnectionStringBuilder { DataSource = serverAddr.ToString(), InitialCatalog = "master", UserID = userid.ToString(), Password = pwd.ToString() }.ConnectionString;
             using (SqlConnection SqlCon = new SqlConnection(conn))
             {
                 if (SqlCon.State == ConnectionState.Closed)
