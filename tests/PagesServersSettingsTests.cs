@@ -314,6 +314,28 @@ namespace Tests
         }
 
         [Fact]
+        public void The_PostgreSQL_dashboard_works_out_each_database_s_query_time_apart_and_lists_only_the_selected_database()
+        {
+            int id = Convert.ToInt32(db.Exec("insert into PgServerMaster (DisplayName, IsActive) values (@n, 1); select scope_identity()", "@n", "pg-" + Guid.NewGuid().ToString("N").Substring(0, 8)));
+            // the same statement in two databases, two samples a minute apart
+            DateTime t = new DateTime(2025, 7, 2, 10, 0, 0);
+            foreach (var s in new[] { Tuple.Create(0, "shop", 1000), Tuple.Create(0, "crm", 50), Tuple.Create(1, "shop", 1600), Tuple.Create(1, "crm", 80) })
+                db.Exec("insert into PgDbStatsHistory (PgServerId, SampleTimeUtc, DatabaseName) values (@i, @t, @d);" +
+                    "insert into PgTopQueriesHistory (PgServerId, SampleTimeUtc, DatabaseName, QueryText, TotalExecTimeMs) values (@i, @t, @d, 'select 1', @ms)",
+                    "@i", id, "@t", t.AddMinutes(s.Item1), "@d", s.Item2, "@ms", s.Item3);
+            var b = new Browser(web.Port).LogInAsAdmin().Get("PgHealthDashboard.aspx");
+            b.Post("ddlServer", id.ToString(), "__EVENTTARGET", b.Name("ddlServer"));
+            string from = t.AddMinutes(-1).ToString("yyyy-MM-dd HH:mm:ss"), to = t.AddMinutes(2).ToString("yyyy-MM-dd HH:mm:ss");
+            b.Post("ddlServer", id.ToString(), "txtFrom", from, "txtTo", to, "btnApply", "Apply");
+            Assert.Matches("<td>shop</td><td>600(\\.0+)?</td>", b.Html);
+            Assert.Matches("<td>crm</td><td>30(\\.0+)?</td>", b.Html);
+            b.Post("ddlServer", id.ToString(), "ddlDatabase", "crm", "txtFrom", from, "txtTo", to, "btnApply", "Apply");
+            Assert.Matches("<td>crm</td><td>30(\\.0+)?</td>", b.Html);
+            Assert.DoesNotContain("<td>shop</td>", b.Html);
+            db.Exec("update PgServerMaster set IsActive = 0 where PgServerId = @i", "@i", id);
+        }
+
+        [Fact]
         public void Licence_activation_and_registration_reach_the_licence_server_stand_in_and_show_its_refusal()
         {
             var b = new Browser(web.Port).LogInAsAdmin().Get("Settings.aspx");

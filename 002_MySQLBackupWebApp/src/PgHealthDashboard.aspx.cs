@@ -124,11 +124,12 @@ namespace MySQLBackupWebApp
             {
                 SqlCommand cmdGrid = new SqlCommand(
                     @"SELECT TOP 10 DatabaseName, 
-                            (TotalExecTimeMs - LAG(TotalExecTimeMs) OVER (PARTITION BY QueryText ORDER BY SampleTimeUtc)) as PeriodExecMs
+                            (TotalExecTimeMs - LAG(TotalExecTimeMs) OVER (PARTITION BY DatabaseName, QueryText ORDER BY SampleTimeUtc)) as PeriodExecMs
                       FROM PgTopQueriesHistory 
-                      WHERE PgServerId=@sid AND SampleTimeUtc BETWEEN @f AND @t 
+                      WHERE PgServerId=@sid AND SampleTimeUtc BETWEEN @f AND @t AND (@db = '' OR DatabaseName = @db)
                       ORDER BY PeriodExecMs DESC", conn);
                 cmdGrid.Parameters.AddWithValue("@sid", sid);
+                cmdGrid.Parameters.AddWithValue("@db", ddlDatabase.SelectedValue);
                 cmdGrid.Parameters.AddWithValue("@f", fromDate);
                 cmdGrid.Parameters.AddWithValue("@t", toDate);
                 new SqlDataAdapter(cmdGrid).Fill(dtQueries);
