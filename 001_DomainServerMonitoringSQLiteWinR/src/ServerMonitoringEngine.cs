@@ -25,8 +25,8 @@ namespace DomainServerMonitoringSQLiteWinRM_W
         private int monitoringIterationCount = 0;
         private DateTime lastDiskSpaceCheck = DateTime.MinValue;
         private DateTime lastProcessCheck = DateTime.MinValue;
-        private DateTime lastServiceCheck = DateTime.MinValue;
         private Dictionary<string, DateTime> lastDiskSpaceCheckPerServer = new Dictionary<string, DateTime>();
+        private Dictionary<string, DateTime> lastServiceCheckPerServer = new Dictionary<string, DateTime>();
         private readonly int MONITORING_CONCURRENCY = 10;
         private HashSet<string> excludedServers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private Dictionary<string, DateTime> lastEventLogCheckPerServer = new Dictionary<string, DateTime>(); // Track last event log check per server
@@ -675,12 +675,25 @@ namespace DomainServerMonitoringSQLiteWinRM_W
                                 }
                             }
 
-                            // --- BLOCK 4: Windows Services (EVERY 30s GLOBAL) ---
-                            if ((DateTime.Now - lastServiceCheck).TotalSeconds >= 30)
+                            // --- BLOCK 4: Windows Services (EVERY 30s PER SERVER) ---
+                            bool servicesDue;
+                            lock (lastServiceCheckPerServer)
+                            {
+                                if (!lastServiceCheckPerServer.ContainsKey(serverKey))
+                                {
+                                    lastServiceCheckPerServer[serverKey] = DateTime.MinValue;
+                                }
+                                servicesDue = (DateTime.Now - lastServiceCheckPerServer[serverKey]).TotalSeconds >= 30;
+                            }
+
+                            if (servicesDue)
                             {
                                 await CollectWindowsServices(runspace, result, server);
 
-                                lastServiceCheck = DateTime.Now;
+                                lock (lastServiceCheckPerServer)
+                                {
+                                    lastServiceCheckPerServer[serverKey] = DateTime.Now;
+                                }
                             }
 
                             // --- BLOCK 5: IIS Monitoring (Only when data available from IIS) ---
