@@ -353,16 +353,27 @@ namespace MySQLBackupWebApp
         private void AppendDiskUsage(StringBuilder sb)
         {
             sb.AppendLine("--- DATABASE FILE SIZES ---");
+            // FILEPROPERTY reads only the database in use, so the used pages of each file are
+            // read inside its own database first; a database that is offline or closed to this
+            // login shows its sizes with no used figure.
             using (var conn = new SqlConnection(_connStr))
             using (var cmd = new SqlCommand(@"
+            CREATE TABLE #used (database_id INT, file_id INT, used_pages BIGINT);
+            DECLARE @sql NVARCHAR(MAX) = N'';
+            SELECT @sql = @sql + N'USE ' + QUOTENAME(name) + N'; INSERT INTO #used SELECT DB_ID(), file_id, FILEPROPERTY(name,''SpaceUsed'') FROM sys.database_files; '
+            FROM sys.databases
+            WHERE database_id > 4 AND state = 0 AND HAS_DBACCESS(name) = 1;
+            EXEC (@sql);
+
             SELECT
-                DB_NAME(database_id) AS db_name,
-                type_desc,
-                CAST(size * 8.0 / 1024 AS DECIMAL(10,1)) AS size_mb,
-                CAST(FILEPROPERTY(name,'SpaceUsed') * 8.0 / 1024 AS DECIMAL(10,1)) AS used_mb
-            FROM sys.master_files
-            WHERE database_id > 4
-            ORDER BY size DESC", conn))
+                DB_NAME(mf.database_id) AS db_name,
+                mf.type_desc,
+                CAST(mf.size * 8.0 / 1024 AS DECIMAL(10,1)) AS size_mb,
+                CAST(u.used_pages * 8.0 / 1024 AS DECIMAL(10,1)) AS used_mb
+            FROM sys.master_files mf
+            LEFT JOIN #used u ON u.database_id = mf.database_id AND u.file_id = mf.file_id
+            WHERE mf.database_id > 4
+            ORDER BY mf.size DESC", conn))
             {
                 conn.Open(); cmd.CommandTimeout = 200;
                 using (var r = cmd.ExecuteReader())
@@ -397,34 +408,25 @@ namespace MySQLBackupWebApp
         private void AppendServerImportantKpi(StringBuilder sb)
         {
             sb.AppendLine("--- Server Important KPI ---");
-            // The counters for batch requests and buffer cache hits are cumulative, so the batch
-            // samples them twice, one second apart, and divides the change. Example: 5000 more
-            // batches over 1000 ms gives 5000/sec. The hit ratio is the change in hits over the
-            // change in base, times 100, and 0 when the base did not move. PLE takes the minimum
-            // across all instances of the counter. CPU figures come from the newest
-            // scheduler-monitor ring buffer record. Per-database session counts are joined into
-            // one string through FOR XML PATH, and databases with no sessions show as =0. The
-            // one-second WAITFOR makes this section always take at least a second.
+            // The batch requests counter is cumulative, so the batch samples it twice, one second
+            // apart, and divides the change. Example: 5000 more batches over 1000 ms gives
+            // 5000/sec. The buffer cache hit ratio counter is a fraction of its base counter as
+            // read, so the ratio is the second reading over its base, times 100, and 0 when the
+            // base is 0. PLE takes the minimum across all instances of the counter. CPU figures
+            // come from the newest scheduler-monitor ring buffer record. Per-database session
+            // counts are joined into one string through FOR XML PATH, and databases with no
+            // sessions show as =0. The one-second WAITFOR makes this section always take at least
+            // a second.
             using (var conn = new SqlConnection(_connStr))
             using (var cmd = new SqlCommand(@"
                     SET NOCOUNT ON;
  
                     DECLARE @SnapshotTime1 DATETIME2 = SYSDATETIME();
                     DECLARE @BatchRequests1 BIGINT;
-                    DECLARE @BufferCacheHit1 BIGINT;
-                    DECLARE @BufferCacheBase1 BIGINT;
  
                     SELECT @BatchRequests1 = cntr_value 
                     FROM sys.dm_os_performance_counters 
                     WHERE counter_name = 'Batch Requests/sec';
-
-                    SELECT @BufferCacheHit1 = cntr_value 
-                    FROM sys.dm_os_performance_counters 
-                    WHERE counter_name = 'Buffer cache hit ratio';
-
-                    SELECT @BufferCacheBase1 = cntr_value 
-                    FROM sys.dm_os_performance_counters 
-                    WHERE counter_name = 'Buffer cache hit ratio base';
  
                     WAITFOR DELAY '00:00:01';
  
@@ -500,8 +502,8 @@ namespace MySQLBackupWebApp
                         @TotalOSCPU AS [TotalOsCpuUsage],
                         @PLE AS [PageLifeExpectancy],
                         CASE 
-                            WHEN (@BufferCacheBase2 - @BufferCacheBase1) = 0 THEN 0
-                            ELSE CAST(((@BufferCacheHit2 - @BufferCacheHit1) * 100.0) / (@BufferCacheBase2 - @BufferCacheBase1) AS DECIMAL(5,2))
+                            WHEN @BufferCacheBase2 = 0 THEN 0
+                            ELSE CAST((@BufferCacheHit2 * 100.0) / @BufferCacheBase2 AS DECIMAL(5,2))
                         END AS [BufferCacheHitRatio],
                         CAST((@BatchRequests2 - @BatchRequests1) * 1000.0 / DATEDIFF(millisecond, @SnapshotTime1, @SnapshotTime2) AS BIGINT) AS [BatchRequestsPerSec],
                         @CurrentSuspendedRequests AS [CurrentSuspendedRequests],
