@@ -336,6 +336,14 @@ namespace Tests
         }
 
         [Fact]
+        public void The_PostgreSQL_dashboard_with_no_active_server_answers_Apply_with_its_own_page()
+        {
+            db.Exec("update PgServerMaster set IsActive = 0");
+            var b = new Browser(web.Port).LogInAsAdmin().Get("PgHealthDashboard.aspx").Post("btnApply", "Apply");
+            Assert.Equal("/PgHealthDashboard.aspx", b.Url.AbsolutePath);
+        }
+
+        [Fact]
         public void Licence_activation_and_registration_reach_the_licence_server_stand_in_and_show_its_refusal()
         {
             var b = new Browser(web.Port).LogInAsAdmin().Get("Settings.aspx");

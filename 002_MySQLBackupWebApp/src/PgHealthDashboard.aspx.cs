@@ -82,7 +82,7 @@ namespace MySQLBackupWebApp
 
         protected void btnApply_Click(object sender, EventArgs e)
         {
-            RefreshData();
+            if (ddlServer.Items.Count > 0) RefreshData();
         }
 
         private void RefreshData()
