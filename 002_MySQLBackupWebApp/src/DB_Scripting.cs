@@ -381,7 +381,7 @@ namespace MySQLBackupWebApp
                                                 ' TO ' + QUOTENAME(dp2.name) + ' AS ' + QUOTENAME(dp3.name)
                                         FROM sys.database_permissions dp
                                         INNER JOIN sys.schemas sch
-                                        ON dp.grantor_principal_id = sch.principal_id
+                                        ON dp.major_id = sch.schema_id
                                         INNER JOIN sys.database_principals dp2
                                         ON dp.grantee_principal_id = dp2.principal_id
                                         INNER JOIN sys.database_principals dp3

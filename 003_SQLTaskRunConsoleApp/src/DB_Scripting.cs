@@ -796,7 +796,7 @@ CHAR(13) + dp.state_desc COLLATE latin1_general_ci_as + ' ' +
       ' TO ' + QUOTENAME(dp2.name) + ' AS ' + QUOTENAME(dp3.name) 
        FROM sys.database_permissions dp
        INNER JOIN sys.schemas sch
-      ON dp.grantor_principal_id = sch.principal_id
+      ON dp.major_id = sch.schema_id
       INNER JOIN sys.database_principals dp2
       ON dp.grantee_principal_id = dp2.principal_id
       INNER JOIN sys.database_principals dp3
