@@ -302,23 +302,6 @@ namespace MySQLBackupWebApp
 
                 DB_Scripting.TableScripting(file_TableScript, splittedByHiliteStaffList_RowData, DBSelectedForScript, d_ServerAddress_Act, d_UserID_Act, d_Password_Act, S_OptionTableSchema, S_OptionTableData, S_OptionIncludeIfNotExists, S_OptionWithDependency, S_OptionIndexes, S_OptionDrops, ScriptViewChecked, ScriptSPChecked, ScriptFunctionsChecked, ScriptUserPermisnChecked, V_file1_TableScript, V_file2_FunctionScript, V_file3_SPScript, V_file4_UserPermissions);
 
-                CreateZipFile(file_TableScript);
-                CreateZipFile(V_file1_TableScript);
-                CreateZipFile(V_file2_FunctionScript);
-                CreateZipFile(V_file3_SPScript);
-                CreateZipFile(V_file4_UserPermissions);
-
-                file_TableScript = file_TableScript.Substring(0, file_TableScript.Length - 4) + ".zip";
-                V_file1_TableScript = V_file1_TableScript.Substring(0, V_file1_TableScript.Length - 4) + ".zip";
-                V_file2_FunctionScript = V_file2_FunctionScript.Substring(0, V_file2_FunctionScript.Length - 4) + ".zip";
-                V_file3_SPScript = V_file3_SPScript.Substring(0, V_file3_SPScript.Length - 4) + ".zip";
-                V_file4_UserPermissions = V_file4_UserPermissions.Substring(0, V_file4_UserPermissions.Length - 4) + ".zip";
-
-
-                DBScript_FileGenerated_Log(JobID, file_TableScript, V_file1_TableScript, V_file2_FunctionScript, V_file3_SPScript, V_file4_UserPermissions);
-
-                Delete_DBScript_ZipFile_AfterNday(JobID);
-
                 if (ExecuteOnOtherServer == true)
                 {
                     //Table
@@ -342,6 +325,23 @@ namespace MySQLBackupWebApp
                         ExecuteScriptOnOtherServer(V_file3_SPScript, OtherServerName, OtherServerUserID, OtherServerPwd, OtherDB);
                     }
                 }
+
+                CreateZipFile(file_TableScript);
+                CreateZipFile(V_file1_TableScript);
+                CreateZipFile(V_file2_FunctionScript);
+                CreateZipFile(V_file3_SPScript);
+                CreateZipFile(V_file4_UserPermissions);
+
+                file_TableScript = file_TableScript.Substring(0, file_TableScript.Length - 4) + ".zip";
+                V_file1_TableScript = V_file1_TableScript.Substring(0, V_file1_TableScript.Length - 4) + ".zip";
+                V_file2_FunctionScript = V_file2_FunctionScript.Substring(0, V_file2_FunctionScript.Length - 4) + ".zip";
+                V_file3_SPScript = V_file3_SPScript.Substring(0, V_file3_SPScript.Length - 4) + ".zip";
+                V_file4_UserPermissions = V_file4_UserPermissions.Substring(0, V_file4_UserPermissions.Length - 4) + ".zip";
+
+
+                DBScript_FileGenerated_Log(JobID, file_TableScript, V_file1_TableScript, V_file2_FunctionScript, V_file3_SPScript, V_file4_UserPermissions);
+
+                Delete_DBScript_ZipFile_AfterNday(JobID);
 
 
                 DateTime EndTime = DateTime.Now; //  Job End Time
@@ -610,6 +610,7 @@ namespace MySQLBackupWebApp
             var proc = new System.Diagnostics.Process() { StartInfo = process };
 
             proc.Start();
+            proc.WaitForExit();   // the caller zips and deletes the script file after this
         }
 
         private static string QuoteArgument(string value)

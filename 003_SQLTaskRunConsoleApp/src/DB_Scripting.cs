@@ -138,21 +138,6 @@ namespace MySQLBackupWebApp
                     // create file for each tables and views,...
                     TableScripting(t_ScriptFileName, tablesForScripting, DBSelectedForScript, ServerAddresss, UID, pwd, chkSchemaOnly, chkDataOnly, chkincludeifnotexists, chkWithDependency, chkIndexes, chkDrops, chkView, chkSP, chkFunctions, chkUserPermsn, s_ScriptFileName, f_ScriptFileName, sp_ScriptFileName, up_ScriptFileName);
 
-                CreateZipFile(t_ScriptFileName);
-                CreateZipFile(f_ScriptFileName);
-                CreateZipFile(sp_ScriptFileName);
-                CreateZipFile(up_ScriptFileName);
-                CreateZipFile(s_ScriptFileName);
-
-                t_ScriptFileName = t_ScriptFileName.Substring(0, t_ScriptFileName.Length - 4) + ".zip";
-                f_ScriptFileName = f_ScriptFileName.Substring(0, f_ScriptFileName.Length - 4) + ".zip";
-                sp_ScriptFileName = sp_ScriptFileName.Substring(0, sp_ScriptFileName.Length - 4) + ".zip";
-                up_ScriptFileName = up_ScriptFileName.Substring(0, up_ScriptFileName.Length - 4) + ".zip";
-                s_ScriptFileName = s_ScriptFileName.Substring(0, s_ScriptFileName.Length - 4) + ".zip";
-
-                    DBScript_FileGenerated_Log(JobID, t_ScriptFileName, s_ScriptFileName, f_ScriptFileName, sp_ScriptFileName, up_ScriptFileName, "INS");
-                    Delete_DBScript_ZipFile_AfterNday(JobID);
-
                 DateTime endTime = DateTime.Now;
                 LogWriter.InsertLog_In_CE_JobLog(logUID, JobID, fileName, "Execute Now - writing Table Script log - Executed Successfully", startTime, endTime, true, "", "", FileLog, "0", "");
 
@@ -183,6 +168,21 @@ namespace MySQLBackupWebApp
                     }
                     
                 }
+
+                CreateZipFile(t_ScriptFileName);
+                CreateZipFile(f_ScriptFileName);
+                CreateZipFile(sp_ScriptFileName);
+                CreateZipFile(up_ScriptFileName);
+                CreateZipFile(s_ScriptFileName);
+
+                t_ScriptFileName = t_ScriptFileName.Substring(0, t_ScriptFileName.Length - 4) + ".zip";
+                f_ScriptFileName = f_ScriptFileName.Substring(0, f_ScriptFileName.Length - 4) + ".zip";
+                sp_ScriptFileName = sp_ScriptFileName.Substring(0, sp_ScriptFileName.Length - 4) + ".zip";
+                up_ScriptFileName = up_ScriptFileName.Substring(0, up_ScriptFileName.Length - 4) + ".zip";
+                s_ScriptFileName = s_ScriptFileName.Substring(0, s_ScriptFileName.Length - 4) + ".zip";
+
+                    DBScript_FileGenerated_Log(JobID, t_ScriptFileName, s_ScriptFileName, f_ScriptFileName, sp_ScriptFileName, up_ScriptFileName, "INS");
+                    Delete_DBScript_ZipFile_AfterNday(JobID);
 
                 using (var con = new SqlConnection(sqlconnstringmasterdb))
                 {
@@ -267,6 +267,7 @@ namespace MySQLBackupWebApp
             Process proc = new Process();
             proc.StartInfo = info;
             proc.Start();
+            proc.WaitForExit();   // the caller zips and deletes the script file after this
             //end:Code for Executing the script file to the another remote server...
         }
 
