@@ -17,7 +17,8 @@ GO
 -- monitored server (master) with ExecuteScalar and takes the one value it returns as the backup file name, which it
 -- joins to fn_dir_format_for_backup_restore_path(StorageLocationPath). The target folders are the job's
 -- Backup_MultiFile_Location rows (BackupMultiFilePopUp; several folders = a striped backup), or StorageLocationPath
--- when there are none; an empty StorageLocationPath (the pages always save '') gets the first folder, so that 003
+-- when there are none; with folders, StorageLocationPath becomes the first folder (the wizard saves '', the editor
+-- the path it read), so that 003
 -- finds the file. Options come from the job's columns: BackupType FULL / DIFFERENTIAL / TRANSACTION LOG, Compression,
 -- CopyOnly (not with DIFFERENTIAL), PerformChecksum, ContinueOnError, EncryptionEnabled with EncryptionAlgorithm and
 -- EncryptionCertificate, VerifyBackup (RESTORE VERIFYONLY), StorageLocationID URL (TO URL, WITH CREDENTIAL =
@@ -82,7 +83,7 @@ BEGIN
         SET @Decl = 'DECLARE @p1 nvarchar(1000) = N''' + REPLACE(@Folder, '''', '''''') + ''' + @f; ';
         SET @To = CASE WHEN @IsUrl = 1 THEN 'URL' ELSE 'DISK' END + ' = @p1';
     END
-    ELSE IF LTRIM(RTRIM(@StoragePath)) = ''
+    ELSE
         UPDATE [dbo].[BackupJobConfiguration] SET [StorageLocationPath] = @First WHERE [JobID] = @JobID;
 
     -- The WITH options, the same for every database of the job.

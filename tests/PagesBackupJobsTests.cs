@@ -85,6 +85,7 @@ namespace Tests
             Assert.Equal("DIFFERENTIAL|Sales,Archive", db.Exec("select BackupType + '|' + DBName from BackupJobConfiguration where JobID = @id", "@id", job));
             Assert.Equal("new-secret", CryptoEngine.Decrypt((string)db.Exec("select PWD from BackupJobConfiguration where JobID = @id", "@id", job), CryptoEngine.CredentialKey));
             Assert.Contains("BACKUP DATABASE [Archive] TO DISK = @p1 WITH DIFFERENTIAL", (string)db.Exec("select ShowPreparedSQL from Backup_DB_One_OR_MultiDB_ForBackup where JobID = @id and DBName = 'Archive'", "@id", job));
+            Assert.Equal("/var/backups/archive/", db.Exec("select StorageLocationPath from BackupJobConfiguration where JobID = @id", "@id", job));   // the folder the backup goes to
         }
 
         [Fact]
