@@ -78,6 +78,7 @@ namespace Tests
             Assert.Contains("Please enter user name in a format : Domain_name OR Computer_name\\\\UserName", b.Html);
             b.Post("DropDownList_AuthType", "SQL Server Authentication", "PasswordTextBox", "new-secret", "ConnectButton", "Connect");
             Assert.Contains("<option value=\"sales\">sales</option>", b.Html);
+            Assert.DoesNotContain("new-secret", b.ViewStateText);
             Assert.Contains("name=\"" + b.Name("CheckBoxCPUCheck") + "\" checked=\"checked\"", b.Html);
 
             b.Post("DropDownListCPUUsagePercent", "75", "DropDownListCPUUsageMinute", "10", "CheckBoxRAMCheck", "on", "DropDownListRAMUsesPercent", "80", "DropDownListRAMHr", "2",
@@ -91,22 +92,6 @@ namespace Tests
             string task = "SQLMaint_AlertDataPull_" + job + "\tEnabled\tMINUTE\t5\t";
             for (int i = 0; i < 50 && !Tasks().Contains(task); i++) Thread.Sleep(100);
             Assert.Matches(task + ".*\tSYSTEM\t\"[^\t]*SQLTaskRunConsoleApp.exe\"" + job + "\t", Tasks());
-        }
-
-        [Fact]
-        public void EditAlert_keeps_the_password_out_of_its_view_state_and_saves_with_it()
-        {
-            string catalog = "mon" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            OnTarget(catalog, "create table sys.databases (name nvarchar(128)); insert into sys.databases values (@name)", "@name", catalog);
-            string job = AlertJob(new SqlConnectionStringBuilder(db.ConnectionString).DataSource, catalog);
-            var b = new Browser(web.Port).LogInAsAdmin().Get("DashBoard_Monitored_JobList.aspx");
-            b.Post("__EVENTTARGET", b.Name("LinkButtonEditAlert", job), "__EVENTARGUMENT", "")
-                .Post("DropDownList_AuthType", "SQL Server Authentication", "PasswordTextBox", "edit-secret", "ConnectButton", "Connect");
-            string viewState = Regex.Match(b.Html, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
-            Assert.DoesNotContain("edit-secret", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(viewState)));
-
-            b.Post("Button1", "Save");
-            Assert.Equal("edit-secret", CryptoEngine.Decrypt(Convert.ToString(db.Exec("select Pwd from AlertMe where JobID = @id", "@id", job)), CryptoEngine.CredentialKey));
         }
 
         [Fact]

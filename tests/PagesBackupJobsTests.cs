@@ -67,6 +67,8 @@ namespace Tests
             Assert.Equal("/Default_Edit.aspx", b.Url.AbsolutePath);
             b.Post("PasswordTextBox", "new-secret", "TextBoxDefDB", catalog, "ConnectButton", "Connect");
             Assert.Contains("value=\"Archive\"", b.Html);
+            Assert.DoesNotContain("new-secret", b.Html);
+            Assert.DoesNotContain("new-secret", b.ViewStateText);
 
             // The folder popup, opened from the editor as the user does, adds a location to the job.
             b.Post("__EVENTTARGET", M + "LinkButtonPopupMultiDBFile");
@@ -86,19 +88,6 @@ namespace Tests
             Assert.Equal("new-secret", CryptoEngine.Decrypt((string)db.Exec("select PWD from BackupJobConfiguration where JobID = @id", "@id", job), CryptoEngine.CredentialKey));
             Assert.Contains("BACKUP DATABASE [Archive] TO DISK = @p1 WITH DIFFERENTIAL", (string)db.Exec("select ShowPreparedSQL from Backup_DB_One_OR_MultiDB_ForBackup where JobID = @id and DBName = 'Archive'", "@id", job));
             Assert.Equal("/var/backups/archive/", db.Exec("select StorageLocationPath from BackupJobConfiguration where JobID = @id", "@id", job));   // the folder the backup goes to
-        }
-
-        [Fact]
-        public void The_backup_job_editor_keeps_the_password_out_of_the_page_and_its_view_state()
-        {
-            string catalog = MonitoredServer("Sales");
-            string job = SchtasksStoreBackupJob(out string name, "Sales");
-            var b = new Browser(web.Port).LogInAsAdmin().Get("DashBoard_Monitored_JobList.aspx");
-            b.Post("__EVENTTARGET", b.Name("LinkButtonEditJob", name), "__EVENTARGUMENT", "");
-            b.Post("PasswordTextBox", "edit-secret", "TextBoxDefDB", catalog, "ConnectButton", "Connect");
-            string viewState = Regex.Match(b.Html, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
-            Assert.DoesNotContain("edit-secret", b.Html);
-            Assert.DoesNotContain("edit-secret", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(viewState)));
         }
 
         [Fact]
@@ -196,9 +185,8 @@ namespace Tests
         {
             string name = "index " + Guid.NewGuid().ToString("N");
             var b = ConnectedIndexJobPage("index-secret", "Sales");
-            string viewState = Regex.Match(b.Html, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
             Assert.DoesNotContain("index-secret", b.Html);
-            Assert.DoesNotContain("index-secret", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(viewState)));
+            Assert.DoesNotContain("index-secret", b.ViewStateText);
 
             b.Post("txtbx_JobName", name, "ButtonSaveJob", "Save");
             Assert.Equal("index-secret", CryptoEngine.Decrypt((string)db.Exec("select I.PWD from Index_Shrink_Stats I inner join JobMaster J on I.JobID = J.JobID where J.JobName = @n", "@n", name), CryptoEngine.CredentialKey));
@@ -363,8 +351,7 @@ namespace Tests
             var b = new Browser(web.Port).LogInAsAdmin().Get("DBScriptor.aspx")
                 .Post("ServerNametxtbox", server.DataSource, "UserIDTextBox", server.UserID, "PasswordTextBox", "script-secret", "TextBoxDefDB", catalog, "ConnectButton", "Connect")
                 .Post("__EVENTTARGET", M + "DatabaseCheckBoxList$0", M + "DatabaseCheckBoxList$0", shop);
-            string viewState = Regex.Match(b.Html, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
-            Assert.DoesNotContain("script-secret", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(viewState)));
+            Assert.DoesNotContain("script-secret", b.ViewStateText);
 
             b.Post("txtbx_JobName", name, "ListBoxListTablesName", "Orders", "TextBoxFileName", "orders", "CheckBoxIndexes", "", "Button1", "Save");
             Assert.False(Convert.ToBoolean(db.Exec("select S.S_OptionIndexes from DB_Scripter S inner join JobMaster J on S.JobID = J.JobID where J.JobName = @n", "@n", name)));

@@ -180,8 +180,7 @@ namespace Tests
             Run(Path.Combine(SqlServerFixture.RepoRoot, "stubs", "TaskScheduler", "schtasks"), "/create /sc minute /mo 5 /tn " + task + " /tr \"SQLTaskRunConsoleApp.exe " + job + "\"");
 
             var list = Open("DashBoard_Monitored_JobList.aspx");
-            string row = Regex.Match(list.Html, "GridView_AudiJobList\\$(ctl\\d+)\\$LinkButtonDeleteAudit(?:(?!LinkButtonDeleteAudit).)*?" + job, RegexOptions.Singleline).Groups[1].Value;
-            var b = list.Post("__EVENTTARGET", "ctl00$MainContent$GridView_AudiJobList$" + row + "$LinkButtonDeleteAudit");
+            var b = list.Post("__EVENTTARGET", list.Name("LinkButtonDeleteAudit", job));
             Assert.Contains("Error - SQL Planner Server Audit could not drop on this server due to - ", b.Html);
             Assert.Null(db.Exec("select JobID from JobMaster where JobID = @j", "@j", job));
             Until(() => !File.ReadAllText(SchtasksStore).Contains(task + "\t"));
@@ -200,8 +199,7 @@ namespace Tests
             db.Exec("insert into AuditMe_Cred (AuditMeID, JobID, ServerAddress, UserID, Pwd) values (@j, @j, @s, @u, @p)", "@j", job, "@s", server.DataSource, "@u", server.UserID, "@p", CryptoEngine.Encrypt("audit;secret", CryptoEngine.CredentialKey));
 
             var list = Open("DashBoard_Monitored_JobList.aspx");
-            string row = Regex.Match(list.Html, "GridView_AudiJobList\\$(ctl\\d+)\\$LinkButtonDeleteAudit(?:(?!LinkButtonDeleteAudit).)*?" + job, RegexOptions.Singleline).Groups[1].Value;
-            var b = list.Post("__EVENTTARGET", "ctl00$MainContent$GridView_AudiJobList$" + row + "$LinkButtonDeleteAudit");
+            var b = list.Post("__EVENTTARGET", list.Name("LinkButtonDeleteAudit", job));
             Assert.DoesNotContain("could not drop on this server", b.Html);
             Assert.Null(db.Exec("select JobID from JobMaster where JobID = @j", "@j", job));
         }

@@ -104,6 +104,9 @@ namespace Tests
             return Send(Url.AbsolutePath.TrimStart('/') + Url.Query, string.Join("&", form.Select(f => f.Key + "=" + WebUtility.UrlEncode(f.Value))), true);
         }
 
+        /// <summary>The page's __VIEWSTATE as text: readable unless the page encrypts its view state.</summary>
+        public string ViewStateText => Encoding.UTF8.GetString(Convert.FromBase64String(Regex.Match(Html, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value));
+
         /// <summary>The posted name of a control of the page last read (its ID, or the name itself); with rowText, of the
         /// control in the first table row that shows that text.</summary>
         public string Name(string id, string rowText = null)
