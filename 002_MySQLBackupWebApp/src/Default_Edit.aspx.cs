@@ -930,7 +930,7 @@ namespace MySQLBackupWebApp
                     var script = string.Format("alert({0});", message);
 
                     ScriptManager.RegisterClientScriptBlock(this.Page, this.Page.GetType(), "", script, true);
-
+                    return;
                 }
                 finally
                 {
