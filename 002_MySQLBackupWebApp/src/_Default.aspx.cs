@@ -1341,12 +1341,13 @@ namespace MySQLBackupWebApp
             catch (Exception aex)
             {
 
-                String DumpErrMessageAbortJS = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize((aex.Message.ToString()));
-                String DumpErrMessageScript = string.Format("alert({0});", "Backup command had Error : " + DumpErrMessageAbortJS);
+                String DumpErrMessageAbortJS = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(("Backup command had Error : " + aex.Message.ToString()));
+                String DumpErrMessageScript = string.Format("alert({0});", DumpErrMessageAbortJS);
                 ScriptManager.RegisterClientScriptBlock(this.Page, GetType(), "", DumpErrMessageScript, true);
 
 
                 LogWriter.LogWrite("Database backup command configuration had error " + aex.Message.ToString(), COMPLETE_FILEPATH);
+                return;
             }
             finally
             {
