@@ -162,7 +162,9 @@ namespace Tests
         {
             string catalog = MonitoredServer("Sales"), name = "index " + Guid.NewGuid().ToString("N");
             var b = new Browser(web.Port).LogInAsAdmin().Get("Index_Shrink_DB.aspx")
-                .Post("ServerNametxtbox", server.DataSource, "UserIDTextBox", server.UserID, "PasswordTextBox", server.Password, "TextBoxDefDB", catalog, "ConnectButton", "Connect")
+                .Post("ServerNametxtbox", "127.0.0.1,1", "UserIDTextBox", server.UserID, "PasswordTextBox", server.Password, "TextBoxDefDB", catalog, "ConnectButton", "Connect");
+            Assert.Contains("alert(\"Backup command had Error : ", b.Html);   // nothing listens on port 1
+            b.Post("ServerNametxtbox", server.DataSource, "UserIDTextBox", server.UserID, "PasswordTextBox", server.Password, "TextBoxDefDB", catalog, "ConnectButton", "Connect")
                 .Post("__EVENTTARGET", M + "DatabaseCheckBoxList$0", M + "DatabaseCheckBoxList$0", "Sales")
                 .Post("__EVENTTARGET", M + "CheckBox_Shrink", "CheckBox_Shrink", "on")
                 .Post("CheckBoxStats", "on", "PreparedSQLCmdShowButton", "Show SQL");

@@ -124,8 +124,8 @@ namespace MySQLBackupWebApp
             catch (Exception ex)
             {
                 var jsonSerialiser = new System.Web.Script.Serialization.JavaScriptSerializer();
-                string ErrorMessage = jsonSerialiser.Serialize(ex.Message.ToString());
-                string popupScript = string.Format("alert({0});", "Backup command had Error : " + ErrorMessage);
+                string ErrorMessage = jsonSerialiser.Serialize("Backup command had Error : " + ex.Message.ToString());
+                string popupScript = string.Format("alert({0});", ErrorMessage);
 
                 ScriptManager.RegisterClientScriptBlock(this.Page, this.Page.GetType(), "",
                                                             popupScript,
@@ -392,12 +392,13 @@ namespace MySQLBackupWebApp
             catch (Exception ex)
             {
                 var jsonSerialiser = new System.Web.Script.Serialization.JavaScriptSerializer();
-                string ErrorMessage = jsonSerialiser.Serialize(ex.Message.ToString());
-                string popupScript = string.Format("alert({0});", "Index, Purge Job command had Error : " + ErrorMessage);
+                string ErrorMessage = jsonSerialiser.Serialize("Index, Purge Job command had Error : " + ex.Message.ToString());
+                string popupScript = string.Format("alert({0});", ErrorMessage);
 
                 ScriptManager.RegisterClientScriptBlock(this.Page, this.Page.GetType(), "",
                                                             popupScript,
                                                             true);
+                return;
             }
             finally
             {
