@@ -302,8 +302,8 @@ namespace MySQLBackupWebApp
                 {
                     // Serializing the message yields a quoted, escaped JavaScript string literal,
                     // so quotes or line breaks in the error text do not break the alert() call.
-                    string StrExceptionTemp = new JavaScriptSerializer().Serialize(er.Message.ToString());
-                    string scriptAleart = string.Format("alert({0});", " Error : " + StrExceptionTemp + "");
+                    string StrExceptionTemp = new JavaScriptSerializer().Serialize(" Error : " + er.Message.ToString());
+                    string scriptAleart = string.Format("alert({0});", StrExceptionTemp);
                     // Every chart registers its alert under the same empty key and page type.
                     // ScriptManager keeps only the first block per type and key, so after several
                     // failures only the first error is shown.
@@ -411,8 +411,8 @@ namespace MySQLBackupWebApp
                 }
                 catch (Exception er)
                 {
-                    string StrExceptionTemp = new JavaScriptSerializer().Serialize(er.Message.ToString());
-                    string scriptAleart = string.Format("alert({0});", " Error : " + StrExceptionTemp + "");
+                    string StrExceptionTemp = new JavaScriptSerializer().Serialize(" Error : " + er.Message.ToString());
+                    string scriptAleart = string.Format("alert({0});", StrExceptionTemp);
                     ScriptManager.RegisterClientScriptBlock(this.Page, this.Page.GetType(), "", scriptAleart, true);
                 }
                 if (dt != null)
@@ -502,8 +502,8 @@ namespace MySQLBackupWebApp
                 }
                 catch (Exception er)
                 {
-                    string StrExceptionTemp = new JavaScriptSerializer().Serialize(er.Message.ToString());
-                    string scriptAleart = string.Format("alert({0});", " Error : " + StrExceptionTemp + "");
+                    string StrExceptionTemp = new JavaScriptSerializer().Serialize(" Error : " + er.Message.ToString());
+                    string scriptAleart = string.Format("alert({0});", StrExceptionTemp);
                     ScriptManager.RegisterClientScriptBlock(this.Page, this.Page.GetType(), "", scriptAleart, true);
                 }
                 if (dt != null)
@@ -588,8 +588,8 @@ namespace MySQLBackupWebApp
                 }
                 catch (Exception er)
                 {
-                    string StrExceptionTemp = new JavaScriptSerializer().Serialize(er.Message.ToString());
-                    string scriptAleart = string.Format("alert({0});", " Error : " + StrExceptionTemp + "");
+                    string StrExceptionTemp = new JavaScriptSerializer().Serialize(" Error : " + er.Message.ToString());
+                    string scriptAleart = string.Format("alert({0});", StrExceptionTemp);
                     ScriptManager.RegisterClientScriptBlock(this.Page, this.Page.GetType(), "", scriptAleart, true);
                 }
                 if (dt != null)
@@ -678,8 +678,8 @@ namespace MySQLBackupWebApp
                 }
                 catch (Exception er)
                 {
-                    string StrExceptionTemp = new JavaScriptSerializer().Serialize(er.Message.ToString());
-                    string scriptAleart = string.Format("alert({0});", " Error : " + StrExceptionTemp + "");
+                    string StrExceptionTemp = new JavaScriptSerializer().Serialize(" Error : " + er.Message.ToString());
+                    string scriptAleart = string.Format("alert({0});", StrExceptionTemp);
                     ScriptManager.RegisterClientScriptBlock(this.Page, this.Page.GetType(), "", scriptAleart, true);
                 }
                 if (dt != null)
@@ -767,8 +767,8 @@ namespace MySQLBackupWebApp
                 }
                 catch (Exception er)
                 {
-                    string StrExceptionTemp = new JavaScriptSerializer().Serialize(er.Message.ToString());
-                    string scriptAleart = string.Format("alert({0});", " Error : " + StrExceptionTemp + "");
+                    string StrExceptionTemp = new JavaScriptSerializer().Serialize(" Error : " + er.Message.ToString());
+                    string scriptAleart = string.Format("alert({0});", StrExceptionTemp);
                     ScriptManager.RegisterClientScriptBlock(this.Page, this.Page.GetType(), "", scriptAleart, true);
                 }
                 if (dt != null)
@@ -857,8 +857,8 @@ namespace MySQLBackupWebApp
                 }
                 catch (Exception er)
                 {
-                    string StrExceptionTemp = new JavaScriptSerializer().Serialize(er.Message.ToString());
-                    string scriptAleart = string.Format("alert({0});", " Error : " + StrExceptionTemp + "");
+                    string StrExceptionTemp = new JavaScriptSerializer().Serialize(" Error : " + er.Message.ToString());
+                    string scriptAleart = string.Format("alert({0});", StrExceptionTemp);
                     ScriptManager.RegisterClientScriptBlock(this.Page, this.Page.GetType(), "", scriptAleart, true);
                 }
                 if (dt != null)
@@ -948,8 +948,8 @@ namespace MySQLBackupWebApp
                 }
                 catch (Exception er)
                 {
-                    string StrExceptionTemp = new JavaScriptSerializer().Serialize(er.Message.ToString());
-                    string scriptAleart = string.Format("alert({0});", " Error : " + StrExceptionTemp + "");
+                    string StrExceptionTemp = new JavaScriptSerializer().Serialize(" Error : " + er.Message.ToString());
+                    string scriptAleart = string.Format("alert({0});", StrExceptionTemp);
                     ScriptManager.RegisterClientScriptBlock(this.Page, this.Page.GetType(), "", scriptAleart, true);
                 }
                 if (dt != null)
@@ -1050,8 +1050,8 @@ namespace MySQLBackupWebApp
                 }
                 catch (Exception er)
                 {
-                    string StrExceptionTemp = new JavaScriptSerializer().Serialize(er.Message.ToString());
-                    string scriptAleart = string.Format("alert({0});", " Error : " + StrExceptionTemp + "");
+                    string StrExceptionTemp = new JavaScriptSerializer().Serialize(" Error : " + er.Message.ToString());
+                    string scriptAleart = string.Format("alert({0});", StrExceptionTemp);
                     ScriptManager.RegisterClientScriptBlock(this.Page, this.Page.GetType(), "", scriptAleart, true);
                 }
                 if (dt != null)
@@ -1143,8 +1143,8 @@ namespace MySQLBackupWebApp
                 }
                 catch (Exception er)
                 {
-                    string StrExceptionTemp = new JavaScriptSerializer().Serialize(er.Message.ToString());
-                    string scriptAleart = string.Format("alert({0});", " Error : " + StrExceptionTemp + "");
+                    string StrExceptionTemp = new JavaScriptSerializer().Serialize(" Error : " + er.Message.ToString());
+                    string scriptAleart = string.Format("alert({0});", StrExceptionTemp);
                     ScriptManager.RegisterClientScriptBlock(this.Page, this.Page.GetType(), "", scriptAleart, true);
                 }
                 if (dt != null)
