@@ -1716,13 +1716,11 @@ namespace MySQLBackupWebApp
                             
                             ViewState["DBtoConnect_Create_ExEv"] = item.Value;
 
-                            SqlConnectionStringBuilder exEvConnBuilder = new SqlConnectionStringBuilder();
-                            exEvConnBuilder.DataSource = ViewState["ServerName"].ToString();
-                            exEvConnBuilder.InitialCatalog = ViewState["DBtoConnect_Create_ExEv"].ToString();
-                            exEvConnBuilder.UserID = ViewState["UserID"].ToString();
-                            exEvConnBuilder.Password = ViewState["Password"].ToString();
+                            string exEvConnString = CommonMethods.get_specific_sql_auth_conn_string(DropDownList_AuthType.SelectedValue.ToString(),
+                                ViewState["ServerName"].ToString(), ViewState["DBtoConnect_Create_ExEv"].ToString(),
+                                ViewState["UserID"].ToString(), ViewState["Password"].ToString());
 
-                            using (SqlConnection conn2 = new SqlConnection(exEvConnBuilder.ConnectionString))
+                            using (SqlConnection conn2 = new SqlConnection(exEvConnString))
                             {
 
                                 if (conn2.State == ConnectionState.Closed)
