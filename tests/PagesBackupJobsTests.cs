@@ -240,10 +240,7 @@ namespace Tests
         [Fact]
         public void The_restore_wizard_collects_file_folders_and_options_and_stops_at_RESTORE_on_the_stand_in()
         {
-            var b = new Browser(web.Port).LogInAsAdmin().Get("DBRestore.aspx")
-                .Post("ServerNametxtbox", server.DataSource, "UserIDTextBox", server.UserID, "PasswordTextBox", server.Password, "ConnectButton", "Connect")
-                .Post("__EVENTTARGET", M + "RadioButton_Browse", "BackupSource", "RadioButton_Browse")
-                .Post("TextBoxDBName", "SalesCopy", M + "Restore_BrowseBackupfile$TextBoxSelPath", "/var/backups/Sales_full.bak", "ButtonGoToStep2", "Next")
+            var b = RestoreWizardPastItsFirstStep()
                 .Post(M + "RestoreSQLServerDataFileLocation$TextBoxSelPath", "/var/opt/data", M + "RestoreSQLServerLogFileLocation$TextBoxSelPath", "/var/opt/log", "ButtonGoToStep3", "Next")
                 .Post("CheckBoxWithReplace", "on", "ButtonGoToStep4", "Next");
             Assert.Contains("Database Name To create : SalesCopy", b.Html);
@@ -258,10 +255,7 @@ namespace Tests
         [Fact]
         public void The_restore_wizard_asks_for_the_data_and_log_file_locations_when_none_is_chosen()
         {
-            var b = new Browser(web.Port).LogInAsAdmin().Get("DBRestore.aspx")
-                .Post("ServerNametxtbox", server.DataSource, "UserIDTextBox", server.UserID, "PasswordTextBox", server.Password, "ConnectButton", "Connect")
-                .Post("__EVENTTARGET", M + "RadioButton_Browse", "BackupSource", "RadioButton_Browse")
-                .Post("TextBoxDBName", "SalesCopy", M + "Restore_BrowseBackupfile$TextBoxSelPath", "/var/backups/Sales_full.bak", "ButtonGoToStep2", "Next")
+            var b = RestoreWizardPastItsFirstStep()
                 .Post("ButtonGoToStep3", "Next").Post("ButtonGoToStep4", "Next").Post("ButtonRestore", "Restore");
             Assert.Equal("/DBRestore.aspx", b.Url.AbsolutePath);
             Assert.Contains("alert(\"Please select the data and log file locations.\");", b.Html);
@@ -399,6 +393,15 @@ namespace Tests
                 "@id", job, "@n", name, "@d", "backup of " + database);
             db.Exec("insert into BackupFile_Restore_Test_Server (JobID, RestoreToAnotherTestSrvr) values (@id, 0)", "@id", job);
             return job;
+        }
+
+        /// <summary>The restore wizard connected to the stand-in, past its first step with a browsed backup file and the name SalesCopy.</summary>
+        private Browser RestoreWizardPastItsFirstStep()
+        {
+            return new Browser(web.Port).LogInAsAdmin().Get("DBRestore.aspx")
+                .Post("ServerNametxtbox", server.DataSource, "UserIDTextBox", server.UserID, "PasswordTextBox", server.Password, "ConnectButton", "Connect")
+                .Post("__EVENTTARGET", M + "RadioButton_Browse", "BackupSource", "RadioButton_Browse")
+                .Post("TextBoxDBName", "SalesCopy", M + "Restore_BrowseBackupfile$TextBoxSelPath", "/var/backups/Sales_full.bak", "ButtonGoToStep2", "Next");
         }
 
         /// <summary>The index job page connected with this password to a monitored server that lists the database, which is ticked.</summary>
